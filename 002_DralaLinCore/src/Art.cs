@@ -68,6 +68,9 @@ public sealed record ArtRules(
 /// <param name="Side">Whether the card is an Omen or a Mercy.</param>
 /// <param name="Weight">The card's force, read from the tuning.</param>
 /// <param name="Summary">The card's force, one line for the screen.</param>
+/// <summary>An Omen makes a phase harder and pays more; a Mercy softens it and takes a share.</summary>
+public enum PortentSide { Omen, Mercy }
+
 public sealed record Portent(string Id, string Name, PortentSide Side, Func<RoadTuning, double> Weight, string Summary)
 {
     /// <summary>The Regrowth card - hits mend the ward layer that's up.</summary>

@@ -1,5 +1,8 @@
 namespace DralaLin.Core;
 
+/// <summary>Where a field lives in a section: <c>static s => ref s.Field</c>.</summary>
+public delegate ref TField Slot<in TSection, TField>(TSection section);
+
 /// <summary>
 /// Accrues a tunings section's numbers, shelf by shelf, by hanging a <see cref="Dial"/> for every
 /// field. Its name is the section's prefix plus the field's JSON name, for example <c>hush.strength</c>.

@@ -1,5 +1,9 @@
 namespace DralaLin.Core;
 
+/// <summary>The kinds of run: three paid boards, Practice, and the ward-less Legacy. Challenge is 0, the
+/// fallback.</summary>
+public enum RunMode { Challenge, Road, Arts, Practice, Legacy }
+
 /// <summary>Which board an entry is played on: a mode's key, and the mode a key names.</summary>
 public static class RunModes
 {

@@ -45,13 +45,14 @@ public abstract class Shelf
         Slot<Tunables, TSection> slot,
         DialSheet<TSection> sheet,
         bool deferred = false,
-        bool play = false,
+        bool plays = false,
+        bool authors = false,
         [System.Runtime.CompilerServices.CallerArgumentExpression(nameof(slot))] string field = "")
         where TSection : class
     {
         // The section's name, and with it the prefix of every dial, comes from the member the slot
         // expression ends on.
-        return new Typed<TSection>(title, deferred, play, JsonName(field), slot, sheet);
+        return new Typed<TSection>(title, deferred, plays, JsonName(field), slot, sheet);
     }
 
     /// <summary>
