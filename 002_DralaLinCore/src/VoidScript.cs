@@ -1,0 +1,7 @@
+namespace DralaLin.Core;
+
+/// <summary>The void boss's attacks.</summary>
+internal sealed class VoidScript : IAttacks
+{
+    public void Attack(Simulation run, double dt) { }
+}
