@@ -4,17 +4,13 @@ using Microsoft.Xna.Framework.Graphics;
 
 using Microsoft.Xna.Framework.Input;
 
-using DralaLin.Content;
 
 using DralaLin.Presentation;
 
 using DralaLin.Services;
 
-using DralaLin.Simulation;
 
-using DralaLin.Simulation.DevTools;
 
-using DralaLin.VisualClient;
 
 
 

@@ -8,7 +8,6 @@ using DralaLin.Core;
 using DralaLin.Presentation;
 using DralaLin.Services;
 using DralaLin.Services.Online;
-using DralaLin.Simulation;
 
 namespace DralaLin;
 

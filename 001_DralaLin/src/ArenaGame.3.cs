@@ -9,11 +9,8 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using DralaLin.Core;
 using DralaLin.Presentation;
-using DralaLin.Render;
 using DralaLin.Services;
 using DralaLin.Services.Online;
-using DralaLin.Simulation;
-using DralaLin.Systems;
 
 namespace DralaLin;
 

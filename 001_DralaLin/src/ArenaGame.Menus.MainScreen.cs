@@ -1,9 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
-using DralaLin.Arena;
-using DralaLin.Entities;
-using DralaLin.Platform;
 using DralaLin.Presentation;
 using DralaLin.Services;
 using DralaLin.Core;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DralaLin.Core;
-using DralaLin.Models;
 using DralaLin.Presentation;
 using DralaLin.Services;
 using Microsoft.Xna.Framework;

@@ -1,5 +1,4 @@
 using DralaLin.Core;
-using DralaLin.Presentation.Media;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 

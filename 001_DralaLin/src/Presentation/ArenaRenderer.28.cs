@@ -1,6 +1,5 @@
 using System;
 using DralaLin.Core;
-using DralaLin.Simulation;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Vec2 = Microsoft.Xna.Framework.Vector2;

@@ -1,8 +1,6 @@
 using DralaLin.Core;
 
 using DralaLin.Presentation.Art;
-using DralaLin.Presentation.Feel;
-using DralaLin.Presentation.Render;
 using DralaLin.Presentation.Visuals;
 using DralaLin.Services;
 

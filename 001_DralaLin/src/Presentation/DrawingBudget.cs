@@ -1,6 +1,5 @@
 using DralaLin.Core;
 
-using DralaLin.Simulation;
 
 namespace DralaLin.Presentation;
 

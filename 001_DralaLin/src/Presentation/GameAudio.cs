@@ -1,7 +1,6 @@
 using Microsoft.Xna.Framework.Audio;
 
 using DralaLin.Core;
-using DralaLin.Data;
 using DralaLin.Services;
 
 namespace DralaLin.Presentation;

@@ -1,5 +1,4 @@
 using DralaLin.Core;
-using DralaLin.Simulation;
 using Microsoft.Xna.Framework.Input;
 namespace DralaLin.Services.Preferences;
 
