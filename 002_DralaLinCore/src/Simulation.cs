@@ -210,6 +210,8 @@ public sealed partial class Simulation
     // ---------------------------------------------------------------- the player
 
     public Vec Player;
+    /// <summary>Where the player stood before this step's move, for swept hits.</summary>
+    internal Vec PlayerBefore;
     public double Hp;
     public double MaxHp { get; private set; }
     public double Flash;
@@ -224,6 +226,7 @@ public sealed partial class Simulation
 
     void Walk(Vec movement, double dt)
     {
+        PlayerBefore = Player;
         // Slowed wins over Gilded when both apply.
         double pace = Status.ContainsKey("slow") ? 0.55 : Status.ContainsKey("gilded") ? 0.8 : 1;
         var step = movement * Stats.MoveSpeed * pace;
