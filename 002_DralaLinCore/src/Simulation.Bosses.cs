@@ -56,4 +56,6 @@ public sealed partial class Simulation
     public readonly List<CreationDanger> CreationDangers = new();
     /// <summary>A creation's sound cue: name, where, gain.</summary>
     public event Action<string, Vec, double>? CreationSound;
+
+    internal void PlayCreationSound(string name, Vec at, double gain) => CreationSound?.Invoke(name, at, gain);
 }
