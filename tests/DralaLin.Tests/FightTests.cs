@@ -72,7 +72,8 @@ public class FightTests
     [Fact]
     public void APhaseEndsIntoResultsAndTheRunCompletes()
     {
-        var s = new Simulation(Catalog, "pirate", null, 27);
+        // No-Death: Jack's aimed shots find a player who stands still.
+        var s = new Simulation(Catalog, "pirate", null, 27, 0, null, true);
         var phases = s.Encounter.Phases;
         Run(s, Simulation.ReadySeconds + phases[0].Duration + 0.1);
         Assert.Equal(1, s.PhaseIndex);
@@ -83,7 +84,7 @@ public class FightTests
         Assert.Equal(phases.Length, s.Results.Count);
         var score = s.Score();
         Assert.Equal(5000, score["clear"]);
-        Assert.Equal(5000, score["hitless"]);
+        Assert.Equal(s.Hits == 0 ? 5000 : 0, score["hitless"]);
         Assert.Equal(phases.Length * 1000, score["phases"]);
     }
 
