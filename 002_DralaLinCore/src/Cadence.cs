@@ -112,13 +112,17 @@ public sealed class Cadence
     public void Run(Simulation run, double dt)
     {
         var phase = run.PhaseIndex;
-        if (!perPhase.TryGetValue(phase, out var mine))
-        {
-            // Filtered once per phase and cached, so In or From calls made after a phase first
-            // runs never reach it.
-            mine = beats.Where(beat => beat.Covers(phase)).ToArray();
-            perPhase[phase] = mine;
-        }
+        Beat[] mine;
+        // One roster script plays every fight of its boss, and fights may run side by side (a
+        // replay check beside the game), so the cache is filled under its lock.
+        lock (perPhase)
+            if (!perPhase.TryGetValue(phase, out mine))
+            {
+                // Filtered once per phase and cached, so In or From calls made after a phase first
+                // runs never reach it.
+                mine = beats.Where(beat => beat.Covers(phase)).ToArray();
+                perPhase[phase] = mine;
+            }
 
         // Beats play in constructor order, so a Prime listed before a Repeat seeds its clock
         // before Due reads it that frame.
