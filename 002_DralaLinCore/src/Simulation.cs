@@ -230,7 +230,7 @@ public sealed partial class Simulation
         // Slowed wins over Gilded when both apply.
         double pace = Status.ContainsKey("slow") ? 0.55 : Status.ContainsKey("gilded") ? 0.8 : 1;
         var step = movement * Stats.MoveSpeed * pace;
-        if (Countdown <= 0 && GravityStrength != 0) step += (Vec.Direction(Measures.AngleTo(Player, default)) * GravityStrength);
+        if (Countdown <= 0) step -= Player.Normalized * GravityStrength;
         Player = ClampToArena(Player + step * dt);
     }
 
