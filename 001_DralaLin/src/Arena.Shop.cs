@@ -83,7 +83,7 @@ public sealed partial class ArenaGame : Game
         var items = ShopItems;
         // If no group matches, FirstOrDefault gives a default tuple whose Label is null, so the
         // title becomes "".
-        string title = ShopGroups(shopTab).FirstOrDefault(g => g.Id == shopGroup).Label ?? "";
+        string title = ShopGroups(shopTab).FirstOrDefault(g => g.Id == shopGroup).Name ?? "";
         Text(c.Fit(title.ToUpperInvariant(), 220, 14), r.X + 14, r.Y + CapSize, 14, ShopInk, true);
         string line = $"{items.Count(i => Owns(i.Id))} OF {items.Count} OWNED";
         Text(line, r.Right - 14 - (int)c.Measure(line, CapSize, true).X, r.Y + 14, CapSize, NoteInk, true);

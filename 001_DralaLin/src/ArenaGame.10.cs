@@ -17,6 +17,9 @@ namespace DralaLin
             int link = SoundConductor.CrownLink;
             canvas.Rect(r, new Microsoft.Xna.Framework.Color(22, 18, 38));
             var bar = new Microsoft.Xna.Framework.Rectangle(r.X + 8, r.Center.Y + 3, r.Width - 16, 4);
+            // The bar's left edge at tick `tick`, an even share of the bar's width, the last edge
+            // exactly the bar's own right side.
+            float X(int tick) => bar.X + bar.Width * tick / (float)top;
             canvas.Border(r, ShopLine, 1);
             canvas.Rect(bar, new Microsoft.Xna.Framework.Color(40, 32, 66));
             // Max(1, …) keeps the divisor positive when AuraFullChain is zero or negative. With a

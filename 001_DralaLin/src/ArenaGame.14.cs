@@ -1,6 +1,6 @@
 using System.Buffers; using System.Diagnostics; using System.Runtime.CompilerServices; using System.Text;
-using DralaLin.Audio; using DralaLin.Effects; using DralaLin.Presentation; using DralaLin.Services;
-using DralaLin.Simulation; using Microsoft.Xna.Framework; using Microsoft.Xna.Framework.Audio; using Microsoft.Xna.Framework.Graphics; using Microsoft.Xna.Framework.Input;
+using DralaLin.Presentation; using DralaLin.Services;
+using Microsoft.Xna.Framework; using Microsoft.Xna.Framework.Audio; using Microsoft.Xna.Framework.Graphics; using Microsoft.Xna.Framework.Input;
 namespace DralaLin;
 public sealed partial class ArenaGame : Game
 {

@@ -73,7 +73,7 @@ public sealed partial class ArenaGame : Game {
 
     // Paints a name card: the name reads first, the title sits beneath it.
     private void DrawNameCard(Rectangle r, string name, string plate, string title, double clock) {
-        Color ink = PlateLook(plate).Ink;
+        Color ink = PlateLook(plate).Statement;
         DrawPlate(r, plate, clock);
         // The name and the title below it are fitted to the same width.
         string says = canvas.Fit(name == "" ? "Aurist" : name, r.Width - HandArrows, 14);
@@ -112,7 +112,7 @@ public sealed partial class ArenaGame : Game {
             Text(says, x, y, size, Canvas.TextColor, true, false);
             return (int)said.X;
         }
-        Color ink = PlateLook(plate).Ink;
+        Color ink = PlateLook(plate).Statement;
         // The box starts 2 px left of x and adds the side room to the text. Example: text 100 wide
         // on a PlatesV2 plate gives a 124 px box and a returned width of 128.
         var box = new Rectangle(x - 2, y - 3, (int)said.X + side, (int)said.Y + 6);

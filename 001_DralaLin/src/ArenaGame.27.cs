@@ -1018,18 +1018,7 @@ public sealed partial class ArenaGame : Game
         }
     }
 
-    /// <summary>Left/right from the keyboard plus the pad's own push, held to one step
-    /// either way.</summary>
-    private int Nudge(string less, string more, int drag, ref DrawState a) =>
-        Math.Clamp((a.keys.IsKeyDown(bindings[more]) ? 1 : 0) - (a.keys.IsKeyDown(bindings[less]) ? 1 : 0) + drag, -1, 1);
-
-    /// <summary>The bar's left edge at tick <paramref name="tick"/>, an even share of the
-    /// bar's width, the last edge exactly the bar's own right side.</summary>
-    private static float TickEdge(int tick, ref EasingBarArgs a) => a.bar.X + a.bar.Width * tick / (float)a.top;
-
-    private bool Hovered((Rectangle Bounds, Action Action, string Label) b) => b.Bounds.Contains(mouse);
-
-    private void FitLine(string text, int y, int size, Color tone, bool bold, ref PaycheckInfo a)
+    private void Ink(string text, int y, int size, Color tone, bool bold, ref int room)
     {
         if (bold)
         {
@@ -1039,13 +1028,13 @@ public sealed partial class ArenaGame : Game
             {
                 // Sizes larger than the one asked for are skipped. If none fits, the size is
                 // unchanged and FitHudLine fits the text.
-                if (shrunk <= size && canvas.Measure(text, shrunk, true).X <= a.room)
+                if (shrunk <= size && canvas.Measure(text, shrunk, true).X <= room)
                 {
                     size = shrunk;
                     break;
                 }
             }
         }
-        Text(FitHudLine(text, a.room, size, bold), CapSize, y, size, tone, bold);
+        Text(FitHudLine(text, room, size, bold), CapSize, y, size, tone, bold);
     }
 }

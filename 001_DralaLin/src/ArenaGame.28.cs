@@ -16,22 +16,6 @@ public sealed partial class ArenaGame : Game
     private sealed record CardFace(string Id, string Kind, string Name, string Words,
         string Figure, string Pays, Color Ink, bool Art);
 
-    /// Narrows the span from `lo` to `hi` against one boundary; false once the span is empty.
-    static bool ClipAxis(float toward, float room, ref Interval a)
-    {
-        // A near-zero direction is treated as parallel to the boundary, which avoids dividing by
-        // it. The whole span stays when room is not negative, and none of it does otherwise.
-        if (Math.Abs(toward) < 1e-8) return room >= 0;
-        // t is where the span meets the boundary. For example, room 2 with toward 4 gives 0.5.
-        var t = room / toward;
-        // A negative direction enters the boundary, so t can only raise lo. A positive one leaves
-        // it, so t can only lower hi. A t past the other end empties the span.
-        if (toward < 0) { if (t > a.hi) return false; a.lo = Math.Max(a.lo, t); }
-        else { if (t < a.lo) return false; a.hi = Math.Min(a.hi, t); }
-        // If lo <= hi held on entry, a true result keeps lo <= hi.
-        return true;
-    }
-
     /// Opens the aura result sheet with the score award detail selected.
     void OpenAuraResult()
     {

@@ -15,19 +15,6 @@ namespace DralaLin;
 
 public sealed partial class ArenaGame : Game
 {
-    private readonly partial struct Cap : IEquatable<Cap>
-    {
-        /// <summary>
-        /// Lets a Cap be unpacked as var (key, word, pad) = cap.
-        /// </summary>
-        public void Deconstruct(out string Key, out string Word, out string Pad)
-        {
-            Key = this.Key;
-            Word = this.Word;
-            Pad = this.Pad;
-        }
-    }
-
     // Turns a world position into a point on the minimap, centred on its box.
     private readonly struct MinimapProjection
     {

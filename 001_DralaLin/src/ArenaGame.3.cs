@@ -428,7 +428,7 @@ public sealed partial class ArenaGame : Game
     // "Earned" has a tab of its own only while its switch is on.
     private (string Key, string Label)[] AchievementTabs => renderer.Anim.On("achievements_earned_tab")
         ? AllAchievementTabs
-        : AllAchievementTabs.Where(t => t.Key != "earned").ToArray();
+        : AllAchievementTabs.Where(t => t.Id != "earned").ToArray();
 
     // "All" takes everything; "Earned" takes what has been won; a category takes its own
     // category's id.

@@ -136,7 +136,6 @@ public sealed partial class ArenaGame : Game
     string nameError = "";
     string resultDetail = "";
     string trophyEarned = "";
-    RunPhaseView[] resultPhases = [];
     string resultAwardDetail = "score";
     string heldCard = "";
     IReadOnlyList<Portent> ownedCards = RoadDeck.Order;
@@ -144,7 +143,7 @@ public sealed partial class ArenaGame : Game
     string cardNote = "";
     (int, int) dropAt = (-1, -1);
     readonly Dictionary<int, string[]> omenSlots = new();
-    (string, string) fittedMode = ("", "");
+    (string Source, string Fitted) fittedMode = ("", "");
     string shopFilter = "all";
     string shopTab = "slots";
     string shopGroup = "aura";

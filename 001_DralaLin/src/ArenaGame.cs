@@ -36,7 +36,7 @@ public sealed partial class ArenaGame : Game
     /// <summary>Settings a sign-in carried over that wait until the menu is at rest to be applied.</summary>
     private JsonObject? heldSettings;
     /// <summary>What was earned since signing out, worked out when the account page opens.</summary>
-    private (long BestScore, int BestWave) signedOutLoss;
+    private (long Aura, int Items) signedOutLoss;
 
     /// <summary>The terms line on the signup page.</summary>
     private const string SignupTermsLine =
@@ -84,7 +84,6 @@ public sealed partial class ArenaGame : Game
     private RenderTarget2D? arena;
     private bool editingName, runChallenge, runTutorial;
     private double accumulator, rotation, uiTime;
-    private RunInputs runInputs = RunInputs.Neutral;
     private KeyboardState previousKeys;
     private MouseState previousMouse;
     private const double MentorGreetingDelay = 0.8;
@@ -260,11 +259,11 @@ public sealed partial class ArenaGame : Game
     private int audioTypePage;
 
     private static readonly Rectangle OptionsCard = new(300, 90, 680, 528);
-    private static readonly (string Key, string Text)[] OptionCategories =
+    private static readonly (string section, string label)[] OptionCategories =
     {
         ("Game", "Game"), ("Display", "Display"), ("Sound", "Sound Input"), ("Devices", "Online"), ("AdvancedDisplay", "Advanced")
     };
-    private static readonly (string Key, string Text)[] DisplaySubsections =
+    private static readonly (string section, string label)[] DisplaySubsections =
     {
         ("Screen", "Screen"), ("Image", "Image"), ("Layout", "Layout"), ("Advanced", "Advanced")
     };
@@ -301,14 +300,13 @@ public sealed partial class ArenaGame : Game
 
     private double resultReveal;
     private static readonly Rectangle AwardStrip = new(328, 422, 624, 250);
-    private Simulation? resultPhaseSource;
     private int resultPhase = -1;
 
     private static readonly Color TileFloor = new(28, 34, 71);
     private static readonly Color StormFloor = new(36, 30, 72);
     private static readonly Color ShelterEdge = new(74, 200, 255);
 
-    private static readonly (ShotForm Form, Color Hue)[] SampleShots =
+    private static readonly (ShotForm Form, Color Color)[] SampleShots =
     {
         (ShotForm.Cloud, Color.OrangeRed),
         (ShotForm.Arrow, new Color(255, 106, 228)),
@@ -323,15 +321,12 @@ public sealed partial class ArenaGame : Game
     private bool freshApplied;
     private double audioRetry;
 
-    /// <summary>The result screen's lines, each with its icon.</summary>
-    private static readonly (string Label, string Glyph)[] ScoreLines =
+    /// <summary>The result screen's lines, each a part of the run score with its label.</summary>
+    private static readonly (string Key, string Label)[] ScoreLines =
     {
-        ("Score: total damage dealt to enemies.", AssetPack.IconRunScore),
-        ("Most coins held at once during the run.", AssetPack.IconRunGold),
-        ("Enemy projectiles she cancelled using Fizzle while they were already inside her aura.", AssetPack.IconRunNudges),
-        ("Times she used Fizzle on enemy Witch-spell shots already inside her aura.", AssetPack.IconRunUndos),
-        ("Projectile cancels outside the Fizzle window.", AssetPack.IconRunMisses),
-        ("Times a Sigil route erased the other route, or the spell-link timer ran out before her trail placement.", AssetPack.IconRunUnlinks)
+        ("survival", "Survival: 100 a second."), ("grazes", "Close dodges: 25 each."),
+        ("chain", "Resonance chain bonus."), ("phases", "Phases cleared, with their ward points."),
+        ("clear", "Clear bonus."), ("hitless", "Hitless bonus."), ("hits", "Hits taken: -250 each.")
     };
 
     private static readonly Rectangle AwardSheet = new(0, 0, 1280, 720);
@@ -373,10 +368,10 @@ public sealed partial class ArenaGame : Game
     private static readonly Color ShopLine = new(75, 85, 130);
     private static readonly Color ShopInk = new(225, 230, 245);
 
-    private static readonly (string Map, string Label)[] ShopTabs =
+    private static readonly (string Id, string Label)[] ShopTabs =
         { ("cardArts", "Cards"), ("scenes", "Scenes"), ("effects", "Effects"), ("songs", "Songs"), ("guardians", "Bosses"), ("tiles", "Pocket"), ("traits", "Traits"), ("cosmetics", "Cosmetics") };
 
-    private static readonly (string Map, string Label)[] ShopFilters =
+    private static readonly (string Id, string Label)[] ShopFilters =
         { ("all", "All"), ("unlocked", "Unlocked"), ("locked", "Locked") };
 
     private static readonly Rectangle ShopNav = new(36, 38, 1208, 32);
