@@ -749,7 +749,7 @@ public sealed class GameAudio : IDisposable
                     && family.Variants.TryGetValue(mode, out var v) && v.Stems.All(SoundFiles.Exists) ? v : null;
                 next.Def = take;
                 var stems = (take?.Stems ?? catalog.Music.GetValueOrDefault(scene) ?? [])
-                    .Concat(take?.Peak is not null && engine.MusicLayers ? [take.Peak] : []).ToArray();
+                    .Concat(take?.Peak is not null && engine.MusicLayers ? new[] { take.Peak } : Array.Empty<string>()).ToArray();
                 var packed = stems.Select(SoundFiles.Find).ToArray();
                 // Music is set with no loops while stems decode, so the next frame's key check
                 // does not restart it and CurrentMusicKey stays "" meanwhile. This path is taken

@@ -71,7 +71,7 @@ public static class SoundFiles
     /// <summary>Decodes an Ogg file, whole, to 16-bit PCM.</summary>
     public static Pcm Decode(string path)
     {
-        using VorbisReader ogg = new(Open(path), closeStreamOnDispose: true);
+        using VorbisReader ogg = new(Open(path), closeOnDispose: true);
         int channels = ogg.Channels;
         // Room for every sample at 16 bits: one second of 44100 Hz stereo is 44100 × 2 × 2 =
         // 176400 bytes. The checked cast throws rather than wrapping past int.MaxValue.
@@ -165,7 +165,7 @@ public static class SoundFiles
     /// data rather than by decoding it (D51).</summary>
     public static double OggSeconds(string path)
     {
-        using VorbisReader ogg = new(Open(path), closeStreamOnDispose: true);
+        using VorbisReader ogg = new(Open(path), closeOnDispose: true);
         return ogg.TotalTime.TotalSeconds;
     }
 }

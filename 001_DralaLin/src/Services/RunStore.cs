@@ -9,12 +9,6 @@ using Microsoft.Data.Sqlite;
 
 namespace DralaLin.Services;
 
-/// <summary>
-/// Rank and PersonalBest keep their defaults until Standings or History fill them in.
-/// </summary>
-public sealed record BoardRow(string Id, string Player, string Name, string Ruleset, string Boss, int Score, double Seconds, int Hits, int Grazes, bool Completed, string Created, int Rank = 0, bool PersonalBest = false,
-    string Combo = "", string Art = "");
-
 /// <summary>The public face of the .NET leaderboard database.</summary>
 public sealed class RunStore
 {
@@ -1321,7 +1315,7 @@ public sealed class RunStore
     }
 
     /// <summary>The current board first, then every older one of the same mode, most recently played first.</summary>
-    public List<string> Rulesets(string boss, RunMode mode = RunMode.Standard)
+    public List<string> Rulesets(string boss, RunMode mode = RunMode.Challenge)
     {
         using var db = OpenPlayers();
         var played = db.Read("SELECT ruleset FROM runs WHERE boss=$boss GROUP BY ruleset ORDER BY MAX(created) DESC",
@@ -1426,10 +1420,10 @@ public sealed class RunStore
 
     public static string BoardRuleset(string boss, RunMode mode) => Ruleset(boss) + RunRules.BoardSuffix(Tunables.Current, mode);
 
-    public static string CurrentRuleset(string boss) => BoardRuleset(boss, RunMode.Standard);
+    public static string CurrentRuleset(string boss) => BoardRuleset(boss, RunMode.Challenge);
 
     public static RunMode BoardOf(string ruleset) => RunRules.OfMode(ruleset, RunMode.Road) ? RunMode.Road
-        : RunRules.OfMode(ruleset, RunMode.Arts) ? RunMode.Arts : RunMode.Standard;
+        : RunRules.OfMode(ruleset, RunMode.Arts) ? RunMode.Arts : RunMode.Challenge;
 
     /// <summary>The number a run is ranked by: its total, or on the road the Aura it paid.</summary>
     public static int BoardScore(Simulation s)

@@ -4,8 +4,6 @@ using DralaLin.Core;
 
 namespace DralaLin.Services.Online;
 
-public enum OnlineBoardState { Offline, Loading, Ready, NoRun, TooLow }
-
 /// One ranked row as the server sent it. `Dodges` and `Reached` are null when the row
 /// does not carry a usable count.
 public sealed record OnlineRow(int Rank, string PlayerId, string Name, long Score, double Seconds, int Hits, bool Completed, string Title = "", string Nameplate = "", string Combo = "", string Art = "", string At = "", int? Dodges = null, int? Reached = null);
