@@ -168,8 +168,6 @@ public sealed partial class ArenaRenderer
 
     private readonly record struct Quieted(Vec Pos, double Reach, Color Tint, double At);
 
-    private readonly partial record struct BounceSpark(Vec At, Color Ink, double Step, double Left);
-
     /// <summary>The seam and wedge bands inside one shared parameter interval. The wedge shares a joint with its seam, so the two
     /// visibly meet rather than floating separately while the squeeze's phase rebuilds both.</summary>
     internal readonly record struct Band(int From, int Length, int To);

@@ -19,7 +19,7 @@ public sealed partial class ArenaRenderer
     private sealed class ColossusShow : IEffects, IBody, IDeath, IArena
     {
         public Color Accent => ColossusCrystal;
-        public (Color Rock, Color Shell) Pieces(ArenaRenderer view, Simulation fight)
+        public (Color, Color) Pieces(ArenaRenderer view, Simulation fight)
             => (ColossusStone, ColossusCrystal);
         public Bit StaggerBit => Bit.Lump;
         public void Attacked(ArenaRenderer view, Simulation fight, string kind, Vec at)
@@ -93,7 +93,7 @@ public sealed partial class ArenaRenderer
         /// </summary>
         public Vec DeathSpot(ArenaRenderer view, Simulation fight) => fight.DuelJones;
         public bool ShowsQuietAttacks => false;
-        public (Color Rock, Color Shell) Pieces(ArenaRenderer view, Simulation fight)
+        public (Color, Color) Pieces(ArenaRenderer view, Simulation fight)
             => (JackGold, new Color(230, 236, 244));
         public void Staggered(ArenaRenderer view, Simulation fight, Vec at)
             => view.JonesFlinches(fight);

@@ -15,7 +15,7 @@ public sealed partial class ArenaRenderer
     {
         public void Scenery(ArenaRenderer view, Simulation fight) => view.DrawVaultStanding(fight);
         public Color Accent => new(255, 214, 110);
-        public (Color Cloth, Color Teeth) Pieces(ArenaRenderer view, Simulation fight)
+        public (Color, Color) Pieces(ArenaRenderer view, Simulation fight)
             => (new Color(240, 192, 64), new Color(255, 240, 190));
         public Bit StaggerBit => Bit.Coin;
         public void Floor(ArenaRenderer view, Simulation fight) => view.MidasFloor(fight);
@@ -62,7 +62,7 @@ public sealed partial class ArenaRenderer
     private sealed class PirateShow : IEffects, IArena, IBody
     {
         public Color Accent => new(170, 200, 255);
-        public (Color Cloth, Color Teeth) Pieces(ArenaRenderer view, Simulation fight)
+        public (Color, Color) Pieces(ArenaRenderer view, Simulation fight)
             => (new Color(60, 90, 170), new Color(230, 200, 120));
         public void Guns(ArenaRenderer view, Simulation fight) => view.DrawJackGuns(fight);
         public void Shadow(ArenaRenderer view, ActorPose pose) => view.PirateShadow(pose);

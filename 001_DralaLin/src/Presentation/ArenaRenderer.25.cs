@@ -5,20 +5,8 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 namespace DralaLin.Presentation;
 public sealed partial class ArenaRenderer {
-readonly partial struct DeckArea : IEquatable<DeckArea> {
-/// <summary>
-/// Hash and equality both go through the default double comparer, so they agree field by field. The
-/// field order matters to the hash.
-/// </summary>
-public override int GetHashCode() => ((EqualityComparer<double>.Default.GetHashCode(cho)*-1521134295+EqualityComparer<double>.Default.GetHashCode(chp))*-1521134295+EqualityComparer<double>.Default.GetHashCode(chq))*-1521134295+EqualityComparer<double>.Default.GetHashCode(chr);
-public override bool Equals(object obj) => obj is DeckArea other && Equals(other);
-public bool Equals(DeckArea other) => EqualityComparer<double>.Default.Equals(cho,other.cho) && EqualityComparer<double>.Default.Equals(chp,other.chp) && EqualityComparer<double>.Default.Equals(chq,other.chq) && EqualityComparer<double>.Default.Equals(chr,other.chr);
-/// <summary>
-/// This reads the properties rather than the backing fields.
-/// </summary>
-public void Deconstruct(out double Left, out double Right, out double Top, out double Bottom) { Left = this.Left; Right = this.Right; Top = this.Top; Bottom = this.Bottom; } }
 sealed class UndeadShow: ArenaRenderer.IEffects, ArenaRenderer.IArena, ArenaRenderer.IBody, ArenaRenderer.IDeath { public Color Accent => ArenaRenderer.SoulFlame;
-public (Color Body, Color Trim) Pieces(ArenaRenderer view,Simulation fight) => (ArenaRenderer.SoulFlame, new(236,228,208));
+public (Color, Color) Pieces(ArenaRenderer view,Simulation fight) => (ArenaRenderer.SoulFlame, new(236,228,208));
 public ArenaRenderer.Bit StaggerBit => ArenaRenderer.Bit.Flame;
 public void Scenery(ArenaRenderer view,Simulation fight) { view.DrawHauntedShip(fight);view.DrawStormRags(fight); }
 public void Floor(ArenaRenderer view,Simulation fight) => view.DrawShipThreats(fight);
@@ -33,7 +21,7 @@ public void Figures(ArenaRenderer view,Simulation fight,bool menu,bool playing) 
 public void Dying(ArenaRenderer view,Simulation fight,ArenaRenderer.DeathClock clock) { view.UnravelSteps(fight,clock);if(clock.Now<ArenaRenderer.UnravelGone && view.Chance(clock.Step*30)) view.SoulFlameRises(fight); }
 public void Sky(ArenaRenderer view,Simulation fight) => view.DrawStormRack(fight); }
 sealed class VoidShow: ArenaRenderer.IEffects, ArenaRenderer.IArena, ArenaRenderer.IBody, ArenaRenderer.IDeath { public Color Accent => ArenaRenderer.EyeViolet;
-public (Color Body, Color Trim) Pieces(ArenaRenderer view,Simulation fight) => (new(170,140,255), new(120,236,230));
+public (Color, Color) Pieces(ArenaRenderer view,Simulation fight) => (new(170,140,255), new(120,236,230));
 public ArenaRenderer.Bit StaggerBit => ArenaRenderer.Bit.Star;
 public void Floor(ArenaRenderer view,Simulation fight) => view.DrawTideRings(fight);
 public bool LiveFloor => true;

@@ -8,15 +8,15 @@ namespace DralaLin.Presentation;
 
 public sealed partial class ArenaRenderer
 {
-    private sealed partial class lz
+    private sealed partial class BloomPad
     {
         internal void DrawGlow()
         {
-            clv.ckv.aiv.SoftEllipse(clv.feet, (16f + 6f * clv.h) * clv.z, (6.5f + 2.5f * clv.h) * clv.z, Canvas.WithOpacity(green, 0.1f + 0.12f * clv.h + CrispSquashMost * bloom * clv.ckv.FlashCap));
-            clv.ckv.aiv.Glow(clv.body, (14f + 6f * clv.h) * clv.z, Canvas.WithOpacity(green, 0.06f + 0.08f * clv.h));
+            pad.view.aiv.SoftEllipse(pad.feet, (16f + 6f * pad.h) * pad.z, (6.5f + 2.5f * pad.h) * pad.z, Canvas.WithOpacity(green, 0.1f + 0.12f * pad.h + CrispSquashMost * bloom * pad.view.FlashCap));
+            pad.view.aiv.Glow(pad.body, (14f + 6f * pad.h) * pad.z, Canvas.WithOpacity(green, 0.06f + 0.08f * pad.h));
         }
 
-        internal void DrawPlus(Vector2 p, float s, Color ink) => clv.ckv.PlusMark(p, s, ink, stroke);
+        internal void DrawPlus(Vector2 p, float s, Color ink) => pad.view.PlusMark(p, s, ink, stroke);
     }
 
     private sealed class FrostAura
@@ -26,17 +26,17 @@ public sealed partial class ArenaRenderer
         public float snap;
         public float inner;
         public Color white;
-        public lp aura;
+        public Pad aura;
 
         internal void Draw()
         {
-            aura.ckv.aiv.SoftEllipse(aura.feet, outer * 1.1f, outer * 0.46f, Canvas.WithOpacity(ice, 0.08f + 0.1f * aura.h + CrispSquashMost * snap * aura.ckv.FlashCap));
+            aura.view.aiv.SoftEllipse(aura.feet, outer * 1.1f, outer * 0.46f, Canvas.WithOpacity(ice, 0.08f + 0.1f * aura.h + CrispSquashMost * snap * aura.view.FlashCap));
             var outerRing = new Vector2[6];
             var innerRing = new Vector2[6];
             for (var i = 0; i < 6; i++)
             {
-                outerRing[i] = aura.ckx(outer, i);
-                innerRing[i] = aura.ckx(inner, i);
+                outerRing[i] = aura.Corner(outer, i);
+                innerRing[i] = aura.Corner(inner, i);
             }
             var edge = Color.Lerp(ice, white, snap);
             var spoke = Canvas.WithOpacity(ice, CrispSquashMost + CrispSquashMost * aura.h);
@@ -44,16 +44,16 @@ public sealed partial class ArenaRenderer
             // Below that they sit on the inner ring.
             var grown = aura.h > 0.3f;
             var tips = grown ? outerRing : innerRing;
-            aura.ckv.aiv.Polygon(innerRing, Canvas.WithOpacity(edge, 0.5f + 0.3f * aura.h), Math.Max(1f, aura.z));
+            aura.view.aiv.Polygon(innerRing, Canvas.WithOpacity(edge, 0.5f + 0.3f * aura.h), Math.Max(1f, aura.z));
             if (grown)
             {
                 // Opacity ramps from 0 at h = 0.3 and reaches 1 near h = 1.13. For example, h =
                 // 0.8 gives 0.6.
-                aura.ckv.aiv.Polygon(outerRing, Canvas.WithOpacity(edge, Math.Min(1f, (aura.h - 0.3f) * 1.2f)), Math.Max(1f, 0.9f * aura.z));
+                aura.view.aiv.Polygon(outerRing, Canvas.WithOpacity(edge, Math.Min(1f, (aura.h - 0.3f) * 1.2f)), Math.Max(1f, 0.9f * aura.z));
             }
             foreach (var tip in tips)
             {
-                aura.ckv.aiv.Line(aura.feet, tip, spoke, Math.Max(1f, 0.6f * aura.z));
+                aura.view.aiv.Line(aura.feet, tip, spoke, Math.Max(1f, 0.6f * aura.z));
             }
             // Indexes tips 0 to 5, so both rings must hold six points.
             for (var i = 0; i < 6; i++)
@@ -62,13 +62,13 @@ public sealed partial class ArenaRenderer
                 // its cycle.
                 var twinkle = Math.Max(0f, (float)Math.Sin(aura.clock * 3d + i * BurstEnds));
                 // When max is false, snowflakes are held to 60% opacity.
-                aura.ckv.Snowflake(tips[i], (1f + 0.8f * twinkle) * aura.z, 2, aura.clock * 0.5 + i, Canvas.WithOpacity(white, (0.3f + 0.5f * twinkle) * (aura.max ? 1f : 0.6f)));
+                aura.view.Snowflake(tips[i], (1f + 0.8f * twinkle) * aura.z, 2, aura.clock * 0.5 + i, Canvas.WithOpacity(white, (0.3f + 0.5f * twinkle) * (aura.max ? 1f : 0.6f)));
             }
             if (snap > 0f)
             {
                 // Pieces may return fewer than 12, but the angle still divides by 12, so shards
                 // keep fixed spacing and a reduced count leaves a gap rather than spreading out.
-                for (var n = 0; n < aura.ckv.Pieces(12); n++)
+                for (var n = 0; n < aura.view.Pieces(12); n++)
                 {
                     var angle = 2 * Math.PI * n / 12d;
                     // Rise grows as snap falls, so shards drift outward by up to 14*z and upward
@@ -77,7 +77,7 @@ public sealed partial class ArenaRenderer
                     // The y scale of 0.42 flattens the shard circle onto the ground plane.
                     var dir = new Vector2((float)Math.Cos(angle), (float)Math.Sin(angle) * 0.42f);
                     var at = aura.feet + dir * (outer + 14f * rise * aura.z) - new Vector2(0f, rise * 10f * aura.z);
-                    aura.ckv.aiv.Line(at, at + dir * 3f * aura.z, Canvas.WithOpacity(white, snap), Math.Max(1f, aura.z));
+                    aura.view.aiv.Line(at, at + dir * 3f * aura.z, Canvas.WithOpacity(white, snap), Math.Max(1f, aura.z));
                 }
             }
         }
@@ -314,7 +314,7 @@ public sealed partial class ArenaRenderer
         public int Every;
         public string Id;
         public ArenaRenderer Renderer;
-        public List<(Vector2 C, float Al, float R, int Ch)> Marks;
+        public List<(Vector2 P, float Age, float Max, int Seed)> Marks;
         public Vector2 Feet;
         public float Alpha;
         public float Z;

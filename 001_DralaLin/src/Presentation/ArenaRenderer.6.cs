@@ -1,7 +1,6 @@
 using DralaLin.Core;
 
 using Microsoft.Xna.Framework;
-using static DralaLin.Core.Constants;
 using static DralaLin.Presentation.ArenaRenderer;
 
 namespace DralaLin.Presentation;
@@ -160,19 +159,19 @@ public sealed partial class ArenaRenderer {
                 float u = 1f - age;                    // 1 fresh, 0 gone
                 switch (id) {
                     case "trail_stardust":
-                        Sniper.SparkPoint(this.aiv, at, 1.6f * z, Canvas.WithOpacity(new Color(232, 200, 255), 0.95f * u * alpha));
+                        Spark(at, 1.6f * z, Canvas.WithOpacity(new Color(232, 200, 255), 0.95f * u * alpha));
                         break;
                     case "trail_soulfire":
                     case "trail_embers":
                         this.aiv.Glow(at + new Vector2(0, 2 * z), 2.2f * z, Canvas.WithOpacity(SetAccent("ashwood"), 0.5f * u * alpha * FlashCap));
-                        Sniper.SparkPoint(this.aiv, at + new Vector2(0, Sway * z), 1.2f * z, Canvas.WithOpacity(new Color(255, 196, 92), 0.9f * u * alpha));
-                        Sniper.SparkPoint(this.aiv, at + new Vector2(0, -2 * z - Sway * z), 1f * z, Canvas.WithOpacity(new Color(255, 240, 200), 0.8f * u * alpha));
+                        Spark(at + new Vector2(0, Sway * z), 1.2f * z, Canvas.WithOpacity(new Color(255, 196, 92), 0.9f * u * alpha));
+                        Spark(at + new Vector2(0, -2 * z - Sway * z), 1f * z, Canvas.WithOpacity(new Color(255, 240, 200), 0.8f * u * alpha));
                         break;
                     case "trail_verdant":
                     case "trail_ivy":
                         // a wet print: heavier in the middle, a drip just off it
-                        this.aiv.FillDisc(at, 1.4f * z, Canvas.WithOpacity(new Color(120, 224, 142), 0.55f * u * alpha));
-                        this.aiv.FillDisc(at + new Vector2(1, 1) * z, 0.8f * z, Canvas.WithOpacity(new Color(120, 224, 142), 0.4f * u * alpha));
+                        this.aiv.Circle(at, 1.4f * z, Canvas.WithOpacity(new Color(120, 224, 142), 0.55f * u * alpha));
+                        this.aiv.Circle(at + new Vector2(1, 1) * z, 0.8f * z, Canvas.WithOpacity(new Color(120, 224, 142), 0.4f * u * alpha));
                         break;
                     case "trail_blackice":
                     case "trail_gloam":
@@ -184,14 +183,14 @@ public sealed partial class ArenaRenderer {
                     case "trail_chalk":
                         // a path someone has been over: each walk rewrites it brighter
                         this.aiv.Glow(at, (1 + heat) * z, Canvas.WithOpacity(SetAccent("marbleteam"), 0.5f * u));
-                        Sniper.SparkPoint(this.aiv, at, 1.2f * z, Canvas.WithOpacity(Color.White, 0.9f * u));
+                        Spark(at, 1.2f * z, Canvas.WithOpacity(Color.White, 0.9f * u));
                         break;
                     case "trail_storm":
                         // `*` and `%` bind left to right, so this is (3·seed) % 7. A negative seed
                         // gives a negative remainder, so the offset spans 11..23 times z.
                         this.aiv.Glow(at + new Vector2((17 + 3 * seed % 7) * z, 0), (1.5f + heat) * z,
                             Canvas.WithOpacity(SetAccent("the stormshot"), 0.55f * u));
-                        Sniper.SparkPoint(this.aiv, at, 1.1f * z, Canvas.WithOpacity(new Color(170, 214, 255), 0.9f * u));
+                        Spark(at, 1.1f * z, Canvas.WithOpacity(new Color(170, 214, 255), 0.9f * u));
                         break;
                     default: {
                             // the default, and `look_constellation` / `look_embers`: still marks with a glow
@@ -199,7 +198,7 @@ public sealed partial class ArenaRenderer {
                                 this.aiv.Glow(at, (1.4f + heat) * z, Canvas.WithOpacity(accent, 0.45f * u));
                             }
                             float w = 2.2f * z;
-                            this.aiv.FillRect(new Rectangle((int)(at.X - w / 2), (int)(at.Y - w / 2), (int)w, (int)w),
+                            this.aiv.Rect(new Rectangle((int)(at.X - w / 2), (int)(at.Y - w / 2), (int)w, (int)w),
                                 Canvas.WithOpacity(flourish ? accent : Color.White, 0.55f * u * alpha * (0.5f + heat * 0.5f)));
                             break;
                         }

@@ -52,7 +52,6 @@ namespace DralaLin.Presentation
         public bool AnimReadout;
 
         TwirlTuning feel;
-        AnimationFeel anim;
         bool playerWasMoving;
         bool stepSettling;
         double walkStartAt = -10, stillSince = -10, playerTurnAt = -10;
@@ -103,7 +102,7 @@ namespace DralaLin.Presentation
         string lastBossShotKind;
         public bool ShowCallouts;
         public bool CalloutsInArena;
-        public SafeSpaceLook SafeSpace = SafeSpaceLook.Spot;
+        public SafeSpaceLook SafeSpace = SafeSpaceLook.Off;
         readonly List<RingGap> ringGaps = new List<RingGap>();        // where rings shifted their openings, for a half-second guide
         readonly SeenSet<Bullet> shotsSeen = new SeenSet<Bullet>();   // keyed on identity, not position - two shot kinds can share a spawn point
         readonly List<Bullet> freshShots = new List<Bullet>();     // minted this frame - the WHOLE frame, not "this call"
@@ -129,7 +128,6 @@ namespace DralaLin.Presentation
         public bool TrailOn = true;
         public bool BurstOn = true;
         public bool AuraVoiceOn = true;
-        readonly static FigureMotion Still = default(FigureMotion);
         readonly Dictionary<string, List<int[]>> sparklePaths = new Dictionary<string, List<int[]>>();
         internal const int BossArtPixel = 2;    // PreviewStage footprints are larger, but still whole logical pixels.
 
@@ -139,8 +137,8 @@ namespace DralaLin.Presentation
         Vector2 crispFit = Vector2.One;
         double crispZoomSeen = 1, crispZoomMovedAt = -10, crispFitClock;
         const float CrispSquashMost = 0.25f;       // worst case only: every 8px pixel narrowed to this, and one pixel cut off TOP AND BOTTOM of every part - so never more than 15px out of 80
-        readonly Band[] crispColumns = new Band[CrispScale.Window.Size];
-        readonly Band[] crispRows = new Band[CrispScale.Window.Size];
+        readonly Band[] crispColumns = new Band[ColumnLines.Length + 1];
+        readonly Band[] crispRows = new Band[RowLines.Length + 1];
         const double Weight = 420;                 // pixels a piece heads out facing you - decays, so the pile has a ceiling
         readonly List<Piece> pieces = new List<Piece>();
         Matrix? drawTransform;
@@ -157,13 +155,13 @@ namespace DralaLin.Presentation
         const double BackingOff = 1.2, ClosingIn = 1.8, CloseAfterReel = 1.55, CloseWithoutReel = 1.25;   // turn-away reset + the follow-up collapse - reel time gets closeup time
         const double AimAbove = 45;              // aim at the body, not the feet - keeps the long shot steeper like the closeup
         double shellBrokeAt = -10, glancedAt = -10, mendedAt = -10, crescendoAt = -10;
-        int shellBrokeResult = (int)WardGuard.Hit;     // which instrument showed it - decides what WardBroken plays in fire
+        int shellBrokeResult = -1;     // which instrument showed it - decides what WardBroken plays in fire
         int glanceNeeds;
         bool mendedShell;                              // that wear WAS the raise - the player mended it, the shell is whole again
         double fallingShare = 1;                       // of the fall's length a yielded hold has used - discounted or the collapse overruns the dissolve
         readonly List<Quieted> quieted = new List<Quieted>();
         readonly List<BounceSpark> sparks = new List<BounceSpark>();
-        (Vec Shooter, Vec Tip, double At) recallStreak = (new Vec(), new Vec(), -1);
+        (Vec From, Vec To, double At) recallStreak = (new Vec(), new Vec(), -1);
         bool artWasFull = true;
         public Outfit Outfit;
         Simulation outfitSim;
@@ -188,7 +186,7 @@ namespace DralaLin.Presentation
         const double ShipWidth = 2400;   // one screenful - passes hold with the camera when it moves
 
         Vec seaShift;                                     // seconds idle * SeaLazyDrift, mirrored for windowsill - keeps sways in step
-        Backdrop stage = new Backdrop(new BackdropPose(new Vec(0, 0), 0d));
+        Backdrop stage = Backdrop.For("cove");
         readonly SeenSet<Hazard> burstMarks = new SeenSet<Hazard>();
         const double TentacleRise = 0.45;
         Func<Vector2, Vector2> bodyMap = v => v;   // head + body - offset (+ size, below the collar line); spin happens around the body's centre
@@ -219,7 +217,7 @@ namespace DralaLin.Presentation
         string cueFor, cueKind;                               // tutorial cue currently showing, so a FAILED instrument shows it again - Wren's gesturing moves on her own clock and can't be it
         double cueFrom = -10, cueEmitAt = -10, laneFlareFrom = -10;   // mist holds a hard horizontal band under the player while the scripted lesson is running
         bool laneChalked;
-        readonly List<(Vec At, double T)> learnerTrail = new List<(Vec, double)>();
+        readonly List<(Vec Pos, double At)> learnerTrail = new List<(Vec, double)>();
         public TutorialCoach Lesson;
         bool wrenStepping;
         Vec wrenWas, wrenFaces;
@@ -260,7 +258,7 @@ namespace DralaLin.Presentation
         const double GoldenAngle = 2.399827721492203;
         const int BrazierFrames = 4;            // the loop in Art/flame_01.png - the frame is chosen from game time, so two braziers never flared in lockstep
         const double BrazierFps = 6;            // about three cycles a second - livelier than anything else on the pitch, and the loop is four steps
-        readonly TextLine decreeGuideText = TextLines.Decree;
+        readonly TextLine decreeGuideText = new();
         readonly SeenSet<RoyalDecree> decreeRolled = new SeenSet<RoyalDecree>();  // just the decrees that CHANGE the rule - a none renders nothing
         bool midasEyesLit;                             // rising edge of the lit head goes to SpeechHead - the bird shows her face the moment she grows eyes
         const double MidasSquash = 0.35, GoldFrom = 0.15, GoldWhole = 1.9;
@@ -270,7 +268,7 @@ namespace DralaLin.Presentation
         const double StandingUnit = 3.0, BannerDrop = 95.0 + 11.0, CourtHalf = 552, ShotsReach = 40; const float OverCourt = 0.3f;
         readonly List<(float Line, int Index)> standingOrder = new List<(float, int)>();   // paired, not two lists - Array.Sort's companion orders a separate span the comparison never sees
         const double GangwayPause = 2.2;   // what the parting is FOR - see the fire note under Draw
-        readonly TextLine stormText = TextLines.FloodStorm;
+        readonly TextLine stormText = new();
         const double FloatHold = 0.15, FloatBreath = 0.4, GlowFails = 0.9;   // hold the act through the quiet read, then hand back
         const double EyeStarred = 3.0, EyeWinks = EyeStarred + 0.5, EyeRise = 52.0 * 5.0, EyeLeft = 0.08;   // 13px a tick, matching the 5px-a-tick rise sheet
         const double RimTurn = 120.0, RimOuterTurn = RimTurn * 1.5;   // outer 1.5x the inner
@@ -279,15 +277,6 @@ namespace DralaLin.Presentation
         const int TideRings = 3, ChevronsPerRing = 14;
         const double TideInner = 110, TideOuter = 540;
         const int Motes = 150;
-
-        /// <summary>
-        /// Reduced flash cuts shake-driven pushes to 45 percent.
-        /// </summary>
-        double ShakeScale => ReducedFlash ? 0.45 : 1.0;
-        /// <summary>
-        /// No lesson, or a finished one, counts as not teaching.
-        /// </summary>
-        bool Teaching => Lesson != null && !Lesson.Finished;
 
         void Footsteps(Simulation s)
         {

@@ -99,9 +99,6 @@ public sealed partial class ArenaRenderer
     }
 
     // ---- the ship's own hazards -----------------------------------------
-    // Which side of the shelter a charged zone lies on.
-    enum ShelterSide { None, Above, Below, Left, Right }
-
     // Which wall, if any, runs along a footprint's flank.
     static ShelterSide SideOfShelter(ShelterLightning strike, DeckArea zone)
     {
