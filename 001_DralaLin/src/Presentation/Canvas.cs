@@ -42,8 +42,8 @@ public sealed class Canvas : IDisposable
         // Waits only when sprite_pages_wait and every switch in OldLooks.Switches are on.
         var wait = feel.On("sprite_pages_wait") && OldLooks.Switches.All(feel.On);
         // sprite_pages off gives Files; on with sprite_pages_packed gives Packed; otherwise
-        // EachPage.
-        sprites = new SpriteLibrary(device, root, mode: feel.On("sprite_pages") ? feel.On("sprite_pages_packed") ? SpriteLibrary.Holding.Packed : SpriteLibrary.Holding.EachPage : SpriteLibrary.Holding.Files, holdsHere: wait ? OldLooks.Holds : null);
+        // Pages.
+        sprites = new SpriteLibrary(device, root, holding: feel.On("sprite_pages") ? feel.On("sprite_pages_packed") ? SpriteLibrary.Holding.Packed : SpriteLibrary.Holding.Pages : SpriteLibrary.Holding.Files, later: wait ? OldLooks.Holds : null);
         var clock = Stopwatch.GetTimestamp();
         var spriteFilesEnd = Stopwatch.GetElapsedTime(clock).TotalMilliseconds;
         clock = Stopwatch.GetTimestamp();
@@ -72,7 +72,7 @@ public sealed class Canvas : IDisposable
     public int FrameCount(string stem) => sprites.CountFrames(stem);
 
     /// <summary>The key of frame <paramref name="index"/> of <paramref name="stem"/> facing one of its four ways.</summary>
-    public string FrameKey(string stem, int index, string facing) => sprites.Pose(stem, index, facing);
+    public string FrameKey(string stem, int index, string facing = "down") => sprites.Pose(stem, index, facing);
 
     /// <summary>The glow keys already built, by image name.</summary>
     readonly Dictionary<string, string> glowOf = new();
@@ -369,6 +369,34 @@ public sealed class Canvas : IDisposable
     {
         for (var at = 0; at < corners.Length; at++)
             Line(corners[at], corners[(at + 1) % corners.Length], color, width);
+    }
+
+    /// <summary>
+    /// Fills the polygon one row at a time, kept inside the edges ClipFills set. Fewer than three
+    /// corners fill nothing. Rows are sampled at their middles, so a square from (0,0) to (4,4) fills
+    /// exactly four rows.
+    /// </summary>
+    public void FillPolygon(ReadOnlySpan<Vector2> corners, Color color)
+    {
+        if (corners.Length < 3) return;
+        var (height, low, left, right) = Bounds(corners);
+        if (right <= clipLeft || left >= clipRight) return;
+        var fill = Faded(color);
+        Span<float> found = stackalloc float[corners.Length];
+        var first = MathF.Floor(MathF.Max(height, clipTop)) + .5f;
+        var last = MathF.Min(low, clipBottom);
+        for (var middle = first; middle < last; middle++)
+        {
+            var cuts = found[..Cuts(corners, middle, found)];
+            cuts.Sort();
+            // Inside runs from each odd cut to the even one after it.
+            for (var at = 0; at + 1 < cuts.Length; at += 2)
+            {
+                var from = MathF.Max(cuts[at], clipLeft);
+                var to = MathF.Min(cuts[at + 1], clipRight);
+                if (to > from) Run(from, to, middle, fill);
+            }
+        }
     }
 
     void Run(float left, float right, float middle, Color fill)

@@ -65,6 +65,35 @@ public static class AnimationMotion
         return (pull, Core.Measures.Smoothstep(a.Gather * 0.6, 1.0, windup));
     }
 
+    /// <summary>
+    /// The idle frame shown at this time. Frame i holds for Idle[i % Idle.Length] seconds, stretched
+    /// or shrunk by up to Jitter of itself the same way on every loop; the seed picks how, so actors
+    /// with different seeds drift apart. The default rhythm (a third of a second each, no jitter)
+    /// gives the plain (int)(time * 3) % count.
+    /// </summary>
+    public static int IdleFrame(ActorRhythm r, double time, int count, int seed)
+    {
+        double loop = 0;
+        for (int i = 0; i < count; i++) loop += IdleHold(r, i, seed);
+        double into = Core.Measures.Mod(time + r.Offset, loop);
+        for (int i = 0; i < count; i++)
+        {
+            double hold = IdleHold(r, i, seed);
+            if (into < hold) return i;
+            into -= hold;
+        }
+        return count - 1;
+    }
+
+    static double IdleHold(ActorRhythm r, int frame, int seed)
+    {
+        // An integer hash of frame and seed, spread to -1..1.
+        uint h = (uint)(frame * 374761393 + seed * 668265263);
+        h = (h ^ (h >> 13)) * 1274126177;
+        double spread = (h ^ (h >> 16)) / (double)uint.MaxValue * 2 - 1;
+        return r.Idle[frame % r.Idle.Length] * (1 + r.Jitter * spread);
+    }
+
     public static double TurnSqueeze(TurnFeel t, double since)
     {
         if (since < 0 || since >= t.Seconds) return 0;

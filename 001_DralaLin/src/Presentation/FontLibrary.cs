@@ -158,10 +158,10 @@ namespace DralaLin.Presentation
                     {
                         // Only the art's alpha is kept, so the colour passed when drawing gives
                         // the text its hue.
-                        coverage[texel] = new Color(0xFF, 0xFF, 0xFF, coverage[texel].A);
+                        coverage[texel] = new Color((byte)0xFF, (byte)0xFF, (byte)0xFF, coverage[texel].A);
                     }
 
-                    texture = new Texture2D(graphics, art.Width, art.Height, mipMap: true, Microsoft.Xna.Framework.Graphics.SurfaceFormat.Color);
+                    texture = new Texture2D(graphics, art.Width, art.Height, mipmap: true, Microsoft.Xna.Framework.Graphics.SurfaceFormat.Color);
 
                     FillLevels(texture, coverage, art.Width, art.Height);
                 }

@@ -35,12 +35,13 @@ public interface IVoice : IDisposable
 public sealed class DeviceVoice(SoundEffectInstance instance) : IVoice
 {
     /// <summary>
-    /// MonoGame keeps its OpenAL low-pass filter internal, so it is reached by name. Highs 1 clears
+    /// MonoGame keeps its OpenAL low-pass filter (and its FilterMode) internal, so it is reached by name. Highs 1 clears
     /// the filter; below 1 it is the gain left on the highs (MonoGame takes it as a frequency out of
     /// 20000 Hz).
     /// </summary>
     static readonly System.Reflection.MethodInfo? SetFilter = typeof(SoundEffectInstance).GetMethod("PlatformSetFilter",
         System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+    static readonly object? LowPass = SetFilter is null ? null : Enum.Parse(SetFilter.GetParameters()[0].ParameterType, "LowPass");
     static readonly System.Reflection.MethodInfo? ClearFilter = typeof(SoundEffectInstance).GetMethod("PlatformClearFilter",
         System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
     float highs = 1;
@@ -64,7 +65,7 @@ public sealed class DeviceVoice(SoundEffectInstance instance) : IVoice
         if (highs == this.highs) return;
         this.highs = highs;
         if (highs >= 1) ClearFilter?.Invoke(instance, null);
-        else SetFilter?.Invoke(instance, [FilterMode.LowPass, 1f, highs * 20000f]);
+        else SetFilter?.Invoke(instance, [LowPass, 1f, highs * 20000f]);
     }
 
     public void Dispose() => instance.Dispose();

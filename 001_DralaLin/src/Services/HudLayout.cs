@@ -51,14 +51,31 @@ public static class HudLayout
 
 	/// <summary>The element's default style.</summary>
 	public static HudStyle Default(string key) =>
-		new(Enabled: key != "total", Opacity: 1, Scale: 1, Speed: 0.45, Color: Find(key).Color,
-			Targets: key == "encounter" ? ["player"] : null);
+		new(Visible: key != "total", Opacity: 1, Scale: 1, Background: 0.45, Color: Find(key).Color,
+			HiddenInfo: key == "encounter" ? ["player"] : null);
 
 	/// <summary>
 	/// NaN and infinities return the fallback as given, without clamping.
 	/// </summary>
 	private static double Finite(double value, double fallback, double low, double high) =>
 		double.IsFinite(value) ? Math.Clamp(value, low, high) : fallback;
+
+	/// <summary>
+	/// A style fit to store: scale 0.6–1.6, opacity 0.2–1, background and border 0–1, each rounded
+	/// to a hundredth so stepping by 0.1 and back lands where it began. An unknown color takes the
+	/// element's own, hidden info keeps only the element's parts, and a box keeps to its limits.
+	/// </summary>
+	public static HudStyle Validate(string key, HudStyle style) => style with
+	{
+		Scale = Math.Round(Finite(style.Scale, 1, 0.6, 1.6), 2),
+		Opacity = Math.Round(Finite(style.Opacity, 1, 0.2, 1), 2),
+		Background = Math.Round(Finite(style.Background, 0.45, 0, 1), 2),
+		Border = Math.Round(Finite(style.Border, 0, 0, 1), 2),
+		Color = Colors.Contains(style.Color) ? style.Color : Find(key).Color,
+		HiddenInfo = style.HiddenInfo?.Where(Info(key).Contains).Distinct().ToArray(),
+		Width = BoxDimension(key, style.Width, true),
+		Height = BoxDimension(key, style.Height, false),
+	};
 
 	public static (int Width, int Height, int Top, bool Right) Dimensions(string key, int height)
 	{

@@ -604,7 +604,7 @@ public sealed class RunStore
     static PlayerAccount ReadAccount(SaveDatabase db, string player)
     {
         // A live link outranks a stored offline or signed-out record, which outranks a pending
-        // upload. Only after all three is the player Backlog or New.
+        // upload. Only after all three is the player Offline or New.
         var link = ReadLink(db, player);
         if (link is not null) return new PlayerAccount(PlayerKind.BackedUp, link.AccountId, null);
         var row = db.Read("SELECT kind,account_id,snapshot,since FROM player_accounts WHERE player_key=$player",
@@ -622,7 +622,7 @@ public sealed class RunStore
         bool has = db.Scalar<long>(
             "SELECT EXISTS(SELECT 1 FROM points_ledger WHERE player_key=$player) OR EXISTS(SELECT 1 FROM runs WHERE player_key=$player)\n    OR EXISTS(SELECT 1 FROM shop_purchases WHERE player_key=$player)",
             ("player", player)) != 0L;
-        return new PlayerAccount(has ? PlayerKind.Backlog : PlayerKind.New, "", null);
+        return new PlayerAccount(has ? PlayerKind.Offline : PlayerKind.New, "", null);
     }
 
     /// <summary>Whether this person has done anything here before: players otherwise exist only once they earn.</summary>
@@ -1089,7 +1089,7 @@ public sealed class RunStore
                 var owned = Owned(db, player);
                 // The price depends on what is already owned. Having every piece is reported
                 // before a price below 0, meaning not sold for Aura.
-                long price = ShopCatalog.BundlePrice(bundle.Id, owned, t).Price;
+                long price = ShopCatalog.BundlePrice(bundle.Id, owned, t).Gilt;
                 var missing = bundle.Pieces.Where(p => !owned.Contains(p)).ToList();
                 if (missing.Count == 0) return (new PurchaseResult(false, spendable, "You already own this."), missing, price);
                 if (price < 0L) return (new PurchaseResult(false, spendable, "Not sold for Aura."), missing, price);
@@ -1103,7 +1103,7 @@ public sealed class RunStore
             });
             // The shipped price is taken against ownership as it was before this purchase, so it
             // compares with the price paid.
-            if (result.Ok && bought < ShopCatalog.BundlePrice(bundle.Id, Owned(name).Except(missing).ToHashSet(), Tunables.Shipped).Price)
+            if (result.Ok && bought < ShopCatalog.BundlePrice(bundle.Id, Owned(name).Except(missing).ToHashSet(), Tunables.Shipped).Gilt)
                 foreach (var piece in missing) MarkDiscounted(name, piece);
             return result;
         }

@@ -87,7 +87,7 @@ public sealed class TutorialCoach
     /// With arts off the run rules get "" as the art id rather than Hush.
     /// </summary>
     public static RunRules Rules(Tunables t, bool arts = true) =>
-        RunRules.Fresh(t, RunMode.Tutorial, false, null, arts ? Art.Hush.Id : "");
+        RunRules.Fresh(t, RunMode.Practice, false, null, arts ? Art.Hush.Id : "");
 
     public static readonly Vec GunAt = new(0, -200);
     /// <summary>Far off the plaza: where the boss stands while no ward is hung.</summary>

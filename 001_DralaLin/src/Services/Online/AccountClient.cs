@@ -104,7 +104,7 @@ internal sealed class AccountClient : IDisposable
 
     /// <summary>Absorb another identity into the signed-in account; the password rides only
     /// when one is given.</summary>
-    public Task<ApiResult> Absorb(string token, string other, string? password) =>
+    public Task<ApiResult> Absorb(string token, string other, string? password = null) =>
         Api(HttpMethod.Post, "/api/account/absorb", password is null ? (object)new { other } : new { other, password }, token);
 
     /// <summary>Move a guest's items into this account.</summary>

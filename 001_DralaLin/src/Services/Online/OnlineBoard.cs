@@ -109,6 +109,35 @@ public sealed partial class OnlineBoard
     }
 
     /// <summary>
+    /// Takes the reply {"rows": [...], "total": N} for the view it was asked for. A reply for a view
+    /// no longer wanted is dropped, since Update asks for the wanted one at once. No connection reads
+    /// as Offline, a board the server has not opened (its "closed" code, or no such route) as Closed,
+    /// and any other refusal or an unreadable reply as Failed, each with no rows.
+    /// </summary>
+    private void Apply(ApiResult result, (string Boss, string Mode, int Offset, int Limit) asked)
+    {
+        if (asked != wanted)
+            return;
+        attempted = asked;
+        attemptedAt = clock;
+        if (result.Ok && result.Body?["rows"] is JsonArray rows)
+        {
+            Rows = rows.OfType<JsonObject>().Select(Row).ToList();
+            Total = (int)Number(result.Body["total"]);
+            Error = "";
+            shown = asked;
+            State = OnlineBoardState.Ready;
+            return;
+        }
+        Rows = Array.Empty<OnlineRow>();
+        Total = 0;
+        Error = result.Ok ? "The server's reply couldn't be read." : result.Error;
+        State = result.Offline ? OnlineBoardState.Offline
+            : result.Code == "closed" || result.Status == 404 ? OnlineBoardState.Closed
+            : OnlineBoardState.Failed;
+    }
+
+    /// <summary>
     /// A missing name shows as "?"; board_score is preferred over score when both exist.
     /// </summary>
     private static OnlineRow Row(JsonObject row) => new(

@@ -20,7 +20,7 @@ internal static class RunEligibility
         // Stats must equal the rule-adjusted baseline, and tempo must be exactly 1.
         if (tempo != 1 || run.Stats != run.Rules.ApplyStats(new Stats(800, 30, 50, 40))) return "Nonstandard stats or speed.";
         if (run.Rules.Combo != (run.Rules.Road?.Road.Key ?? "")) return "Invalid Omen road.";
-        if (run.Rules.Mode == RunMode.CursedArena && run.Rules.Combo.Length == 0) return EmptyRoadReason;
+        if (run.Rules.Mode == RunMode.Road && run.Rules.Combo.Length == 0) return EmptyRoadReason;
         if (run.Seed != 27 || run.StartPhase != 0 || run.Loop || run.NoDeath) return "Nonstandard challenge settings.";
         if (run.Cycles != 0 || run.NearDeaths > 1) return "Nonstandard run progression.";
         if (!run.Complete && !run.Dead) return "Unfinished challenge — not ranked.";
