@@ -604,7 +604,7 @@ public sealed class RunStore
     static PlayerAccount ReadAccount(SaveDatabase db, string player)
     {
         // A live link outranks a stored offline or signed-out record, which outranks a pending
-        // upload. Only after all three is the player Offline or New.
+        // upload. Only after all three is the player SignedOut (with progress here) or New.
         var link = ReadLink(db, player);
         if (link is not null) return new PlayerAccount(PlayerKind.BackedUp, link.AccountId, null);
         var row = db.Read("SELECT kind,account_id,snapshot,since FROM player_accounts WHERE player_key=$player",
@@ -622,7 +622,7 @@ public sealed class RunStore
         bool has = db.Scalar<long>(
             "SELECT EXISTS(SELECT 1 FROM points_ledger WHERE player_key=$player) OR EXISTS(SELECT 1 FROM runs WHERE player_key=$player)\n    OR EXISTS(SELECT 1 FROM shop_purchases WHERE player_key=$player)",
             ("player", player)) != 0L;
-        return new PlayerAccount(has ? PlayerKind.Offline : PlayerKind.New, "", null);
+        return new PlayerAccount(has ? PlayerKind.SignedOut : PlayerKind.New, "", null);
     }
 
     /// <summary>Whether this person has done anything here before: players otherwise exist only once they earn.</summary>
