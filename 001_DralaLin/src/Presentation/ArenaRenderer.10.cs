@@ -224,7 +224,7 @@ public sealed partial class ArenaRenderer
                     // 7 runs from 0.40 to 0.90.
                     float k = (u - 0.05f - i * 0.05f) / 0.5f;
                     if (k is < 0 or > 1) continue;
-                    var bearing = Ray(Math.Tau * i / 8 - Math.PI / 2); float arc = (float)Math.Abs(Math.Sin(k * Math.PI * 1.5)) * 10f * z * (1 - k);
+                    var bearing = ScreenWay(Math.Tau * i / 8 - Math.PI / 2); float arc = (float)Math.Abs(Math.Sin(k * Math.PI * 1.5)) * 10f * z * (1 - k);
                     var at = centre + bearing * (r + k * r * 1.3f) - new Microsoft.Xna.Framework.Vector2(0, arc);
                     // The shadow stays on the ground point while the ball is lifted by arc, which
                     // is what shows the height.
@@ -240,7 +240,7 @@ public sealed partial class ArenaRenderer
                     for (int i = 0; i < Pieces(10); i++)
                     {
                         float k = (u - 0.4f) / 0.6f;
-                        var at = centre + Ray(i * 2.4) * r * (0.6f + 0.6f * (float)CosHash(i, 9))
+                        var at = centre + ScreenWay(i * 2.4) * r * (0.6f + 0.6f * (float)CosHash(i, 9))
                             + new Microsoft.Xna.Framework.Vector2((float)Math.Sin(k * 6 + i) * 3 * z, k * 18 * z * Sway);
                         Spark(at, Math.Max(1, 1 * z),
                             Canvas.WithOpacity(new Microsoft.Xna.Framework.Color(255, Motes, 60), 1 - k));
@@ -256,7 +256,7 @@ public sealed partial class ArenaRenderer
                     if (k <= 0) continue;
                     float sink = u > 0.75f ? (u - 0.75f) / CrispSquashMost : 0f;
                     double a = Math.Tau * i / spires + FloatBreath;
-                    var at = centre + Ray(a + (CosHash(i, 4) - 0.5) * 0.5) * r * 1.55f;
+                    var at = centre + ScreenWay(a + (CosHash(i, 4) - 0.5) * 0.5) * r * 1.55f;
                     float tall = (6 + 4 * (float)CosHash(i, 5)) * z * k * (1 - sink);
                     float half = 2.2f * z * (1 - sink * 0.5f);
                     var crystal = i % 2 == 0 ? new Microsoft.Xna.Framework.Color(90, 230, 200) : new Microsoft.Xna.Framework.Color(176, 124, 240);
@@ -281,7 +281,7 @@ public sealed partial class ArenaRenderer
                         float a = u / 0.5f;
                         for (int i = 0; i < 12; i++)
                         {
-                            var bv = Ray(Math.Tau * i / 12 + 0.13);
+                            var bv = ScreenWay(Math.Tau * i / 12 + 0.13);
                             // Even rays are full length and odd rays reach 70%.
                             float far = r * (0.6f + 1.6f * a) * (i % 2 == 0 ? 1 : 0.7f);
                             aiv.Line(centre + bv * r * 0.3f, centre + bv * far,
@@ -294,7 +294,7 @@ public sealed partial class ArenaRenderer
                     for (int i = 0; i < Pieces(16); i++)
                     {
                         float k = (u - 0.2f) / 0.8f;
-                        var at = centre + Ray(CosHash(i, 1) * Math.Tau) * r * (0.4f + 1.6f * (float)CosHash(i, 2));
+                        var at = centre + ScreenWay(CosHash(i, 1) * Math.Tau) * r * (0.4f + 1.6f * (float)CosHash(i, 2));
                         // Negative sine is clamped to 0, so each ember is dark for half of its
                         // cycle.
                         float fall = (float)Math.Max(0, Math.Sin(k * 9 + i * 1.7));
@@ -310,7 +310,7 @@ public sealed partial class ArenaRenderer
                         float k = (u - 0.08f) / 0.52f;
                         for (int i = 0; i < 10; i++)
                         {
-                            var d = Ray(Math.Tau * i / 10 - Math.PI / 2);
+                            var d = ScreenWay(Math.Tau * i / 10 - Math.PI / 2);
                             aiv.FillPolygon([centre + d * r * 0.7f + new Microsoft.Xna.Framework.Vector2(-d.Y, d.X) * 2f * z,
                                 centre + d * r * (1.1f + 0.9f * k),
                                 centre + d * r * 0.7f - new Microsoft.Xna.Framework.Vector2(-d.Y, d.X) * 2f * z],
@@ -322,7 +322,7 @@ public sealed partial class ArenaRenderer
                     for (int i = 0; i < Pieces(10); i++)
                     {
                         float k = (u - 0.3f) / 0.7f;
-                        var at = centre + Ray(Math.Tau * i / 10) * r * 0.9f
+                        var at = centre + ScreenWay(Math.Tau * i / 10) * r * 0.9f
                             - new Microsoft.Xna.Framework.Vector2(0, k * r * 0.8f * Sway);
                         Spark(at, Math.Max(1, 1.2f * z), Canvas.WithOpacity(new Microsoft.Xna.Framework.Color(255, 230, Motes),
                             1 - k));
@@ -335,7 +335,7 @@ public sealed partial class ArenaRenderer
                 {
                     float drop = u / 0.6f;
                     double root = k == 0 ? -0.9 : Math.PI + 0.9;
-                    var anchor = centre + Ray(root) * r * 0.8f;
+                    var anchor = centre + ScreenWay(root) * r * 0.8f;
                     var last = anchor;
                     // There are eight segments, each drawn from the previous point. The along²
                     // term makes the sag grow toward the free end.
@@ -344,7 +344,7 @@ public sealed partial class ArenaRenderer
                         float along = j / 8f;
                         double bend = root + (k == 0 ? -1 : 1) * (along * BackingOff
                             + Math.Sin(drop * 10 + along * 4) * 0.5 * (1 - drop));
-                        var next = anchor + Ray(bend) * along * r * (0.6f + 0.8f * drop)
+                        var next = anchor + ScreenWay(bend) * along * r * (0.6f + 0.8f * drop)
                             + new Microsoft.Xna.Framework.Vector2(0, along * along * drop * 20 * z);
                         aiv.Line(last, next, Canvas.WithOpacity(new Microsoft.Xna.Framework.Color(200, 170, 120), 1 - drop),
                             Math.Max(1, 1.4f * z));
@@ -361,7 +361,7 @@ public sealed partial class ArenaRenderer
                     // anyway.
                     if (k <= 0 || k >= 1) continue;
                     double a = Math.Tau * i / 6 + k * 3;
-                    var at = centre + Ray(a) * r * (0.9f - 0.4f * k)
+                    var at = centre + ScreenWay(a) * r * (0.9f - 0.4f * k)
                         - new Microsoft.Xna.Framework.Vector2(0, k * r * 1.4f * Sway);
                     float life = (float)Math.Sin(k * Math.PI);
                     Additive(() => aiv.Glow(at, 5 * z,
@@ -396,7 +396,7 @@ public sealed partial class ArenaRenderer
                 {
                     // Math.Max keeps the modulo from throwing when Pieces returns 0.
                     int idx = (i * 5) % Math.Max(1, flecks);
-                    var d = Ray(Math.Tau * idx / flecks + CosHash(idx, 1));
+                    var d = ScreenWay(Math.Tau * idx / flecks + CosHash(idx, 1));
                     float far = 0.6f + 0.8f * (float)CosHash(idx, 2);
                     var at = centre + d * (r * 0.8f + u * r * 1.8f * far);
                     float twinkle = (float)Math.Max(0, Math.Sin(u * 14 + i * UnravelGone));

@@ -488,7 +488,7 @@ public sealed partial class ArenaRenderer
 		string aura = Outfit.Aura;
 		if (aura.Length > 0)
 			DrawAura(aura, World(s.Player), (float)Zoom, Time, auraHeat, auraChain, front,
-				Time - auraPeakAt, full: true);
+				Time - auraPeakAt, live: true);
 	}
 
 	private static Vector2 FeetOf(SpriteArt art) => new Vector2(art.Width * 0.5f, art.Height);

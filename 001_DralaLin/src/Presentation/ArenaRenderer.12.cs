@@ -256,52 +256,7 @@ public sealed partial class ArenaRenderer
     public void DrawOutfitPortrait(Vector2 feet, float zoom, Outfit look, double clock,
         Matrix transform, bool shadow = true, PortraitPart parts = PortraitPart.All)
     {
-        UnderTransform(transform, () =>
-        {
-            var import = aiv.HasTrace(NameThe("imports", look.Garb));
-            // Sprite garbs are drawn before the body so they sit behind it. The other garb layers
-            // below go over the body and the twirl.
-            if ((parts & PortraitPart.Garb) != 0 && HasNoTrace(SpritePath("garbs", look.Garb)))
-            {
-                DrawSpriteGarbs(feet, zoom, look.Garb, 1);
-            }
-
-            if ((parts & PortraitPart.Body) != 0)
-            {
-                DrawStandingBody(BodyPrefix(look, import), feet, zoom, new Vector2(1, 1));
-                foreach (var helper in look.Helpers)
-                {
-                    // Familiars hover 18 units above the feet. The shifted clock keeps the
-                    // portrait's animation phase apart from the arena's.
-                    DrawFamiliar(helper, new Vector2(feet.X, feet.Y - 18 * zoom), zoom, right: true, clock - 5);
-                }
-            }
-
-            if ((parts & PortraitPart.Twirl) != 0)
-            {
-                DrawGarbsTwirl(feet, zoom, look.Garb);
-            }
-
-            if ((parts & PortraitPart.Garb) != 0 && HasNoTrace(SpriteGarbPath(look.Garb)))
-            {
-                DrawGarbs(feet, zoom, look.Garb, right: true, clock - 5);
-                DrawImportGarbs(feet, zoom, look.Garb);
-                DrawGarbsUnder(feet, zoom, look.Garb);
-            }
-
-            if ((parts & PortraitPart.Aura) != 0)
-            {
-                DrawAura(look.Aura, new Vector2(feet.X, feet.Y - 16 * zoom), zoom, clock - 5, 0.7, 1, right: true);
-            }
-
-            if ((parts & PortraitPart.Garb) != 0)
-            {
-                foreach (var cosmetic in look.Cosmetics)
-                {
-                    DrawCosmetic(cosmetic, new Vector2(feet.X, feet.Y - 16 * zoom), zoom, 0.7, clock);
-                }
-            }
-        });
+        UnderTransform(transform, () => DrawPortrait(feet, zoom, look, clock, shadow, parts));
     }
 
     private MannequinMoment Mannequin(double clock)
@@ -435,7 +390,7 @@ public sealed partial class ArenaRenderer
         // Low auras draw larger so they read in the slot.
         var scale = LowAura(id) ? 1.15f : 0.7f;
         // The base layer, then the super layer on top.
-        DrawAura(id, centre + new Vector2(0, 10), scale, clock, 1.0, 7);
+        DrawAura(id, centre + new Vector2(0, 10), scale, clock, 1.0, 7, false);
         DrawAura(id, centre + new Vector2(0, 10), scale, clock, 1.0, 7, true);
     }
 

@@ -131,7 +131,7 @@ public sealed partial class ArenaRenderer
         {
             double speed = TideInner + fx.NextDouble() * 90;
             // Sparks alternate, starting with white on the first bearing.
-            Throw(Bit.Tentacle, toggle++ % 2 == 0 ? Color.White : tint,
+            Throw(Bit.Star, toggle++ % 2 == 0 ? Color.White : tint,
                   hazard.Pos + bearing * hazard.Radius * JonesSprays, bearing * speed, TentacleRise);
         }
     }
@@ -238,7 +238,7 @@ public sealed partial class ArenaRenderer
     }
 
     /// <summary>A ring dashed in twelve arcs, starting at <c>turn</c>.</summary>
-    void DashedRing(Vector2 centre, float radius, Color color, double turn, float width)
+    void DashedRing(Vector2 centre, float radius, Color color, double turn, float width = 1)
     {
         double step = Math.PI / 6;
         // The tolerance keeps accumulated rounding from adding a thirteenth arc. Each arc covers
@@ -305,6 +305,12 @@ public sealed partial class ArenaRenderer
             bool drawGlow = glow && Budget.Glows && aiv.Has(shine);
             float light = (float)(0.28 * Math.Sin(pos.X * 0.01 + Time * DuelFightRunsOn) + 0.72);
             Color stolenLight = Color.White * (float)(light * alpha);
+            // The whole sprite, or the part of it given, turned about origin; its glow goes over it in light.
+            void DrawWholeAt(Vector2 spot, float turn, Vector2 origin, Rectangle? source, SpriteEffects effects)
+            {
+                aiv.ImagePart(key, spot, scale, turn, color, origin, stretch, source, effects);
+                if (drawGlow) Additive(() => aiv.ImagePart(shine, spot, scale, turn, stolenLight, origin, stretch, source, effects));
+            }
             // A sunk pose draws only its upper rows, cut short by three source rows per step and stood on the ground.
             if (p.Sunk > 0)
             {
@@ -317,7 +323,7 @@ public sealed partial class ArenaRenderer
                 float landDrop = drop * scale * stretch.Y;
                 // Marks drawn over a sunk body move up by the same screen distance the rows were
                 // cut.
-                bodyMap = v => DepthMixed(v - landDrop, v);
+                bodyMap = v => v - new Vector2(0, landDrop);
                 return;
             }
             Vector2 half = new Vector2(art.Width, art.Height) / 2f;
@@ -333,8 +339,7 @@ public sealed partial class ArenaRenderer
             float turn = p.Quarter * MathF.PI / 2;
             if (drawn) DrawWholeAt(centre, turn, half, null, p.Mirror ? SpriteEffects.FlipVertically : SpriteEffects.None);
             bool mirror = p.Mirror;
-            bodyMap = v => DepthMixed(
-                (mirror ? Vector2.Transform(new Vector2(-v.X, v.Y), Matrix.CreateScale(-1, 1, 1)) : v) + new Vector2(-centre.X, -centre.Y))
+            bodyMap = v => (mirror ? Vector2.Transform(new Vector2(-v.X, v.Y), Matrix.CreateScale(-1, 1, 1)) : v) + new Vector2(-centre.X, -centre.Y)
                 is var m ? turn == 0 ? Vector2.Transform(m, Matrix.CreateScale(1 / scale, 1 / scale, 1)) : Vector2.Transform(new Vector2(-m.Y, m.X), Matrix.CreateScale(1 / scale / stretch.X, 1 / scale / stretch.Y, 1))
                 : default;
         }

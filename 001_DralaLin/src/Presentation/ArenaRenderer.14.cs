@@ -46,8 +46,8 @@ public sealed partial class ArenaRenderer
 
         // The background-coloured copy, offset by (1, 2), goes first as a drop shadow under the
         // coloured text.
-        aiv.Text("WARD SHATTERED", at + new Vector2(1, 2), DashLength, Canvas.WithOpacity(Canvas.Bg, alpha), outlined: true);
-        aiv.Text("WARD SHATTERED", at, DashLength, Canvas.WithOpacity(Rgb(look.ShatterColor), alpha), outlined: true);
+        aiv.Text("WARD SHATTERED", at + new Vector2(1, 2), DashLength, Canvas.WithOpacity(Canvas.Bg, alpha));
+        aiv.Text("WARD SHATTERED", at, DashLength, Canvas.WithOpacity(Rgb(look.ShatterColor), alpha));
     }
 
     /// <summary>A point on the curve through a, the handle b and the point c.</summary>
@@ -230,9 +230,9 @@ public sealed partial class ArenaRenderer
         // back to straight down.
         var front = at + (toward.LengthSquared > 1 ? toward.Normalized : new Vec(0, 1)) * 26;
 
-        RingOut(front, 80, .3, Color.White, lines: 2);
-        RingOut(front, 150, .6, ColossusCrystal, lines: 2, delay: .04);
-        BurstOf(Bit.Spark, front, ColossusStone, ColossusCrystal, 10);
+        RingOut(front, 80, .3, Color.White, thick: 2);
+        RingOut(front, 150, .6, ColossusCrystal, thick: 2, delay: .04);
+        BurstOf(Bit.Star, front, ColossusStone, ColossusCrystal, 10);
         foreach (var d in Compass(4, .8))
             Throw(Bit.Cloud, new Color(150, 146, 138), front + d * 16, d * 30, .7, 0);
     }
@@ -335,11 +335,11 @@ public sealed partial class ArenaRenderer
 
         // BURST — the stone giving as he unmakes.
         if (clock.Reaches(BurstFrom))
-            BurstOf(Bit.Spark, centre + new Vec(0, -6), ColossusStone, WardenDark, 6);
+            BurstOf(Bit.Star, centre + new Vec(0, -6), ColossusStone, WardenDark, 6);
 
         // A dust ring as he starts to sink.
         if (clock.Reaches(WardenSinks))
-            RingOut(centre, 120, .9, ColossusStone, lines: 2);
+            RingOut(centre, 120, .9, ColossusStone, thick: 2);
 
         // Dust and sparks only while he is still GOING: a trailing plume off a colossus
         // already gone is a stray streak in empty air.
@@ -348,18 +348,18 @@ public sealed partial class ArenaRenderer
         if (going && Chance(clock.Step * 16))
             DustAtHisFeet(centre);
         if (going && Chance(clock.Step * 8))
-            BurstOf(Bit.Spark, centre, ColossusStone, ColossusStone, 1);
+            BurstOf(Bit.Star, centre, ColossusStone, ColossusStone, 1);
 
         if (clock.Reaches(FinaleLead + .9))
         {
             // A wide dust ring and clouds fanning out.
-            RingOut(centre, 90, .6, new Color(160, 152, 140), lines: 2);
+            RingOut(centre, 90, .6, new Color(160, 152, 140), thick: 2);
             foreach (var d in Compass(8, .2))
                 Throw(Bit.Cloud, new Color(140, 134, 124), centre + d * 30, d * 26, 1.1, 0);
 
             // Stars rising off where he went down.
             foreach (var d in Compass(4, .6))
-                Throw(Bit.Star, ColossusCrystal, centre + d * 6, d * 14, .8, 0, rise: 8, wind: -40);
+                Throw(Bit.Star, ColossusCrystal, centre + d * 6, d * 14, .8, 0, height: 8, fall: -40);
         }
     }
 
@@ -554,7 +554,7 @@ public sealed partial class ArenaRenderer
         var radius = shot.Radius * (PillarTuning ? 2.8f : 3.6f);
         if (ShotGlow == ShotGlowLook.Strong)
             aiv.Glow(shot.At, radius * 1.3f, Canvas.WithOpacity(ink, .78f));
-        else if (ShotGlow == ShotGlowLook.Soft)
+        else if (ShotGlow == ShotGlowLook.Normal)
             aiv.Glow(shot.At, radius, Canvas.WithOpacity(ink, .6f));
 
         if (shot.Tail is { } tail)

@@ -888,7 +888,7 @@ public sealed partial class ArenaRenderer
                 continue;
             }
 
-            if (SafeSpace != SafeSpaceLook.Lie)
+            if (SafeSpace != SafeSpaceLook.Off)
             {
                 ShadeWedge(decree, wedge);
                 SafeGap(wedge);

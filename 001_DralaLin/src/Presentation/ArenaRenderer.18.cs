@@ -323,7 +323,7 @@ public sealed partial class ArenaRenderer
         RingOut(at, 80, TentacleRise, Canvas.Gold);
         Vec spot = at + new Vec(0, -60);
         foreach (Vec axis in Compass(6, BeardDamping))
-            Throw(Bit.Star, new Color(0xff, 0xe2, 0x78), spot, axis * 90, JonesSprays, size: 50);
+            Throw(Bit.Star, new Color(0xff, 0xe2, 0x78), spot, axis * 90, JonesSprays, height: 50);
     }
 
     /// <summary>A gilded wave on each decree's own announcement — not every frame it's on screen.</summary>
@@ -441,18 +441,18 @@ public sealed partial class ArenaRenderer
         double gilded = Gilded(clock.Now);
         // Flecks appear only mid-turn, growing from 4 to 124 as he gilds.
         if (gilded > 0 && gilded < 1 && Chance(clock.Step * 9))
-            Throw(Bit.Square, new Color(255, 236, 160), at + new Vec(36 * fx.NextDouble() - 18, 0), default, TentacleRise,
-                  size: 4 + 120 * gilded, windup: 0);
+            Throw(Bit.Coin, new Color(255, 236, 160), at + new Vec(36 * fx.NextDouble() - 18, 0), default, TentacleRise,
+                  height: 4 + 120 * gilded, rise: 0);
         if (clock.Reaches(GoldWhole))
         {
             RingOut(at, RimTurn, JonesSprays, new Color(255, 220, 120), 2);
             foreach (Vec ray in Compass(5, .9))
                 Throw(Bit.Star, new Color(255, 244, 200), at + ray * 20, ray * 16, WardenSinks,
-                      size: 60 + ShotsReach * fx.NextDouble(), windup: -10);
+                      height: 60 + ShotsReach * fx.NextDouble(), rise: -10);
         }
         if (clock.Now > 2.3 && Chance(clock.Step * FinaleLead))
-            Throw(Bit.Square, Color.White, at + new Vec(40 * fx.NextDouble() - 20, 0), default, FloatBreath,
-                  size: 20 + 100 * fx.NextDouble(), windup: 0);
+            Throw(Bit.Coin, Color.White, at + new Vec(40 * fx.NextDouble() - 20, 0), default, FloatBreath,
+                  height: 20 + 100 * fx.NextDouble(), rise: 0);
     }
 
     private void DrawVaultLife(Simulation s)

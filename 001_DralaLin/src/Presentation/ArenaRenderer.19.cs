@@ -288,7 +288,7 @@ public sealed partial class ArenaRenderer
     {
         var from = fight.BossPresentationPosition + new Vec(fx.NextDouble() * 50 - 25, fx.NextDouble() * 10);
         var color = fx.NextDouble() < 0.3 ? SoulFlameCore : SoulFlame;
-        Throw(Bit.Soul, color, from, angle: HeldHigh, speed: 10, rise: -140);
+        Throw(Bit.Flame, color, from, Vec.Direction(HeldHigh) * 10, 1.2, fall: -140);
     }
 
     private bool GhostShipLife => anim.On("arena_life_ghostship");

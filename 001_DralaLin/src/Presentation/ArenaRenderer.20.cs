@@ -160,6 +160,7 @@ public sealed partial class ArenaRenderer
     private static readonly CueSpray FrostShards = new(16, false, 14, 50, 160, 0.9, 380, 0, 80, 120, false);
     private static readonly CueSpray ChillShards = new(14, true, 8, 70, 90, 0.7, 320, 0.3, 50, 80, false);
     private static readonly CueSpray SlipBits = new(10, false, 10, 80, 100, 0.5, 360, 0, 0, 0, false);
+    private const double MoteSize = 12;   // the height a slip bit starts at, between a dust coin's and a thaw shard's
     private static readonly CueSpray ThawShards = new(16, true, 12, 90, 140, 0.8, 420, 0, 60, 0, false);
     private static readonly CueSpray DustCoins = new(10, false, 20, 40, 220, 1, 420, 0, 0, 120, false);
     private static readonly CueSpray SettlingFlakes = new(16, true, 64, 170, 0, 0.36, 0, 0, 0, 0, true);
@@ -192,7 +193,7 @@ public sealed partial class ArenaRenderer
     /// <summary>
     /// Pairs an affliction key with the label drawn for it.
     /// </summary>
-    private static readonly (string, string)[] AfflictionNames = [("curse", "DAMNED"), ("slow", "SLOWED"), ("gilded", "GILDED")];
+    private static readonly (string token, string gloss)[] AfflictionNames = [("curse", "DAMNED"), ("slow", "SLOWED"), ("gilded", "GILDED")];
     private static readonly Color SlatePaper = new(24, 34, 44);
     private static readonly Color SlateInk = new(232, 240, 236);
     /// <summary>

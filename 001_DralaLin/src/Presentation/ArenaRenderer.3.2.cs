@@ -167,7 +167,7 @@ public sealed partial class ArenaRenderer {
                 this.Ring(under, JonesSprays, 58, CurseTone, 3);
 
                 // Throw can return null, so the eye colour is set only on a piece it hands back.
-                var shear = this.Throw(Bit.Wisp, new Color(214, 190, 245), under, default, ClosingIn, 26, 34, -14);
+                var shear = this.Throw(Bit.Skull, new Color(214, 190, 245), under, default, ClosingIn, 26, 34, -14);
 
                 if (shear is not null) shear.Eyes = CurseTone;
 
@@ -188,7 +188,7 @@ public sealed partial class ArenaRenderer {
         var spot = under;
 
         if (lesson.Patch is { } p) // the tile's own, from which the spread splits off so each fleck starts that far across it
-            spot = p.At + Vec.Direction(this.fx.NextDouble() * Math.Tau) * (this.fx.NextDouble() * p.Size);
+            spot = p.At + Vec.Direction(this.fx.NextDouble() * Math.Tau) * (this.fx.NextDouble() * p.Radius);
 
         // Only the newest and oldest kept spots are compared, so a walk that ends near where the
         // trail starts counts as standing still.
@@ -277,7 +277,7 @@ public sealed partial class ArenaRenderer {
             case "mist-patch":
                 if (guide.Patch is not { } patch) break; // where the tile it is explaining stands, and the spread its size measures
 
-                this.PatchRipples(patch.At, patch.Size, AfflictionTone(patch.Status), fade);
+                this.PatchRipples(patch.At, patch.Radius, AfflictionTone(patch.Status), fade);
 
                 break;
             case "slowed": // the player's own way out, the spots they stood in a few beats back
@@ -342,7 +342,7 @@ public sealed partial class ArenaRenderer {
 
         for (var fleck = 0; fleck < 6; fleck++) {
             // Six flecks sit 60 degrees apart and turn together with time.
-            var way = this.ScreenWay(Time * FloatBreath + Math.Tau * fleck / 6);
+            var way = ScreenWay(Time * FloatBreath + Math.Tau * fleck / 6);
             var spot = feet + new Vector2(18 * way.X, 7 * way.Y) * z;
             // Each fleck is a diamond of two triangles, reaching 1.6 × size up and 0.6 × size
             // down. The sizes alternate between 3 and 4.5.
@@ -363,7 +363,7 @@ public sealed partial class ArenaRenderer {
         var size = this.Fleck(3);
 
         for (var i = 0; i < RimRepeat; i++) { // a lighter ghost of each body passing round and fading, staggered off the player (RM-33)
-            var way = this.ScreenWay(Time * GapGuideLife + (Math.Tau * i / RimRepeat));
+            var way = ScreenWay(Time * GapGuideLife + (Math.Tau * i / RimRepeat));
             // The orbit is 20 wide and 8 deep, centred 22 above the feet, and each wisp bobs up to
             // 4 more on its own phase.
             var wisp = feet + new Vector2(20 * way.X, 8 * way.Y - 22 - 4 * this.Swing(3, i)) * z; // a little above the player, each bobbing on its own beat

@@ -20,7 +20,7 @@ public sealed partial class ArenaRenderer
             aiv.Opacity = s.RocksSolid ? 1 : 0.5f;
             aiv.Image(block, World(rock), (float)Zoom);
             if (aiv.Has(block + "#glow")) Additive(() =>
-                aiv.Image(block + "#glow", World(rock), (float)Zoom, color: Color.White * 0.7f));
+                aiv.Image(block + "#glow", World(rock), (float)Zoom, tint: Color.White * 0.7f));
             // Opacity is restored so the ring and warning are drawn at full strength.
             aiv.Opacity = 1;
             if (!s.RocksSolid) Circle(rock, 43 - 20 * spin, Canvas.Gold);
@@ -217,8 +217,8 @@ public sealed partial class ArenaRenderer
         double eased = 1 - (1 - age) * (1 - age);
         var anchor = World(position) + new Vector2(20, (float)(-42 - 34 * eased));
         float ink = (float)(1 - age * age);
-        aiv.Text(text, anchor + new Vector2(1, 2), 24, Canvas.WithOpacity(Canvas.Bg, ink), center: true, display: true);
-        aiv.Text(text, anchor, 24, Canvas.WithOpacity(Canvas.Red, ink), center: true, display: true);
+        aiv.Text(text, anchor + new Vector2(1, 2), 24, Canvas.WithOpacity(Canvas.Bg, ink), center: true);
+        aiv.Text(text, anchor, 24, Canvas.WithOpacity(Canvas.Red, ink), center: true);
     }
     void DrawHitVignette(Simulation s, bool menu)
     {

@@ -212,7 +212,7 @@ public sealed partial class ArenaRenderer
 
     private void BurstOf(Bit kind, Vec at, Color main, Color trim, int count)
     {
-        bool floats = kind is Bit.Star or Bit.Spark or Bit.Glint;
+        bool floats = kind is Bit.Star;
         for (int k = 1; k <= count; k++)
         {
             var way = Vec.Direction(fx.NextDouble() * Math.Tau);
@@ -227,7 +227,7 @@ public sealed partial class ArenaRenderer
     {
         foreach (var shot in shotsInAir)
         {
-            Throw(Bit.Pop, shot.Ink, shot.At, default, 0.35, 0, 0, 0);
+            Throw(Bit.Bubble, shot.Ink, shot.At, default, 0.35, 0, 0, 0);
         }
         shotsInAir.Clear();
     }

@@ -138,7 +138,7 @@ public sealed partial class ArenaRenderer {
     /// The player's wake, per look. Square marks with a soft glow for the luminous sets.
     /// </summary>
     void DrawTrailMarks(string id, List<(Vector2 At, float Age, float Heat, int Seed)> marks, Vector2 feet, float z,
-        float alpha, string set, Simulation? s) {
+        float alpha, string set, Simulation? s = null) {
         // YR-805: the set accent is the base, omens darken it, and OUR crust (a
         // burden) overrides both; the block sent every trail crimson.
         int omens = s == null ? 3 : OmensHere(s);
@@ -229,7 +229,7 @@ public sealed partial class ArenaRenderer {
     /// over every base: you earned these, and now you wear them. The base vocabulary stays THEIR
     /// `use` symbol on neutral colour, because that is what their telegraphs are too.
     /// </summary>
-    void DrawGrazeBurst(string id, Vector2 p, Vector2 player, float z, float u, bool peak, int chain, Vector2 dir, float alpha, string? art) {
+    void DrawGrazeBurst(string id, Vector2 p, Vector2 player, float z, float u, bool peak, int chain, Vector2 dir, float alpha = 1, string? art = null) {
         // The upper bound is 1.4 rather than 1 so that burst_echo's second ring, which starts at u
         // = 0.35, can run to its own end near u = 1.35. Effects that have no tail stop at u > 1
         // themselves.

@@ -28,7 +28,7 @@ public sealed partial class ArenaRenderer
             case "finisher_broadside": // eight shots fire in sequence round the ring
                 for (int i = 0; i < 8; i++)
                 {
-                    Vector2 to = Heading(2 * Math.PI * i / 8 - Math.PI / 2);
+                    Vector2 to = ScreenWay(2 * Math.PI * i / 8 - Math.PI / 2);
                     // Shot i fires at u = 0.05·i and lasts 0.15. Shot 7 runs from 0.35 to 0.50,
                     // the point where the volley burst below begins.
                     float a = (u - i * 0.05f) / 0.15f;
@@ -48,7 +48,7 @@ public sealed partial class ArenaRenderer
                     int count = Pieces(8);
                     for (int i = 0; i < count; i++)
                     {
-                        Vector2 to = Heading(2 * Math.PI * i / count - Math.PI / 2 + 0.2);
+                        Vector2 to = ScreenWay(2 * Math.PI * i / count - Math.PI / 2 + 0.2);
                         aiv.SoftEllipse(centre + to * r * (1f + 0.3f * bu), (9f + 10f * bu) * z, (6f + 6f * bu) * z, Canvas.WithOpacity(new Color(165, 165, 170), 0.7f * (1f - bu)));
                         Spark(centre + to * (r + bu * 14f * z), Math.Max(1f, 1.1f * z), Canvas.WithOpacity(new Color(220, 60, 50), 1f - bu));
                     }
@@ -63,7 +63,7 @@ public sealed partial class ArenaRenderer
                     for (int i = 0; i < count; i++)
                     {
                         double ang = 2 * Math.PI * i / count + 0.4;
-                        Vector2 dir = Heading(ang), prev = centre + dir * r * 0.6f;
+                        Vector2 dir = ScreenWay(ang), prev = centre + dir * r * 0.6f;
                         // Segment s appears once t reaches s/4. The 0.01 allowance keeps a segment
                         // from being lost to rounding at its threshold. At u = 0.15, t = 0.5 and
                         // two of four segments show.
@@ -72,7 +72,7 @@ public sealed partial class ArenaRenderer
                             // The wobble takes i and s but not the clock, so the crack keeps one
                             // shape as it grows.
                             double wob = (CosHash(i, s) - 0.5) * 0.5;
-                            Vector2 next = centre + Heading(ang + wob) * (r * 0.6f + r * s / 4f);
+                            Vector2 next = centre + ScreenWay(ang + wob) * (r * 0.6f + r * s / 4f);
                             // The wide dark line goes first so the thin bright one reads as its
                             // core.
                             aiv.Line(prev, next, Canvas.WithOpacity(new Color(40, 36, 40), glow), Math.Max(1f, 3.5f * z));
@@ -108,7 +108,7 @@ public sealed partial class ArenaRenderer
                         int count = Pieces(10);
                         for (int i = 0; i < count; i++)
                         {
-                            Vector2 f = Heading(2 * Math.PI * i / count + 0.3);
+                            Vector2 f = ScreenWay(2 * Math.PI * i / count + 0.3);
                             // The downward offset grows with b², 7.5z at b = 0.5 and 30z at b = 1,
                             // like a fall.
                             Vector2 at = centre + f * (r * 0.5f + b * r * 1.2f) + new Vector2(0f, b * b * 30f * z);
@@ -126,7 +126,7 @@ public sealed partial class ArenaRenderer
                     int n = Pieces(12);
                     for (int i = 0; i < n; i++)
                     {
-                        Vector2 dir = Heading(2 * Math.PI * i / n + 0.1);
+                        Vector2 dir = ScreenWay(2 * Math.PI * i / n + 0.1);
                         float rr = 0.7f + 0.6f * (float)CosHash(i, 3);
                         Vector2 p = centre + dir * (r + u * r * 1.4f * rr) + new Vector2(0f, u * u * 24f * z);
                         // Even pieces spin one way and odd pieces the other, 8 radians over the
@@ -149,7 +149,7 @@ public sealed partial class ArenaRenderer
                     {
                         for (int i = 0; i < flames; i++)
                         {
-                            Vector2 dir = Heading(2 * Math.PI * i / flames + CosHash(i, 1));
+                            Vector2 dir = ScreenWay(2 * Math.PI * i / flames + CosHash(i, 1));
                             float rr = 0.6f + 0.8f * (float)CosHash(i, 2);
                             Vector2 p = centre + dir * (r * 0.8f + u * r * 1.8f * rr);
                             Vector2 axis = Rotate(dir, u * 10f * rr) * 3.4f * z;
@@ -164,7 +164,7 @@ public sealed partial class ArenaRenderer
                     int n = Pieces(40);
                     for (int i = 0; i < n; i++)
                     {
-                        Vector2 dir = Heading(2 * Math.PI * i / n + CosHash(i, 1));
+                        Vector2 dir = ScreenWay(2 * Math.PI * i / n + CosHash(i, 1));
                         float rr = 0.6f + 0.8f * (float)CosHash(i, 2);
                         Vector2 p = centre + dir * (r * 0.8f + u * r * 1.8f * rr);
                         Vector2 axis = Rotate(dir, u * 10f * rr) * 3.4f * z;
@@ -182,11 +182,11 @@ public sealed partial class ArenaRenderer
                         Color knot = Canvas.WithOpacity(gold, 0.85f), halo = Canvas.WithOpacity(gold, 0.8f);
                         aiv.Circle(centre, r, knot, Math.Max(1f, 2.5f * z));
                         for (int i = 0; i < 12; i++)
-                        { Vector2 dir = Heading(2 * Math.PI * i / 12); aiv.Line(centre + dir * r * 0.86f, centre + dir * r, halo, Math.Max(1f, 1f * z)); }
+                        { Vector2 dir = ScreenWay(2 * Math.PI * i / 12); aiv.Line(centre + dir * r * 0.86f, centre + dir * r, halo, Math.Max(1f, 1f * z)); }
                         // The needle sweeps 0.985 of a turn from angle −π/2, stopping just short
                         // of a full turn. s reaches 1 at u = 0.6, so the needle rests there until
                         // the ring breaks at 0.62.
-                        Vector2 head = Heading(-Math.PI / 2 + 2 * Math.PI * 0.985 * s);
+                        Vector2 head = ScreenWay(-Math.PI / 2 + 2 * Math.PI * 0.985 * s);
                         aiv.Line(centre, centre + head * r * 0.85f, Canvas.WithOpacity(new Color(255, 214, 120), 1f), Math.Max(1f, 2.6f * z));
                     }
                     else
@@ -195,7 +195,7 @@ public sealed partial class ArenaRenderer
                         for (int g = 0; g < 12; g++)
                         {
                             double th = 2 * Math.PI * g / 12, mid = th + Math.PI / 12;
-                            Vector2 dir = Heading(mid);
+                            Vector2 dir = ScreenWay(mid);
                             // Each arc spans 2π/15 (24°) of its 30° slot, which leaves 6° gaps. It
                             // drifts out to 0.6r along the slot's middle as it fades.
                             aiv.Arc(centre + dir * age * r * 0.6f, r, th, th + 2 * Math.PI / 15, Canvas.WithOpacity(gold, 0.8f * (1f - age)), Math.Max(1f, 1.5f * z));

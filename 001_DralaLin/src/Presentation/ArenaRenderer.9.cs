@@ -456,7 +456,7 @@ namespace DralaLin.Presentation
         // the spot under a piece in the air, so its height reads in a still frame
         void BitShadow(Piece bit)
         {
-            if (bit.Kind is Bit.Fleck or Bit.Puff or Bit.Cloud or Bit.Bubble or Bit.Dust) return;
+            if (bit.Kind is Bit.Speck or Bit.Puff or Bit.Cloud or Bit.Bubble or Bit.Dust) return;
             float pixel = ArtPixel;
             // The shadow narrows from two art pixels to one above a height of 40.
             int wide = bit.Height > 40 ? 1 : 2;
@@ -471,7 +471,7 @@ namespace DralaLin.Presentation
             // ground.
             var at = SnapToPixel(World(bit.Ground) - new Vector2(0, (float)(bit.Height * Zoom)));
             var (look, step) = Showing(bit);
-            if (look == Bit.Fleck)
+            if (look == Bit.Speck)
             {
                 float pixel = ArtPixel;
                 int tile = (int)Math.Ceiling(pixel);
@@ -503,23 +503,23 @@ namespace DralaLin.Presentation
                     // Min holds the step at 3 even at a share of 1.
                     return (bit.Kind, Math.Min(3, (int)(share * 4)));
                 case Bit.Star:
-                    return (Bit.Bubble, share < 0.25 ? 0 : share < 0.7 ? 1 : 2);
+                    return (Bit.Star, share < 0.25 ? 0 : share < 0.7 ? 1 : 2);
                 case Bit.Lump:                      // smaller and smaller, down to a single pixel
-                    return share < 0.75 ? (Bit.Chip, 0) : share < 0.9 ? (Bit.Shard, 0) : (Bit.Fleck, 0);
+                    return share < 0.75 ? (Bit.Chip, 0) : share < 0.9 ? (Bit.Shard, 0) : (Bit.Speck, 0);
                 case Bit.Chip:
-                    return share < 0.82 ? (Bit.Shard, 0) : (Bit.Fleck, 0);
+                    return share < 0.82 ? (Bit.Shard, 0) : (Bit.Speck, 0);
                 case Bit.Shard:                     // turning in the air, holding a pose where it falls
                     // A landed shard keeps the pose its seed picks.
-                    return share < 0.85 ? (Bit.Feather, bit.Aloft ? beat % 4 : bit.Seed % 4) : (Bit.Fleck, 0);
+                    return share < 0.85 ? (Bit.Shard, bit.Aloft ? beat % 4 : bit.Seed % 4) : (Bit.Speck, 0);
                 case Bit.Coin:                      // a coin turns over while in the air
-                    return share < 0.82 ? (Bit.Checkers, bit.Aloft ? beat % 4 : 0) : (Bit.Fleck, 0);
+                    return share < 0.82 ? (Bit.Coin, bit.Aloft ? beat % 4 : 0) : (Bit.Speck, 0);
                 case Bit.Flame:
-                    return share < 0.7 ? (Bit.Ember, beat % 3) : (Bit.Fleck, 0);
+                    return share < 0.7 ? (Bit.Flame, beat % 3) : (Bit.Speck, 0);
                 case Bit.Bubble:
-                    return share < 0.85 ? (Bit.Star, 0) : (Bit.Bubble, 0);
+                    return share < 0.85 ? (Bit.Bubble, 0) : (Bit.Star, 0);
                 case Bit.Dust:
                     if (share < 0.4) return (Bit.Dust, 0);
-                    return share < 0.75 ? (Bit.Dust, 1) : (Bit.Fleck, 0);
+                    return share < 0.75 ? (Bit.Dust, 1) : (Bit.Speck, 0);
                 default: return (bit.Kind, 0);
             }
         }

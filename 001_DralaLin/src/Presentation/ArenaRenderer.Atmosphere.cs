@@ -8,7 +8,7 @@ using Presentation.Visuals;
 public sealed partial class ArenaRenderer
 {
     private void DrawShotForm(string form, int frame, Vector2 at, float scale, float angle,
-        Color color, bool core)
+        Color color, bool core = false)
     {
         var entry = ShotArt.Get(form);
         // C# remainder keeps the sign of the dividend, so the second modulo wraps negative frames
@@ -134,7 +134,7 @@ public sealed partial class ArenaRenderer
         DrawWings(sky, castShift, castOn, asShadow: true);
         aiv.Image(key, World(ShipCentre + castShift), scale, (float)Rotation, castOn);
 
-        DrawWings(sky, Vec.Zero, Nightfall(s, Color.White, 0.56f), asShadow: false);
+        DrawWings(sky, default(Vec), Nightfall(s, Color.White, 0.56f), asShadow: false);
         aiv.Image(key, World(ShipCentre), scale, (float)Rotation, Nightfall(s, Color.White, 0.56f));
     }
 

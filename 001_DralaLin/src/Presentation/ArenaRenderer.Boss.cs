@@ -446,6 +446,6 @@ public sealed partial class ArenaRenderer
         }
 
         // Placed 28 zoomed units below the boss's screen point.
-        Lettered(text.ToString(), World(pose.Pos) + new Vector2(0, (float)(28 * Zoom)), 11, new Color(255, 236, 200));
+        Lettered(text.ToString(), World(pose.Pos) + new Vector2(0, (float)(28 * Zoom)), 11, new Color(255, 236, 200), false, true);
     }
 }

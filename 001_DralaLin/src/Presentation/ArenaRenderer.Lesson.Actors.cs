@@ -111,7 +111,7 @@ public sealed partial class ArenaRenderer
                 double reach = ShotsReach + 70 * fx.NextDouble();
                 double speed = 60 + 80 * fx.NextDouble();
                 // Every third point (0, 3, 6, ...) is white; the rest are flame-toned.
-                Throw(Bit.Point, s % 3 == 0 ? Color.White : LampFlame, at, dir * reach, WardenSinks, speed, 6, -30);
+                Throw(Bit.Star, s % 3 == 0 ? Color.White : LampFlame, at, dir * reach, WardenSinks, speed, 6, -30);
             }
             countFloats.Add((at, Time, tally));
         }

@@ -189,7 +189,7 @@ public sealed partial class ArenaRenderer
         if (clock.Now < 0.9 && Chance(clock.Step * 20))
         {
             Vec spot = eye + Vec.Direction(fx.NextDouble() * Math.Tau) * 30;
-            Throw(Bit.Spark, EyeViolet, spot, new Vec(0, 24).Rotate(-Rotation), WardenSinks, 0, 0, 0);
+            Throw(Bit.Star, EyeViolet, spot, new Vec(0, 24).Rotate(-Rotation), WardenSinks, 0, 0, 0);
         }
 
         if (clock.Now > 0.9 && clock.Now < 3 && Chance(clock.Step * 12))

@@ -310,14 +310,14 @@ namespace DralaLin.Presentation
         {
             // The tutorial always gets plain sand, whatever boss the key names. Unknown keys fall
             // to the default brown sand.
-            var (tint, sprite, n, lift) = Teaching ? (new Color(222, 204, 160), Bit.Sand, 420, 0)
+            var (tint, sprite, n, lift) = Teaching ? (new Color(222, 204, 160), Bit.Dust, 420, 0)
                 : s.PresentationKey switch
                 {
-                    "colossus" => (new Color(126, 118, 108), Bit.Smoke, 420, 40),
-                    "void"     => (new Color(176, 150, 255), Bit.Mote, -30, 0),
-                    "midas"    => (new Color(240, 204, 96),  Bit.Mote, 160, 30),
-                    "undead"   => (new Color(150, 140, 190), Bit.Sand, -12, 0),
-                    _          => (new Color(170, 138, 100), Bit.Sand, 420, 0),
+                    "colossus" => (new Color(126, 118, 108), Bit.Puff, 420, 40),
+                    "void"     => (new Color(176, 150, 255), Bit.Speck, -30, 0),
+                    "midas"    => (new Color(240, 204, 96),  Bit.Speck, 160, 30),
+                    "undead"   => (new Color(150, 140, 190), Bit.Dust, -12, 0),
+                    _          => (new Color(170, 138, 100), Bit.Dust, 420, 0),
                 };
             return (tint, sprite, n, lift);
         }
