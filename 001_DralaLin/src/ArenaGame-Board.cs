@@ -173,7 +173,7 @@ public sealed partial class ArenaGame
             string deckName = name;
             // Buttons sit 128 px apart, each 120 wide, leaving an 8 px gap.
             Button(deckName.ToUpperInvariant(), new(836 + (order++ * 128), 142, 120, 32),
-                () => LayReadyMade(key), tab: false, fontSize: CapSize);
+                () => LayReadyMade(key), size: CapSize);
         }
 
         (string Said, bool Wrong)? line = DragLine();
@@ -199,7 +199,7 @@ public sealed partial class ArenaGame
 
         for (int phase = 0; phase < encounter.Phases.Length; phase++)
         {
-            DrawCardMilestone(phase, encounter.Phases[phase].Name, rules.PaysAt(phase, plaintext: true));
+            DrawCardMilestone(phase, encounter.Phases[phase].Name, rules.PaysAt(phase, cleared: true));
         }
 
         DrawHand(c);
@@ -212,12 +212,12 @@ public sealed partial class ArenaGame
         // The carried card goes back first, so leaving or starting never strands it off both hand
         // and road.
         Button("<  BACK  (ESC)", new(66, 680, 170, 36),
-            () => { PutBack(); BackPage(); }, tab: false, accent: true, fontSize: CapSize,
-            fill: ArenaRenderer.ShellColor);
+            () => { PutBack(); BackPage(); }, primary: true, size: CapSize,
+            accent: ArenaRenderer.ShellColor);
         Button("CLEAR ROAD", new(832, 680, ModeTabWidth, 36), SweepRoad,
-            tab: false, fontSize: CapSize, enabled: !road.IsEmpty);
+            size: CapSize, enabled: !road.IsEmpty);
         Button("START THE RUN  >", new(994, 680, 220, 36), () => { PutBack(); BeginFromBoard(); },
-            tab: false, fontSize: CapSize, enabled: !road.IsEmpty);
+            size: CapSize, enabled: !road.IsEmpty);
 
         DrawHeldCard(c);
         DrawLaidFace(c);
@@ -442,7 +442,7 @@ public sealed partial class ArenaGame
         dealt += " A new hand comes with each Omen Road run.";
         Text(canvas.Fit(dealt, 760f, CapSize), 190, y + 2, CapSize, NoteInk);
         Button($"DEAL AGAIN  ({settings.RoadRedeals})", new(1014, y - 2, 200, 26),
-            () => DealHand(false), tab: false, fontSize: CapSize, enabled: settings.RoadRedeals > 0);
+            () => DealHand(false), size: CapSize, enabled: settings.RoadRedeals > 0);
 
         List<(int Index, Rectangle Box)> shown = HandShown();
         if (Hand.Count == 0)
@@ -459,7 +459,7 @@ public sealed partial class ArenaGame
         {
             if (i != glance)
             {
-                DrawCard(box, FaceOf(Portent.Named(Hand[i])!, c), lifted: false, dimmed: heldCard != "");
+                DrawCard(box, FaceOf(Portent.Named(Hand[i])!, c), lit: false, faint: heldCard != "");
             }
         }
         foreach ((int i, Rectangle box) in shown)
@@ -467,7 +467,7 @@ public sealed partial class ArenaGame
             if (i == glance)
             {
                 Rectangle lifted = box with { Y = box.Y - 8 };
-                DrawCard(lifted, FaceOf(Portent.Named(Hand[i])!, c), lifted: true, dimmed: false);
+                DrawCard(lifted, FaceOf(Portent.Named(Hand[i])!, c), lit: true, faint: false);
                 if (atHand)
                 {
                     FocusFrame(lifted, ArenaRenderer.ShellColor);
@@ -534,9 +534,9 @@ public sealed partial class ArenaGame
             canvas.Rect(box, new(12, 15, 26));
             DashedEdge(box, Canvas.WithOpacity(face.Ink, lifted ? 0.8f : 0.45f));
             Text(canvas.Fit(face.Name, box.Width - 16, CapSize), box.Center.X, box.Center.Y - 18,
-                CapSize, Canvas.WithOpacity(Canvas.TextColor, 0.6f), bold: true, centered: true);
-            Text("ALL ON", box.Center.X, box.Center.Y, CapSize, Canvas.Muted, bold: true, centered: true);
-            Text("THE ROAD", box.Center.X, box.Center.Y + 15, CapSize, Canvas.Muted, bold: true, centered: true);
+                CapSize, Canvas.WithOpacity(Canvas.TextColor, 0.6f), bold: true, center: true);
+            Text("ALL ON", box.Center.X, box.Center.Y, CapSize, Canvas.Muted, bold: true, center: true);
+            Text("THE ROAD", box.Center.X, box.Center.Y + 15, CapSize, Canvas.Muted, bold: true, center: true);
         }
         else
         {
@@ -548,7 +548,7 @@ public sealed partial class ArenaGame
                 canvas.Rect(pile, new(14, 17, 30));
                 canvas.Border(pile, Canvas.WithOpacity(face.Ink, 0.4f), 1);
             }
-            DrawCard(head, face, lifted: lifted, dimmed: heldCard != "");
+            DrawCard(head, face, lit: lifted, faint: heldCard != "");
         }
 
         if (focused)
@@ -559,7 +559,7 @@ public sealed partial class ArenaGame
         canvas.Rect(count, new(12, 15, 26));
         canvas.Border(count, left > 0 ? face.Ink : Canvas.WithOpacity(Canvas.Muted, 0.6f));
         Text($"×{left}", count.Center.X, count.Y + 2, CapSize,
-            left > 0 ? Canvas.TextColor : Canvas.Muted, bold: true, centered: true);
+            left > 0 ? Canvas.TextColor : Canvas.Muted, bold: true, center: true);
     }
 
     /// <summary>The face turned up on the road where the pointer or the
@@ -603,7 +603,7 @@ public sealed partial class ArenaGame
         }
         // A half-black copy offset 6 px gives the face a drop shadow.
         canvas.Rect(new(box.X + 6, box.Y + 6, box.Width, box.Height), Canvas.WithOpacity(Color.Black, 0.5f));
-        DrawCard(box, FaceOf(Portent.Named(ShownInSocket(phase, socket))!, c), lifted: true, dimmed: false);
+        DrawCard(box, FaceOf(Portent.Named(ShownInSocket(phase, socket))!, c), lit: true, faint: false);
     }
 
     private void DrawHandArrows()
@@ -615,16 +615,16 @@ public sealed partial class ArenaGame
         int after = Hand.Count - handScroll - step;
         int y = HandTop + 70;
         Button("<", new(66, y, 32, 64), () => handScroll = Math.Max(0, handScroll - step),
-            tab: false, fontSize: 14, enabled: before > 0);
+            size: 14, enabled: before > 0);
         Button(">", new(1182, y, 32, 64), () => handScroll += step,
-            tab: false, fontSize: 14, enabled: after > 0);
+            size: 14, enabled: after > 0);
         if (before > 0)
         {
-            Text($"+{before}", 82, y + 70, CapSize, NoteInk, bold: true, centered: true);
+            Text($"+{before}", 82, y + 70, CapSize, NoteInk, bold: true, center: true);
         }
         if (after > 0)
         {
-            Text($"+{after}", 1198, y + 70, CapSize, NoteInk, bold: true, centered: true);
+            Text($"+{after}", 1198, y + 70, CapSize, NoteInk, bold: true, center: true);
         }
     }
 
@@ -636,7 +636,7 @@ public sealed partial class ArenaGame
         Rectangle box = new(Math.Clamp(milestone.Center.X - (CardWidth / 2), 66, 1058),
             HandTop, CardWidth, CardHeight);
         canvas.Rect(new(box.X + 6, box.Y + 6, box.Width, box.Height), Canvas.WithOpacity(Color.Black, 0.5f));
-        DrawCard(box, face, lifted: true, dimmed: false);
+        DrawCard(box, face, lit: true, faint: false);
     }
 
     // =================================================================

@@ -380,7 +380,7 @@ namespace DralaLin
                         var candidate = new Microsoft.Xna.Framework.Rectangle(x, offset, 132, 38);
                         bool overlaps = false;
                         foreach (var region in hudRects.Values) overlaps |= candidate.Intersects(region);
-                        foreach (var control in buttons) overlaps |= candidate.Intersects(control.Area);
+                        foreach (var control in buttons) overlaps |= candidate.Intersects(control.Rect);
                         if (overlaps) continue;
                         area = candidate;
                         // `clear` ends the row loop; the break ends the column loop.
@@ -388,7 +388,7 @@ namespace DralaLin
                         break;
                     }
             }
-            Button("SETTINGS", area, () => OpenOptions(), altC: CapSize);
+            Button("SETTINGS", area, () => OpenOptions(), size: CapSize);
         }
 
         private void DrawFrontEnd()

@@ -17,7 +17,7 @@ public sealed partial class ArenaGame : Game
     private void DrawPlayerScreen()
     {
         Button("< TITLE", new Rectangle(28, 24, 122, 38), () => MenuChange(() => frontScreen = "title"),
-            capSize: CapSize, hint: "ESC");
+            size: CapSize, cap: "ESC");
         Text("CHOOSE YOUR CHALLENGER", 640, 112, 32, color: Presentation.Canvas.TextColor, bold: true, center: true);
         if (!FewerWords)
             Text("Your name. Your clears. Your place in the arena.", 640, 157, 16,
@@ -41,9 +41,9 @@ public sealed partial class ArenaGame : Game
             Button("+ NEW PLAYER", new Rectangle(430, 650, 420, 54), NewPlayer,
                 primary: true);
             Button("TUTORIAL", new Rectangle(28, 737, 160, 35), TutorialFromMenu,
-                capSize: CapSize);
+                size: CapSize);
             Button("LEADERBOARD", new Rectangle(1060, 737, 192, 35), OpenBoard,
-                capSize: CapSize);
+                size: CapSize);
             // Returning skips the card grid, paging and START, which have nothing to act on yet.
             return;
         }
@@ -70,7 +70,7 @@ public sealed partial class ArenaGame : Game
             canvas.Circle(new Vector2(centerX + CardWidth, 286), 48, selected ? Presentation.Canvas.Gold : Presentation.Canvas.Muted, 2);
             renderer.DrawOutfitPortrait(new Vector2(centerX + 150, 322), 2.1f, player.Look, settings.ReducedFlash ? 0 : uiTime, uiMatrix);
             Text(canvas.Fit(player.Name, 270, 24), centerX + CardWidth, 359, 24, color: Presentation.Canvas.TextColor, bold: true, center: true);
-            AuraText(player.Progress.TotalPoints.ToString("N0"), centerX + CardWidth, 397, 24, bold: true);
+            AuraText(player.Progress.TotalPoints.ToString("N0"), centerX + CardWidth, 397, 24);
             Text("LIFETIME AURA", centerX + CardWidth, 425, CapSize, color: Presentation.Canvas.Muted, center: true);
             if (Kinds) Text(KindWords(player.Progress.Kind, selected && account.SignedIn),
                 centerX + CardWidth, 441, CapSize,
@@ -105,23 +105,23 @@ public sealed partial class ArenaGame : Game
 
         // Paging changes which buttons exist, so a kept focus index would point at a different
         // control.
-        if (playerPage > 0) Button("<", new Rectangle(80, 340, 48, 48), () => { playerPage--; keyboardFocus = -1; }, capSize: 20);
+        if (playerPage > 0) Button("<", new Rectangle(80, 340, 48, 48), () => { playerPage--; keyboardFocus = -1; }, size: 20);
         // A next page exists only while players remain past this one: with 6 players on page 1, 6
         // < 6 is false.
-        if ((playerPage + 1) * 3 < localPlayers.Count) Button(">", new Rectangle(1150, 340, 48, 48), () => { playerPage++; keyboardFocus = -1; }, capSize: 20);
+        if ((playerPage + 1) * 3 < localPlayers.Count) Button(">", new Rectangle(1150, 340, 48, 48), () => { playerPage++; keyboardFocus = -1; }, size: 20);
         Button("+ NEW PLAYER", new Rectangle(504, 559, 272, 34), NewPlayer,
-            capSize: CapSize);
+            size: CapSize);
         if (!FewerWords) Text($"SAILING AS  {SelectedPlayer}", 640, 620, 14,
             color: Presentation.Canvas.Gold, bold: true, center: true);
         Button("START AURA FARMING", new Rectangle(430, 650, 420, 54), EnterSelectedPlayer,
-            primary: true, hint: "ENTER");
+            primary: true, cap: "ENTER");
         if (!FewerWords)
             Text("Challenge by default. Change modes at boss selection.",
                 640, 724, 14, color: NoteInk, center: true);
         Button("TUTORIAL", new Rectangle(28, 737, 160, 35), TutorialFromMenu,
-            capSize: CapSize);
+            size: CapSize);
         Button("LEADERBOARD", new Rectangle(1060, 737, 192, 35), OpenBoard,
-            capSize: CapSize);
+            size: CapSize);
         if (FooterShown)
         {
             if (!KeyCaps) Text("Double-click a player to enter  /  Gold portraits mark ranked clears",
@@ -134,7 +134,7 @@ public sealed partial class ArenaGame : Game
     private static string Portrait(string sheet, AnimationFeel feel) =>
         Presentation.Art.BossLooks.Shown(sheet, feel.On);
 
-    private void DrawBossPortrait(string boss, Vector2 at, float size, float opacity)
+    private void DrawBossPortrait(string boss, Vector2 at, float size, float opacity = 1)
     {
         string sheet = boss switch { "colossus" => "colossus.p3", "duel" => "jack", _ => boss };
         var feel = AnimationFeel.Current();
@@ -199,7 +199,7 @@ public sealed partial class ArenaGame : Game
         // encounter needs at least one phase.
         settings.Phase = Math.Clamp(settings.Phase, 0, encounter.Phases.Length - 1);
         var colour = MenuAccent;
-        Button("< PLAYERS", new Rectangle(28, 24, 140, 38), OpenPlayers, capSize: CapSize, hint: "ESC");
+        Button("< PLAYERS", new Rectangle(28, 24, 140, 38), OpenPlayers, size: CapSize, cap: "ESC");
         renderer.DrawOutfitPortrait(new Vector2(205, 58), .85f, outfit, settings.ReducedFlash ? 0 : uiTime, uiMatrix, true);
         Text(settings.Player, 242, 32, 18, color: Presentation.Canvas.TextColor, bold: true);
         if (Kinds) Text(KindWords(account.Kind, account.SignedIn), 242, 58, CapSize, color: KindInk(account.Kind), bold: true);
@@ -249,23 +249,23 @@ public sealed partial class ArenaGame : Game
             canvas.Circle(marker, bosses[index] == encounter.Key ? 4 : 2, bosses[index] == encounter.Key ? colour : Presentation.Canvas.Muted);
         }        var mode = RunModes.Parse(settings.Mode);
         Button(EnterLabel(mode), new Rectangle(465, 641, 350, 54), StartRun,
-            primary: true, capSize: 18, labelColor: ModeInk(mode), hint: "ENTER");
+            primary: true, size: 18, accent: ModeInk(mode), cap: "ENTER");
         Button("i  MECHANICS", new Rectangle(126, 650, 190, 38), () => OpenMenuPage("info"),
-            capSize: CapSize);
-        if (mode == RunMode.Roaming) RoadButton(new Rectangle(920, 650, 250, 38));
-        if (mode == RunMode.Nomad) ArtButton(new Rectangle(920, 650, 250, 38));
+            size: CapSize);
+        if (mode == RunMode.Road) RoadButton(new Rectangle(920, 650, 250, 38));
+        if (mode == RunMode.Arts) ArtButton(new Rectangle(920, 650, 250, 38));
         if (mode == RunMode.Practice)
             Button("PRACTICE SETTINGS", new Rectangle(941, 650, 214, 38),
-                () => OpenMenuPage("practice"), capSize: CapSize);
+                () => OpenMenuPage("practice"), size: CapSize);
         Text(ModeNote(mode, encounter), 640, 721, 16, color: NoteInk, center: true);
         Button("LEADERBOARD", new Rectangle(28, 756, 210, 34), OpenBoard,
-            capSize: CapSize);
-        Button("SHOP", ShopHeaderButton, OpenShop, capSize: CapSize);
+            size: CapSize);
+        Button("SHOP", ShopHeaderButton, OpenShop, size: CapSize);
         // An unknown player passes an empty clear set.
         if (BossRosterOn) DrawBossRoster(
             localPlayers.FirstOrDefault(p => Settings.NameKey(p.Name) == Settings.NameKey(settings.Player))?.Clears ?? []);
         Button("TUTORIAL", new Rectangle(1072, 756, 180, 34), StartTutorial,
-            capSize: CapSize);
+            size: CapSize);
         if (!BossRosterOn && FooterShown)
         {
             if (KeyCaps) KeyRow(640, 789, false, new Cap("<>", "Boss"), new Cap("M", "Mode"));
@@ -277,8 +277,8 @@ public sealed partial class ArenaGame : Game
     private string EnterLabel(RunMode mode) =>
         mode switch
         {
-            RunMode.Roaming => LaidRoad.IsEmpty ? "LAY YOUR ROAD" : "TAKE THE ROAD",
-            RunMode.Nomad => canvas.Fit(
+            RunMode.Road => LaidRoad.IsEmpty ? "LAY YOUR ROAD" : "TAKE THE ROAD",
+            RunMode.Arts => canvas.Fit(
                 "ENTER WITH " + (Core.Art.Named(settings.Art) ?? Core.Art.Hush).Name.ToUpperInvariant(), 320, 18),
             RunMode.Practice => "BEGIN PRACTICE",
             _ => "ENTER CHALLENGE",
@@ -286,8 +286,8 @@ public sealed partial class ArenaGame : Game
 
     private string ModeNote(RunMode mode, Encounter e) => mode switch
     {
-        RunMode.Roaming => RoadNote(),
-        RunMode.Nomad => ArtNote(),
+        RunMode.Road => RoadNote(),
+        RunMode.Arts => ArtNote(),
         RunMode.Practice =>
             $"{settings.Tempo:0.##}x  /  Phase {settings.Phase + 1}: {e.Phases[settings.Phase].Name}" +
             (settings.Loop ? "  /  LOOP" : "") + (settings.NoDeath ? "  /  NO DEATH" : "") +
@@ -326,6 +326,6 @@ public sealed partial class ArenaGame : Game
         Text(subtitle, 304, 184, 14, color: NoteInk);
         // Name editing ends before leaving, so it is not still active on return.
         Button("BACK / ESC", new Rectangle(788, 660, 188, 38), () => { editingName = false; BackPage(); },
-            primary: true, capSize: CapSize);
+            primary: true, size: CapSize);
     }
 }

@@ -171,7 +171,7 @@ public sealed partial class ArenaGame : Game
         }
         Text(KeyCaps ? "Up to 18 characters." : local ? "Up to 18 characters. Enter saves; Esc goes back to the question." : "Up to 18 characters. Enter saves; Esc cancels.", 320, 410, 14, NoteInk);
         if (nameError != "") Text(nameError, 320, 440, 14, Canvas.Red);
-        Button(rename ? "SAVE NAME" : "SAVE PLAYER", new Rectangle(320, 490, 640, 50), SaveNewPlayer, false, true, true, 18, Extra: "ENTER");
+        Button(rename ? "SAVE NAME" : "SAVE PLAYER", new Rectangle(320, 490, 640, 50), SaveNewPlayer, false, true, true, 18, cap: "ENTER");
     }
 
     // ===== Customisable HUD =====

@@ -214,18 +214,18 @@ public sealed partial class ArenaGame : Game
             : HudDragV2 ? "EDIT HUD / DRAG TO MOVE, DRAG A CORNER TO RESIZE"
             : "EDIT HUD / DRAG AN ELEMENT TO MOVE IT", 382, 30, 14, Canvas.Gold, true);
         Button(hudInspector ? "HIDE CONTROLS" : "SHOW CONTROLS", new Rectangle(380, RosterTileHeight, 200, 30),
-            () => hudInspector = !hudInspector, fontSize: CapSize);
+            () => hudInspector = !hudInspector, size: CapSize);
         // A reset stays armed for 3 seconds after the first press, and a second press within that
         // window resets everything.
         var armed = uiTime - hudResetArmed < 3;
         Button(armed ? "CONFIRM RESET" : "RESET ALL", new Rectangle(594, RosterTileHeight, 160, 30), PressResetAll,
-            armed, fontSize: CapSize);
+            armed, size: CapSize);
         var hint = HudDragV2
             ? "Click to choose, drag to move: it lines up with its neighbours (Alt places it freely)."
             : "Drag an element, or click one to customize it. Edits save as you go.";
         Text(armed ? "Press again to restore every element's default place and style." : hint,
             382, 90, CapSize, armed ? Canvas.Gold : NoteInk);
-        Button("DONE / ESC", new Rectangle(768, RosterTileHeight, 220, 30), FinishHudEdit, false, true, fontSize: CapSize);
+        Button("DONE / ESC", new Rectangle(768, RosterTileHeight, 220, 30), FinishHudEdit, false, true, size: CapSize);
         if (!hudInspector) return;
         ClampHudPanel();
         canvas.Rect(hudPanel, Canvas.WithOpacity(Canvas.Panel, 0.98f));
@@ -278,7 +278,7 @@ public sealed partial class ArenaGame : Game
     private void DrawHudInspector()
     {
         Text("CUSTOMIZE / DRAG PANEL", 46, 136, 14, Canvas.Gold, true);
-        Button("<", new Rectangle(46, 165, 30, 34), () => StepHudSelection(-1), fontSize: 14);
+        Button("<", new Rectangle(46, 165, 30, 34), () => StepHudSelection(-1), size: 14);
         Text(hudSelected == "" ? "CHOOSE ELEMENT" : HudLayout.Label(hudSelected), 180, 177, 14, Canvas.TextColor, true, true);
         if (hudSelected != "")
         {
@@ -287,7 +287,7 @@ public sealed partial class ArenaGame : Game
             Text(!shown ? "HIDDEN" : standard ? "DEFAULT" : "CUSTOMIZED", 180, 195, CapSize,
                 !shown ? Canvas.Muted : standard ? NoteInk : Canvas.Gold, true, true);
         }
-        Button(">", new Rectangle(280, 165, 30, 34), () => StepHudSelection(1), fontSize: 14);
+        Button(">", new Rectangle(280, 165, 30, 34), () => StepHudSelection(1), size: 14);
         if (hudSelected == "")
         {
             canvas.Wrap("Click a UI element to select and edit it.", new Vector2(46, 248), 264, TileSize, Canvas.TextColor, true, 3);
@@ -325,7 +325,7 @@ public sealed partial class ArenaGame : Game
             // style.
             settings.HudPositions.Remove(hudSelected);
             SetStyle(hudSelected, HudLayout.Default(hudSelected));
-        }, enabled: !standardElement, fontSize: CapSize);
+        }, enabled: !standardElement, size: CapSize);
         canvas.Wrap(HudBoxes
             ? "Width / height: Tab or pad to - / +, Enter or A. Alt skips snapping."
             : "Hidden elements stay in this list. Esc always opens Pause, even with every element hidden.",
@@ -352,7 +352,7 @@ public sealed partial class ArenaGame : Game
     {
         Text(label, 46, y + 8, CapSize, NoteInk, true);
         Text($"{value:P0}", 160, y + 7, 14, Canvas.Gold, true);
-        Button("-", new Rectangle(222, y, 38, 30), () => SetStyle(hudSelected, change(value - 0.1)), fontSize: 14);
-        Button("+", new Rectangle(272, y, 38, 30), () => SetStyle(hudSelected, change(value + 0.1)), fontSize: 14);
+        Button("-", new Rectangle(222, y, 38, 30), () => SetStyle(hudSelected, change(value - 0.1)), size: 14);
+        Button("+", new Rectangle(272, y, 38, 30), () => SetStyle(hudSelected, change(value + 0.1)), size: 14);
     }
 }

@@ -24,7 +24,7 @@ public sealed partial class ArenaGame : Game
         float cursor = fromLeft ? x : x - total / 2;
         foreach (var (name, word) in parts)
         {
-            KeyCap(name, (int)cursor, y);
+            KeyCap(name, (int)cursor, y, Canvas.TextColor);
             cursor += CapWidth(name) + 6;
             canvas.Text(word, new Vector2((int)cursor, y - (int)(canvas.Measure(word, size).Y / 2)), size, NoteInk);
             cursor += canvas.Measure(word, size).X + 22;
@@ -69,7 +69,7 @@ public sealed partial class ArenaGame : Game
             Text("Reserved: Enter, Esc, Tab, F11. Esc cancels key capture.", 355, 616, 14, NoteInk);
         }
         Button("RESET DEFAULTS", new(355, 645, 266, 40), ResetKeys);
-        Button("BACK", new(645, 645, 276, 40), BackPage, emphasized: true);
+        Button("BACK", new(645, 645, 276, 40), BackPage, primary: true);
     }
 
     private void KeyRow(string action, string name, int y, int tall, bool pad)
@@ -138,12 +138,12 @@ public sealed partial class ArenaGame : Game
         int modeX = 420;
         foreach (RunMode modeName in RunModes.Boards)
         {
-            int width = modeName == RunMode.Endless ? 100 : 140;
+            int width = modeName == RunMode.Arts ? 100 : 140;
             if (modeName == RunMode.Road && renderer.Anim.On("road_menu_icon"))
                 MarkedButton(ModeName(modeName), new(modeX, 108, width, 30), () => ShowBoardMode(modeName),
                     at => RoadMenuMark(at, 9), ModeInk(modeName), boardMode == modeName);
             else
-                Button(ModeName(modeName), new(modeX, 108, width, 30), () => ShowBoardMode(modeName), boardMode == modeName, color: ModeInk(modeName));
+                Button(ModeName(modeName), new(modeX, 108, width, 30), () => ShowBoardMode(modeName), boardMode == modeName, accent: ModeInk(modeName));
             modeX += width + 8;
         }
     }
@@ -151,7 +151,7 @@ public sealed partial class ArenaGame : Game
     private string BoardTag(string combo, string art) => boardMode switch
     {
         RunMode.Road => (Art.Named(art) is Art chosen ? chosen.Name.ToUpperInvariant() + " ASSIST · " : "") + RoadBrief(combo),
-        RunMode.Endless => Art.Named(art)?.Name.ToUpperInvariant() ?? "",
+        RunMode.Arts => Art.Named(art)?.Name.ToUpperInvariant() ?? "",
         _ => ""
     };
 
@@ -195,7 +195,7 @@ public sealed partial class ArenaGame : Game
         => RunPresentation.Number(node, key);
     private static string ReportValue(JsonNode node, string key, string format = "N0")
         => ReportNumber(node, key)?.ToString(format) ?? "—";
-    private static string ReportText(JsonNode node, string key, string fallback)
+    private static string ReportText(JsonNode node, string key, string fallback = "")
         => node is JsonObject obj && obj[key] is JsonValue value && value.TryGetValue<string>(out string text) ? text : fallback;
 
     private void DrawLeaderboard()
@@ -270,11 +270,11 @@ public sealed partial class ArenaGame : Game
             AuraText(canvas.Fit(row.Score.ToString("N0"), 240f, 20), 670, rowY + (tag == "" ? CapSize : 4), 20);
             if (BoardRowIcons && boardMode == RunMode.Road)
                 DrawRoadMarks(row.Combo, row.Art, 658, rowY + 37, 250);
-            else if (BoardRowIcons && boardMode == RunMode.Endless)
+            else if (BoardRowIcons && boardMode == RunMode.Arts)
                 DrawArtTag(row.Art, 658, rowY + 37, 250);
             else if (tag != "")
                 Text(canvas.Fit(tag, 250f, CapSize), 670, rowY + 31, CapSize,
-                    boardMode == RunMode.Endless ? ArtColor(row.Art) : OmenInk, true);
+                    boardMode == RunMode.Arts ? ArtColor(row.Art) : OmenInk, true);
             if (BoardRowIcons) DrawResultCell(boardBoss, row.Completed, row.Hits, null, 938, rowY + 25);
             else Text(row.Completed ? "CLEAR" : "DEFEATED", 938, rowY + 15, 16,
                 row.Completed ? Canvas.Green : Canvas.Red, true);

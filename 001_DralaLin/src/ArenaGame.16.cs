@@ -18,18 +18,18 @@ public sealed partial class ArenaGame : Game
     {
         DrawVitals();
         if (runTutorial) DrawChapterPanel(); else DrawPhasePanel();
-        Text($"{sim.Damage:N0} damage  /  best clean {sim.BestStreak:0.0}s", 966, 444, CapSize, Canvas.Muted, bodyType: false);
-        Text($"{sim.Hits} hits   /   {sim.Grazes} close dodges", 966, 464, 14, bodyType: false);
+        Text($"{sim.Damage:N0} damage  /  best clean {sim.BestStreak:0.0}s", 966, 444, CapSize, Canvas.Muted);
+        Text($"{sim.Hits} hits   /   {sim.Grazes} close dodges", 966, 464, 14);
         Text($"RESONANCE {sim.DodgeChain}  /  {sim.DodgeMultiplier}×", 966, 487, TileSize, Canvas.Gold, true, false);
-        Text(RunKindLine, 966, 515, CapSize, Canvas.Gold, bodyType: false);
+        Text(RunKindLine, 966, 515, CapSize, Canvas.Gold);
         DrawMinimap(new Rectangle(1020, 535, 162, 162));
         var cameraLabel = settings.Follow ? "CAMERA: FOLLOW" : "CAMERA: OVERVIEW";
         Button(cameraLabel, new Rectangle(964, 705, 272, 29), () => settings.Follow = !settings.Follow,
-            fill: false, font: CapSize);
+            size: CapSize);
         // Pausing is offered only during active play.
         if (state == "playing")
             Button("PAUSE / ESC", new Rectangle(964, 745, 272, 30), () => Pause("Paused challenge — not ranked."),
-                fill: false, font: CapSize);
+                size: CapSize);
         // Trying on takes precedence over the tutorial, which takes precedence over the phase
         // description.
         var note = TryingOn
@@ -37,7 +37,7 @@ public sealed partial class ArenaGame : Game
             : runTutorial
                 ? "Keeper Wren's lantern walk: she talks, you do. Nothing here is ranked."
                 : sim.Phase.Description;
-        Text(note, 41, 728, CapSize, TryingOn ? PreviewInk : ArenaPalette.Muted, bodyType: false);
+        Text(note, 41, 728, CapSize, TryingOn ? PreviewInk : ArenaPalette.Muted);
     }
     private static Color LostHealth => new(176, 128, 92);
     private static Color CriticalPink => new(255, 176, 178);
@@ -47,7 +47,7 @@ public sealed partial class ArenaGame : Game
         // Rounding up means a player still alive at 0.3 HP reads 1, not 0.
         var hp = Math.Ceiling(sim.Hp);
         var critical = HealthLow(sim);
-        Text($"{hp:0} / {sim.MaxHp:0} HP", 966, 164, 24, critical ? ArenaPalette.Red : ArenaPalette.TextColor, bodyType: true);
+        Text($"{hp:0} / {sim.MaxHp:0} HP", 966, 164, 24, critical ? ArenaPalette.Red : ArenaPalette.TextColor);
         var share = sim.Hp / sim.MaxHp;
         // The trailing bar uses the larger of real HP and the renderer's displayed HP, so health
         // just lost shows as a fading strip.
@@ -62,15 +62,15 @@ public sealed partial class ArenaGame : Game
             ? Color.Lerp(ArenaPalette.Red, CriticalPink, (float)(0.5 + 0.5 * Math.Sin(uiTime * 8)))
             : ArenaPalette.Green);
         var s2 = sim.Stats;
-        Text($"DEF {s2.Defense}   SPD {s2.Speed}   VIT {s2.Vitality}", 966, 230, 14, ArenaPalette.Muted, bodyType: false);
-        if (sim.Status.Count > 0) Text(StatusText("  "), 966, 259, CapSize, ArenaPalette.Red, bodyType: false);
+        Text($"DEF {s2.Defense}   SPD {s2.Speed}   VIT {s2.Vitality}", 966, 230, 14, ArenaPalette.Muted);
+        if (sim.Status.Count > 0) Text(StatusText("  "), 966, 259, CapSize, ArenaPalette.Red);
     }
     private void PanelCard(string count, string name, string hint, string status, Color statusInk)
     {
-        Text(count, 966, 295, CapSize, ArenaPalette.Gold, bodyType: false);
-        Text(name, 966, 318, TileSize, ArenaPalette.TextColor, bodyType: true);
+        Text(count, 966, 295, CapSize, ArenaPalette.Gold);
+        Text(name, 966, 318, TileSize, ArenaPalette.TextColor);
         canvas.Wrap(hint, new Vector2(966, 355), 267f, 14, ArenaPalette.Muted, false, 3f);
-        Text(status, 966, 421, 14, statusInk, bodyType: false);
+        Text(status, 966, 421, 14, statusInk);
     }
     private void DrawChapterPanel() =>
         PanelCard($"CHAPTER {coach.Number} / {coach.Titles.Count}", coach.Title, renderer.Spoken(coach.Hint),
@@ -93,8 +93,8 @@ public sealed partial class ArenaGame : Game
                 // A non-empty invalid reason marks the challenge as paused and unranked, and it
                 // overrides any mode label.
                 var line = invalid != "" ? "UNRANKED / PAUSED" :
-                    sim.Rules.Mode == RunMode.RoadArtCrossing ? sim.Rules.Combo == "" ? "OMEN ROAD / NOTHING LAID" : RunOmenLine :
-                    sim.Rules.Mode == RunMode.ArtsMirror ? "ARTS / " + sim.Arts?.Chosen.Name.ToUpperInvariant() :
+                    sim.Rules.Mode == RunMode.Road ? sim.Rules.Combo == "" ? "OMEN ROAD / NOTHING LAID" : RunOmenLine :
+                    sim.Rules.Mode == RunMode.Arts ? "ARTS / " + sim.Arts?.Chosen.Name.ToUpperInvariant() :
                     "STANDARD CHALLENGE";
                 return line;
             }
@@ -136,7 +136,7 @@ public sealed partial class ArenaGame : Game
         var d = b - a;
         // Only the clipped part is drawn, so long lines never spill past the minimap frame.
         if (!ClipToBox(a, d, box, out var t, out var u)) return;
-        canvas.Line(a + d * t, a + d * u, color, thickness: 1f);
+        canvas.Line(a + d * t, a + d * u, color, width: 1f);
     }
     private void DrawMinimap(Rectangle box, HudStyle? look = null)
     {
@@ -151,7 +151,7 @@ public sealed partial class ArenaGame : Game
         var scale = box.Width / (float)((sim.ArenaRadius ?? 522) * 2 + 60);
         var map = new MinimapProjection(box, scale);
         if (sim.ArenaRadius is { } r)
-            canvas.Circle(map[default(Vec)], (float)(r * scale), new Color(255, 96, 140) * 0.55f, thickness: 1f);
+            canvas.Circle(map[default(Vec)], (float)(r * scale), new Color(255, 96, 140) * 0.55f, width: 1f);
         // Storms draw first because they fill the square behind everything else; the player draws
         // last so it stays on top.
         foreach (var storm in sim.Lightning) MapStorm(map, storm);
@@ -161,7 +161,7 @@ public sealed partial class ArenaGame : Game
         MapHazards(box, map);
         MapPeople(map);
         MapPlayer(map);
-        Text("N", box.Center.X, box.Y + 9, CapSize, ArenaPalette.Muted, centered: true, bodyType: false);
+        Text("N", box.Center.X, box.Y + 9, CapSize, ArenaPalette.Muted, center: true);
     }
 
     private void MapStorm(MinimapProjection map, ShelterLightning storm)
@@ -179,7 +179,7 @@ public sealed partial class ArenaGame : Game
         canvas.Border(safe, new Color(129, 255, 199), 2);
         var shelter = map[storm.ShelterCenter];
         Text("SAFE", (int)shelter.X, (int)shelter.Y, CapSize,
-            new Color(191, 255, 222), centered: true, bodyType: true);
+            new Color(191, 255, 222), center: true);
     }
 
     private void MapCameraView(Rectangle box, MinimapProjection map)
@@ -223,7 +223,7 @@ public sealed partial class ArenaGame : Game
         {
             // Each fire draws twice at the same radius: a dark body, then a bright rim over it.
             var mr = (float)(fire.Radius * map.Scale);
-            canvas.Circle(map[fire.Pos], mr, new Color(89, 46, 103), thickness: 0);
+            canvas.Circle(map[fire.Pos], mr, new Color(89, 46, 103), width: 0);
             canvas.Circle(map[fire.Pos], mr, new Color(221, 171, 255));
         }
         foreach (var p in sim.Rocks) canvas.Circle(map[p], 3f, ArenaPalette.Gold, 0f);
@@ -258,7 +258,7 @@ public sealed partial class ArenaGame : Game
         {
             canvas.Circle(map[TutorialCoach.GunAt], 3f, ArenaPalette.Gold * 0.8f, 0f);
             canvas.Circle(map[coach.Wren], 4f, ArenaPalette.Sea, 0f);
-            if (coach.Goal is { } g) canvas.Circle(map[g], 3f, ArenaPalette.Green, thickness: 1f);
+            if (coach.Goal is { } g) canvas.Circle(map[g], 3f, ArenaPalette.Green, width: 1f);
         }
         if (sim.Encounter.Key == "duel" && !sim.DuelResolved)
             canvas.Circle(map[sim.DuelJones], 4f, ArenaPalette.Sea, 0f);
@@ -282,7 +282,7 @@ public sealed partial class ArenaGame : Game
         // must call this before adding its own buttons.
         buttonsInteractive = true;
         buttons.Clear();
-        canvas.Rect(card, ArenaPalette.Bg.WithOpacity(0.82f));
+        canvas.Rect(card, Canvas.WithOpacity(ArenaPalette.Bg, 0.82f));
         canvas.Border(card, ArenaPalette.LineColor, 1);
     }
     private void DrawPaused() => Eased("paused", null, DrawPausePanel);
@@ -292,14 +292,14 @@ public sealed partial class ArenaGame : Game
         // Extra height when tuning is offered; the hint row moves down by the same 50 px.
         var compact = OffersTuning ? 50 : 0;
         DialogCard(new Rectangle(295, 260, 690, 272 + compact));
-        Text("PAUSED", 640, 304, 32, ArenaPalette.TextColor, centered: true, bodyType: true);
+        Text("PAUSED", 640, 304, 32, ArenaPalette.TextColor, center: true);
         var note = TryingOn ? "Trying on a look. Nothing from this fight is saved."
             : runChallenge ? (FewerWords ? "This attempt is unranked." : "This attempt is unranked. Resume to keep practicing.")
             : FewerWords ? "" : "Take your time. The arena is paused.";
-        Text(note, 640, 350, 14, NoteInk, centered: true, bodyType: false);
-        Button("RESUME", new Rectangle(320, 398, 200, 48), Resume, false, true, font: 14, keyHint: "ESC");
-        Button("OPTIONS", new Rectangle(540, 398, 200, 48), OpenOptions, fill: false, font: 14);
-        Button(TryingOn ? "BACK TO SHOP" : "HOME", new Rectangle(760, 398, 200, 48), LeaveRun, fill: false, font: TryingOn ? 14 : 16);
+        Text(note, 640, 350, 14, NoteInk, center: true);
+        Button("RESUME", new Rectangle(320, 398, 200, 48), Resume, false, true, size: 14, cap: "ESC");
+        Button("OPTIONS", new Rectangle(540, 398, 200, 48), OpenOptions, size: 14);
+        Button(TryingOn ? "BACK TO SHOP" : "HOME", new Rectangle(760, 398, 200, 48), LeaveRun, size: TryingOn ? 14 : 16);
         if (KeyCaps)
         {
             // A key cap is shown only when pause is bound to something other than Escape, or when
@@ -311,21 +311,21 @@ public sealed partial class ArenaGame : Game
                         "Resume", PadName(Buttons.Start)));
         }
         else if (PadHints)
-            Text(PadPauseHint, 640, 482 + compact, 14, NoteInk, centered: true, bodyType: false);
+            Text(PadPauseHint, 640, 482 + compact, 14, NoteInk, center: true);
         else Text($"Esc / {bindings["pause"]} resume  |  Tab selects, Enter confirms",
-            640, 482 + compact, 14, NoteInk, centered: true, bodyType: false);
+            640, 482 + compact, 14, NoteInk, center: true);
     }
     private void DrawConfirm()
     {
         var quitting = page == "quit";
         DialogCard(new Rectangle(315, 275, 650, 235));
-        Text(quitting ? "Quit DralaLin?" : "Restart this run?", 640, 314, 24, ArenaPalette.Gold, centered: true, bodyType: true);
+        Text(quitting ? "Quit DralaLin?" : "Restart this run?", 640, 314, 24, ArenaPalette.Gold, center: true);
         Text(quitting
             ? "Your settings and finished runs are saved."
             : "The current attempt will end. Your saved scores stay safe.",
-            640, 367, 14, NoteInk, centered: true, bodyType: false);
-        Button("CANCEL / ESC", new Rectangle(345, 427, 270, 46), CancelConfirm, false, true, font: 14);
-        Button(quitting ? "QUIT" : "RESTART / ENTER", new Rectangle(665, 427, 270, 46), Confirm, fill: false, font: 14);
+            640, 367, 14, NoteInk, center: true);
+        Button("CANCEL / ESC", new Rectangle(345, 427, 270, 46), CancelConfirm, false, true, size: 14);
+        Button(quitting ? "QUIT" : "RESTART / ENTER", new Rectangle(665, 427, 270, 46), Confirm, size: 14);
     }
     /// <summary>
     /// Cancel returns to the page the dialog came from: options for quit, setup for restart.
@@ -346,9 +346,9 @@ public sealed partial class ArenaGame : Game
         // Ceiling division, with at least one page so an empty list reads 1 / 1. Example: 9 runs
         // at 4 per page give 3 pages.
         var maxPage = Math.Max(1, (count + size - 1) / size);
-        Text($"Page {listPage + 1} / {maxPage}", 656, y + 8, CapSize, Canvas.Muted, bodyType: false);
-        Button("<", new Rectangle(789, y, 39, 31), () => listPage--, fill: false, active: listPage > 0, font: 14);
-        Button(">", new Rectangle(839, y, 39, 31), () => listPage++, fill: false, active: listPage < maxPage - 1, font: 14);
+        Text($"Page {listPage + 1} / {maxPage}", 656, y + 8, CapSize, Canvas.Muted);
+        Button("<", new Rectangle(789, y, 39, 31), () => listPage--, active: listPage > 0, size: 14);
+        Button(">", new Rectangle(839, y, 39, 31), () => listPage++, active: listPage < maxPage - 1, size: 14);
     }
     private void DrawPastRuns()
     {
@@ -356,19 +356,19 @@ public sealed partial class ArenaGame : Game
         buttonsInteractive = true;
         Text("PAST RUNS", 65, 185, 24, ArenaPalette.Gold, true, false);
         Text("Every attempt saved on this computer, newest first. Ranked places are on the Leaderboard.",
-            65, 226, 14, NoteInk, bodyType: false);
-        Button("BACK", new Rectangle(787, 184, 94, 35), BackPage, fill: false, font: CapSize);
+            65, 226, 14, NoteInk);
+        Button("BACK", new Rectangle(787, 184, 94, 35), BackPage, size: CapSize);
         foreach (var (text, x) in ArchiveHeads) Text(text, x, 258, CapSize, NoteInk, true, false);
         if (archiveRows.Count == 0)
         {
-            Text("NO RUNS SAVED YET", 473, 380, TileSize, ArenaPalette.Gold, centered: true, bodyType: true);
-            Text("Play any run and its report appears here.", 473, 414, 16, NoteInk, centered: true, bodyType: false);
+            Text("NO RUNS SAVED YET", 473, 380, TileSize, ArenaPalette.Gold, center: true);
+            Text("Play any run and its report appears here.", 473, 414, 16, NoteInk, center: true);
         }
         var row = 0;
         // Four rows per page, matching the page size passed to Pager.
         foreach (var report in archiveRows.Skip(listPage * 4).Take(4)) DrawArchiveRow(report, row++);
         Pager(archiveRows.Count, 4, 614);
-        Button("OPEN EXPORT FOLDER", new Rectangle(65, 614, 220, 31), OpenExports, fill: false, font: CapSize);
+        Button("OPEN EXPORT FOLDER", new Rectangle(65, 614, 220, 31), OpenExports, size: CapSize);
         canvas.Wrap(FewerWords
             ? "Uninterrupted Challenge, Omen Road and Arts runs go on their boards, the Omen Road by road score. A first clear pays its bonus once per boss. Practice and paused runs pay no Aura."
             : "Standard, uninterrupted Challenge, Omen Road and Arts runs each enter their mode's Leaderboard: the Omen Road by road score. The first-clear Aura requires a clear, once per boss. Practice and paused runs pay no Aura. Full details are in each JSON report.",
@@ -384,30 +384,30 @@ public sealed partial class ArenaGame : Game
         // A report without a ranked flag is shown as unranked.
         var ranked = report["ranked"]?.GetValue<bool>() ?? false;
         if (row % 2 == 1)
-            canvas.Rect(new Rectangle(55, y - 6, 836, 76), Color.White.WithOpacity(0.025f));
+            canvas.Rect(new Rectangle(55, y - 6, 836, 76), Canvas.WithOpacity(Color.White, 0.025f));
         // An encounter missing from the catalog shows its raw key.
         Text(canvas.Fit(catalog.Encounters.GetValueOrDefault(encounter)?.Name ?? encounter, 255f, 16),
-            65, y, 16, ArenaPalette.TextColor, bodyType: true);
+            65, y, 16, ArenaPalette.TextColor);
         Text(canvas.Fit(ReportText(report, "player", "") + "  /  " + LocalDate(ReportText(report, "recorded_at", "")), 255f, CapSize),
-            65, y + CapHeight, CapSize, NoteInk, bodyType: false);
-        Text($"{ReportNumber(report["score"], "total") ?? 0:N0}", 335, y, 16, ArenaPalette.TextColor, bodyType: true);
+            65, y + CapHeight, CapSize, NoteInk);
+        Text($"{ReportNumber(report["score"], "total") ?? 0:N0}", 335, y, 16, ArenaPalette.TextColor);
         Text(RunPresentation.Number(report, "points_awarded") is { } aura ? $"+{aura:N0} Aura" : "Award not recorded",
-            335, y + CapHeight, CapSize, ArenaPalette.Sea, bodyType: false);
+            335, y + CapHeight, CapSize, ArenaPalette.Sea);
         // Any outcome other than complete or defeated shows as ENDED.
         var (outcomeName, outcomeInk) = ReportText(report, "outcome", "unknown") switch
         {
             "complete" => ("CLEAR", ArenaPalette.Green), "defeated" => ("DEFEATED", ArenaPalette.Red), _ => ("ENDED", ArenaPalette.TextColor),
         };
-        Text(outcomeName, 565, y, 16, outcomeInk, bodyType: true);
+        Text(outcomeName, 565, y, 16, outcomeInk);
         var mode = ReportText(report, "mode", "unknown").ToUpperInvariant();
         Text(canvas.Fit(mode + "  /  " + (ranked ? "LEADERBOARD" : "UNRANKED"), 170f, CapSize), 565, y + CapHeight, CapSize,
-            ranked ? ArenaPalette.Green : NoteInk, bodyType: false);
+            ranked ? ArenaPalette.Green : NoteInk);
         var combo = ReportText(report, "combo", "");
         var briefLine = RoadBrief(combo);
         Text(canvas.Fit(briefLine + "   /   " + ArchivePayout(report), 740f, CapSize), 65, y + 44, CapSize,
-            ArenaPalette.Muted, bodyType: false);
+            ArenaPalette.Muted);
         // Export is enabled only for reports whose run id is 32 characters long.
-        Button("JSON", new Rectangle(803, y, 78, 28), () => Export(id), fill: false, font: CapSize, active: id.Length == 32);
+        Button("JSON", new Rectangle(803, y, 78, 28), () => Export(id), size: CapSize, active: id.Length == 32);
         canvas.Line(new Vector2(65, y + 66), new Vector2(881, y + 66), ArenaPalette.LineColor, 1f);
     }
 }

@@ -206,7 +206,7 @@ public sealed partial class ArenaGame : Game
                 for(int a=inset.X;a<inset.Right;a+=compact?6:9)
                 {
                     float t=(float)Hash(a,3);
-                    var apex=new Vector2(a,inset.Y),left=new Vector2(a+4,inset.Bottom);
+                    Vector2 apex=new Vector2(a,inset.Y),left=new Vector2(a+4,inset.Bottom);
                     canvas.FillPolygon([apex,new Vector2(a+(compact?6:9),inset.Y),left],
                         Canvas.WithOpacity(new Color(60,170,156),.55f+.3f*t));
                 }
@@ -260,7 +260,7 @@ public sealed partial class ArenaGame : Game
                     // Cracks sit at 15%, 45% and 75% of the width, and compact keeps the first
                     // two. Each one kinks 8px right at 45% of the height.
                     var crack=new Vector2(r.X+r.Width*(.15f+.3f*s2),r.Y);
-                    var fold=crack+new Vector2(8,r.Height*.45f),tip=crack+new Vector2(3,r.Height);
+                    Vector2 fold=crack+new Vector2(8,r.Height*.45f),tip=crack+new Vector2(3,r.Height);
                     canvas.Line(crack,fold,Canvas.WithOpacity(new Color(214,176,84),.45f),1);
                     canvas.Line(fold,tip,Canvas.WithOpacity(new Color(214,176,84),.3f),1);
                 }

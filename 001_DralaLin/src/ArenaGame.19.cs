@@ -82,7 +82,7 @@ public sealed partial class ArenaGame : Game {
         int nameAt = title == "" ? r.Center.Y : r.Y + 12;
         if (PlatesV2 && plate != "") {
             Vector2 mark = canvas.Measure(says, 14, true);
-            canvas.SoftEllipse(new Vector2(r.Center.X, nameAt), mark.X * 0.62f + 8f, 9f, Color.Black.WithOpacity(0.28f));
+            canvas.SoftEllipse(new Vector2(r.Center.X, nameAt), mark.X * 0.62f + 8f, 9f, Canvas.WithOpacity(Color.Black, 0.28f));
         }
         Text(says, r.Center.X, nameAt, 14, ink, true, true);
         if (title != "" && ShopCatalog.Find(title) is var it && it is not null) {
@@ -94,7 +94,7 @@ public sealed partial class ArenaGame : Game {
                 foreach (int side in new[] { -1, 1 }) {
                     Vector2 c = new(r.Center.X + side * half, r.Bottom - 12);
                     Diamond(c, 3, AchievementInk);
-                    canvas.Line(c + new Vector2(side * 5, 0), c + new Vector2(side * 12, 0), AchievementInk.WithOpacity(0.6f));
+                    canvas.Line(c + new Vector2(side * 5, 0), c + new Vector2(side * 12, 0), Canvas.WithOpacity(AchievementInk, 0.6f));
                 }
             }
             Text(medal, r.Center.X, r.Bottom - 12, 12, AchievementInk, true, true);
@@ -139,7 +139,7 @@ public sealed partial class ArenaGame : Game {
                 (Color mat, Color rim, _) = PlateLook(it.Id);
                 canvas.Rect(box, mat);
                 canvas.Border(box, rim, 2);
-                canvas.Rect(new Rectangle(box.X + 6, box.Center.Y - 1, box.Width - 12, 2), rim.WithOpacity(0.6f));
+                canvas.Rect(new Rectangle(box.X + 6, box.Center.Y - 1, box.Width - 12, 2), Canvas.WithOpacity(rim, 0.6f));
             }
         } else {
             canvas.Rect(box, new Color(30, 24, 48));
@@ -284,7 +284,7 @@ public sealed partial class ArenaGame : Game {
         } else if (board.State == OnlineBoardState.Ready && board.Rows.Count > 0) {
             Text("RANK", 138, 286, 12, NoteInk, true, false);
             Text("CHALLENGER", 224, 286, 12, NoteInk, true, false);
-            Text(boardMode == RunMode.SandboxAdventure ? "ROAD SCORE" : "SCORE", 620, 286, 12, NoteInk, true, false);
+            Text(boardMode == RunMode.Road ? "ROAD SCORE" : "SCORE", 620, 286, 12, NoteInk, true, false);
             Text("RESULT", 830, 286, 12, NoteInk, true, false);
             Text("HITS", 960, 286, 12, NoteInk, true, false);
             Text("TIME", 1060, 286, 12, NoteInk, true, false);
@@ -314,7 +314,7 @@ public sealed partial class ArenaGame : Game {
                 // is drawn at y + 26.
                 AuraText(canvas.Fit(row.Score.ToString("N0"), 180, 20), 620, y + (boardCombo == "" ? 9 : 2), 20);
                 if (boardCombo != "") Text(canvas.Fit(boardCombo, 200, 12), 620, y + 26, 12,
-                    boardMode == RunMode.Arena ? ArtColor(row.Art) : OmenInk, true, false);
+                    boardMode == RunMode.Arts ? ArtColor(row.Art) : OmenInk, true, false);
                 Text(row.Completed ? "CLEAR" : "DEFEATED", 830, y + 12, 16, row.Completed ? Canvas.Green : Canvas.Red, true, false);
                 Text(row.Hits.ToString("N0"), 960, y + 12, 16, NoteInk, false, false);
                 Text(row.Seconds.ToString("N1") + "s", 1060, y + 12, 16, NoteInk, false, false);

@@ -336,7 +336,7 @@ public sealed partial class ArenaGame : Game
             Text("WHAT GOES", 304, 226, CapSize, Canvas.Gold);
             canvas.Wrap(removeWhat, new Vector2(304, 254), 670, 16, NoteInk, false, 3);
             Button(canvas.Fit("REMOVE " + name, 290, 14), new Rectangle(304, 655, 320, 48),
-                () => AskRemoveAgain(), false, true, fill: Canvas.Red);
+                () => AskRemoveAgain(), false, true, accent: Canvas.Red);
             return;
         }
         FrontModal("ARE YOU REALLY SURE?", "This can't be undone.");
@@ -344,7 +344,7 @@ public sealed partial class ArenaGame : Game
         canvas.Wrap(removingPlayer + " and everything it has on this computer are removed, and nothing here "
             + "can bring them back.", new Vector2(304, 258), 670, 16, Canvas.TextColor, false, 3);
         Button("YES, REMOVE FOR GOOD", new Rectangle(304, 655, 260, 48),
-            () => RemovePlayer(), false, true, fill: Canvas.Red);
+            () => RemovePlayer(), false, true, accent: Canvas.Red);
         Button("NO, KEEP IT", new Rectangle(578, 655, 196, 48), () => CancelRemove());
     }
     #pragma warning disable CA1031

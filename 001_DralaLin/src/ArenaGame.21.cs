@@ -127,7 +127,7 @@ public sealed partial class ArenaGame : Game
         // Export is offered only for a saved run, since only then does a report exist.
         Button("EXPORT RUN JSON", new Rectangle(362, 420, 270, 54), () => Export(runId), enabled: saved);
         Button("OPEN EXPORT FOLDER", new Rectangle(648, 420, 270, 54), OpenExports);
-        Button("BACK / ESC", new Rectangle(712, 490, 256, 38), CloseResultDetail, close: true);
+        Button("BACK / ESC", new Rectangle(712, 490, 256, 38), CloseResultDetail);
     }
 
     // The run page's detail card: the aura breakdown, the export, the run's
@@ -169,7 +169,7 @@ public sealed partial class ArenaGame : Game
                 Text(values[i], 780, 260 + i * 46, 18, Canvas.TextColor, true);
             }
         }
-        Button("BACK / ESC", new Rectangle(770, 600, 256, 38), CloseResultDetail, close: true);
+        Button("BACK / ESC", new Rectangle(770, 600, 256, 38), CloseResultDetail);
     }
 
     // The rectangle of the readability card at a slot, laid out tighter when the
@@ -379,10 +379,13 @@ public sealed partial class ArenaGame : Game
         // sample shots. The first and last shots sit 36 pixels in from the top and bottom in
         // total.
         float gap = (tile.Height - 36f) / (SampleShots.Length - 1);
+        // Each shot glides right on the loop, its share of the loop apart, heading along +X.
+        (Vector2 Origin, float Angle) ShotGlowShot(int index) =>
+            (new Vector2(tile.X + 18 + (loop + (float)index / SampleShots.Length) % 1f * span, tile.Y + 18 + index * gap), 0f);
         for (int index = 0; index < SampleShots.Length; index++)
         {
             // Each shot's glow first, under where the shot is drawn.
-            renderer.DrawShotUnderlaySample(ShotGlowShot(index), Vector2.UnitX, 5f, SampleShots[index].Color, glow);
+            renderer.DrawShotUnderlaySample(ShotGlowShot(index).Origin, Vector2.UnitX, 5f, SampleShots[index].Color, glow);
         }
         CrispOverUi(() =>
         {

@@ -130,7 +130,7 @@ public sealed partial class ArenaGame : Game
         // The menu uses the shared menu scene and its music. Every other state feeds the live
         // simulation.
         a.Update(sleeve ? MenuScene : sim, settings, state, dt, focused, rotation, renderer.AudioFinale,
-                 musicOverride: sleeve ? MenuMusicScene : null);
+                 menuMusic: sleeve ? MenuMusicScene : null);
     }
 
     // Reads through the report's variance too (play.schema.json): a value that is missing or of

@@ -65,7 +65,7 @@ public sealed partial class ArenaGame : Game {
         string id = InSocket(road.At(roadStop), roadSocket);
         var portent = Portent.Named(id);
         if (portent != null) {
-            Color tint = portent.Side == PortentSide.Aid ? MercyInk : OmenInk;
+            Color tint = portent.Side == PortentSide.Mercy ? MercyInk : OmenInk;
             Text($"{portent.Name.ToUpperInvariant()}  /  PHASE {roadStop + 1}", 66, y, 14,
                  tint, true);
             Text(canvas.Fit(PortentLine(portent, n), 1140f, CapSize),
@@ -293,7 +293,7 @@ public sealed partial class ArenaGame : Game {
     private bool Fits(string id, int phase, int socket) {
         var portent = Portent.Named(id);
         // Mercies go only in socket 2 and omens only in 0 or 1. Anything outside 0-2 never fits.
-        if (portent == null || socket is < 0 or > 2 || ((socket == 2) != (portent.Side == PortentSide.Aid))) {
+        if (portent == null || socket is < 0 or > 2 || ((socket == 2) != (portent.Side == PortentSide.Mercy))) {
             return false;
         }
 
@@ -322,7 +322,7 @@ public sealed partial class ArenaGame : Game {
             return "";
         }
 
-        bool mercy = portent.Side == PortentSide.Aid;
+        bool mercy = portent.Side == PortentSide.Mercy;
         if ((socket == 2) != mercy) {
             return mercy ? "MERCIES GO IN THE LOWEST SOCKET" : "OMENS GO IN THE TOP TWO SOCKETS";
         }
@@ -490,7 +490,7 @@ public sealed partial class ArenaGame : Game {
             }
         }
 
-        roadSocket = Portent.Named(heldCard)?.Side == PortentSide.Aid ? 2 : 0;
+        roadSocket = Portent.Named(heldCard)?.Side == PortentSide.Mercy ? 2 : 0;
     }
 
     /// <summary>
@@ -506,7 +506,7 @@ public sealed partial class ArenaGame : Game {
         // away from a focused button. Space always counts.
         bool press = key == Keys.Space || (key == Keys.Enter && keyboardFocus < 0);
         if (heldCard != "") {
-            bool mercy = Portent.Named(heldCard)?.Side == PortentSide.Aid;
+            bool mercy = Portent.Named(heldCard)?.Side == PortentSide.Mercy;
             if (key is Keys.Left or Keys.Right) {
                 roadStop = (roadStop + (key == Keys.Left ? -1 : 1) + phases) % phases;
             } else if (key is Keys.Up or Keys.Down) {
@@ -675,7 +675,7 @@ public sealed partial class ArenaGame : Game {
 
             // A mercy always targets its phase's socket 2 without a Fits check. LayHeld makes that
             // check on release.
-            if (held.Side == PortentSide.Aid) {
+            if (held.Side == PortentSide.Mercy) {
                 return (phase, 2);
             }
 

@@ -53,7 +53,7 @@ public sealed partial class ArenaGame : Game
             ? new Rectangle((int)(mouse.X - grabOffset.X), (int)(mouse.Y - grabOffset.Y), CardWidth, CardHeight)
             : new Rectangle(Math.Clamp(CardSocketBox(roadStop, roadSocket).Center.X - 78, 66, 1058), HandTop - 8, CardWidth, CardHeight);
         canvas.Rect(new Rectangle(card.X + 8, card.Y + 8, card.Width, card.Height), Canvas.WithOpacity(Color.Black, 0.55f));
-        DrawCard(card, face, font: true);
+        DrawCard(card, face);
         // A dragged card gets no note; only a card waiting over a stop explains itself.
         if (heldByPointer) return;
         bool ok = Fits(heldCard, roadStop, roadSocket);
@@ -75,9 +75,9 @@ public sealed partial class ArenaGame : Game
     private void DrawAssistRow()
     {
         int row = HandTop + 46;
-        // The assist row counts as focused only with the cursor on the Placements socket and
+        // The assist row counts as focused only with the cursor on the arts row socket and
         // nothing in the hand.
-        bool focused = roadSocket == Placements && heldCard == "";
+        bool focused = roadSocket == ArtsRow && heldCard == "";
         Text("ASSIST", 66, row + 4, CapSize, focused ? ArenaRenderer.ShellColor : Canvas.TextColor, bold: true);
         Text("(OPTIONAL)", 66, row + 19, CapSize, NoteInk);
         var arts = Tunables.Current.Arts;
@@ -91,7 +91,7 @@ public sealed partial class ArenaGame : Game
             // Per-card copies for the click handler below.
             string id = art.Id;
             int index = order;
-            Button("", husk, () => { int second = index; roadSocket = Placements; artFocus = second; ChooseArt(id); }, font: false);
+            Button("", husk, () => { int second = index; roadSocket = ArtsRow; artFocus = second; ChooseArt(id); });
             canvas.Rect(husk, taken ? Canvas.WithOpacity(ink, 0.18f) : SocketFill);
             // Taken outranks focused: a taken card keeps its 2-pixel full-colour edge even when
             // focused.
@@ -107,7 +107,7 @@ public sealed partial class ArenaGame : Game
         string caption = focused
             ? $"{focus.Name}: {ArtLine(focus, arts)}"
             : $"An art eases the road and {AssistPays.ToLowerInvariant().TrimEnd('.')}, as a Mercy does.";
-        canvas.Wrap(canvas.Fit(caption, 460f, CapSize), new Vector2(940, row + 2), 274, CapSize, NoteInk, spacing: 3);
+        canvas.Wrap(canvas.Fit(caption, 460f, CapSize), new Vector2(940, row + 2), 274, CapSize, NoteInk, gap: 3);
     }
 
     /// <summary>How the road moves a win: what a clear pays on average across the phases, what a

@@ -560,7 +560,7 @@ public sealed partial class ArenaGame : Game
             Text($"{account.Glimmer:N0}", 1160, 112, 24, GlimmerInk, true, true);
             Text("GLIMMER", 1160, 140, CapSize, NoteInk, true, true);
             Button("GET GLIMMER", new Rectangle(1086, 154, 148, 26),
-                OpenGlimmer, mouse: true, textSize: CapSize, ink: GlimmerInk);
+                OpenGlimmer, size: CapSize, accent: GlimmerInk);
         }
         else
         {
@@ -584,7 +584,7 @@ public sealed partial class ArenaGame : Game
         {
             DrawFittingRoom(previewing, hidden);
             DrawNameCard(new Rectangle(530, 546, 220, 44), settings.Player, look.Nameplate, look.Title, uiTime);
-            Button("TRY IN ARENA", new Rectangle(758, 552, 98, 32), TryInArena, textSize: CapSize, ink: ShopInk);
+            Button("TRY IN ARENA", new Rectangle(758, 552, 98, 32), TryInArena, size: CapSize, accent: ShopInk);
         }
         else
         {
@@ -596,7 +596,7 @@ public sealed partial class ArenaGame : Game
         }
         canvas.Glow(feet - new Vector2(0, 120), 180, Canvas.WithOpacity(new Color(150, 110, 255), 0.12f));
         float hop = ShopHop();
-        renderer.DrawOutfitPreview(feet - new Vector2(0, hop), (float)Tunables.Current.Shop.PreviewZoom, look, uiTime, uiMatrix);
+        renderer.DrawOutfitPortrait(feet - new Vector2(0, hop), (float)Tunables.Current.Shop.PreviewZoom, look, uiTime, uiMatrix);
         string state = hidden ? "HIDDEN  /  NOT SHOWN YET" : previewing ? "PREVIEW  /  NOT EQUIPPED" : "YOUR EQUIPPED LOOK";
         var stateSize = canvas.Measure(state, 14, true);
         var badge = new Rectangle(640 - (int)stateSize.X / 2 - CapSize, 196, (int)stateSize.X + 24, (int)stateSize.Y + 8);
@@ -614,7 +614,7 @@ public sealed partial class ArenaGame : Game
         }
         DrawNameCard(new Rectangle(530, 512, 220, 44), settings.Player, look.Nameplate, look.Title, uiTime);
         DrawPlaySizeInset(new Rectangle(756, 352, 112, 124), look);
-        Button("TRY IN ARENA", new Rectangle(756, 482, 112, 26), TryInArena, textSize: CapSize, ink: ShopInk);
+        Button("TRY IN ARENA", new Rectangle(756, 482, 112, 26), TryInArena, size: CapSize, accent: ShopInk);
         }
 
         DrawShopNavigator();
@@ -660,7 +660,7 @@ public sealed partial class ArenaGame : Game
                 + browseFilter + "   Space pause   -/+ Resonance   R turn   T try in arena",
                 640, 752, CapSize, NoteInk, false, true);
         }
-        Button("BACK / ESC", new Rectangle(1062, 724, 170, 36), BackPage, mouse: true, keys: true, textSize: CapSize, ink: ShopInk);
+        Button("BACK / ESC", new Rectangle(1062, 724, 170, 36), BackPage, size: CapSize, accent: ShopInk);
         if (shopHolding && !shopHoldSeen)
         {
             shopHolding = false;         // opened holding a button: that press was the one that opened it
@@ -676,7 +676,7 @@ public sealed partial class ArenaGame : Game
         Text("actual size", box.Center.X, box.Y + 28, CapSize, NoteInk, false, true);
         // A fullscreen arena scales the zoom by this fixed factor, a windowed one by 1.
         float inPlay = (float)(settings.Zoom * (settings.ArenaFullscreen ? 1.3442622950819672 : 1.0));
-        renderer.DrawOutfitPreview(new Vector2(box.Center.X + 8, box.Bottom - 18), inPlay, look, uiTime, uiMatrix);
+        renderer.DrawOutfitPortrait(new Vector2(box.Center.X + 8, box.Bottom - 18), inPlay, look, uiTime, uiMatrix);
     }
 
     private void DrawShopCount()

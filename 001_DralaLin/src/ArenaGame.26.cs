@@ -51,7 +51,7 @@ public sealed partial class ArenaGame : Game
         // A notice that wraps to exactly three lines starts higher and is not trimmed, but only
         // when no dollar line sits above it.
         var roomy = MenuFixes && printed == "" && canvas.WrapLineCount(notice, tb.Width - 32, CapSize) == 3;
-        canvas.Wrap(notice, new Vector2(tb.X + 16, tb.Y + (roomy ? 32 : printed == "" ? 38 : 44)), tb.Width - 32, CapSize, NoteInk, trim: roomy ? 0 : 3);
+        canvas.Wrap(notice, new Vector2(tb.X + 16, tb.Y + (roomy ? 32 : printed == "" ? 38 : 44)), tb.Width - 32, CapSize, NoteInk, gap: roomy ? 0 : 3);
         var action = new Rectangle(tb.X + 16, tb.Bottom - 44, tb.Width - 32, 32);
         if (focus == null)
         {
@@ -199,6 +199,37 @@ public sealed partial class ArenaGame : Game
         keyboardFocus = -1;
         //* come back from checkout with fresh numbers
         if (account != null) { account.LoadPacks(); if (!account.GlimmerBusy) account.StopWaitingForCheckout(); }
+    }
+
+    /// <summary>The GET GLIMMER page over the shop: the balance, then each pack the account
+    /// service offers as a button that opens its checkout, and the service's word on the
+    /// purchase under them.</summary>
+    void DrawGlimmerPage()
+    {
+        canvas.Rect(GlimmerDim, Canvas.WithOpacity(Canvas.Bg, 0.8f));
+        canvas.Rect(GlimmerSheet, ShopBg);
+        canvas.Border(GlimmerSheet, GlimmerInk, 2);
+        Text("GET GLIMMER", GlimmerSheet.X + 28, GlimmerSheet.Y + 24, 24, GlimmerInk, true);
+        TextRightTo($"{account?.Glimmer ?? 0:N0} GLIMMER", GlimmerSheet.Right - 28, GlimmerSheet.Y + 30, 14, ShopInk);
+        int y = GlimmerSheet.Y + 84;
+        // Until the service answers, and when it offers nothing here, a line says so instead.
+        string empty = account is not { PacksLoaded: true } ? "Loading the packs…"
+            : !account.PacksCountryOpen ? "Glimmer is not sold in your country yet."
+            : account.Packs.Count == 0 ? "No packs are offered right now. Try again later." : "";
+        if (empty != "") Text(empty, GlimmerSheet.X + 28, y, 14, NoteInk);
+        else foreach (var pack in account.Packs)
+        {
+            // One purchase at a time: the packs wait while a checkout is open.
+            var chosen = pack;
+            Button($"{pack.Name.ToUpperInvariant()}  /  {pack.Units:N0} GLIMMER  /  {pack.Price}",
+                new Rectangle(GlimmerSheet.X + 28, y, GlimmerSheet.Width - 56, 44), () => account.BuyGlimmer(chosen),
+                false, false, pack.Active && !account.GlimmerBusy, 14, GlimmerInk);
+            y += 54;
+        }
+        if (account?.GlimmerStatus is { Length: > 0 } status)
+            canvas.Wrap(status, new Vector2(GlimmerSheet.X + 28, GlimmerSheet.Bottom - 112), GlimmerSheet.Width - 56, CapSize, NoteInk);
+        Button("BACK / ESC", new Rectangle(GlimmerSheet.Right - 198, GlimmerSheet.Bottom - 56, 170, 36), BackPage,
+            size: CapSize, accent: ShopInk);
     }
 
     //* a slot's wearer, or none, reloaded whenever the Shop changes it

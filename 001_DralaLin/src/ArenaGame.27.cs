@@ -463,7 +463,7 @@ public sealed partial class ArenaGame : Game
             // Opacity steps from 1 to 0.6 at half of the spark's life, then to 0.3 at 0.8.
             var opacity = t < 0.5 ? 1 : t < 0.8 ? 0.6f : 0.3f;
             var colour = calm && t >= 0.5f ? cover.Middle : cover.Edge;
-            canvas.Rect(new Rectangle((int)pos.X, (int)pos.Y, size, size), colour.WithOpacity(opacity));
+            canvas.Rect(new Rectangle((int)pos.X, (int)pos.Y, size, size), Canvas.WithOpacity(colour, opacity));
         }
     }
 
@@ -600,6 +600,10 @@ public sealed partial class ArenaGame : Game
         DrawScene(dim);
         DrawPage();
     }
+
+    /// <summary>The scene a page stands on: it is already on screen under the UI, so only its
+    /// veil is drawn, <paramref name="dim"/> of the background's colour (0 leaves it bare).</summary>
+    private void DrawScene(float dim) => canvas.Rect(HudArea, Canvas.WithOpacity(Canvas.Bg, dim));
 
     /// <summary>Pose the cover at a given <paramref name="moment"/> of its run for a still:
     /// a wipe takes the fraction of its single phase, otherwise 0..1 is the cover coming in
@@ -990,8 +994,8 @@ public sealed partial class ArenaGame : Game
         }
         var ward = ArenaRenderer.WardColor;
         var marked = (int)Math.Round(bar.Width * sim.WardShare);
-        var mark = ward.WithOpacity(0.7f + 0.3f * (float)renderer.WardFlash);
-        var hand = ward.WithOpacity(0.2f);
+        var mark = Canvas.WithOpacity(ward, 0.7f + 0.3f * (float)renderer.WardFlash);
+        var hand = Canvas.WithOpacity(ward, 0.2f);
         // The dots are 2 pixels wide every 4 pixels. x + 2 <= Width keeps the last dot from
         // hanging past the bar.
         for (var x = 0; x + 2 <= bar.Width; x += 4)
@@ -1004,7 +1008,7 @@ public sealed partial class ArenaGame : Game
         }
 
         var cut = (int)Math.Round(bar.Width * Math.Clamp(sim.PhaseEndsAt / sim.PhaseLength, 0, 1));
-        var dim = ward.WithOpacity(0.45f);
+        var dim = Canvas.WithOpacity(ward, 0.45f);
         for (var x = cut; x < bar.Width; x += 4)
         {
             // Min keeps the last stripe inside the bar.

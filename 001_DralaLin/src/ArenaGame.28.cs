@@ -53,13 +53,13 @@ public sealed partial class ArenaGame : Game
     /// Moves the shop wall to the deck slots tab.
     void ShowSlotsTab()
     {
-        SelectShopTab("slots", forward: true);
+        SelectShopTab("slots", sound: true);
     }
 
     /// Moves the shop wall to the sets tab.
     void ShowSetsTab()
     {
-        SelectShopTab("sets", forward: true);
+        SelectShopTab("sets", sound: true);
     }
 
     /// A caption's key, its word, and an optional pad.

@@ -22,7 +22,7 @@ public sealed partial class ArenaGame : Game
         AccountLink link = account.Link!;
         if (accountRenaming) {
             AccountInput("name", "PUBLIC NAME (3-20 LETTERS, NUMBERS, _)", 304, 222, 420, false);
-            Button("SAVE NAME", new(750, 242, 226, 42), AccountSubmit, wide: true);
+            Button("SAVE NAME", new(750, 242, 226, 42), AccountSubmit);
         } else {
             Text(link.DisplayName, 304, 226, 24, Canvas.TextColor, true);
             Button("CHANGE NAME", new(750, 226, 226, 38), () => {
@@ -344,7 +344,7 @@ public sealed partial class ArenaGame : Game
         SearchLetterButton("-", new(756, 558, 126, 38), () => AchievementText('-'));
         SearchLetterButton("BACKSPACE", new(894, 558, 264, 38), () => AchievementText('\b'));
         SearchLetterButton("CLEAR NAME", new(342, 620, 264, 42), ClearAchievementName);
-        Button("DONE", AchievementSearchDone, FinishAchievementSearch, wide: true);
+        Button("DONE", AchievementSearchDone, FinishAchievementSearch);
         // The count uses the full row filter, so boss, reward and status still narrow it.
         Text($"{AchievementRows().Count} MATCHING ACHIEVEMENTS  /  Other filters still apply",
             342, 700, 14, NoteInk);

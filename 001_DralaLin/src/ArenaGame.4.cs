@@ -171,7 +171,7 @@ public sealed partial class ArenaGame : Game
     double boardDrawnAt = -10;
 
     void UiSound(string name) => audio?.PlayUi(settings, name);
-    void UiNew(string name, string original) => audio?.PlayNew(settings, name, original);
+    void UiNew(string name, string original = "") => audio?.PlayNew(settings, name, original);
 
     double MsSinceStart => startClock.Elapsed.TotalMilliseconds;
 
@@ -201,7 +201,7 @@ public sealed partial class ArenaGame : Game
         if (capturePath != null)
         {
             capture = System.Text.Json.JsonSerializer.Deserialize<CapturePlan>(
-                File.ReadAllText(capturePath), new() { PropertyNameCaseInsensitive = true });
+                File.ReadAllText(capturePath), new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
             // Saves for a capture always go under the plan's output folder, so a capture never
             // reads or writes the player's own saves.
             dataDirectory = Path.Combine(Path.GetFullPath(capture.Output), "saves");
@@ -262,10 +262,10 @@ public sealed partial class ArenaGame : Game
     {
         try
         {
-            // Missing-ledger and new-ledger recoveries are not reported to the player, and
+            // No recovery and a newly created save are not reported to the player, and
             // identical details are shown once.
             var reported = store.CheckSaves().Where(health => health.Recovery is not
-                (SaveRecovery.MissingLedger or SaveRecovery.NewLedger))
+                (SaveRecovery.None or SaveRecovery.Created))
                 .Select(health => health.Detail).Distinct();
             var detail = string.Join(" ", reported);
             // An earlier notice is kept when nothing is worth reporting.
@@ -329,7 +329,7 @@ public sealed partial class ArenaGame : Game
         if (!smoke && capture == null && settings.Fullscreen) SetFullscreen(true);
         // A capture sets its own frame; otherwise frame settings are applied without announcing
         // them.
-        if (capture != null) PrepareCapture(); else if (!smoke) ApplyFrameSettings(announce: false);
+        if (capture != null) PrepareCapture(); else if (!smoke) ApplyFrameSettings();
         var audioStart = MsSinceStart;
         // Missing audio only leaves a notice, and the game runs without sound.
         if (!smoke && capture == null) { audio = new GameAudio(); if (!audio.Available) notice = "Audio unavailable. You can still play."; }

@@ -360,10 +360,9 @@ public sealed partial class ArenaGame : Game {
     /// <summary>The live game's budget for the chosen quality, adjusted by the player's settings.</summary>
     DrawingBudget ChosenBudget() {
         DrawingBudget budget = DrawingBudget.For(ChosenLevel);
-        budget.Glows &= settings.DecorativeParticles;
-        budget.MovingScenery &= settings.SceneryDetail;
-        budget.RenderScale = settings.NativeArenaResolution ? 1.0 : budget.RenderScale;
-        return budget;
+        return budget with { Glows = budget.Glows && settings.DecorativeParticles,
+            MovingScenery = budget.MovingScenery && settings.SceneryDetail,
+            RenderScale = settings.NativeArenaResolution ? 1.0 : budget.RenderScale };
     }
     (int Width, int Height) ArenaTargetSize(Rectangle onto) {
         (int Width, int Height) size = FullArena

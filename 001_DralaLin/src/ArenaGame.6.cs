@@ -338,7 +338,7 @@ public sealed partial class ArenaGame : Game
         if (renderer.Anim.On("boss_art_label"))
             MarkedButton("Art: " + art.Name, rect, OpenArtPicker, at => DrawArtMark(canvas, art.Id, at, 11f, ArtColor(art.Id)), ArtColor(art.Id));
         else Button(canvas.Fit("ART  " + art.Name.ToUpperInvariant(), rect.Width - 16, CapSize),
-            rect, OpenArtPicker, fill: false, border: false, size: CapSize, ink: ArtColor(art.Id));
+            rect, OpenArtPicker, size: CapSize, accent: ArtColor(art.Id));
     }
 
     // The chosen art's line, fitted to one row.
@@ -397,7 +397,7 @@ public sealed partial class ArenaGame : Game
               $"(at most {NumberText.Plain(n.MostPerDodge)}); a hit drains {NumberText.Plain(n.HitCost)}. At {NumberText.Plain(n.MeterFull)} it's full: the art key ({ArtKeyText()}) uses your art, and the meter fills again."
             : $"THE METER: a close dodge fills {NumberText.Plain(n.PerDodge)}, plus {NumberText.Plain(n.PerLink)} for each link of Resonance " +
               $"(at most {NumberText.Plain(n.MostPerDodge)}); a hit drains {NumberText.Plain(n.HitCost)}. Full at {NumberText.Plain(n.MeterFull)}, the art key spends it.",
-            new Vector2(304, 560), 672, 14, NoteInk, scale: 3f);
+            new Vector2(304, 560), 672, 14, NoteInk, gap: 3f);
         PageGuideButton("arts", new Rectangle(940, 140, 36, 32));
         DrawPageGuide();     // Last, so it sits above the rest of the page.
     }
@@ -445,7 +445,7 @@ public sealed partial class ArenaGame : Game
                 DrawArtMark(canvas, chosen.Id, new Vector2(chip.Right + CapHeight, chip.Center.Y), 10, ink);
                 y += 30;
             }
-            canvas.Wrap(sums[i], new Vector2(step.X + CapSize, y), box, CapSize, NoteInk, scale: 3f);
+            canvas.Wrap(sums[i], new Vector2(step.X + CapSize, y), box, CapSize, NoteInk, gap: 3f);
             if (i < 2)
             {
                 // A chevron drawn 18 pixels into the 36-pixel gap after each of the first two

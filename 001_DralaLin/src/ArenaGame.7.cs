@@ -244,7 +244,7 @@ public sealed partial class ArenaGame : Game
             {
                 if (at + 16 > limit) { Text("…", at, middle - 8, 12, Canvas.Muted, true); return; }
                 DrawCardMark(canvas, FaceOf(portent, Tunables.Current.Road), new Vector2(at + 7, middle), 6.5f,
-                    portent.Side == PortentSide.Goodwill ? MercyInk : OmenInk);
+                    portent.Side == PortentSide.Mercy ? MercyInk : OmenInk);
                 at += 17;
             }
             at += 6;
@@ -278,7 +278,7 @@ public sealed partial class ArenaGame : Game
     {
         Text("RANK", 138, 286, 12, NoteInk, true);
         Text("CHALLENGER", 224, 286, 12, NoteInk, true);
-        Text(boardMode == RunMode.RoadRun ? "ROAD SCORE" : "SCORE", 578, 286, 12, NoteInk, true);
+        Text(boardMode == RunMode.Road ? "ROAD SCORE" : "SCORE", 578, 286, 12, NoteInk, true);
         Text("RESULT", 746, 286, 12, NoteInk, true);
         Text("HITS", 900, 286, 12, NoteInk, true);
         Text("DODGES", 962, 286, 12, NoteInk, true);
@@ -301,10 +301,10 @@ public sealed partial class ArenaGame : Game
             Text(canvas.Fit(earnedTitle.Name.ToUpperInvariant(), 548 - column, 12), column, y + 14, 12, AchievementInk, true);
         // && binds before ||. Every road run lifts the score, but an Aura run does so only when
         // the row's Aura is known. The lift leaves room for the marks at y + 32.
-        var blindGambit = boardMode == RunMode.RoadRun || boardMode == RunMode.ArtRun && Art.Named(row.Art) is not null;
+        var blindGambit = boardMode == RunMode.Road || boardMode == RunMode.Arts && Art.Named(row.Art) is not null;
         AuraText(canvas.Fit($"{row.Score:N0}", 150, 20), 578, y + (blindGambit ? 2 : 9), 20, false);
-        if (boardMode == RunMode.RoadRun) DrawRoadMarks(row.Combo, row.Art, 566, y + 32, 170);
-        else if (boardMode == RunMode.ArtRun) DrawArtTag(row.Art, 566, y + 32, 170);
+        if (boardMode == RunMode.Road) DrawRoadMarks(row.Combo, row.Art, 566, y + 32, 170);
+        else if (boardMode == RunMode.Arts) DrawArtTag(row.Art, 566, y + 32, 170);
         DrawResultCell(boardBoss, row.Completed, row.Hits, row.Reached, 746, mark);
         Text($"{row.Hits:N0}", 900, y + 12, 16, NoteInk);
         Text(row.Dodges is { } got ? $"{got:N0}" : "—", 962, y + 12, 16, NoteInk);

@@ -404,7 +404,7 @@ public sealed partial class ArenaGame : Game
     {
         // A Tailwind card is a mercy and shows its amount as a cut; every other side is an omen
         // shown as a bonus.
-        bool mercy = card.Side == PortentSide.Tailwind;
+        bool mercy = card.Side == PortentSide.Mercy;
         string amount = NumberText.Percent(card.Weight(n));
         return new CardFace(card.Id,
             mercy ? "MERCY" : "OMEN", card.Name.ToUpperInvariant(),

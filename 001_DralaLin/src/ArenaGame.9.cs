@@ -171,7 +171,7 @@ public sealed partial class ArenaGame : Game
     /// <summary>One of the mode pages' intros, placed over whatever is already there and dimming it.</summary>
     private void DrawModeIntroPanel(List<PageGuidePart> parts)
     {
-        var mode = pageGuide == "road" ? RunMode.OmenRoad : RunMode.Arts;
+        var mode = pageGuide == "road" ? RunMode.Road : RunMode.Arts;
         var pearl = ModeInk(mode);
         var title = pageGuide == "road" ? "THE OMEN ROAD" : "ARTS";
         var lead = ModeIntroLead;
@@ -442,7 +442,7 @@ public sealed partial class ArenaGame : Game
             false, false, true, CapSize, ShopInk);
         var slider = new Rectangle(box.X + 38, y, 182, 26);
         DrawResonanceSlider(slider);
-        Button("TURN", new Rectangle(box.X + 226, y, 54, 26), () => fitting.SwingCallout(), false, false, true,
+        Button("TURN", new Rectangle(box.X + 226, y, 54, 26), () => fitting.Turn(), false, false, true,
             CapSize, ShopInk);
         Button(fittingBig ? "2x" : "1x", new Rectangle(box.X + 286, y, HandArrows, 26),
             () => fittingBig = !fittingBig, false, false, true, CapSize, ShopInk);
@@ -457,6 +457,10 @@ public sealed partial class ArenaGame : Game
             Button((on ? "[X] " : "[ ] ") + label, at, edit, on, false, true, CapSize,
                 on ? EquippedInk : NoteInk);
         }
+        // Each toggle flips its setting and saves it at once.
+        void SetAuraSounds() { settings.AuraSounds = !settings.AuraSounds; SaveSettings(); }
+        void SetGrazeBursts() { settings.GrazeBursts = !settings.GrazeBursts; SaveSettings(); }
+        void SetGarbTrails() { settings.GarbTrails = !settings.GarbTrails; SaveSettings(); }
         Check(0, "WORN SOUND", settings.AuraSounds, SetAuraSounds);
         Check(1, "BURSTS", settings.GrazeBursts, SetGrazeBursts);
         Check(2, "TRAILS", settings.GarbTrails, SetGarbTrails);

@@ -318,9 +318,9 @@ public sealed partial class ArenaGame
                 ? $"{inTab.Count}"
                 : $"{inTab.Count(a => a.Unlocked)}/{inTab.Count}";
             Button(label + "   " + count, tab, () => { if (achievementCategory != key) ChangeAchievementCategory(key); },
-                key == achievementCategory, compact: true);
+                key == achievementCategory);
         }
-        Button("BACK / ESC", new Rectangle(52, 716, 236, 38), CloseAchievements, false, true, compact: true);
+        Button("BACK / ESC", new Rectangle(52, 716, 236, 38), CloseAchievements, false, true);
 
         if (AchievementBrowseOn) DrawAchievementFilters();
         List<AchievementState> shown = AchievementRows();
@@ -498,8 +498,8 @@ public sealed partial class ArenaGame
         }
 
         Button("ALL ACHIEVEMENTS", new Rectangle(304, 652, 240, 38),
-            () => OpenAchievements(), compact: true);
-        Button("BACK / ESC", new Rectangle(770, 652, CardRoadTop, 38), CloseRunAchievements, false, true, compact: true);
+            () => OpenAchievements());
+        Button("BACK / ESC", new Rectangle(770, 652, CardRoadTop, 38), CloseRunAchievements, false, true);
     }
 
     private void CloseRunAchievements()

@@ -84,7 +84,7 @@ public sealed partial class ArenaGame
     string RankedLine()
     {
         // A missing road score shows as 0.
-        string basis = sim.Rules.Mode != RunMode.Gauntlet
+        string basis = sim.Rules.Mode != RunMode.Road
             ? "Ranked on the " + BoardName(sim.Rules.Mode) + " board."
             : "Ranked on the Omen Road board, road score " + RunPresentation.Number(report, "board_score").GetValueOrDefault().ToString("N0") + ".";
         return basis + SavedWhere;
@@ -277,9 +277,9 @@ public sealed partial class ArenaGame
             Caption(Kinds && progress.OfflineAura > 0 ? $"+{progress.OfflineAura:N0} offline Aura waiting to upload" : "in your wallet for the Shop", 584);
         }
         // A finished tutorial can be replayed from here.
-        if (runTutorial && sim.Complete) Button("REPLAY TRAINING", new(804, 406, 366, 36), StartTutorial, false, false, true, font: CapSize);
+        if (runTutorial && sim.Complete) Button("REPLAY TRAINING", new(804, 406, 366, 36), StartTutorial, false, false, true, size: CapSize);
         // Undead Jack's summon takes the same spot.
-        if (curseUnlocked) Button("SUMMON UNDEAD JACK", new(804, 406, 366, 36), SummonUndead, false, true, true, font: CapSize);
+        if (curseUnlocked) Button("SUMMON UNDEAD JACK", new(804, 406, 366, 36), SummonUndead, false, true, true, size: CapSize);
         DrawResultTakeaway(110, 586);
         // A missing report or a missing flag counts as unranked.
         bool ranked = report?["ranked"]?.GetValue<bool>() == true;
@@ -287,15 +287,15 @@ public sealed partial class ArenaGame
             : report?["unranked_reason"]?.GetValue<string>() ?? invalid;
         Text(canvas.Fit(verdict, 650, 14), 110, 656, 14, ranked ? Green : NoteInk);
         Button(runTutorial && sim.Complete ? "PLAY CHALLENGE / ENTER" : "RETRY / ENTER",
-            new(110, 688, 320, 52), NextRunFromResult, false, true, true, font: 18, fill: PracticeBlue);
-        Button("BOSS SELECT / ESC", new(450, 688, 310, 52), LeaveRun, false, !ResultsLead, true, font: 14);
-        Button("LEADERBOARD", new(784, 612, 190, 36), OpenBoard, false, false, true, font: CapSize);
+            new(110, 688, 320, 52), NextRunFromResult, false, true, true, size: 18, accent: PracticeBlue);
+        Button("BOSS SELECT / ESC", new(450, 688, 310, 52), LeaveRun, false, !ResultsLead, true, size: 14);
+        Button("LEADERBOARD", new(784, 612, 190, 36), OpenBoard, false, false, true, size: CapSize);
         int resultUnlocked = runAchievements.Unlocked.Count;
         // The count of this run's unlocks rides on the button's own text.
         Button(resultUnlocked > 0 ? $"ACHIEVEMENTS +{resultUnlocked}" : "ACHIEVEMENTS", new(984, 612, 186, 36),
-            () => OpenResultDetail("achievements"), resultUnlocked > 0, false, true, font: CapSize, fill: AchievementInk);
-        Button("PERFORMANCE", new(784, 656, 190, 36), () => resultDetail = "performance", false, false, true, font: CapSize);
-        Button("REPORT & EXPORT", new(984, 656, 186, 36), () => OpenResultDetail("export"), false, false, true, font: CapSize);
+            () => OpenResultDetail("achievements"), resultUnlocked > 0, false, true, size: CapSize, accent: AchievementInk);
+        Button("PERFORMANCE", new(784, 656, 190, 36), () => resultDetail = "performance", false, false, true, size: CapSize);
+        Button("REPORT & EXPORT", new(984, 656, 186, 36), () => OpenResultDetail("export"), false, false, true, size: CapSize);
         // Drawn after every result button, so the detail covers them.
         if (resultDetail != "" && page == "setup") DrawResultDetails();
         if (notice != "") Text(canvas.Fit(notice, 1100, CapSize), 110, 76, CapSize, Gold);

@@ -19,14 +19,14 @@ public sealed partial class ArenaGame
             return RunRules.Legacy;
 
         if (!challenge)
-            return RunRules.Fresh(Tunables.Current, RunMode.Practice, declaredRoad: true, null, settings.PracticeArt);
+            return RunRules.Fresh(Tunables.Current, RunMode.Practice, markTuned: true, null, settings.PracticeArt);
 
         RunMode mode = RunModes.Parse(settings.Mode);
         // The stored road is read against this encounter's phase count.
         OmenRoad road = OmenRoad.Parse(settings.Roads.GetValueOrDefault(settings.Encounter), catalog.Encounters[settings.Encounter].Phases.Length);
         // Only road mode takes the road's assist, which is empty when arts are off; every other
         // mode takes the general art.
-        return RunRules.Fresh(Tunables.Current, mode, declaredRoad: true, road, mode == RunMode.Road ? RoadAssist : settings.Art);
+        return RunRules.Fresh(Tunables.Current, mode, markTuned: true, road, mode == RunMode.Road ? RoadAssist : settings.Art);
     }
 
     /// <summary>Whether a shop card is under the shop's own filter.</summary>

@@ -76,7 +76,7 @@ public sealed partial class ArenaGame : Game
     private Settings settings;
     private Dictionary<string, Keys> bindings;
     private Simulation? sim;
-    private Canvas canvas = new(1280, 720);
+    private Canvas canvas;
     private ArenaRenderer? renderer;
     private GameAudio? audio;
     private Matrix uiMatrix = Matrix.Identity;
@@ -142,12 +142,12 @@ public sealed partial class ArenaGame : Game
     private MechanicExample? guideExample;
     private ArenaRenderer? guideRenderer;
     private RenderTarget2D? guideTarget;
-    private static readonly Rectangle GuideBossButton;
+    private static readonly Rectangle GuideBossButton = new(64, 652, 218, 40);
     private double guideWardClock;
     private int pageGuidePart;
     private bool pageGuideHeld;
     private const string GotIt = "ENTER, A OR A CLICK: GOT IT.  THE ? BUTTON SHOWS THIS AGAIN.";
-    private static readonly Rectangle FittingBox;
+    private static readonly Rectangle FittingBox = new(420, 226, 440, 300);
     private ShopPreview? fitting;
     private ArenaRenderer? fittingRenderer;
     private RenderTarget2D? fittingTarget;
@@ -165,7 +165,7 @@ public sealed partial class ArenaGame : Game
     private Vector2 hudAnchor;
     private int? hudSnapX, hudSnapY;                       // null while that axis is not snapping
 
-    private static readonly string[] HudWidgets = DralaLin.Presentation.HudLayout.Widgets;
+    private static readonly string[] HudWidgets = DralaLin.Services.HudLayout.Elements;
     private const int SnapReach = 6;
     private const int SnapGap = 8;
 
@@ -181,7 +181,7 @@ public sealed partial class ArenaGame : Game
     private double hudResizeZoom = 1;       // the zoom that frame was drawn at
 
     /// <summary>The binding-editor keys that read as a cap.</summary>
-    private static readonly HashSet<string> CapKeys;
+    private static readonly HashSet<string> CapKeys = ["ESC", "ENTER"];
     private const int CapHeight = 22;
     private const int CapSize = 12;
 
@@ -189,7 +189,7 @@ public sealed partial class ArenaGame : Game
     private static readonly Rectangle ControllerSwitch = new(740, 540, 100, 38);
 
     /// <summary>Which board the leaderboard is for.</summary>
-    private RunMode boardMode = RunMode.Race;
+    private RunMode boardMode = RunMode.Challenge;
 
     /// <summary>The page the board was opened from, so closing it returns there.</summary>
     private int boardReturnPage;
@@ -208,7 +208,7 @@ public sealed partial class ArenaGame : Game
     private static readonly Buttons[] MenuPadButtons =
     [
         Buttons.A, Buttons.B, Buttons.X, Buttons.Y, Buttons.LeftShoulder, Buttons.RightShoulder,
-        Buttons.Back, Buttons.Start, Buttons.Guide, Buttons.DPadUp, Buttons.DPadDown,
+        Buttons.Back, Buttons.Start, Buttons.BigButton, Buttons.DPadUp, Buttons.DPadDown,
         Buttons.DPadLeft, Buttons.DPadRight
     ];
     private static readonly Buttons[] PadMenuButtons =
@@ -216,7 +216,7 @@ public sealed partial class ArenaGame : Game
         Buttons.A, Buttons.B, Buttons.X, Buttons.Y, Buttons.LeftShoulder, Buttons.RightShoulder
     ];
 
-    private static readonly RunMode[] ModeTabs = { RunMode.Race, RunMode.Rush, RunMode.Derby, RunMode.Practice, RunMode.Versus, RunMode.Daily, RunMode.Relay };
+    private static readonly RunMode[] ModeTabs = { RunMode.Challenge, RunMode.Road, RunMode.Arts, RunMode.Practice };
     private const int ModeTabWidth = 150;
 
     private static readonly Rectangle ConsequencePlate = new(320, 20, 640, 52);
@@ -308,9 +308,9 @@ public sealed partial class ArenaGame : Game
 
     private static readonly (ShotForm Form, Color Color)[] SampleShots =
     {
-        (ShotForm.Cloud, Color.OrangeRed),
-        (ShotForm.Arrow, new Color(255, 106, 228)),
-        (ShotForm.Rain, new Color(255, 106, 228))
+        (ShotForm.Orb, Color.OrangeRed),
+        (ShotForm.Dart, new Color(255, 106, 228)),
+        (ShotForm.Shard, new Color(255, 106, 228))
     };
 
     private static readonly Color NightFloor = new(22, 30, 58);
@@ -384,13 +384,13 @@ public sealed partial class ArenaGame : Game
     private Keys shopHoldKey;
     private bool shopFromAchievements;                              // the shop was opened from the achievements page
     private Outfit tryOnLook;
-    private static readonly Color EquippedInk;
-    private static readonly Color PreviewInk;
+    private static readonly Color EquippedInk = new(120, 220, 150);
+    private static readonly Color PreviewInk = new(150, 190, 255);
     private bool shopHoldSeen;
-    private static readonly Color GlimmerInk;
-    private static readonly Color PatreonInk;
-    private static readonly Rectangle GlimmerDim;
-    private static readonly Rectangle GlimmerSheet;
+    private static readonly Color GlimmerInk = new(96, 228, 214);
+    private static readonly Color PatreonInk = new(249, 104, 84);
+    private static readonly Rectangle GlimmerDim = new(0, 0, 1280, 820);
+    private static readonly Rectangle GlimmerSheet = new(340, 170, 600, 480);
     private bool previewAllItems;
     private int nameCaret;                                            // where typing lands in the name box
 
@@ -409,15 +409,16 @@ public sealed partial class ArenaGame : Game
     private const int TileSize = 20;
 
     private const float Edge = 0.24f;
-    private static readonly Cover MenuCover = new(Cover.HingeSize, new(0, 1), -Edge, "MENU");
-    private static readonly Cover FallCover = new(Cover.HingeSize, new(0, 1), Edge, "WALK THE NIGHT");
-    private static readonly Cover GoldCover = new(Cover.HingeSize, new(1, -0.12f), Edge, "ORIGINAL BOOK", 0.6f);
+    private static readonly Cover MenuCover = new(SweepFromLeft, Canvas.Bg, Canvas.Panel, Canvas.Gold);
+    private static readonly Cover FallCover = new(FallFromTop, Canvas.Bg, NightFloor, StarInk);
+    private static readonly Cover GoldCover = new(GildedChecker, new(92, 70, 30), Canvas.Gold, Color.White);
 
     private static readonly Dictionary<string, Cover> EntryCovers = new()
     {
-        ["shelter-reachout"] = new Cover(new Vector2(0.5f, 0.5f), new Vector2(1, 0.4f), -1.6f, "A NEW GRAVESITE", 0.6f)
+        ["cove"] = new Cover(AwayFromTheLamp, NightFloor, RoadFill, NoteInk, SwellLines),
+        ["shelter-reachout"] = new Cover(RingsFromMiddle, Canvas.Bg, TileFloor, ShelterEdge)
     };
-    private static readonly Dictionary<(Cover, int, int), float[]> evenTurns;
+    private static readonly Dictionary<(Cover, int, int), float[]> evenTurns = new(ReferenceTuples.Instance);
 
     private const double PageEaseSeconds = 0.15;
     private const int PageRise = 6;

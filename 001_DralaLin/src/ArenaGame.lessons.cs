@@ -300,7 +300,7 @@ public sealed partial class ArenaGame
             || frontScreen != "boss" || Transitioning) return;
         var explain = RunModes.Parse(settings.Mode) switch
         {
-            RunMode.OmenRoad => "road",
+            RunMode.Road => "road",
             RunMode.Arts => "arts",
             _ => ""
         };

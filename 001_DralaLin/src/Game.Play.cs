@@ -134,7 +134,7 @@ public sealed partial class ArenaGame
         canvas.Rect(new Rectangle(x, armsDown ? y : y - arm + 2, 2, arm), ink);
     }
 
-    private void Clickable(Rectangle area, Action act, bool enabled, string sound)
+    private void Clickable(Rectangle area, Action act, bool enabled = true, string sound = "ui-click")
     {
         if (!enabled || !buttonsInteractive) return;
         buttons.Add((area, act, sound));
