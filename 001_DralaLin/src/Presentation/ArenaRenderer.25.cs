@@ -51,11 +51,6 @@ public void Dying(ArenaRenderer view,Simulation fight,ArenaRenderer.DeathClock c
 public void Sky(ArenaRenderer view,Simulation fight) => view.DrawKinBloom(fight);
 }
 sealed class Pad { public Vector2 feet; public float z; public ArenaRenderer view; public float h; public Vector2 body; public double clock; public bool max;
-/// <summary>
-/// Links open one at a time as h rises. At h=0.3 links 0 to 2 are full, link 3 is at 0.6 and the
-/// rest are hidden. With max set, every link shows.
-/// </summary>
-internal float LinkShown(int link) => max ? 1f : Math.Clamp(h*12f-link,0f,1f);
 internal Vector2 Corner(float r,int corner) => Around(feet,Math.PI/6+Math.Tau*corner/6,r,r*0.42f); }
 sealed class LampPad { public float w; public Color lamp; public Color white; public double an; public float len; public float blaze; public float hot; public Pad pad;
 internal void Beam(double a,float l,float alpha) { Vector2 dir=Around(Vector2.Zero,a,1f,0.42f); Vector2 side=new(-dir.Y,dir.X); Vector2 from=pad.feet+dir*5f*pad.z; Vector2 to=pad.feet+dir*l;
@@ -108,15 +103,6 @@ pad.view.aiv.Line(from,to,Canvas.WithOpacity(white,0.6f),Math.Max(1f,0.7f*pad.z)
 if(down<0.5) { float p=(float)(down/0.5);
 for(int n=pad.view.Pieces(16),i=0;i<n;i++) { Vector2 at=centre+Around(Vector2.Zero,Math.Tau*i/16,rx,ry)*(1f+0.6f*p)+new Vector2(0f,p*p*12f*pad.z);
 pad.view.Hexagon(at,1.6f*pad.z*(1f-p*0.5f),Canvas.WithOpacity(white,0.8f*(1f-p)),Math.Max(1f,0.7f*pad.z)); } } } }
-sealed class ChimePad { public Color teal; public float chime; public Color amethyst; public Pad pad;
-internal void Floor() => pad.view.aiv.SoftEllipse(pad.feet,(18f+6f*pad.h)*pad.z,(7.5f+2.5f*pad.h)*pad.z,Canvas.WithOpacity(teal,0.08f+0.14f*pad.h+CrispSquashMost*chime*pad.view.FlashCap));
-internal Vector2 Bead(int link,float open) { Vector2 dir=aiy(link); return pad.feet+dir*17f*pad.z+new Vector2(dir.X*1.2f*pad.z,-(3f+5f*open+link%3)*pad.z*(1f+0.4f*chime)); }
-internal void Draw() { for(int i=0;i<10;i++) { float open=pad.LinkShown(i); if(open<=0f)continue; float twinkle=0.5f+0.5f*(float)Math.Sin(pad.clock*3+i*1.7);
-pad.view.aiv.Glow(Bead(i,open),(2.5f+2f*chime)*pad.z,Canvas.WithOpacity(i%2==0?teal:amethyst,(CrispSquashMost+0.35f*twinkle*pad.h+0.6f*chime)*pad.view.FlashCap)); }
-// The radius is 17 at chime 1 and 31 at chime 0, so the ring widens as it fades.
-if(chime>0f) { pad.view.EllipseRing(pad.feet,(17f+14f*(1f-chime))*pad.z,(7f+6f*(1f-chime))*pad.z,Canvas.WithOpacity(new Color(220,255,245),chime*pad.view.FlashCap),Math.Max(1f,1.6f*pad.z));
-float lift=(1f-chime)*22f*pad.z;
-for(int i=0;i<pad.view.Pieces(10);i++) { Vector2 at=Around(pad.feet,Math.Tau*i/10,17f*pad.z,7f*pad.z); at.Y-=lift; pad.view.Spark(at,Math.Max(1f,pad.z),Canvas.WithOpacity(i%2==0?teal:amethyst,chime)); } } } }
 sealed class FloodPad { public float r; public float walk; public float flood; public Pad pad;
 internal void Glow() => pad.view.aiv.SoftEllipse(pad.feet,r*1.3f,r*0.55f,Canvas.WithOpacity(new Color(240,190,80),(0.1f+0.14f*pad.h)*walk+0.3f*flood*pad.view.FlashCap));
 /// <summary>
@@ -124,17 +110,6 @@ internal void Glow() => pad.view.aiv.SoftEllipse(pad.feet,r*1.3f,r*0.55f,Canvas.
 /// </summary>
 internal void Ring() { float spread=1f-flood; pad.view.EllipseRing(pad.feet,r*(1f+1.2f*spread),r*0.42f*(1f+1.2f*spread),Canvas.WithOpacity(new Color(255,236,160),flood*pad.view.FlashCap),Math.Max(1f,2f*pad.z)); } }
 sealed class WavePad { public float r; public Color foam; public float crash; public Color steel; public Color coral; public Pad pad;
-internal void Curl(double a0,Color ink,int sign) { Vector2 lastIn=Vector2.Zero, lastOut=Vector2.Zero;
-// Seventeen points give sixteen quads over 0.9 pi. The sin swell is zero at both ends, so the curl
-// tapers.
-for(int e=0;e<=16;e++) { double f=e/16.0; double angle=a0+sign*f*Math.PI*0.9; float swell=(float)Math.Sin(f*Math.PI)*(2.4f+2.2f*pad.h)*pad.z;
-Vector2 dir=Around(Vector2.Zero,angle,1f,0.42f); Vector2 outer=pad.feet+dir*(r+swell); Vector2 inner=pad.feet+dir*(r-swell*0.5f);
-// The first point has no previous edge, so it only seeds lastIn and lastOut.
-if(e>0) { pad.view.aiv.FillPolygon([lastIn,lastOut,outer,inner],Canvas.WithOpacity(ink,0.5f+0.4f*pad.h)); pad.view.aiv.Line(lastOut,outer,Canvas.WithOpacity(Color.Lerp(ink,foam,0.6f),0.5f+0.4f*pad.h),Math.Max(1f,0.8f*pad.z)); }
-lastIn=inner; lastOut=outer; }
-// The tip uses the same final angle as the curl's last point, at the base radius r.
-Vector2 tip=Around(pad.feet,a0+sign*Math.PI*0.9,r,r*0.42f);
-for(int m=0;m<3;m++)pad.view.Spark(tip+new Vector2((float)Math.Sin(pad.clock*7+m*2)*2f*pad.z,-m*1.2f*pad.z),Math.Max(1f,0.9f*pad.z),Canvas.WithOpacity(foam,0.2f+0.5f*pad.h)); }
 internal void Crash() { int n=pad.view.Pieces(LaneStart); float spent=1f-crash;
 for(int c=0;c<n;c++) { float d=r*(1f-crash*0.7f)*(c%3+1)/3f; Vector2 at=Around(pad.feet,c*WardenSinks+spent*7f,d,d*0.42f); at.Y-=spent*14f*pad.z*(0.5f+c%4*CrispSquashMost);
 pad.view.Spark(at,Math.Max(1f,1.5f*pad.z),Canvas.WithOpacity(c%3==0?foam:c%2==0?steel:coral,crash)); }
@@ -164,5 +139,4 @@ if(on)pad.view.aiv.Glow(at,3.5f*pad.z,Canvas.WithOpacity(hue,CrispSquashMost)); 
 for(int g=0;g<pad.view.Pieces(2+(int)(4f*pad.h));g++) { double rise=(pad.clock*0.5+g*0.31)%1; Vector2 at=pad.feet+new Vector2((float)Math.Sin(g*2.3+pad.clock*WardenSinks)*14f*pad.z,-(float)rise*30f*pad.z);
 pad.view.aiv.Ellipse(at,pad.z,0.8f*pad.z,Canvas.WithOpacity(Hue(g/6.0),(float)(1-rise)*0.6f*pad.h)); }
 if(crown>0f)pad.view.aiv.Glow(pad.feet-new Vector2(0f,(46f+6f*(1f-crown))*pad.z),10f*pad.z,Canvas.WithOpacity(gold,0.35f*crown*pad.view.FlashCap)); } }
-sealed partial class BloomPad { public Color green; public float bloom; public float stroke; public Pad pad; }
 }

@@ -8,17 +8,6 @@ namespace DralaLin.Presentation;
 
 public sealed partial class ArenaRenderer
 {
-    private sealed partial class BloomPad
-    {
-        internal void DrawGlow()
-        {
-            pad.view.aiv.SoftEllipse(pad.feet, (16f + 6f * pad.h) * pad.z, (6.5f + 2.5f * pad.h) * pad.z, Canvas.WithOpacity(green, 0.1f + 0.12f * pad.h + CrispSquashMost * bloom * pad.view.FlashCap));
-            pad.view.aiv.Glow(pad.body, (14f + 6f * pad.h) * pad.z, Canvas.WithOpacity(green, 0.06f + 0.08f * pad.h));
-        }
-
-        internal void DrawPlus(Vector2 p, float s, Color ink) => pad.view.PlusMark(p, s, ink, stroke);
-    }
-
     private sealed class FrostAura
     {
         public float outer;
@@ -165,38 +154,6 @@ public sealed partial class ArenaRenderer
                 // Adding chain as radians rotates the five-spark pattern on each chain step.
                 var dir = Around(Vector2.Zero, 2 * Math.PI * i / 5d + scope.chain, 1f, 1f);
                 scope.renderer.Spark(scope.u < 0.35f ? scope.p + dir * scope.size * 0.6f * pinch : scope.p + dir * scope.size * 0.7f * burst, Math.Max(1f, 1.2f * scope.z), Canvas.WithOpacity(lit, scope.a * (scope.u < 0.35f ? 0.8f : 1f - burst)));
-            }
-        }
-    }
-
-    private sealed class FlameBurst
-    {
-        public float half;
-        public float tall;
-        public Vector2 lean;
-        public Color root;
-        public Color tip;
-        public BurstScope scope;
-
-        internal void Draw()
-        {
-            var p = scope.p;
-            scope.renderer.aiv.FillPolygon([
-                p + new Vector2(-half, 0f),
-                p + new Vector2(-half * 0.6f, -tall * 0.5f) + lean * 0.5f,
-                p - new Vector2(0f, tall) + lean,
-                p + new Vector2(half * 0.6f, -tall * 0.5f) + lean * 0.5f,
-                p + new Vector2(half, 0f)
-            ], Canvas.WithOpacity(root, 0.6f * scope.a * scope.k));
-            scope.renderer.aiv.FillPolygon([
-                p + new Vector2(-half * 0.5f, 0f),
-                p - new Vector2(0f, tall * 0.6f) + lean * 0.7f,
-                p + new Vector2(half * 0.5f, 0f)
-            ], Canvas.WithOpacity(tip, 0.7f * scope.a * scope.k));
-            for (var i = 0; i < 3; i++)
-            {
-                // Sparks rise at 0.8, 1.1 and 1.4 times size*u, spaced 3*z apart.
-                scope.renderer.Spark(p + new Vector2((i - 1) * 3 * scope.z, -scope.u * scope.size * (0.8f + 0.3f * i)), Math.Max(1f, scope.z), Canvas.WithOpacity(tip, scope.a * scope.k));
             }
         }
     }

@@ -38,6 +38,21 @@ public sealed partial class ArenaRenderer
             var an = 2 * Math.PI * clock / turns * Sway;
             var len = (float)CosmeticLook.BeamLength * z * (1f + CrispSquashMost * h + 0.8f * blaze);
             var w = (6f + 3f * h + 8f * blaze) * z;
+            // One ray out of the lamp along a: it widens to wide (in zoom units) at its far end and
+            // fades from near ink at the lamp to far ink at the tip, a band at a time.
+            void FadingRay(Vector2 from, double a, float length, float wide, Color near, Color far)
+            {
+                const int Bands = 6;
+                var dir = Around(Vector2.Zero, a, 1f, 0.42f);
+                var side = new Vector2(-dir.Y, dir.X) * wide * z;
+                for (var b = 0; b < Bands; b++)
+                {
+                    float f0 = (float)b / Bands, f1 = (float)(b + 1) / Bands;
+                    Vector2 p0 = from + dir * length * f0, p1 = from + dir * length * f1;
+                    aiv.FillPolygon([p0 - side * f0, p0 + side * f0, p1 + side * f1, p1 - side * f1],
+                        Color.Lerp(near, far, (f0 + f1) / 2));
+                }
+            }
             Additive(() =>
             {
                 for (var pass = 0; pass < 2; pass++)
@@ -154,6 +169,43 @@ public sealed partial class ArenaRenderer
             var amethyst = new Color(176, 124, 240);
             var basalt = new Color(118, 110, 102);
             var granite = new Color(176, 168, 152);
+            // The teal floor under the ring, brighter while the chime rings.
+            void GeodeGlow(float ring) => aiv.SoftEllipse(feet, (18f + 6f * h) * z, (7.5f + 2.5f * h) * z,
+                Canvas.WithOpacity(teal, 0.08f + 0.14f * h + CrispSquashMost * ring * FlashCap));
+            // How far crystal i stands: one after another as h rises (at h 0.3 crystals 0 to 2 are
+            // full, crystal 3 is at 0.6 and the rest are down); at full chain all of them.
+            float CrispRamp(int i) => max ? 1f : Math.Clamp(h * 12f - i, 0f, 1f);
+            // The tip of crystal i, higher as it stands and while the chime rings.
+            Vector2 K_SideTip(int i, float open)
+            {
+                var dir = Radial(i);
+                return feet + dir * 17f * z + new Vector2(dir.X * 1.2f * z, -(3f + 5f * open + i % 3) * z * (1f + 0.4f * chime));
+            }
+            // The standing tips twinkle; the chime rings out from the crystals and throws sparks up.
+            void GeodeGleam()
+            {
+                for (var i = 0; i < 10; i++)
+                {
+                    var open = CrispRamp(i);
+                    if (open <= 0f) continue;
+                    var twinkle = 0.5f + 0.5f * (float)Math.Sin(clock * 3 + i * 1.7);
+                    aiv.Glow(K_SideTip(i, open), (2.5f + 2f * chime) * z,
+                        Canvas.WithOpacity(i % 2 == 0 ? teal : amethyst, (CrispSquashMost + 0.35f * twinkle * h + 0.6f * chime) * FlashCap));
+                }
+                // The radius is 17 at chime 1 and 31 at chime 0, so the ring widens as it fades.
+                if (chime > 0f)
+                {
+                    EllipseRing(feet, (17f + 14f * (1f - chime)) * z, (7f + 6f * (1f - chime)) * z,
+                        Canvas.WithOpacity(new Color(220, 255, 245), chime * FlashCap), Math.Max(1f, 1.6f * z));
+                    var lift = (1f - chime) * 22f * z;
+                    for (var i = 0; i < Pieces(10); i++)
+                    {
+                        var at = Around(feet, Math.Tau * i / 10, 17f * z, 7f * z);
+                        at.Y -= lift;
+                        Spark(at, Math.Max(1f, z), Canvas.WithOpacity(i % 2 == 0 ? teal : amethyst, chime));
+                    }
+                }
+            }
             Additive(() => GeodeGlow(chime));
             for (var i = 0; i < 10; i++)
             {
@@ -209,7 +261,7 @@ public sealed partial class ArenaRenderer
                     }
                     // Two passes: one ring for the finale's flood, and the continuous one from
                     // the first tick to the last second, low and steady.
-                    var wash = (0.16f + 0.2f * h) * (ring == 0 ? walk : 1f) + 0.3f * flood * (ring == 0 ? 1f : CosmeticLook.FinaleIdleAfter);
+                    var wash = (0.16f + 0.2f * h) * (ring == 0 ? walk : 1f) + 0.3f * flood * (ring == 0 ? 1f : FinaleIdleAfter);
                     EllipseRing(feet, rr, rr * 0.42f, Canvas.WithOpacity(amber, wash), Math.Max(1f, (1.3f + flood) * z));
                 }
             });
@@ -250,7 +302,7 @@ public sealed partial class ArenaRenderer
             {
                 Additive(() =>
                 {
-                    EllipseRing(feet, r, r * 0.42f, Canvas.WithOpacity(gold, flood * CosmeticLook.FinaleIdleAfter), Math.Max(1f, (1.6f + 2.5f * flood) * z));
+                    EllipseRing(feet, r, r * 0.42f, Canvas.WithOpacity(gold, flood * FinaleIdleAfter), Math.Max(1f, (1.6f + 2.5f * flood) * z));
                 });
             }
         }
@@ -267,6 +319,32 @@ public sealed partial class ArenaRenderer
             var steel = new Color(160, 190, 230);
             var coral = new Color(240, 110, 90);
             var foam = new Color(230, 245, 250);
+            // One tide: a curl from a0 through 0.9 of a half turn the sign's way, swelling in its
+            // middle and tapering at both ends, with foam at its tip.
+            void K2(double a0, Color ink, int sign)
+            {
+                Vector2 lastIn = Vector2.Zero, lastOut = Vector2.Zero;
+                // Seventeen points give sixteen quads; the first only seeds lastIn and lastOut.
+                for (var e = 0; e <= 16; e++)
+                {
+                    var f = e / 16.0;
+                    var angle = a0 + sign * f * Math.PI * 0.9;
+                    var swell = (float)Math.Sin(f * Math.PI) * (2.4f + 2.2f * h) * z;
+                    var dir = Around(Vector2.Zero, angle, 1f, 0.42f);
+                    var outer = feet + dir * (r + swell);
+                    var inner = feet + dir * (r - swell * 0.5f);
+                    if (e > 0)
+                    {
+                        aiv.FillPolygon([lastIn, lastOut, outer, inner], Canvas.WithOpacity(ink, 0.5f + 0.4f * h));
+                        aiv.Line(lastOut, outer, Canvas.WithOpacity(Color.Lerp(ink, foam, 0.6f), 0.5f + 0.4f * h), Math.Max(1f, 0.8f * z));
+                    }
+                    lastIn = inner;
+                    lastOut = outer;
+                }
+                var tip = Around(feet, a0 + sign * Math.PI * 0.9, r, r * 0.42f);
+                for (var m = 0; m < 3; m++)
+                    Spark(tip + new Vector2((float)Math.Sin(clock * 7 + m * 2) * 2f * z, -m * 1.2f * z), Math.Max(1f, 0.9f * z), Canvas.WithOpacity(foam, 0.2f + 0.5f * h));
+            }
             K2(spin, steel, 1);
             K2(-spin + Math.PI, coral, -1);
             if (crash > 0f)
@@ -305,6 +383,8 @@ public sealed partial class ArenaRenderer
             // Adding 0.99 makes max round 2h up instead of truncating it. At h 0.7 that is 2
             // sparks without max and 3 with it; at h 0.5 it is 2 either way.
             var sparks = 1 + (int)(2f * h + (max ? 0.99f : 0f));
+            // Which way shock tail t flicks at this moment: four tails a quarter turn apart, turning.
+            Vector2 InFlightphase(int t) => ScreenWay(Math.Tau * t / 4 + clock * 2.3 * Sway);
             Additive(() =>
             {
                 var body = Color.Lerp(ember, hot, Burst(clock / 0.3, 0.95));
@@ -390,8 +470,15 @@ public sealed partial class ArenaRenderer
             var green = new Color(126, 224, 138);
             var bit = new Color(200, 255, 208);
             var bloom = Burst(peak, 1);
+            // The green floor and the body's glow, the floor brightening with the bloom.
+            void MendGlow(Color ink, float open)
+            {
+                aiv.SoftEllipse(feet, (16f + 6f * h) * z, (6.5f + 2.5f * h) * z, Canvas.WithOpacity(ink, 0.1f + 0.12f * h + CrispSquashMost * open * FlashCap));
+                aiv.Glow(body, (14f + 6f * h) * z, Canvas.WithOpacity(ink, 0.06f + 0.08f * h));
+            }
             Additive(() => MendGlow(green, bloom));
             var stroke = Math.Max(1f, 0.9f * z);
+            void K_clover(Vector2 at, float arm, Color ink) => PlusMark(at, arm, ink, stroke);
             var pieces = Pieces(3 + (int)(5f * h));
             for (var k = 0; k < pieces; k++)
             {
@@ -579,4 +666,33 @@ public sealed partial class ArenaRenderer
             }
         }
     }
+
+    /// <summary>How much of the flood the inner midas ring and the last gold ring keep.</summary>
+    const float FinaleIdleAfter = 0.5f;
+
+    /// <summary>The sector of the ring facing the viewer: with the 0.2 offset <see cref="Radial"/> turns
+    /// by, sector 2 points almost straight down the screen.</summary>
+    const int ForwardSector = 2;
+
+    /// <summary>The origin fx art turns about: none given, so the picture's centre lands on the point.</summary>
+    static readonly Vector2? Origin01 = null;
+
+    /// <summary>Which way sector i of ten round the feet lies, on the ground's flattened ellipse.</summary>
+    static Vector2 Radial(int i) => Around(Vector2.Zero, Math.Tau * i / 10 + 0.2, 1f, 0.42f);
+
+    /// <summary>A swell in [0, 1] rolling round a ring: at time t the point at phase (a share of the
+    /// turn) rises and falls, waves times round the ring.</summary>
+    static float DualLift(double t, double phase, int waves) => (float)(0.5 + 0.5 * Math.Sin(Math.Tau * (t - phase * waves)));
+
+    /// <summary>Integer division rounded down, so negative counts fall to the lower slot too.</summary>
+    static int DivFloor(int i, int per) => (int)Math.Floor(i / (double)per);
+
+    /// <summary>Stone t of eight across the front of the feet, from -1 on the left to 1 on the right.</summary>
+    static float K_SideX(int t) => (t - 3.5f) / 3.5f;
+
+    /// <summary>How far stone t sits forward: the middle stones most, the end stones on the feet's line.</summary>
+    static float K_SideY(int t) => 1f - K_SideX(t) * K_SideX(t);
+
+    /// <summary>The key of frame i of an fx sheet, in its down view.</summary>
+    string Key(string stem, int i) => aiv.FrameKey(stem, i, "down");
 }

@@ -174,6 +174,10 @@ public sealed partial class ArenaRenderer
                         }
                     });
                 }
+                // Where the leaf's light sits and how bright it is, for the thorn being drawn.
+                Vector2 LeafAt = default;
+                float LeafGlow = 0;
+                void DrawLeafGlow() => aiv.Glow(LeafAt, 3.4f * z, Canvas.WithOpacity(teal, LeafGlow));
                 for (var i = 0; i < 8; i++)
                 {
                     var a = Math.PI * 2 * i / 8 + 0.35;
@@ -501,6 +505,12 @@ public sealed partial class ArenaRenderer
     /// Three cosines 120° apart give a colour wheel with period 1 in u, so u + 0.5 is the opposite
     /// hue.
     /// </summary>
+    /// <summary>
+    /// The heat at which void mote m turns lit: a fixed share in [0, 1) per mote, so the motes
+    /// light one by one as the aura heats.
+    /// </summary>
+    private static double VoidSkeins(int m) => CosHash(m, 5);
+
     private static Color Hue(double u)
     {
         const double third = Math.PI * 2 / 3;

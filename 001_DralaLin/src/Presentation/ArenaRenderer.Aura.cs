@@ -57,7 +57,7 @@ public sealed partial class ArenaRenderer
                 Additive(() =>
                 {
                     aiv.Line(p, p - new Vector2(0, s), Canvas.WithOpacity(gold, a * k), Math.Max(1, 1.5f * z));
-                    aiv.FillEllipse(p - new Vector2(0, s), new Vector2(.6f * z, 1.5f * z), 0, Canvas.WithOpacity(pale, a * k));
+                    aiv.Ellipse(p - new Vector2(0, s), .6f * z, 1.5f * z, Canvas.WithOpacity(pale, a * k));
                 });
                 return true;
             }
@@ -78,10 +78,10 @@ public sealed partial class ArenaRenderer
 
                     // The hole's height is 0.55 of its width, and it shrinks to 0.4 of its size as
                     // the pinch closes.
-                    aiv.FillEllipse(seat, new Vector2(size * .28f * (.4f + (.6f * pinch)), size * .28f * (.4f + (.6f * pinch)) * .55f), 0,
+                    aiv.Ellipse(seat, size * .28f * (.4f + (.6f * pinch)), size * .28f * (.4f + (.6f * pinch)) * .55f,
                         Canvas.WithOpacity(new Color(30, 18, 60), a * .95f * pinch));
-                    aiv.Ellipse(seat, size * .28f * (.4f + (.6f * pinch)), size * .28f * (.4f + (.6f * pinch)) * .55f, 0,
-                        Canvas.WithOpacity(deep, a), Math.Max(1, 1.3f * z), 18);
+                    EllipseRing(seat, size * .28f * (.4f + (.6f * pinch)), size * .28f * (.4f + (.6f * pinch)) * .55f,
+                        Canvas.WithOpacity(deep, a), Math.Max(1, 1.3f * z));
                     for (int streak = 0; streak < 5; streak++)
                     {
                         // The five streaks spread from -1.2 to 1.2; the outer two draw at 0.4 of
@@ -104,7 +104,7 @@ public sealed partial class ArenaRenderer
                 float tall = size * .9f * (float)Math.Sin(Math.Min(1f, u * 1.4f) * Math.PI) * (peak ? 1.3f : 1f);
                 float half = size * .18f;
                 var lean = dir * size * .15f;
-                Additive(() => { FireBody(p, size, u, tall, half, lean, root, tip, Flame.InternalLook); });
+                Additive(() => { FireBody(p, size, u, tall, half, lean, root, tip, a * k, z); });
 
                 return true;
             }
@@ -144,11 +144,11 @@ public sealed partial class ArenaRenderer
                     for (int round = 0; round < 2; round++)
                     {
                         // One ring runs outward as the other runs inward; they pass at u 0.5.
-                        double reach = round == 0 ? u : 1 - u;
+                        float reach = round == 0 ? u : 1 - u;
                         float stroke = round == 0 ? 1.3f : 1.0f;
                         // Ring radius runs from 0.35 to 1 of 0.9 size; opacity never exceeds half.
-                        aiv.Ellipse(player, size * .9f * (.35f + (.65f * reach)), size * .9f * (.35f + (.65f * reach)) * .55f, 0,
-                            Canvas.WithOpacity(Gem.Hue(u * 360 + (round * 40)), a * Math.Min(k, .5f)), Math.Max(1, stroke * z));
+                        EllipseRing(player, size * .9f * (.35f + (.65f * reach)), size * .9f * (.35f + (.65f * reach)) * .55f,
+                            Canvas.WithOpacity(Hue((u * 360 + (round * 40)) / 360), a * Math.Min(k, .5f)), Math.Max(1, stroke * z));
                     }
                 });
                 return true;
@@ -192,8 +192,8 @@ public sealed partial class ArenaRenderer
                 var ink = Color.Lerp(cyan, magenta, Math.Min(1f, chain / 8f));
                 Additive(() =>
                 {
-                    aiv.Ellipse(player, size * .85f * u, size * .85f * .55f * u, 0,
-                        Canvas.WithOpacity(ink, Math.Min(1f, a * .8f)), Math.Max(1, 2.3f * z), 30);
+                    EllipseRing(player, size * .85f * u, size * .85f * .55f * u,
+                        Canvas.WithOpacity(ink, Math.Min(1f, a * .8f)), Math.Max(1, 2.3f * z));
                 });
                 return true;
             }
@@ -235,7 +235,7 @@ public sealed partial class ArenaRenderer
 
                 if (u < .35f)
                 {
-                    Additive(() => aiv.FillEllipse(p, new Vector2(size * .45f * u, size * .45f * .5f * u), 0, Canvas.WithOpacity(gold, a * .4f)));
+                    Additive(() => aiv.Ellipse(p, size * .45f * u, size * .45f * .5f * u, Canvas.WithOpacity(gold, a * .4f)));
                 }
 
                 return true;
@@ -253,8 +253,8 @@ public sealed partial class ArenaRenderer
                     // len is zero at both ends of the burst and longest at u 0.5.
                     float len = size * 1.1f * (float)Math.Sin(u * Math.PI);
                     Spark(s, Math.Max(1, 1.3f * z), Canvas.WithOpacity(lamp, a));
-                    PointLight.Draw(aiv, s, new Vector2(len, 1.2f * z), Canvas.WithOpacity(white, a * .5f));
-                    PointLight.Draw(aiv, s, new Vector2(len, 1.2f * z), Canvas.WithOpacity(lamp, a * 1.500f));
+                    aiv.SoftEllipse(s, len, 1.2f * z, Canvas.WithOpacity(white, a * .5f));
+                    aiv.SoftEllipse(s, len, 1.2f * z, Canvas.WithOpacity(lamp, a * 1.500f));
                     Spark(s, len * .55f, Canvas.WithOpacity(white, a * .6f));
                 });
                 return true;
@@ -327,6 +327,31 @@ public sealed partial class ArenaRenderer
             default:
                 // Unknown ids return false.
                 return false;
+        }
+    }
+
+    /// <summary>
+    /// A flame standing on p: an outer tongue in the root colour leaning by lean, a narrower inner
+    /// one in the tip colour, and three sparks rising with u.
+    /// </summary>
+    private void FireBody(Vector2 p, float size, float u, float tall, float half, Vector2 lean, Color root, Color tip, float opacity, float z)
+    {
+        aiv.FillPolygon([
+            p + new Vector2(-half, 0f),
+            p + new Vector2(-half * 0.6f, -tall * 0.5f) + lean * 0.5f,
+            p - new Vector2(0f, tall) + lean,
+            p + new Vector2(half * 0.6f, -tall * 0.5f) + lean * 0.5f,
+            p + new Vector2(half, 0f)
+        ], Canvas.WithOpacity(root, 0.6f * opacity));
+        aiv.FillPolygon([
+            p + new Vector2(-half * 0.5f, 0f),
+            p - new Vector2(0f, tall * 0.6f) + lean * 0.7f,
+            p + new Vector2(half * 0.5f, 0f)
+        ], Canvas.WithOpacity(tip, 0.7f * opacity));
+        for (var i = 0; i < 3; i++)
+        {
+            // Sparks rise at 0.8, 1.1 and 1.4 times size*u, spaced 3*z apart.
+            Spark(p + new Vector2((i - 1) * 3 * z, -u * size * (0.8f + 0.3f * i)), Math.Max(1f, z), Canvas.WithOpacity(tip, opacity));
         }
     }
 }
