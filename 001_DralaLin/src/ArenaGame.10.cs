@@ -17,6 +17,9 @@ namespace DralaLin
             int link = SoundConductor.CrownLink;
             canvas.Rect(r, new Microsoft.Xna.Framework.Color(22, 18, 38));
             var bar = new Microsoft.Xna.Framework.Rectangle(r.X + 8, r.Center.Y + 3, r.Width - 16, 4);
+            // The bar's left edge at tick `tick`, an even share of the bar's width, the last edge
+            // exactly the bar's own right side.
+            float X(int tick) => bar.X + bar.Width * tick / (float)top;
             canvas.Border(r, ShopLine, 1);
             canvas.Rect(bar, new Microsoft.Xna.Framework.Color(40, 32, 66));
             // Max(1, …) keeps the divisor positive when AuraFullChain is zero or negative. With a
@@ -377,7 +380,7 @@ namespace DralaLin
                         var candidate = new Microsoft.Xna.Framework.Rectangle(x, offset, 132, 38);
                         bool overlaps = false;
                         foreach (var region in hudRects.Values) overlaps |= candidate.Intersects(region);
-                        foreach (var control in buttons) overlaps |= candidate.Intersects(control.Area);
+                        foreach (var control in buttons) overlaps |= candidate.Intersects(control.Rect);
                         if (overlaps) continue;
                         area = candidate;
                         // `clear` ends the row loop; the break ends the column loop.
@@ -385,7 +388,7 @@ namespace DralaLin
                         break;
                     }
             }
-            Button("SETTINGS", area, () => OpenOptions(), altC: CapSize);
+            Button("SETTINGS", area, () => OpenOptions(), size: CapSize);
         }
 
         private void DrawFrontEnd()

@@ -1,7 +1,6 @@
 using DralaLin.Core;
 
 using Microsoft.Xna.Framework;
-using static DralaLin.Core.Constants;
 using static DralaLin.Presentation.ArenaRenderer;
 
 namespace DralaLin.Presentation;
@@ -139,7 +138,7 @@ public sealed partial class ArenaRenderer {
     /// The player's wake, per look. Square marks with a soft glow for the luminous sets.
     /// </summary>
     void DrawTrailMarks(string id, List<(Vector2 At, float Age, float Heat, int Seed)> marks, Vector2 feet, float z,
-        float alpha, string set, Simulation? s) {
+        float alpha, string set, Simulation? s = null) {
         // YR-805: the set accent is the base, omens darken it, and OUR crust (a
         // burden) overrides both; the block sent every trail crimson.
         int omens = s == null ? 3 : OmensHere(s);
@@ -160,19 +159,19 @@ public sealed partial class ArenaRenderer {
                 float u = 1f - age;                    // 1 fresh, 0 gone
                 switch (id) {
                     case "trail_stardust":
-                        Sniper.SparkPoint(this.aiv, at, 1.6f * z, Canvas.WithOpacity(new Color(232, 200, 255), 0.95f * u * alpha));
+                        Spark(at, 1.6f * z, Canvas.WithOpacity(new Color(232, 200, 255), 0.95f * u * alpha));
                         break;
                     case "trail_soulfire":
                     case "trail_embers":
                         this.aiv.Glow(at + new Vector2(0, 2 * z), 2.2f * z, Canvas.WithOpacity(SetAccent("ashwood"), 0.5f * u * alpha * FlashCap));
-                        Sniper.SparkPoint(this.aiv, at + new Vector2(0, Sway * z), 1.2f * z, Canvas.WithOpacity(new Color(255, 196, 92), 0.9f * u * alpha));
-                        Sniper.SparkPoint(this.aiv, at + new Vector2(0, -2 * z - Sway * z), 1f * z, Canvas.WithOpacity(new Color(255, 240, 200), 0.8f * u * alpha));
+                        Spark(at + new Vector2(0, Sway * z), 1.2f * z, Canvas.WithOpacity(new Color(255, 196, 92), 0.9f * u * alpha));
+                        Spark(at + new Vector2(0, -2 * z - Sway * z), 1f * z, Canvas.WithOpacity(new Color(255, 240, 200), 0.8f * u * alpha));
                         break;
                     case "trail_verdant":
                     case "trail_ivy":
                         // a wet print: heavier in the middle, a drip just off it
-                        this.aiv.FillDisc(at, 1.4f * z, Canvas.WithOpacity(new Color(120, 224, 142), 0.55f * u * alpha));
-                        this.aiv.FillDisc(at + new Vector2(1, 1) * z, 0.8f * z, Canvas.WithOpacity(new Color(120, 224, 142), 0.4f * u * alpha));
+                        this.aiv.Circle(at, 1.4f * z, Canvas.WithOpacity(new Color(120, 224, 142), 0.55f * u * alpha));
+                        this.aiv.Circle(at + new Vector2(1, 1) * z, 0.8f * z, Canvas.WithOpacity(new Color(120, 224, 142), 0.4f * u * alpha));
                         break;
                     case "trail_blackice":
                     case "trail_gloam":
@@ -184,14 +183,14 @@ public sealed partial class ArenaRenderer {
                     case "trail_chalk":
                         // a path someone has been over: each walk rewrites it brighter
                         this.aiv.Glow(at, (1 + heat) * z, Canvas.WithOpacity(SetAccent("marbleteam"), 0.5f * u));
-                        Sniper.SparkPoint(this.aiv, at, 1.2f * z, Canvas.WithOpacity(Color.White, 0.9f * u));
+                        Spark(at, 1.2f * z, Canvas.WithOpacity(Color.White, 0.9f * u));
                         break;
                     case "trail_storm":
                         // `*` and `%` bind left to right, so this is (3·seed) % 7. A negative seed
                         // gives a negative remainder, so the offset spans 11..23 times z.
                         this.aiv.Glow(at + new Vector2((17 + 3 * seed % 7) * z, 0), (1.5f + heat) * z,
                             Canvas.WithOpacity(SetAccent("the stormshot"), 0.55f * u));
-                        Sniper.SparkPoint(this.aiv, at, 1.1f * z, Canvas.WithOpacity(new Color(170, 214, 255), 0.9f * u));
+                        Spark(at, 1.1f * z, Canvas.WithOpacity(new Color(170, 214, 255), 0.9f * u));
                         break;
                     default: {
                             // the default, and `look_constellation` / `look_embers`: still marks with a glow
@@ -199,7 +198,7 @@ public sealed partial class ArenaRenderer {
                                 this.aiv.Glow(at, (1.4f + heat) * z, Canvas.WithOpacity(accent, 0.45f * u));
                             }
                             float w = 2.2f * z;
-                            this.aiv.FillRect(new Rectangle((int)(at.X - w / 2), (int)(at.Y - w / 2), (int)w, (int)w),
+                            this.aiv.Rect(new Rectangle((int)(at.X - w / 2), (int)(at.Y - w / 2), (int)w, (int)w),
                                 Canvas.WithOpacity(flourish ? accent : Color.White, 0.55f * u * alpha * (0.5f + heat * 0.5f)));
                             break;
                         }
@@ -230,7 +229,7 @@ public sealed partial class ArenaRenderer {
     /// over every base: you earned these, and now you wear them. The base vocabulary stays THEIR
     /// `use` symbol on neutral colour, because that is what their telegraphs are too.
     /// </summary>
-    void DrawGrazeBurst(string id, Vector2 p, Vector2 player, float z, float u, bool peak, int chain, Vector2 dir, float alpha, string? art) {
+    void DrawGrazeBurst(string id, Vector2 p, Vector2 player, float z, float u, bool peak, int chain, Vector2 dir, float alpha = 1, string? art = null) {
         // The upper bound is 1.4 rather than 1 so that burst_echo's second ring, which starts at u
         // = 0.35, can run to its own end near u = 1.35. Effects that have no tail stop at u > 1
         // themselves.

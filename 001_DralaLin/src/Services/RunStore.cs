@@ -9,12 +9,6 @@ using Microsoft.Data.Sqlite;
 
 namespace DralaLin.Services;
 
-/// <summary>
-/// Rank and PersonalBest keep their defaults until Standings or History fill them in.
-/// </summary>
-public sealed record BoardRow(string Id, string Player, string Name, string Ruleset, string Boss, int Score, double Seconds, int Hits, int Grazes, bool Completed, string Created, int Rank = 0, bool PersonalBest = false,
-    string Combo = "", string Art = "");
-
 /// <summary>The public face of the .NET leaderboard database.</summary>
 public sealed class RunStore
 {
@@ -610,7 +604,7 @@ public sealed class RunStore
     static PlayerAccount ReadAccount(SaveDatabase db, string player)
     {
         // A live link outranks a stored offline or signed-out record, which outranks a pending
-        // upload. Only after all three is the player Backlog or New.
+        // upload. Only after all three is the player SignedOut (with progress here) or New.
         var link = ReadLink(db, player);
         if (link is not null) return new PlayerAccount(PlayerKind.BackedUp, link.AccountId, null);
         var row = db.Read("SELECT kind,account_id,snapshot,since FROM player_accounts WHERE player_key=$player",
@@ -628,7 +622,7 @@ public sealed class RunStore
         bool has = db.Scalar<long>(
             "SELECT EXISTS(SELECT 1 FROM points_ledger WHERE player_key=$player) OR EXISTS(SELECT 1 FROM runs WHERE player_key=$player)\n    OR EXISTS(SELECT 1 FROM shop_purchases WHERE player_key=$player)",
             ("player", player)) != 0L;
-        return new PlayerAccount(has ? PlayerKind.Backlog : PlayerKind.New, "", null);
+        return new PlayerAccount(has ? PlayerKind.SignedOut : PlayerKind.New, "", null);
     }
 
     /// <summary>Whether this person has done anything here before: players otherwise exist only once they earn.</summary>
@@ -1095,7 +1089,7 @@ public sealed class RunStore
                 var owned = Owned(db, player);
                 // The price depends on what is already owned. Having every piece is reported
                 // before a price below 0, meaning not sold for Aura.
-                long price = ShopCatalog.BundlePrice(bundle.Id, owned, t).Price;
+                long price = ShopCatalog.BundlePrice(bundle.Id, owned, t).Gilt;
                 var missing = bundle.Pieces.Where(p => !owned.Contains(p)).ToList();
                 if (missing.Count == 0) return (new PurchaseResult(false, spendable, "You already own this."), missing, price);
                 if (price < 0L) return (new PurchaseResult(false, spendable, "Not sold for Aura."), missing, price);
@@ -1109,7 +1103,7 @@ public sealed class RunStore
             });
             // The shipped price is taken against ownership as it was before this purchase, so it
             // compares with the price paid.
-            if (result.Ok && bought < ShopCatalog.BundlePrice(bundle.Id, Owned(name).Except(missing).ToHashSet(), Tunables.Shipped).Price)
+            if (result.Ok && bought < ShopCatalog.BundlePrice(bundle.Id, Owned(name).Except(missing).ToHashSet(), Tunables.Shipped).Gilt)
                 foreach (var piece in missing) MarkDiscounted(name, piece);
             return result;
         }
@@ -1321,7 +1315,7 @@ public sealed class RunStore
     }
 
     /// <summary>The current board first, then every older one of the same mode, most recently played first.</summary>
-    public List<string> Rulesets(string boss, RunMode mode = RunMode.Standard)
+    public List<string> Rulesets(string boss, RunMode mode = RunMode.Challenge)
     {
         using var db = OpenPlayers();
         var played = db.Read("SELECT ruleset FROM runs WHERE boss=$boss GROUP BY ruleset ORDER BY MAX(created) DESC",
@@ -1426,10 +1420,10 @@ public sealed class RunStore
 
     public static string BoardRuleset(string boss, RunMode mode) => Ruleset(boss) + RunRules.BoardSuffix(Tunables.Current, mode);
 
-    public static string CurrentRuleset(string boss) => BoardRuleset(boss, RunMode.Standard);
+    public static string CurrentRuleset(string boss) => BoardRuleset(boss, RunMode.Challenge);
 
     public static RunMode BoardOf(string ruleset) => RunRules.OfMode(ruleset, RunMode.Road) ? RunMode.Road
-        : RunRules.OfMode(ruleset, RunMode.Arts) ? RunMode.Arts : RunMode.Standard;
+        : RunRules.OfMode(ruleset, RunMode.Arts) ? RunMode.Arts : RunMode.Challenge;
 
     /// <summary>The number a run is ranked by: its total, or on the road the Aura it paid.</summary>
     public static int BoardScore(Simulation s)

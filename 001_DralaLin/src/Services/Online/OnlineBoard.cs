@@ -4,8 +4,6 @@ using DralaLin.Core;
 
 namespace DralaLin.Services.Online;
 
-public enum OnlineBoardState { Offline, Loading, Ready, NoRun, TooLow }
-
 /// One ranked row as the server sent it. `Dodges` and `Reached` are null when the row
 /// does not carry a usable count.
 public sealed record OnlineRow(int Rank, string PlayerId, string Name, long Score, double Seconds, int Hits, bool Completed, string Title = "", string Nameplate = "", string Combo = "", string Art = "", string At = "", int? Dodges = null, int? Reached = null);
@@ -108,6 +106,35 @@ public sealed partial class OnlineBoard
         Rows = rows;
         Total = total;
         Error = error;
+    }
+
+    /// <summary>
+    /// Takes the reply {"rows": [...], "total": N} for the view it was asked for. A reply for a view
+    /// no longer wanted is dropped, since Update asks for the wanted one at once. No connection reads
+    /// as Offline, a board the server has not opened (its "closed" code, or no such route) as Closed,
+    /// and any other refusal or an unreadable reply as Failed, each with no rows.
+    /// </summary>
+    private void Apply(ApiResult result, (string Boss, string Mode, int Offset, int Limit) asked)
+    {
+        if (asked != wanted)
+            return;
+        attempted = asked;
+        attemptedAt = clock;
+        if (result.Ok && result.Body?["rows"] is JsonArray rows)
+        {
+            Rows = rows.OfType<JsonObject>().Select(Row).ToList();
+            Total = (int)Number(result.Body["total"]);
+            Error = "";
+            shown = asked;
+            State = OnlineBoardState.Ready;
+            return;
+        }
+        Rows = Array.Empty<OnlineRow>();
+        Total = 0;
+        Error = result.Ok ? "The server's reply couldn't be read." : result.Error;
+        State = result.Offline ? OnlineBoardState.Offline
+            : result.Code == "closed" || result.Status == 404 ? OnlineBoardState.Closed
+            : OnlineBoardState.Failed;
     }
 
     /// <summary>
