@@ -70,7 +70,7 @@ namespace DralaLin.Presentation
         readonly List<Popup> popups = new List<Popup>();
         public readonly List<(string, double)> AudioEvents = new List<(string, double)>();
         const double PopupLife = 0.9;
-        readonly DodgeReaction dodge;
+        readonly DodgeReaction dodge = new();
         const double Imminent = 0.35, MotionWindow = 1.0 / 60;
         const double StillSpeed = 3.0;           // per crisp (8px) unit of character apothem - one constant across scales
         double motionTime;
@@ -86,7 +86,7 @@ namespace DralaLin.Presentation
         string bossFacing, bossDrawnFacing;
         Vec bossLook;
         double bossTurnAt;
-        readonly ActorPose actorPose;
+        readonly ActorPose actorPose = new();
         const double Hold = 1.0297442586766543, OldBreath = 2.3;
         Random fx;
         double fxTime;
@@ -163,7 +163,7 @@ namespace DralaLin.Presentation
         readonly List<BounceSpark> sparks = new List<BounceSpark>();
         (Vec From, Vec To, double At) recallStreak = (new Vec(), new Vec(), -1);
         bool artWasFull = true;
-        public Outfit Outfit;
+        public Outfit Outfit = Outfit.Empty;
         Simulation outfitSim;
         double auraHeat, auraTarget;
         double lastDodgeAt = -10, seenGrazeTime, auraPeakAt = -10;   // familiar's audio ties; most recent peak wins the swell
@@ -212,8 +212,8 @@ namespace DralaLin.Presentation
         double slamEruptedAt = -10;                          // per-eruption gate - a boss is never told separately for each one
         const double WardenSinks = 0.7, WardenUnder = 2.3, LightOut = 0.5;   // the eye's fade-out lags the head's drop, so the two never read as one vanish
         const float OrbitRadius = 94, OrbitTilt = 0.30f;
-        readonly double[] pillarFiredAt;                     // when THIS eruption rang - the body shakes from the ring that just fired, not the latest worktop one
-        readonly float[] pillarCharged;                      // each hand's glow on the live figure, eased - never snaps between brightness steps
+        readonly double[] pillarFiredAt = new double[Simulation.PillarPositions.Count];                     // when THIS eruption rang - the body shakes from the ring that just fired, not the latest worktop one
+        readonly float[] pillarCharged = new float[Simulation.PillarPositions.Count];                      // each hand's glow on the live figure, eased - never snaps between brightness steps
         string cueFor, cueKind;                               // tutorial cue currently showing, so a FAILED instrument shows it again - Wren's gesturing moves on her own clock and can't be it
         double cueFrom = -10, cueEmitAt = -10, laneFlareFrom = -10;   // mist holds a hard horizontal band under the player while the scripted lesson is running
         bool laneChalked;
