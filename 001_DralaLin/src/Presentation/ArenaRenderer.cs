@@ -214,7 +214,7 @@ namespace DralaLin.Presentation
         const float OrbitRadius = 94, OrbitTilt = 0.30f;
         readonly double[] pillarFiredAt = new double[Simulation.PillarPositions.Count];                     // when THIS eruption rang - the body shakes from the ring that just fired, not the latest worktop one
         readonly float[] pillarCharged = new float[Simulation.PillarPositions.Count];                      // each hand's glow on the live figure, eased - never snaps between brightness steps
-        string cueFor, cueKind;                               // tutorial cue currently showing, so a FAILED instrument shows it again - Wren's gesturing moves on her own clock and can't be it
+        string cueFor = "", cueKind = "";                             // tutorial cue currently showing, so a FAILED instrument shows it again - Wren's gesturing moves on her own clock and can't be it
         double cueFrom = -10, cueEmitAt = -10, laneFlareFrom = -10;   // mist holds a hard horizontal band under the player while the scripted lesson is running
         bool laneChalked;
         readonly List<(Vec Pos, double At)> learnerTrail = new List<(Vec, double)>();
