@@ -17,6 +17,10 @@ internal interface IAttacks
     /// <summary>A phase begins, the first included: lay out what it keeps.</summary>
     void Begin(Simulation run) { }
 
+    /// <summary>The READY count runs before the phase goes live: play what is staged in it (an
+    /// opening the script lengthened the count for).</summary>
+    void Ready(Simulation run, double dt) { }
+
     /// <summary>Whether this phase carries an Aura Ward when the rules raise one.</summary>
     bool Warded(int phase) => true;
 }
@@ -177,6 +181,7 @@ public sealed partial class Simulation
         {
             Countdown = Math.Max(0, Countdown - dt);
             Walk(movement, dt);
+            if (!training) script.Ready(this, dt);
             return;
         }
         Elapsed += dt;
