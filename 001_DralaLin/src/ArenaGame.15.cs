@@ -322,7 +322,7 @@ public sealed partial class ArenaGame : Game
         canvas.Rect(new(124, y, 3, 226), Canvas.Sea);
         Text(canvas.Fit($"TOTAL CLOSE DODGES  {row.Grazes:N0}     TOTAL HITS  {row.Hits:N0}     TIME  {row.Seconds:N1}s",
             950f, 14), 150, y + CapSize, 14, Canvas.TextColor, true);
-        Text(canvas.Fit($"BEST CHAIN  {ReportValue(report, "best_dodge_chain")}     DAMAGE TAKEN  {ReportValue(report, "damage")}     LONGEST HITLESS STREAK  {ReportValue(report, "best_streak", "N1")}s",
+        Text(canvas.Fit($"BEST CHAIN  {ReportValue(report, "best_dodge_chain")}     DAMAGE TAKEN  {ReportValue(report, "damage")}     LONGEST HITLESS STREAK  {ReportValue(report, "best_streak", format: "N1")}s",
             950f, CapSize), 150, y + 36, CapSize, NoteInk);
         var phases = RunPresentation.Phases(catalog.Encounters[boardBoss], report);
         Text("PHASE", 150, y + 58, CapSize, Canvas.Gold, true);
