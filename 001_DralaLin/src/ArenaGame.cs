@@ -165,7 +165,7 @@ public sealed partial class ArenaGame : Game
     private Vector2 hudAnchor;
     private int? hudSnapX, hudSnapY;                       // null while that axis is not snapping
 
-    private static readonly string[] HudWidgets = DralaLin.Services.HudLayout.Elements;
+    private static readonly string[] HudWidgets = DralaLin.Services.HudLayout.Elements.Except(["buttons", "sigil"]).ToArray();
     private const int SnapReach = 6;
     private const int SnapGap = 8;
 
