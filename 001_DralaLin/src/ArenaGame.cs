@@ -46,11 +46,11 @@ public sealed partial class ArenaGame : Game
     private int achievementReward;
     private int achievementEarned;
     private bool achievementSearching;
-    private static readonly Rectangle AchievementSearchButton = new(50, 626, 180, 44);
-    private static readonly Rectangle AchievementBossButton = new(50, 686, 180, 44);
-    private static readonly Rectangle AchievementRewardButton = new(50, 566, 180, 44);
-    private static readonly Rectangle AchievementEarnedButton = new(50, 506, 180, 44);
-    private static readonly Rectangle AchievementSearchDone = new(250, 626, 180, 44);
+    private static readonly Rectangle AchievementSearchButton = new(312, 232, 700, 38);
+    private static readonly Rectangle AchievementBossButton = new(776, 186, 238, 34);
+    private static readonly Rectangle AchievementRewardButton = new(544, 186, 220, 34);
+    private static readonly Rectangle AchievementEarnedButton = new(312, 186, 220, 34);
+    private static readonly Rectangle AchievementSearchDone = new(894, 620, 264, 42);
     private const string AchievementLetters = "abcdefghijklmnopqrstuvwxyz0123456789";
     private readonly bool playtestProfile;
     private static readonly Color AchievementInk = new(215, 225, 245);
@@ -196,7 +196,7 @@ public sealed partial class ArenaGame : Game
 
     private const int BoardPageSize = 3;
 
-    private static readonly Rectangle BoardCard = new(370, 196, 540, 360);
+    private static readonly Rectangle BoardCard = new(104, 92, 1072, 712);
 
     private Simulation? menuScene;      // the scene behind the menu pages, built on first show
     private bool panningMenu;           // a drag is turning the camera, not a click choosing
@@ -219,7 +219,7 @@ public sealed partial class ArenaGame : Game
     private static readonly RunMode[] ModeTabs = { RunMode.Challenge, RunMode.Road, RunMode.Arts, RunMode.Practice };
     private const int ModeTabWidth = 150;
 
-    private static readonly Rectangle ConsequencePlate = new(320, 20, 640, 52);
+    private static readonly Rectangle ConsequencePlate = new(28, 130, 600, 52);
     private static readonly Color HoverFill = new(231, 126, 34);
     private static readonly Color ActiveFill = new(230, 126, 34);
     private Rectangle pressedRect;              // the control a button press has darkened
@@ -231,10 +231,9 @@ public sealed partial class ArenaGame : Game
     private static readonly Rectangle ArenaFrame = new(318, 76, 644, 604);
     private static readonly Rectangle SidePanel = new(990, 108, 250, 520);
 
-    private static readonly (string File, int Size)[] ArchiveHeads =
+    private static readonly (string Text, int X)[] ArchiveHeads =
     [
-        ("Head_Rabbit.png", 170), ("Head_Rabbit_Glazed.png", 170), ("Rabbit_D.png", 170), ("Rabbit_L.png", 170),
-        ("Head_Cat.png", 200), ("Head_Arrow.png", 260)
+        ("RUN", 65), ("SCORE / AURA", 335), ("RESULT", 565), ("REPORT", 803)
     ];
     private static readonly Vector2[] EightWays =
     {
@@ -299,7 +298,7 @@ public sealed partial class ArenaGame : Game
     private static readonly Color PracticeBlue = new(70, 130, 202);
 
     private double resultReveal;
-    private static readonly Rectangle AwardStrip = new(328, 422, 624, 250);
+    private static readonly Rectangle AwardStrip = new(110, 324, 650, 66);
     private int resultPhase = -1;
 
     private static readonly Color TileFloor = new(28, 34, 71);
@@ -329,13 +328,13 @@ public sealed partial class ArenaGame : Game
         ("clear", "Clear bonus."), ("hitless", "Hitless bonus."), ("hits", "Hits taken: -250 each.")
     };
 
-    private static readonly Rectangle AwardSheet = new(0, 0, 1280, 720);
+    private static readonly Rectangle AwardSheet = new(230, 64, 820, 696);
 
     private int roadStop;
     private int roadSocket;
 
     private const int ArtsRow = 3;
-    private static readonly Rectangle RoadPanel = new(480, 170, 352, 456);
+    private static readonly Rectangle RoadPanel = new(46, 126, 1188, 606);
     private static readonly Color RoadFill = new(44, 54, 104);
     private static readonly Color RoadEdge = new(155, 170, 218);
     private static readonly Color RoadLine = new(255, 196, 80);
