@@ -1443,8 +1443,8 @@ public sealed class RunStore
     public static string Ineligible(Simulation s, bool challenge, double tempo, string invalid = "", bool tutorial = false) =>
         RunEligibility.Evaluate(s, challenge, tempo, invalid, tutorial);
 
-    public static bool EarnsCurse(Simulation s, bool challenge, double tempo) =>
-        s.Complete && s.Encounter.Key == "duel" && !s.Rules.Mercy && Ineligible(s, challenge, tempo).Length == 0;
+    public static bool EarnsCurse(Simulation s, bool challenge, double tempo, string invalid) =>
+        s.Complete && s.Encounter.Key == "duel" && !s.Rules.Mercy && Ineligible(s, challenge, tempo, invalid).Length == 0;
 
     /// <summary>Practice scores nothing; every part is then zero.</summary>
     public static Dictionary<string, int> ScoreForRun(Simulation s, bool challenge, bool tutorial = false) =>
@@ -1550,7 +1550,7 @@ public sealed class RunStore
         Settings.AtomicJson(Path.Join(directory, "last_run.json"), report.ToJsonString(Catalog.Json));
         RecordReport(report);
         // Only a non-tutorial run can set the curse, and the flag is only ever raised.
-        if (!tutorial && EarnsCurse(s, challenge, tempo)) WriteProgress(name, false, true);
+        if (!tutorial && EarnsCurse(s, challenge, tempo, invalid)) WriteProgress(name, false, true);
         return report;
     }
 
