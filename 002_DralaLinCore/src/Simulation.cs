@@ -374,8 +374,9 @@ public sealed partial class Simulation
             if (!hazard.Fired && hazard.Age >= hazard.Delay)
             {
                 hazard.Fired = true;
+                // Half a step off the axes, where the blast circle's ticks point.
                 for (int i = 0; i < hazard.BurstCount; i++)
-                    Fire(hazard.Pos, Measures.Tau * i / hazard.BurstCount, 170, hazard.BurstKind, hazard.BurstStyle, hazard.BurstTurn);
+                    Fire(hazard.Pos, Measures.Tau * (i + 0.5) / hazard.BurstCount, 170, hazard.BurstKind, hazard.BurstStyle, hazard.BurstTurn);
                 if (inside) DamagePlayer(hazard.Damage, false, "", 0, hazard.Kind);
             }
             // Lingering Ground keeps a spent mark live for a while: it bites once more.
