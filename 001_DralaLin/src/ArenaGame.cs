@@ -65,8 +65,8 @@ public sealed partial class ArenaGame : Game
     /// <summary>The tabs the page shows: its own, then the category its achievements keep.</summary>
     private static readonly (string Id, string Label)[] AllAchievementTabs =
     {
-        ("locked", "LOCKED"), ("unlocked", "UNLOCKED"), ("time", "TIME"), ("modes", "MODES"), ("online", "ONLINE"),
-        ("versus", "VERSUS"), ("bosses", "BOSSES"), ("In Depth", "IN DEPTH")
+        ("all", "ALL"), ("earned", "EARNED"), ("Learning", "LEARNING"), ("Bosses", "BOSSES"), ("Mastery", "MASTERY"),
+        ("Skill", "SKILL"), ("Arts", "ARTS"), ("LongTerm", "LONG TERM"), ("Collection", "COLLECTION"), ("Hidden", "HIDDEN")
     };
     private static readonly Rectangle AchievementsPage = new(40, 90, 1200, 600);
 
@@ -231,10 +231,9 @@ public sealed partial class ArenaGame : Game
     private static readonly Rectangle ArenaFrame = new(318, 76, 644, 604);
     private static readonly Rectangle SidePanel = new(990, 108, 250, 520);
 
-    private static readonly (string File, int Size)[] ArchiveHeads =
+    private static readonly (string Text, int X)[] ArchiveHeads =
     [
-        ("Head_Rabbit.png", 170), ("Head_Rabbit_Glazed.png", 170), ("Rabbit_D.png", 170), ("Rabbit_L.png", 170),
-        ("Head_Cat.png", 200), ("Head_Arrow.png", 260)
+        ("ENCOUNTER", 65), ("SCORE", 335), ("RESULT", 565)
     ];
     private static readonly Vector2[] EightWays =
     {
@@ -261,20 +260,20 @@ public sealed partial class ArenaGame : Game
     private static readonly Rectangle OptionsCard = new(300, 90, 680, 528);
     private static readonly (string section, string label)[] OptionCategories =
     {
-        ("Game", "Game"), ("Display", "Display"), ("Sound", "Sound Input"), ("Devices", "Online"), ("AdvancedDisplay", "Advanced")
+        ("display", "DISPLAY"), ("audio", "AUDIO"), ("controls", "CONTROLS"), ("hud", "HUD")
     };
     private static readonly (string section, string label)[] DisplaySubsections =
     {
-        ("Screen", "Screen"), ("Image", "Image"), ("Layout", "Layout"), ("Advanced", "Advanced")
+        ("graphics", "GRAPHICS"), ("readability", "READABILITY"), ("motion", "MOTION"), ("camera", "CAMERA")
     };
     private static readonly (string Text, Func<Settings, bool> On, Action<Settings, bool> Set, string Caption)[] MotionRows =
     {
-        ("SPINNING", s => s.AimCardSpin, (s, v) => s.AimCardSpin = v,
-         "Leans the card toward the two placements that win. The red line is the aim; this is the cue."),
-        ("ROLLING", s => s.AimCardRoll, (s, v) => s.AimCardRoll = v, "Turns the card by how far the placements stand apart.")
+        ("REDUCED FLASH", s => s.ReducedFlash, (s, v) => s.ReducedFlash = v, "Softens lightning and drops the red edge flash on a hit."),
+        ("TWIRL ON CLOSE DODGES", s => s.DodgeAnimation, (s, v) => s.DodgeAnimation = v, "A close call plays your twirl. Score and hitbox are the same either way."),
+        ("REDUCE MOTION", s => s.ReduceMotion, (s, v) => s.ReduceMotion = v, "Tones down shake, flashes and big ambient motion.")
     };
 
-    private static readonly (int HookX, int HookY)[] BoltBends = { (400, 43), (404, 38) };
+    private static readonly (int HookX, int HookY)[] BoltBends = { (-6, 2), (6, 30) };
     private static readonly Color NoteInk = new(255, 222, 140);
 
     private bool padLastUsed, padConnected, padIsPlayStation;
@@ -369,10 +368,10 @@ public sealed partial class ArenaGame : Game
     private static readonly Color ShopInk = new(225, 230, 245);
 
     private static readonly (string Id, string Label)[] ShopTabs =
-        { ("cardArts", "Cards"), ("scenes", "Scenes"), ("effects", "Effects"), ("songs", "Songs"), ("guardians", "Bosses"), ("tiles", "Pocket"), ("traits", "Traits"), ("cosmetics", "Cosmetics") };
+        { ("featured", "FEATURED"), ("slots", "BROWSE"), ("sets", "SETS") };
 
     private static readonly (string Id, string Label)[] ShopFilters =
-        { ("all", "All"), ("unlocked", "Unlocked"), ("locked", "Locked") };
+        { ("all", "ALL"), ("sale", "FOR SALE"), ("earn", "EARNED"), ("owned", "OWNED") };
 
     private static readonly Rectangle ShopNav = new(36, 38, 1208, 32);
     private static readonly Rectangle ShopGrid = new(36, 78, 1208, 430);
