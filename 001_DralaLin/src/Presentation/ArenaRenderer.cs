@@ -88,7 +88,7 @@ namespace DralaLin.Presentation
         double bossTurnAt;
         readonly ActorPose actorPose = new();
         const double Hold = 1.0297442586766543, OldBreath = 2.3;
-        Random fx;
+        Random fx = new Random(7);
         double fxTime;
         double bossHurt, bossFire;
         string bossFireKind;
