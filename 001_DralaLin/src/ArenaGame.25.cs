@@ -389,6 +389,7 @@ public sealed partial class ArenaGame : Game
                 CheckAccountAchievements();
                 if (ok)
                 {
+                    WearItem(item.Slot, item.Id);
                     Spent(cost, currency);
                 }
                 else
@@ -402,6 +403,7 @@ public sealed partial class ArenaGame : Game
         var result = BuyItem(item.Id);
         if (result.Ok)
         {
+            WearItem(item.Slot, item.Id);
             Spent(cost, currency);
         }
         else

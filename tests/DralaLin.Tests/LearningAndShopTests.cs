@@ -100,4 +100,69 @@ public class LearningAndShopTests
         Assert.Equal("Keep clear of the fragments", example.Cue);
         Assert.Equal(0, example.World!.Hits);
     }
+
+    /// <summary>A new player's save, as the game makes one.</summary>
+    static RunStore NewPlayer(string name)
+    {
+        var store = new RunStore(Directory.CreateTempSubdirectory().FullName) { Content = Catalog };
+        store.MakePlayer(name);
+        return store;
+    }
+
+    /// <summary>A ranked Challenge clear of Captain Jack by a player nothing touches, saved as the game saves it.</summary>
+    static void ClearJack(RunStore store, string name)
+    {
+        var s = new Simulation(Catalog, "pirate", RunRules.Fresh(Tunables.Current, RunMode.Challenge, true));
+        while (!s.Complete)
+        {
+            s.Bullets.Clear(); s.Hazards.Clear(); s.Warnings.Clear();
+            s.Update(Simulation.Step, default, false);
+        }
+        Assert.True((bool)store.Save(s, Guid.NewGuid().ToString("N"), name, true, 1, "")["ranked"]!);
+    }
+
+    [Fact]
+    public void ARankedClearEarnsTheTrophyAndAuraThatBuysAPieceTheWalletCouldNotBefore()
+    {
+        var store = NewPlayer("Ada");
+        Assert.Equal("Not enough Aura.", store.Buy("Ada", "plate_brass").Message);
+        Assert.DoesNotContain("garb_tiny", store.Owned("Ada"));
+        ClearJack(store, "Ada");
+        // Tiny is Jack's trophy at 18,000 points; a first clear pays its score and 25,000 more.
+        Assert.Contains("garb_tiny", store.Owned("Ada"));
+        Assert.Equal("Earned in battle, not bought.", store.Buy("Ada", "garb_tiny").Message);
+        long before = store.Progress("Ada").Balance;
+        var bought = store.Buy("Ada", "plate_brass");
+        Assert.True(bought.Ok, bought.Message);
+        Assert.Equal(before - 40000, store.Progress("Ada").Balance);
+        Assert.Contains("plate_brass", store.Owned("Ada"));
+        var refused = store.Buy("Ada", "garb_star");
+        Assert.Equal("Not enough Aura.", refused.Message);
+        Assert.Equal(before - 40000, store.Progress("Ada").Balance);
+    }
+
+    [Fact]
+    public void AnOwnedPieceIsWornAndTakenOffButAPieceNotOwnedIsNot()
+    {
+        var store = NewPlayer("Ada");
+        Assert.False(store.Equip("Ada", "garb", "garb_tiny"));
+        ClearJack(store, "Ada");
+        Assert.True(store.Equip("Ada", "garb", "garb_tiny"));
+        Assert.Equal("garb_tiny", store.Outfit("Ada").Garb);
+        Assert.True(store.Equip("Ada", "garb", ""));
+        Assert.Equal("", store.Outfit("Ada").Garb);
+    }
+
+    [Fact]
+    public void TheFittingRoomClimbsTheResonanceOneDodgeABeatAndHoldsTheSliderLevel()
+    {
+        var room = new ShopPreview(Catalog);
+        for (int i = 0; i < 10; i++) room.Update(0.1);
+        Assert.Equal(1, room.Chain);
+        for (int i = 0; i < 50; i++) room.Update(0.1);
+        Assert.Equal(ShopPreview.Top, room.Chain);
+        room.SetHold(4);
+        for (int i = 0; i < 20; i++) room.Update(0.1);
+        Assert.Equal(4, room.Chain);
+    }
 }
