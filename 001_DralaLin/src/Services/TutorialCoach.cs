@@ -636,7 +636,7 @@ public sealed class TutorialCoach
             // three balls to a lane, abreast
             foreach (int offset in new[] { -36, 0, 36 })
                 s.Warnings.Add(new WarningVolley(at + new Vec(0, offset), side < 0 ? 0 : Math.PI)
-                { Speed = RingRadius, Delay = delay, Lane = true, Style = "practice" });
+                { Speed = WallSpeed, Delay = delay, Lane = true, Style = "practice" });
             // The left rail fills slots 0 to 6 and the right rail 7 to 13. Example: right rail,
             // lane 3 gives slot 10. The time stored is when the lane goes off, not when it was
             // warned.
