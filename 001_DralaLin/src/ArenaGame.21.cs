@@ -127,7 +127,7 @@ public sealed partial class ArenaGame : Game
         // Export is offered only for a saved run, since only then does a report exist.
         Button("EXPORT RUN JSON", new Rectangle(362, 420, 270, 54), () => Export(runId), enabled: saved);
         Button("OPEN EXPORT FOLDER", new Rectangle(648, 420, 270, 54), OpenExports);
-        Button("BACK / ESC", new Rectangle(712, 490, 256, 38), CloseResultDetail);
+        Button("BACK / ESC", new Rectangle(712, 490, 206, 38), CloseResultDetail);
     }
 
     // The run page's detail card: the aura breakdown, the export, the run's
@@ -169,7 +169,7 @@ public sealed partial class ArenaGame : Game
                 Text(values[i], 780, 260 + i * 46, 18, Canvas.TextColor, true);
             }
         }
-        Button("BACK / ESC", new Rectangle(770, 600, 256, 38), CloseResultDetail);
+        Button("BACK / ESC", new Rectangle(770, 600, 206, 38), CloseResultDetail);
     }
 
     // The rectangle of the readability card at a slot, laid out tighter when the

@@ -74,7 +74,7 @@ public sealed partial class ArenaGame : Game
     /// caption on the right for the focused art.</summary>
     private void DrawAssistRow()
     {
-        int row = HandTop + 46;
+        int row = HandTop + CardHeight + 8;
         // The assist row counts as focused only with the cursor on the arts row socket and
         // nothing in the hand.
         bool focused = roadSocket == ArtsRow && heldCard == "";

@@ -219,7 +219,7 @@ public sealed partial class ArenaGame : Game
     private static readonly RunMode[] ModeTabs = { RunMode.Challenge, RunMode.Road, RunMode.Arts, RunMode.Practice };
     private const int ModeTabWidth = 150;
 
-    private static readonly Rectangle ConsequencePlate = new(320, 20, 640, 52);
+    private static readonly Rectangle ConsequencePlate = new(28, 132, 932, 52);
     private static readonly Color HoverFill = new(231, 126, 34);
     private static readonly Color ActiveFill = new(230, 126, 34);
     private Rectangle pressedRect;              // the control a button press has darkened
@@ -299,7 +299,7 @@ public sealed partial class ArenaGame : Game
     private static readonly Color PracticeBlue = new(70, 130, 202);
 
     private double resultReveal;
-    private static readonly Rectangle AwardStrip = new(328, 422, 624, 250);
+    private static readonly Rectangle AwardStrip = new(110, 326, 650, 62);
     private int resultPhase = -1;
 
     private static readonly Color TileFloor = new(28, 34, 71);
@@ -335,7 +335,7 @@ public sealed partial class ArenaGame : Game
     private int roadSocket;
 
     private const int ArtsRow = 3;
-    private static readonly Rectangle RoadPanel = new(480, 170, 352, 456);
+    private static readonly Rectangle RoadPanel = new(40, 130, 1200, 600);
     private static readonly Color RoadFill = new(44, 54, 104);
     private static readonly Color RoadEdge = new(155, 170, 218);
     private static readonly Color RoadLine = new(255, 196, 80);

@@ -13,7 +13,7 @@ namespace DralaLin.Presentation;
 public sealed partial class ArenaRenderer
 {
     /// <summary>Builds an arena renderer.</summary>
-    public ArenaRenderer(Canvas c) { aiv = c; stepFx = new Random(11); }
+    public ArenaRenderer(Canvas c) { aiv = c; fx = new Random(7); stepFx = new Random(11); }
 
     //Animation
     AnimationFeel anim = AnimationFeel.Current();
