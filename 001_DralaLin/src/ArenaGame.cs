@@ -46,11 +46,11 @@ public sealed partial class ArenaGame : Game
     private int achievementReward;
     private int achievementEarned;
     private bool achievementSearching;
-    private static readonly Rectangle AchievementSearchButton = new(50, 626, 180, 44);
-    private static readonly Rectangle AchievementBossButton = new(50, 686, 180, 44);
-    private static readonly Rectangle AchievementRewardButton = new(50, 566, 180, 44);
-    private static readonly Rectangle AchievementEarnedButton = new(50, 506, 180, 44);
-    private static readonly Rectangle AchievementSearchDone = new(250, 626, 180, 44);
+    private static readonly Rectangle AchievementSearchButton = new(312, 186, 700, 34);
+    private static readonly Rectangle AchievementBossButton = new(312, 232, 292, 36);
+    private static readonly Rectangle AchievementRewardButton = new(616, 232, 292, 36);
+    private static readonly Rectangle AchievementEarnedButton = new(920, 232, 292, 36);
+    private static readonly Rectangle AchievementSearchDone = new(618, 620, 264, 42);
     private const string AchievementLetters = "abcdefghijklmnopqrstuvwxyz0123456789";
     private readonly bool playtestProfile;
     private static readonly Color AchievementInk = new(215, 225, 245);
@@ -68,7 +68,7 @@ public sealed partial class ArenaGame : Game
         ("locked", "LOCKED"), ("unlocked", "UNLOCKED"), ("time", "TIME"), ("modes", "MODES"), ("online", "ONLINE"),
         ("versus", "VERSUS"), ("bosses", "BOSSES"), ("In Depth", "IN DEPTH")
     };
-    private static readonly Rectangle AchievementsPage = new(40, 90, 1200, 600);
+    private static readonly Rectangle AchievementsPage = new(40, 90, 1200, 680);
 
     private readonly GraphicsDeviceManager graphics;
     private readonly Catalog catalog;
@@ -196,7 +196,7 @@ public sealed partial class ArenaGame : Game
 
     private const int BoardPageSize = 3;
 
-    private static readonly Rectangle BoardCard = new(370, 196, 540, 360);
+    private static readonly Rectangle BoardCard = new(104, 96, 1072, 700);
 
     private Simulation? menuScene;      // the scene behind the menu pages, built on first show
     private bool panningMenu;           // a drag is turning the camera, not a click choosing
@@ -220,8 +220,8 @@ public sealed partial class ArenaGame : Game
     private const int ModeTabWidth = 150;
 
     private static readonly Rectangle ConsequencePlate = new(28, 132, 932, 52);
-    private static readonly Color HoverFill = new(231, 126, 34);
-    private static readonly Color ActiveFill = new(230, 126, 34);
+    private static readonly Color HoverFill = new(32, 43, 50);
+    private static readonly Color ActiveFill = new(26, 44, 42);
     private Rectangle pressedRect;              // the control a button press has darkened
 
     private static readonly Color DisabledFill = new(68, 74, 90);
@@ -231,10 +231,9 @@ public sealed partial class ArenaGame : Game
     private static readonly Rectangle ArenaFrame = new(318, 76, 644, 604);
     private static readonly Rectangle SidePanel = new(990, 108, 250, 520);
 
-    private static readonly (string File, int Size)[] ArchiveHeads =
+    private static readonly (string Text, int X)[] ArchiveHeads =
     [
-        ("Head_Rabbit.png", 170), ("Head_Rabbit_Glazed.png", 170), ("Rabbit_D.png", 170), ("Rabbit_L.png", 170),
-        ("Head_Cat.png", 200), ("Head_Arrow.png", 260)
+        ("RUN", 65), ("SCORE", 335), ("RESULT", 565)
     ];
     private static readonly Vector2[] EightWays =
     {
