@@ -147,7 +147,7 @@ public sealed partial class ArenaGame : Game
     private int pageGuidePart;
     private bool pageGuideHeld;
     private const string GotIt = "ENTER, A OR A CLICK: GOT IT.  THE ? BUTTON SHOWS THIS AGAIN.";
-    private static readonly Rectangle FittingBox = new(420, 226, 440, 300);
+    private static readonly Rectangle FittingBox = new(420, 180, 440, 300);
     private ShopPreview? fitting;
     private ArenaRenderer? fittingRenderer;
     private RenderTarget2D? fittingTarget;
@@ -373,8 +373,8 @@ public sealed partial class ArenaGame : Game
     private static readonly (string Id, string Label)[] ShopFilters =
         { ("all", "All"), ("unlocked", "Unlocked"), ("locked", "Locked") };
 
-    private static readonly Rectangle ShopNav = new(36, 38, 1208, 32);
-    private static readonly Rectangle ShopGrid = new(36, 78, 1208, 430);
+    private static readonly Rectangle ShopNav = new(36, 196, 372, 520);
+    private static readonly Rectangle ShopGrid = new(872, 196, 372, 520);
     private double shopHold;                                        // how long the pointer has been held
     private double shopHeldAt;                                      // when it went down
     private bool shopHolding;
