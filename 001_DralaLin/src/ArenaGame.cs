@@ -257,7 +257,7 @@ public sealed partial class ArenaGame : Game
     private Point windowPosition = new(-1, -1);     // -1 = not moved this run
     private int audioTypePage;
 
-    private static readonly Rectangle OptionsCard = new(300, 90, 680, 528);
+    private static readonly Rectangle OptionsCard = new(300, 90, 680, 612);
     private static readonly (string section, string label)[] OptionCategories =
     {
         ("Game", "Game"), ("Display", "Display"), ("Sound", "Sound Input"), ("Devices", "Online"), ("AdvancedDisplay", "Advanced")
