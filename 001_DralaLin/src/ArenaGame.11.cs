@@ -323,7 +323,7 @@ public sealed partial class ArenaGame : Game
         canvas.Rect(new Rectangle(270, 115, 740, 610), Presentation.Canvas.WithOpacity(Presentation.Canvas.Panel, 0.98f));
         canvas.Border(new Rectangle(270, 115, 740, 610), MenuAccent);
         Text(title, 304, 146, 24, color: MenuAccent, bold: true);
-        Text(subtitle, 304, 184, 14, color: NoteInk);
+        canvas.Wrap(subtitle, new Vector2(304, 184), 672, 14, NoteInk);
         // Name editing ends before leaving, so it is not still active on return.
         Button("BACK / ESC", new Rectangle(788, 660, 188, 38), () => { editingName = false; BackPage(); },
             primary: true, size: CapSize);
