@@ -328,7 +328,7 @@ public sealed partial class ArenaGame : Game
         ("clear", "Clear bonus."), ("hitless", "Hitless bonus."), ("hits", "Hits taken: -250 each.")
     };
 
-    private static readonly Rectangle AwardSheet = new(0, 0, 1280, 720);
+    private static readonly Rectangle AwardSheet = new(232, 66, 816, 694);
 
     private int roadStop;
     private int roadSocket;
