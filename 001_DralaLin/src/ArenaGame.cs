@@ -269,9 +269,10 @@ public sealed partial class ArenaGame : Game
     };
     private static readonly (string Text, Func<Settings, bool> On, Action<Settings, bool> Set, string Caption)[] MotionRows =
     {
-        ("SPINNING", s => s.AimCardSpin, (s, v) => s.AimCardSpin = v,
-         "Leans the card toward the two placements that win. The red line is the aim; this is the cue."),
-        ("ROLLING", s => s.AimCardRoll, (s, v) => s.AimCardRoll = v, "Turns the card by how far the placements stand apart.")
+        ("REDUCED FLASH", s => s.ReducedFlash, (s, v) => s.ReducedFlash = v,
+         "Softer lightning, and no red flash at the screen edge when you are hit."),
+        ("TWIRL ON CLOSE DODGES", s => s.DodgeAnimation, (s, v) => s.DodgeAnimation = v, "A close call spins you. Score and hitbox are the same."),
+        ("REDUCE MOTION", s => s.ReduceMotion, (s, v) => s.ReduceMotion = v, "Tones down shake, flashes and big ambient motion.")
     };
 
     private static readonly (int HookX, int HookY)[] BoltBends = { (400, 43), (404, 38) };

@@ -49,7 +49,6 @@ public sealed class Settings {
   public bool BossText { get; set; } public bool Hitbox { get; set; } = true; public bool ReducedFlash { get; set; }
   public bool PlayerHealthBar { get; set; } = true;
   public bool ReduceMotion { get; set; }
-  public bool AimCardSpin { get; set; } = true; public bool AimCardRoll { get; set; } = true; // the aim card's lean and turn (motion options)
   public bool SafeZoneHighlight { get; set; }
   public string ShotContrast { get; set; } = "normal"; public string ShotGlow { get; set; } = "normal";
   public string AttackNames { get; set; } public string SafeSpace { get; set; }
