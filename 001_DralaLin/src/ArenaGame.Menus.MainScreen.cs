@@ -262,8 +262,8 @@ private void DrawMotionOptions()
         Text(speedText, speed.Right - 16 - (int)canvas.Measure(speedText, 14, true).X, speed.Y + CapSize, 14, Canvas.Gold, true);
         // RotationSpeed is in radians per second and is held between 0.3 and 3.6, about 17°/s to
         // 206°/s. Rounding to two places keeps repeated steps from drifting past those limits.
-        Button("-", new Rectangle(speed.X + 14, speed.Y + 48, 44, 34), () => SetRotationSpeed(Math.Max(0.3, Math.Round(settings.RotationSpeed - PageEaseSeconds, 2))), size: 14, active: settings.RotationSpeed > 0.3);
-        Button("+", new Rectangle(speed.X + 66, speed.Y + 48, 44, 34), () => SetRotationSpeed(Math.Min(3.6, Math.Round(settings.RotationSpeed + PageEaseSeconds, 2))), size: 14, active: settings.RotationSpeed < 3.6);
+        Button("-", new Rectangle(speed.X + 14, speed.Y + 48, 44, 34), () => SetRotationSpeed(Math.Max(0.3, Math.Round(settings.RotationSpeed - PageEaseSeconds, 2))), size: 14, enabled: settings.RotationSpeed > 0.3);
+        Button("+", new Rectangle(speed.X + 66, speed.Y + 48, 44, 34), () => SetRotationSpeed(Math.Min(3.6, Math.Round(settings.RotationSpeed + PageEaseSeconds, 2))), size: 14, enabled: settings.RotationSpeed < 3.6);
         Button("RESET SPEED", new Rectangle(speed.X + 118, speed.Y + 48, speed.Width - 132, 34), () => SetRotationSpeed(1.8), size: CapSize);
         Text($"{bindings["rotate_left"]} / {bindings["rotate_right"]}: rotate   /   {bindings["reset_view"]}: reset rotation", 315, 340, 14, Canvas.TextColor);
         Button("EDIT KEY BINDINGS", new Rectangle(315, 374, 650, 46), OpenKeys, size: 14);
@@ -336,8 +336,8 @@ private void SoundTypeCard((string Key, string Label) type, Rectangle card)
         Switch(type.Label, level.Enabled, CardControl(card), () => { level.Enabled = !level.Enabled; SaveSettings(); }, CapSize, true);
         int row = card.Y + 48;
         Text($"LEVEL  {level.Volume:P0}", card.X + 16, row + 9, CapSize, active ? Canvas.TextColor : Canvas.Muted, true);
-        Button("-", new Rectangle(card.Right - 118, row, 50, 32), () => StepSoundType(level, -0.05), size: 14, active: level.Volume > 0);
-        Button("+", new Rectangle(card.Right - 62, row, 50, 32), () => StepSoundType(level, 0.05), size: 14, active: level.Volume < 1);
+        Button("-", new Rectangle(card.Right - 118, row, 50, 32), () => StepSoundType(level, -0.05), size: 14, enabled: level.Volume > 0);
+        Button("+", new Rectangle(card.Right - 62, row, 50, 32), () => StepSoundType(level, 0.05), size: 14, enabled: level.Volume < 1);
         string describe = (active ? "" : "MASTER MUTED / ") + AudioMix.Description(type.Key);
         canvas.Wrap(describe, new Vector2(card.X + 14, card.Y + 92),
             card.Width - 28, CapSize, Canvas.Muted);
