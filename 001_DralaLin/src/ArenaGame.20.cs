@@ -21,11 +21,12 @@ public sealed partial class ArenaGame : Game
         int row = card.Y + 48;
         Text("LEVEL", card.X + 16, row + 9, CapSize, NoteInk);
         Text($"{level():P0}", card.X + 74, row + 7, 16, enabled ? Canvas.Gold : Canvas.Muted);
-        // The buttons step by 0.1 and disable at 0 and 1. P0 above shows 0.5 as "50%".
+        // The buttons step by 0.1, held to 0..1 and rounded as the sound types are, and disable at
+        // 0 and 1. P0 above shows 0.5 as "50%".
         Button("-", new Rectangle(card.Right - 118, row, 50, 32),
-            () => setLevel(level() - 0.1), false, false, level() > 0);
+            ThenSave(() => setLevel(Math.Clamp(Math.Round(level() - 0.1, 2), 0, 1))), false, false, level() > 0);
         Button("+", new Rectangle(card.Right - 62, row, 50, 32),
-            () => setLevel(level() + 0.1), false, false, level() < 1);
+            ThenSave(() => setLevel(Math.Clamp(Math.Round(level() + 0.1, 2), 0, 1))), false, false, level() < 1);
     }
 
 
