@@ -367,7 +367,7 @@ public sealed partial class ArenaGame : Game
         }
     }
 
-    private Buttons[] MenuButtonsNow => ControllerOn ? PadMenuButtons : MenuPadButtons;
+    private Buttons[] MenuButtonsNow => MenuPadButtons;
 
     /// <summary>
     /// Outside these states the pad does not drive menu focus. Paused and result screens need the
