@@ -185,8 +185,8 @@ public sealed partial class ArenaGame : Game
     private const int CapHeight = 22;
     private const int CapSize = 12;
 
-    private static readonly Rectangle ControlsCard = new(390, 90, 500, 500);
-    private static readonly Rectangle ControllerSwitch = new(740, 540, 100, 38);
+    private static readonly Rectangle ControlsCard = new(330, 100, 616, 610);
+    private static readonly Rectangle ControllerSwitch = new(671, 120, 250, 38);
 
     /// <summary>Which board the leaderboard is for.</summary>
     private RunMode boardMode = RunMode.Challenge;
