@@ -65,8 +65,8 @@ public sealed partial class ArenaGame : Game
     /// <summary>The tabs the page shows: its own, then the category its achievements keep.</summary>
     private static readonly (string Id, string Label)[] AllAchievementTabs =
     {
-        ("locked", "LOCKED"), ("unlocked", "UNLOCKED"), ("time", "TIME"), ("modes", "MODES"), ("online", "ONLINE"),
-        ("versus", "VERSUS"), ("bosses", "BOSSES"), ("In Depth", "IN DEPTH")
+        ("all", "ALL"), ("earned", "EARNED"), ("Learning", "LEARNING"), ("Bosses", "BOSSES"), ("Mastery", "MASTERY"),
+        ("Skill", "SKILL"), ("Arts", "ARTS"), ("LongTerm", "LONG TERM"), ("Collection", "COLLECTION"), ("Hidden", "HIDDEN")
     };
     private static readonly Rectangle AchievementsPage = new(40, 90, 1200, 680);
 
@@ -185,8 +185,8 @@ public sealed partial class ArenaGame : Game
     private const int CapHeight = 22;
     private const int CapSize = 12;
 
-    private static readonly Rectangle ControlsCard = new(335, 110, 606, 595);
-    private static readonly Rectangle ControllerSwitch = new(691, 122, 230, 38);
+    private static readonly Rectangle ControlsCard = new(330, 100, 616, 610);
+    private static readonly Rectangle ControllerSwitch = new(671, 120, 250, 38);
 
     /// <summary>Which board the leaderboard is for.</summary>
     private RunMode boardMode = RunMode.Challenge;
@@ -233,7 +233,7 @@ public sealed partial class ArenaGame : Game
 
     private static readonly (string Text, int X)[] ArchiveHeads =
     [
-        ("RUN", 65), ("SCORE", 335), ("RESULT", 565)
+        ("ENCOUNTER", 65), ("SCORE", 335), ("RESULT", 565)
     ];
     private static readonly Vector2[] EightWays =
     {
@@ -260,20 +260,20 @@ public sealed partial class ArenaGame : Game
     private static readonly Rectangle OptionsCard = new(300, 90, 680, 612);
     private static readonly (string section, string label)[] OptionCategories =
     {
-        ("Game", "Game"), ("Display", "Display"), ("Sound", "Sound Input"), ("Devices", "Online"), ("AdvancedDisplay", "Advanced")
+        ("display", "DISPLAY"), ("audio", "AUDIO"), ("controls", "CONTROLS"), ("hud", "HUD")
     };
     private static readonly (string section, string label)[] DisplaySubsections =
     {
-        ("Screen", "Screen"), ("Image", "Image"), ("Layout", "Layout"), ("Advanced", "Advanced")
+        ("graphics", "GRAPHICS"), ("readability", "READABILITY"), ("motion", "MOTION"), ("camera", "CAMERA")
     };
     private static readonly (string Text, Func<Settings, bool> On, Action<Settings, bool> Set, string Caption)[] MotionRows =
     {
-        ("SPINNING", s => s.AimCardSpin, (s, v) => s.AimCardSpin = v,
-         "Leans the card toward the two placements that win. The red line is the aim; this is the cue."),
-        ("ROLLING", s => s.AimCardRoll, (s, v) => s.AimCardRoll = v, "Turns the card by how far the placements stand apart.")
+        ("REDUCED FLASH", s => s.ReducedFlash, (s, v) => s.ReducedFlash = v, "Softens lightning and drops the red edge flash on a hit."),
+        ("TWIRL ON CLOSE DODGES", s => s.DodgeAnimation, (s, v) => s.DodgeAnimation = v, "A close call plays your twirl. Score and hitbox are the same either way."),
+        ("REDUCE MOTION", s => s.ReduceMotion, (s, v) => s.ReduceMotion = v, "Tones down shake, flashes and big ambient motion.")
     };
 
-    private static readonly (int HookX, int HookY)[] BoltBends = { (400, 43), (404, 38) };
+    private static readonly (int HookX, int HookY)[] BoltBends = { (-6, 2), (6, 30) };
     private static readonly Color NoteInk = new(255, 222, 140);
 
     private bool padLastUsed, padConnected, padIsPlayStation;
@@ -368,10 +368,10 @@ public sealed partial class ArenaGame : Game
     private static readonly Color ShopInk = new(225, 230, 245);
 
     private static readonly (string Id, string Label)[] ShopTabs =
-        { ("cardArts", "Cards"), ("scenes", "Scenes"), ("effects", "Effects"), ("songs", "Songs"), ("guardians", "Bosses"), ("tiles", "Pocket"), ("traits", "Traits"), ("cosmetics", "Cosmetics") };
+        { ("featured", "FEATURED"), ("slots", "BROWSE"), ("sets", "SETS") };
 
     private static readonly (string Id, string Label)[] ShopFilters =
-        { ("all", "All"), ("unlocked", "Unlocked"), ("locked", "Locked") };
+        { ("all", "ALL"), ("sale", "FOR SALE"), ("earn", "EARNED"), ("owned", "OWNED") };
 
     private static readonly Rectangle ShopNav = new(36, 196, 372, 520);
     private static readonly Rectangle ShopGrid = new(872, 196, 372, 520);
