@@ -328,7 +328,7 @@ public sealed partial class ArenaGame
             // The place badge also waits for its own 0.3-second ease from runPlacedAt, so a place
             // that lands after the reveal still slides in.
             if (!StillPose && RunPlaced is { } now && text == PlacedBadge(now)) p = Math.Min(p, Ease((uiTime - runPlacedAt) / 0.3));
-            Vector2 span = canvas.Measure(text, 14);
+            Vector2 span = canvas.Measure(text, 14, true);
             Rectangle r = new(x, y, (int)span.X + TileSize, 26);
             // Badges start 8 px low and rise into place as they fade in.
             float rise = (1 - p) * 8;
