@@ -7,6 +7,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using DralaLin.Core;
 
 namespace DralaLin.AccountServer;
 
@@ -14,6 +15,8 @@ public static class ServerApp
 {
     public const string DefaultUrl = "http://127.0.0.1:5187";
     private const int HistoryPage = 50;
+    /// <summary>The game's shipped catalog (Content/catalog.json beside the server), for replays.</summary>
+    private static readonly Lazy<Catalog> Replays = new(() => Catalog.Load());
 
     /// <summary>Builds the server, ready to Run or StartAsync. Settings come from the command line
     /// (<c>--StateFile s.json</c>) or the environment: <c>urls</c> (default 127.0.0.1:5187),
@@ -328,6 +331,9 @@ public static class ServerApp
                 Id = id, AccountId = account.Id, Report = report.DeepClone().AsObject(),
                 Inputs = inputs?.DeepClone().AsObject(), VerifiedAt = state.Stamp(),
             };
+            // The board shows runs the server verified: the inputs are played again through the
+            // game's own core, under the shipped numbers, and the report must match them.
+            if (inputs != null) run.Verdict = RunReplay.Check(Replays.Value, Tunables.Shipped, run.Report, inputs).Result;
             var reply = new JsonObject { ["ranked"] = run.Ranked };
             if (!run.Ranked)
             {
