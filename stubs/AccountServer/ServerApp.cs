@@ -347,10 +347,13 @@ public static class ServerApp
             account.Aura += points;
             account.LifetimeAura += points;
             var after = state.Board(run.Boss, run.Mode, account.Id);
+            var place = after.FindIndex(e => e.Account == account);
+            // The game tells a place as the account's new best: a run that isn't its best gets none.
+            if (after[place].Run != run) return Ok(reply);
             reply["placed"] = new JsonObject
             {
                 ["boss"] = run.Boss, ["mode"] = run.Mode,
-                ["place"] = after.FindIndex(e => e.Account == account) + 1, ["players"] = after.Count,
+                ["place"] = place + 1, ["players"] = after.Count,
                 ["previous"] = before < 0 ? null : (JsonNode)(before + 1),
                 ["shown"] = account.ShowOnLeaderboard, ["ranked"] = true,
             };
