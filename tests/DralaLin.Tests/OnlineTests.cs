@@ -32,9 +32,9 @@ public class OnlineTests : IAsyncLifetime
     }
 
     /// <summary>A player on a data folder of its own, as the game starts its account service.</summary>
-    AccountService Player(string name, string? folder = null, HttpMessageHandler? handler = null)
+    AccountService Player(string name, HttpMessageHandler? handler = null)
     {
-        folder ??= Directory.CreateTempSubdirectory("dralalin-online-").FullName;
+        var folder = Directory.CreateTempSubdirectory("dralalin-online-").FullName;
         folders.Add(folder);
         var settings = new OnlineSettings { ApiBase = url };
         var store = new RunStore(folder);
@@ -54,9 +54,9 @@ public class OnlineTests : IAsyncLifetime
 
     const string Password = "correct horse";
 
-    AccountService SignedUp(string name, string email, string? folder = null, HttpMessageHandler? handler = null)
+    AccountService SignedUp(string name, string email, HttpMessageHandler? handler = null)
     {
-        var service = Player(name, folder, handler);
+        var service = Player(name, handler);
         Settle(service);
         service.CreateAccount(email, Password, true);
         Settle(service);
@@ -94,11 +94,10 @@ public class OnlineTests : IAsyncLifetime
     [Fact]
     public void ARankedRunUploadsAndShowsOnTheOnlineBoard()
     {
-        var folder = Directory.CreateTempSubdirectory("dralalin-online-").FullName;
-        var service = SignedUp("Ana", "ana@example.com", folder);
+        var service = SignedUp("Ana", "ana@example.com");
         service.SetShowOnLeaderboard(true);
         Settle(service);
-        var report = RankedRun(new RunStore(folder), "Ana");
+        var report = RankedRun(stores[service], "Ana");
         service.RunSaved(report);
         Settle(service, () => service.PendingUploads == 0);
         Assert.Equal(0, service.PendingUploads);
@@ -153,7 +152,7 @@ public class OnlineTests : IAsyncLifetime
     public void AStaleSaveIsMergedWithTheNewerOneAndSentAgain()
     {
         var taken = new JsonObject();
-        var service = SignedUp("Ana", "ana@example.com", null, new SavedElsewhereFirst(() =>
+        var service = SignedUp("Ana", "ana@example.com", new SavedElsewhereFirst(() =>
         {
             lock (state.Gate)
             {
