@@ -423,7 +423,7 @@ namespace DralaLin
             if (notice != "") Text(canvas.Fit(notice, 1200, 12), 40, 805, 12, Canvas.Gold, false, false);
         }
 
-        private static string VersionNumber { get; set; }
+        private static string VersionNumber { get; set; } = AccountClient.GameVersion;
 
         /// <summary>The TITLE screen.</summary>
         private void DrawTitleScreen()
