@@ -46,11 +46,11 @@ public sealed partial class ArenaGame : Game
     private int achievementReward;
     private int achievementEarned;
     private bool achievementSearching;
-    private static readonly Rectangle AchievementSearchButton = new(50, 626, 180, 44);
-    private static readonly Rectangle AchievementBossButton = new(50, 686, 180, 44);
-    private static readonly Rectangle AchievementRewardButton = new(50, 566, 180, 44);
-    private static readonly Rectangle AchievementEarnedButton = new(50, 506, 180, 44);
-    private static readonly Rectangle AchievementSearchDone = new(250, 626, 180, 44);
+    private static readonly Rectangle AchievementSearchButton = new(312, 186, 700, 34);
+    private static readonly Rectangle AchievementBossButton = new(312, 232, 292, 36);
+    private static readonly Rectangle AchievementRewardButton = new(616, 232, 292, 36);
+    private static readonly Rectangle AchievementEarnedButton = new(920, 232, 292, 36);
+    private static readonly Rectangle AchievementSearchDone = new(618, 620, 264, 42);
     private const string AchievementLetters = "abcdefghijklmnopqrstuvwxyz0123456789";
     private readonly bool playtestProfile;
     private static readonly Color AchievementInk = new(215, 225, 245);
@@ -68,7 +68,7 @@ public sealed partial class ArenaGame : Game
         ("all", "ALL"), ("earned", "EARNED"), ("Learning", "LEARNING"), ("Bosses", "BOSSES"), ("Mastery", "MASTERY"),
         ("Skill", "SKILL"), ("Arts", "ARTS"), ("LongTerm", "LONG TERM"), ("Collection", "COLLECTION"), ("Hidden", "HIDDEN")
     };
-    private static readonly Rectangle AchievementsPage = new(40, 90, 1200, 600);
+    private static readonly Rectangle AchievementsPage = new(40, 90, 1200, 680);
 
     private readonly GraphicsDeviceManager graphics;
     private readonly Catalog catalog;
@@ -147,7 +147,7 @@ public sealed partial class ArenaGame : Game
     private int pageGuidePart;
     private bool pageGuideHeld;
     private const string GotIt = "ENTER, A OR A CLICK: GOT IT.  THE ? BUTTON SHOWS THIS AGAIN.";
-    private static readonly Rectangle FittingBox = new(420, 226, 440, 300);
+    private static readonly Rectangle FittingBox = new(420, 180, 440, 300);
     private ShopPreview? fitting;
     private ArenaRenderer? fittingRenderer;
     private RenderTarget2D? fittingTarget;
@@ -185,8 +185,8 @@ public sealed partial class ArenaGame : Game
     private const int CapHeight = 22;
     private const int CapSize = 12;
 
-    private static readonly Rectangle ControlsCard = new(390, 90, 500, 500);
-    private static readonly Rectangle ControllerSwitch = new(740, 540, 100, 38);
+    private static readonly Rectangle ControlsCard = new(330, 100, 616, 610);
+    private static readonly Rectangle ControllerSwitch = new(671, 120, 250, 38);
 
     /// <summary>Which board the leaderboard is for.</summary>
     private RunMode boardMode = RunMode.Challenge;
@@ -196,7 +196,7 @@ public sealed partial class ArenaGame : Game
 
     private const int BoardPageSize = 3;
 
-    private static readonly Rectangle BoardCard = new(370, 196, 540, 360);
+    private static readonly Rectangle BoardCard = new(104, 96, 1072, 700);
 
     private Simulation? menuScene;      // the scene behind the menu pages, built on first show
     private bool panningMenu;           // a drag is turning the camera, not a click choosing
@@ -219,9 +219,9 @@ public sealed partial class ArenaGame : Game
     private static readonly RunMode[] ModeTabs = { RunMode.Challenge, RunMode.Road, RunMode.Arts, RunMode.Practice };
     private const int ModeTabWidth = 150;
 
-    private static readonly Rectangle ConsequencePlate = new(320, 20, 640, 52);
-    private static readonly Color HoverFill = new(231, 126, 34);
-    private static readonly Color ActiveFill = new(230, 126, 34);
+    private static readonly Rectangle ConsequencePlate = new(28, 132, 932, 52);
+    private static readonly Color HoverFill = new(32, 43, 50);
+    private static readonly Color ActiveFill = new(26, 44, 42);
     private Rectangle pressedRect;              // the control a button press has darkened
 
     private static readonly Color DisabledFill = new(68, 74, 90);
@@ -257,7 +257,7 @@ public sealed partial class ArenaGame : Game
     private Point windowPosition = new(-1, -1);     // -1 = not moved this run
     private int audioTypePage;
 
-    private static readonly Rectangle OptionsCard = new(300, 90, 680, 528);
+    private static readonly Rectangle OptionsCard = new(300, 90, 680, 612);
     private static readonly (string section, string label)[] OptionCategories =
     {
         ("display", "DISPLAY"), ("audio", "AUDIO"), ("controls", "CONTROLS"), ("hud", "HUD")
@@ -298,7 +298,7 @@ public sealed partial class ArenaGame : Game
     private static readonly Color PracticeBlue = new(70, 130, 202);
 
     private double resultReveal;
-    private static readonly Rectangle AwardStrip = new(328, 422, 624, 250);
+    private static readonly Rectangle AwardStrip = new(110, 326, 650, 62);
     private int resultPhase = -1;
 
     private static readonly Color TileFloor = new(28, 34, 71);
@@ -328,13 +328,13 @@ public sealed partial class ArenaGame : Game
         ("clear", "Clear bonus."), ("hitless", "Hitless bonus."), ("hits", "Hits taken: -250 each.")
     };
 
-    private static readonly Rectangle AwardSheet = new(0, 0, 1280, 720);
+    private static readonly Rectangle AwardSheet = new(232, 66, 816, 694);
 
     private int roadStop;
     private int roadSocket;
 
     private const int ArtsRow = 3;
-    private static readonly Rectangle RoadPanel = new(480, 170, 352, 456);
+    private static readonly Rectangle RoadPanel = new(40, 130, 1200, 600);
     private static readonly Color RoadFill = new(44, 54, 104);
     private static readonly Color RoadEdge = new(155, 170, 218);
     private static readonly Color RoadLine = new(255, 196, 80);
@@ -373,8 +373,8 @@ public sealed partial class ArenaGame : Game
     private static readonly (string Id, string Label)[] ShopFilters =
         { ("all", "ALL"), ("sale", "FOR SALE"), ("earn", "EARNED"), ("owned", "OWNED") };
 
-    private static readonly Rectangle ShopNav = new(36, 38, 1208, 32);
-    private static readonly Rectangle ShopGrid = new(36, 78, 1208, 430);
+    private static readonly Rectangle ShopNav = new(36, 196, 372, 520);
+    private static readonly Rectangle ShopGrid = new(872, 196, 372, 520);
     private double shopHold;                                        // how long the pointer has been held
     private double shopHeldAt;                                      // when it went down
     private bool shopHolding;
