@@ -92,6 +92,21 @@ public class LearningAndShopTests
     }
 
     [Fact]
+    public void TheGuidesSearchFindsATopicWhoseLiveExamplePlaysIt()
+    {
+        var topics = MechanicsGuide.Topics();
+        Assert.Empty(MechanicsGuide.Search(topics, "zzz"));
+        var found = MechanicsGuide.Search(topics, "heal");
+        var stats = Assert.Single(found, t => t.Example != "");
+        Assert.Equal("Hitbox & stats", stats.Title);
+        var example = new MechanicExample(Catalog, stats.Example);
+        double hurt = example.World!.Hp;
+        for (int i = 0; i < 30; i++) example.Update(0.1);
+        Assert.Equal("HP regenerates over time", example.Cue);
+        Assert.True(example.World.Hp > hurt);
+    }
+
+    [Fact]
     public void TheGuidesBlastExampleLeavesTheCircleAndTheShardsMissBetweenItsTicks()
     {
         var example = new MechanicExample(Catalog, "explosive");
