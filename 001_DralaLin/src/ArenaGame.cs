@@ -46,11 +46,11 @@ public sealed partial class ArenaGame : Game
     private int achievementReward;
     private int achievementEarned;
     private bool achievementSearching;
-    private static readonly Rectangle AchievementSearchButton = new(312, 232, 700, 38);
-    private static readonly Rectangle AchievementBossButton = new(776, 186, 238, 34);
-    private static readonly Rectangle AchievementRewardButton = new(544, 186, 220, 34);
-    private static readonly Rectangle AchievementEarnedButton = new(312, 186, 220, 34);
-    private static readonly Rectangle AchievementSearchDone = new(894, 620, 264, 42);
+    private static readonly Rectangle AchievementSearchButton = new(312, 186, 700, 34);
+    private static readonly Rectangle AchievementBossButton = new(312, 232, 292, 36);
+    private static readonly Rectangle AchievementRewardButton = new(616, 232, 292, 36);
+    private static readonly Rectangle AchievementEarnedButton = new(920, 232, 292, 36);
+    private static readonly Rectangle AchievementSearchDone = new(618, 620, 264, 42);
     private const string AchievementLetters = "abcdefghijklmnopqrstuvwxyz0123456789";
     private readonly bool playtestProfile;
     private static readonly Color AchievementInk = new(215, 225, 245);
@@ -65,10 +65,10 @@ public sealed partial class ArenaGame : Game
     /// <summary>The tabs the page shows: its own, then the category its achievements keep.</summary>
     private static readonly (string Id, string Label)[] AllAchievementTabs =
     {
-        ("locked", "LOCKED"), ("unlocked", "UNLOCKED"), ("time", "TIME"), ("modes", "MODES"), ("online", "ONLINE"),
-        ("versus", "VERSUS"), ("bosses", "BOSSES"), ("In Depth", "IN DEPTH")
+        ("all", "ALL"), ("earned", "EARNED"), ("Learning", "LEARNING"), ("Bosses", "BOSSES"), ("Mastery", "MASTERY"),
+        ("Skill", "SKILL"), ("Arts", "ARTS"), ("LongTerm", "LONG TERM"), ("Collection", "COLLECTION"), ("Hidden", "HIDDEN")
     };
-    private static readonly Rectangle AchievementsPage = new(40, 90, 1200, 600);
+    private static readonly Rectangle AchievementsPage = new(40, 90, 1200, 680);
 
     private readonly GraphicsDeviceManager graphics;
     private readonly Catalog catalog;
@@ -147,7 +147,7 @@ public sealed partial class ArenaGame : Game
     private int pageGuidePart;
     private bool pageGuideHeld;
     private const string GotIt = "ENTER, A OR A CLICK: GOT IT.  THE ? BUTTON SHOWS THIS AGAIN.";
-    private static readonly Rectangle FittingBox = new(420, 226, 440, 300);
+    private static readonly Rectangle FittingBox = new(420, 180, 440, 300);
     private ShopPreview? fitting;
     private ArenaRenderer? fittingRenderer;
     private RenderTarget2D? fittingTarget;
@@ -185,8 +185,8 @@ public sealed partial class ArenaGame : Game
     private const int CapHeight = 22;
     private const int CapSize = 12;
 
-    private static readonly Rectangle ControlsCard = new(390, 90, 500, 500);
-    private static readonly Rectangle ControllerSwitch = new(740, 540, 100, 38);
+    private static readonly Rectangle ControlsCard = new(330, 100, 616, 610);
+    private static readonly Rectangle ControllerSwitch = new(671, 120, 250, 38);
 
     /// <summary>Which board the leaderboard is for.</summary>
     private RunMode boardMode = RunMode.Challenge;
@@ -196,7 +196,7 @@ public sealed partial class ArenaGame : Game
 
     private const int BoardPageSize = 3;
 
-    private static readonly Rectangle BoardCard = new(104, 92, 1072, 712);
+    private static readonly Rectangle BoardCard = new(104, 96, 1072, 700);
 
     private Simulation? menuScene;      // the scene behind the menu pages, built on first show
     private bool panningMenu;           // a drag is turning the camera, not a click choosing
@@ -219,9 +219,9 @@ public sealed partial class ArenaGame : Game
     private static readonly RunMode[] ModeTabs = { RunMode.Challenge, RunMode.Road, RunMode.Arts, RunMode.Practice };
     private const int ModeTabWidth = 150;
 
-    private static readonly Rectangle ConsequencePlate = new(28, 130, 600, 52);
-    private static readonly Color HoverFill = new(231, 126, 34);
-    private static readonly Color ActiveFill = new(230, 126, 34);
+    private static readonly Rectangle ConsequencePlate = new(28, 132, 932, 52);
+    private static readonly Color HoverFill = new(32, 43, 50);
+    private static readonly Color ActiveFill = new(26, 44, 42);
     private Rectangle pressedRect;              // the control a button press has darkened
 
     private static readonly Color DisabledFill = new(68, 74, 90);
@@ -233,7 +233,7 @@ public sealed partial class ArenaGame : Game
 
     private static readonly (string Text, int X)[] ArchiveHeads =
     [
-        ("RUN", 65), ("SCORE / AURA", 335), ("RESULT", 565), ("REPORT", 803)
+        ("ENCOUNTER", 65), ("SCORE", 335), ("RESULT", 565)
     ];
     private static readonly Vector2[] EightWays =
     {
@@ -257,23 +257,23 @@ public sealed partial class ArenaGame : Game
     private Point windowPosition = new(-1, -1);     // -1 = not moved this run
     private int audioTypePage;
 
-    private static readonly Rectangle OptionsCard = new(300, 90, 680, 528);
+    private static readonly Rectangle OptionsCard = new(300, 90, 680, 612);
     private static readonly (string section, string label)[] OptionCategories =
     {
-        ("Game", "Game"), ("Display", "Display"), ("Sound", "Sound Input"), ("Devices", "Online"), ("AdvancedDisplay", "Advanced")
+        ("display", "DISPLAY"), ("audio", "AUDIO"), ("controls", "CONTROLS"), ("hud", "HUD")
     };
     private static readonly (string section, string label)[] DisplaySubsections =
     {
-        ("Screen", "Screen"), ("Image", "Image"), ("Layout", "Layout"), ("Advanced", "Advanced")
+        ("graphics", "GRAPHICS"), ("readability", "READABILITY"), ("motion", "MOTION"), ("camera", "CAMERA")
     };
     private static readonly (string Text, Func<Settings, bool> On, Action<Settings, bool> Set, string Caption)[] MotionRows =
     {
-        ("SPINNING", s => s.AimCardSpin, (s, v) => s.AimCardSpin = v,
-         "Leans the card toward the two placements that win. The red line is the aim; this is the cue."),
-        ("ROLLING", s => s.AimCardRoll, (s, v) => s.AimCardRoll = v, "Turns the card by how far the placements stand apart.")
+        ("REDUCED FLASH", s => s.ReducedFlash, (s, v) => s.ReducedFlash = v, "Softens lightning and drops the red edge flash on a hit."),
+        ("TWIRL ON CLOSE DODGES", s => s.DodgeAnimation, (s, v) => s.DodgeAnimation = v, "A close call plays your twirl. Score and hitbox are the same either way."),
+        ("REDUCE MOTION", s => s.ReduceMotion, (s, v) => s.ReduceMotion = v, "Tones down shake, flashes and big ambient motion.")
     };
 
-    private static readonly (int HookX, int HookY)[] BoltBends = { (400, 43), (404, 38) };
+    private static readonly (int HookX, int HookY)[] BoltBends = { (-6, 2), (6, 30) };
     private static readonly Color NoteInk = new(255, 222, 140);
 
     private bool padLastUsed, padConnected, padIsPlayStation;
@@ -298,7 +298,7 @@ public sealed partial class ArenaGame : Game
     private static readonly Color PracticeBlue = new(70, 130, 202);
 
     private double resultReveal;
-    private static readonly Rectangle AwardStrip = new(110, 324, 650, 66);
+    private static readonly Rectangle AwardStrip = new(110, 326, 650, 62);
     private int resultPhase = -1;
 
     private static readonly Color TileFloor = new(28, 34, 71);
@@ -328,13 +328,13 @@ public sealed partial class ArenaGame : Game
         ("clear", "Clear bonus."), ("hitless", "Hitless bonus."), ("hits", "Hits taken: -250 each.")
     };
 
-    private static readonly Rectangle AwardSheet = new(230, 64, 820, 696);
+    private static readonly Rectangle AwardSheet = new(232, 66, 816, 694);
 
     private int roadStop;
     private int roadSocket;
 
     private const int ArtsRow = 3;
-    private static readonly Rectangle RoadPanel = new(46, 126, 1188, 606);
+    private static readonly Rectangle RoadPanel = new(40, 130, 1200, 600);
     private static readonly Color RoadFill = new(44, 54, 104);
     private static readonly Color RoadEdge = new(155, 170, 218);
     private static readonly Color RoadLine = new(255, 196, 80);
@@ -368,13 +368,13 @@ public sealed partial class ArenaGame : Game
     private static readonly Color ShopInk = new(225, 230, 245);
 
     private static readonly (string Id, string Label)[] ShopTabs =
-        { ("cardArts", "Cards"), ("scenes", "Scenes"), ("effects", "Effects"), ("songs", "Songs"), ("guardians", "Bosses"), ("tiles", "Pocket"), ("traits", "Traits"), ("cosmetics", "Cosmetics") };
+        { ("featured", "FEATURED"), ("slots", "BROWSE"), ("sets", "SETS") };
 
     private static readonly (string Id, string Label)[] ShopFilters =
-        { ("all", "All"), ("unlocked", "Unlocked"), ("locked", "Locked") };
+        { ("all", "ALL"), ("sale", "FOR SALE"), ("earn", "EARNED"), ("owned", "OWNED") };
 
-    private static readonly Rectangle ShopNav = new(36, 38, 1208, 32);
-    private static readonly Rectangle ShopGrid = new(36, 78, 1208, 430);
+    private static readonly Rectangle ShopNav = new(36, 196, 372, 520);
+    private static readonly Rectangle ShopGrid = new(872, 196, 372, 520);
     private double shopHold;                                        // how long the pointer has been held
     private double shopHeldAt;                                      // when it went down
     private bool shopHolding;
