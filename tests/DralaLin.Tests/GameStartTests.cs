@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json.Nodes;
 using DralaLin.Core;
+using DralaLin.Presentation;
 using Microsoft.Xna.Framework;
 using Xunit;
 
@@ -27,6 +28,22 @@ public class GameStartTests
             // The gold ENTER THE ARENA button stands at (440..840, 580..634).
             var button = pixels[607 * 1280 + 460];
             Assert.True(button.R > 180 && button.G > 150 && button.B < 140, $"no gold button on the title: {button}");
+
+            // Canvas.FillPolygon, which much of the drawing stands on, fills a concave shape
+            // between its edges only: a V whose notch stays empty.
+            var canvas = new Canvas(game.GraphicsDevice);
+            using var target = new Microsoft.Xna.Framework.Graphics.RenderTarget2D(game.GraphicsDevice, 40, 40);
+            game.GraphicsDevice.SetRenderTarget(target);
+            game.GraphicsDevice.Clear(Color.Black);
+            canvas.Begin();
+            canvas.FillPolygon([new(0, 0), new(20, 30), new(40, 0), new(40, 40), new(0, 40)], Color.White);
+            canvas.End();
+            game.GraphicsDevice.SetRenderTarget(null);
+            var drawn = new Color[40 * 40];
+            target.GetData(drawn);
+            Assert.Equal(Color.White, drawn[35 * 40 + 20]);
+            Assert.Equal(Color.White, drawn[10 * 40 + 3]);
+            Assert.Equal(Color.Black, drawn[10 * 40 + 20]);
         }
         finally
         {
