@@ -210,7 +210,7 @@ namespace DralaLin
             RememberLocalPlayer();
             settings.Mode = mode;
             SaveSettings();
-            MenuChange(() => frontScreen = "boss");
+            MenuChange(() => { frontScreen = "boss"; menuArrived = uiTime; });
         }
 
         private void MenuBack()

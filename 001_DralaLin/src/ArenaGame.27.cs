@@ -1022,6 +1022,8 @@ public sealed partial class ArenaGame : Game
         }
     }
 
+    private bool Hovered((Rectangle Bounds, Action Action, string Label) b) => b.Bounds.Contains(mouse);
+
     private void Ink(string text, int y, int size, Color tone, bool bold, ref int room)
     {
         if (bold)

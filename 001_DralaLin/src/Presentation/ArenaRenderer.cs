@@ -258,7 +258,7 @@ namespace DralaLin.Presentation
         const double GoldenAngle = 2.399827721492203;
         const int BrazierFrames = 4;            // the loop in Art/flame_01.png - the frame is chosen from game time, so two braziers never flared in lockstep
         const double BrazierFps = 6;            // about three cycles a second - livelier than anything else on the pitch, and the loop is four steps
-        readonly TextLine decreeGuideText = new();
+        readonly TextLine decreeGuideText = TextLines.Decree;
         readonly SeenSet<RoyalDecree> decreeRolled = new SeenSet<RoyalDecree>();  // just the decrees that CHANGE the rule - a none renders nothing
         bool midasEyesLit;                             // rising edge of the lit head goes to SpeechHead - the bird shows her face the moment she grows eyes
         const double MidasSquash = 0.35, GoldFrom = 0.15, GoldWhole = 1.9;
@@ -268,7 +268,7 @@ namespace DralaLin.Presentation
         const double StandingUnit = 3.0, BannerDrop = 95.0 + 11.0, CourtHalf = 552, ShotsReach = 40; const float OverCourt = 0.3f;
         readonly List<(float Line, int Index)> standingOrder = new List<(float, int)>();   // paired, not two lists - Array.Sort's companion orders a separate span the comparison never sees
         const double GangwayPause = 2.2;   // what the parting is FOR - see the fire note under Draw
-        readonly TextLine stormText = new();
+        readonly TextLine stormText = TextLines.FloodStorm;
         const double FloatHold = 0.15, FloatBreath = 0.4, GlowFails = 0.9;   // hold the act through the quiet read, then hand back
         const double EyeStarred = 3.0, EyeWinks = EyeStarred + 0.5, EyeRise = 52.0 * 5.0, EyeLeft = 0.08;   // 13px a tick, matching the 5px-a-tick rise sheet
         const double RimTurn = 120.0, RimOuterTurn = RimTurn * 1.5;   // outer 1.5x the inner
