@@ -107,8 +107,9 @@ public sealed partial class ArenaGame : Game
             // dragged to 260x110 gives 1.3 against 1.1, so it becomes 260x130.
             double scale = Math.Abs(width / start.Width - 1) >= Math.Abs(height / start.Height - 1)
                 ? width / start.Width : height / start.Height;
-            scale = Math.Clamp(scale, Math.Max(minimumWidth / start.Width, minimumHeight / start.Height),
-                Math.Min(maxWidth / start.Width, maxHeight / start.Height));
+            double maxScale = Math.Min(maxWidth / start.Width, maxHeight / start.Height);
+            scale = Math.Clamp(scale, Math.Min(Math.Max(minimumWidth / start.Width, minimumHeight / start.Height), maxScale),
+                maxScale);
             width = start.Width * scale; height = start.Height * scale;
         }
         else
