@@ -422,9 +422,10 @@ public sealed partial class ArenaGame : Game {
             return true;
         }
 
+        string taken = Hand[index];
         PutBack();
-        heldCard = Hand[index];
-        Hand.RemoveAt(index);
+        heldCard = taken;
+        Hand.Remove(taken);
         SaveSettings();
         UiSound("ui-click");
         return true;
