@@ -66,7 +66,7 @@ public sealed partial class ArenaGame : Game
     private readonly partial record struct Cap(string Key, string Word, string? Pad = null);
 
     /// Everything a run's number reads, threaded through as one answer.
-    private readonly record struct ScoreInputs(Simulation Run, int Hits, int Dodges, double Clock, bool Done,
+    private readonly record struct ScoreInputs(Core.Simulation Run, int Hits, int Dodges, double Clock, bool Done,
         int Phases, int Breaks, int Bonus, int Cleared, bool Lesson, bool Ranked);
 
     /// One local profile: its name, progress, cleared set, outfit and clear count.
