@@ -69,7 +69,7 @@ public sealed partial class ArenaGame
 	/// <summary>The shop sells while signed out: kinds are on, the store allows signed-out shopping,
 	/// and the player is backed up or signed out.</summary>
 	private bool BuysUntilSignIn => Kinds && !SignedInShop && store.SignedOutShopping &&
-	                                (account.Kind is PlayerKind.BackedUp or PlayerKind.SignedOut);
+	                                (account?.Kind is PlayerKind.BackedUp or PlayerKind.SignedOut);
 
 	/// <summary>The Glimmer-priced boutique is present in this distribution.</summary>
 	private bool GlimmerStore => !renderer.Anim.On("glimmer_hidden");
