@@ -107,7 +107,7 @@ namespace DralaLin.Presentation
             var points = new Vector2[Steps + 2];
             points[0] = World(d.Center);
             for (int i = 0; i <= Steps; i++)
-                points[i + 1] = World(d.Center + Vec.Direction(d.Angle - d.Spread / 2 + d.Spread * i / ShotsReach) * d.Radius);
+                points[i + 1] = World(d.Center + Vec.Direction(d.Angle - d.Spread / 2 + d.Spread * i / Steps) * d.Radius);
             aiv.FillPolygon(points, fill);
             aiv.Polygon(points, edge, (float)(width * Zoom));
         }

@@ -434,7 +434,7 @@ public sealed partial class ArenaRenderer
         // frame.
         Span<Vector2> points = stackalloc Vector2[Steps + 1];
         points[0] = new Vector2(centre.X + rx, centre.Y);
-        for (var i = 1; i <= Steps; i++) points[i] = EllipsePoint(centre, rx, ry, Math.PI * 2 * i / ShotsReach);
+        for (var i = 1; i <= Steps; i++) points[i] = EllipsePoint(centre, rx, ry, Math.PI * 2 * i / Steps);
         for (var i = 0; i < Steps; i++) aiv.Line(points[i], points[i + 1], ink, width);
     }
 
