@@ -142,7 +142,7 @@ public sealed partial class ArenaRenderer
     {
         var storm = sky == SkyKind.Storm;
         var key = storm ? "prop/1" : "prop/0";
-        var scale = (float)(150 / aiv.Texture(key).Width * Zoom);
+        var scale = (float)(150.0 / aiv.Texture(key).Width * Zoom);
         var tint = Nightfall(s, Color.White, 0.56f);
         foreach (var hub in PropellerHubs)
         {
