@@ -22,7 +22,8 @@ internal static class DataFolder
     private static DataFolderChoice? chosen;
 
     /// <summary>
-    /// Chosen once. On Windows this is the local app data folder. Elsewhere
+    /// Chosen once. On Windows this is the start folder when it holds saves,
+    /// else the local app data folder. Elsewhere
     /// the first platform folder that already holds saves wins, then the
     /// start folder when it holds saves, then the first platform folder that
     /// can be made, and the start folder only when none can.
@@ -65,11 +66,18 @@ internal static class DataFolder
         // An empty local app data path falls through to the Unix-style candidates instead of
         // producing a relative folder.
         if (windows && !string.IsNullOrEmpty(localAppData))
+        {
+            // Saves already in the start folder stay there rather than being
+            // moved or abandoned.
+            if (HoldsSaves(legacy))
+                return new DataFolderChoice(legacy,
+                    "saves already in the folder the game was started from, kept there and not moved (" + startFolder + ")");
             // The platform already hands each user an app data folder, so it
             // is used as it is, under the same two names the Unix data home uses.
             return new DataFolderChoice(
                 Path.Combine(localAppData, "DralaLin", "BulletHell"),
                 "local app data");
+        }
 
         var candidates = new List<DataFolderChoice>();
         // Only rooted values count; a relative $XDG_DATA_HOME or HOME would otherwise resolve
