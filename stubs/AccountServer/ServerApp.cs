@@ -171,7 +171,7 @@ public static class ServerApp
         On("POST", "/auth/v1/verify", (_, body) =>
         {
             var account = state.ByEmail(Str(body, "email").Trim());
-            return Verify(account, Str(body, "type"), Str(body, "code").Trim())
+            return Verify(account, Str(body, "type"), Str(body, "token").Trim())
                 ? Ok(AuthSession(account!)) : AuthFail(403, "Token has expired or is invalid", "otp_expired");
         });
 

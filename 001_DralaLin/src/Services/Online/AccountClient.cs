@@ -238,7 +238,7 @@ internal sealed class AccountClient : IDisposable
 
     /// <summary>Take the mailed code for a sign-up or a password reset.</summary>
     public Task<ApiResult> VerifyCode(string type, string email, string code) =>
-        Auth(HttpMethod.Post, "/verify", new { type, email, code });
+        Auth(HttpMethod.Post, "/verify", new { type, email, token = code });
 
     /// <summary>Ask for the confirmation mail again, the same way as <see cref="SignUp"/>.</summary>
     public Task<ApiResult> ResendConfirmation(string email) =>
