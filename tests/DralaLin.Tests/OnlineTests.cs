@@ -108,6 +108,14 @@ public class OnlineTests : IAsyncLifetime
         var row = Assert.Single(service.Board.Rows);
         Assert.Equal(service.Link.AccountId, row.PlayerId);
         Assert.Equal((int)report["board_score"]!, row.Score);
+
+        // Another boss asked for while the pirate board still loads shows its own board, not the
+        // pirate rows that were in flight.
+        service.Board.Load("pirate", "challenge", 0, service.BoardPageSize, force: true);
+        service.Board.Load("colossus", "challenge", 0, service.BoardPageSize);
+        Settle(service, () => !service.Board.Refreshing && service.Board.State != OnlineBoardState.Loading);
+        Assert.True(service.Board.Showing("colossus", "challenge", 0));
+        Assert.Empty(service.Board.Rows);
     }
 
     [Fact]

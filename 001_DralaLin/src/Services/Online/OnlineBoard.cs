@@ -32,6 +32,7 @@ public sealed partial class OnlineBoard
     private (string Boss, string Mode, int Offset, int Limit) wanted;
     private (string Boss, string Mode, int Offset, int Limit) shown;
     private (string Boss, string Mode, int Offset, int Limit) attempted;
+    private (string Boss, string Mode, int Offset, int Limit) loadingView;
     /// <summary>
     /// Negative infinity makes clock - attemptedAt infinite, so the first Load is never held back
     /// by the age check.
@@ -74,7 +75,11 @@ public sealed partial class OnlineBoard
         if (shown != want || State != OnlineBoardState.Ready)
             State = OnlineBoardState.Loading;
         // A request already in flight for another view is not replaced here.
-        loading ??= client.Leaderboard(boss, mode, offset, limit);
+        if (loading is null)
+        {
+            loadingView = want;
+            loading = client.Leaderboard(boss, mode, offset, limit);
+        }
     }
 
     public void Update(double seconds)
@@ -85,12 +90,15 @@ public sealed partial class OnlineBoard
         var task = loading;
         // Cleared before Apply so a new request can start from this point.
         loading = null;
-        var asked = wanted;
+        var asked = loadingView;
         // A faulted or cancelled task goes through the same path as an unreachable server, and
         // Result is read only after success, so it never throws here.
         Apply(task.IsCompletedSuccessfully ? task.Result : ApiResult.Unreachable("request failed"), asked);
         if (asked != wanted)
+        {
+            loadingView = wanted;
             loading = client.Leaderboard(wanted.Boss, wanted.Mode, wanted.Offset, wanted.Limit);
+        }
     }
 
     /// Replaces the board with a fixed snapshot and turns off the network. Asking again
