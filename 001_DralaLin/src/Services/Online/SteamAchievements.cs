@@ -51,7 +51,7 @@ public sealed class SteamAchievements
         // that notice off.
         notices = new[] { t.Achievements.ProgressNotice1, t.Achievements.ProgressNotice2, t.Achievements.ProgressNotice3 }
             .Where(n => n > 0 && n < 1).Order().ToArray();
-        Blocked = Permission(steam!.AppId, releaseAppId, testAppId, development);
+        Blocked = Permission(steam?.AppId ?? 0, releaseAppId, testAppId, development);
     }
 
     /// "" when this app id may write achievements; otherwise the reason not to.
