@@ -204,7 +204,7 @@ internal sealed class SaveVault {
 
 	/// <summary>
 	/// Copies the older on-disk database in, checks it, and renames the old file. Any
-	/// failure leaves the old file untouched and the database empty, so the game
+	/// failure before the new save is written leaves the old file untouched and the database empty, so the game
 	/// still starts.
 	/// </summary>
 	private bool ImportLegacy(string legacy) {
@@ -220,7 +220,8 @@ internal sealed class SaveVault {
 			Persist();
 			// Renamed only after Persist wrote the new save, so a failed write leaves the old file
 			// for the next start. An earlier .migrated file is overwritten.
-			File.Move(legacy, legacy + ".migrated", overwrite: true);
+			try { File.Move(legacy, legacy + ".migrated", overwrite: true); }
+			catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
 			return true;
 		} catch (Exception e) when (e is SqliteException or InvalidDataException or IOException or UnauthorizedAccessException) {
 			Clear();
