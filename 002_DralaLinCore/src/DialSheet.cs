@@ -86,8 +86,8 @@ public sealed class DialSheet<TSection>
             if (stored == null)
             {
                 if (!layout.Mend || fallback == null) return;
-                // The live field takes the shipped array itself here, not a copy.
-                stored = fallback;
+                // The live field takes a copy of the shipped array here.
+                stored = [.. fallback];
             }
             // Only checked when mending with a shipped colour. Otherwise a colour of any length
             // keeps its length and hangs that many dials.
@@ -154,7 +154,7 @@ public sealed class DialSheet<TSection>
             if (stored == null)
             {
                 if (!layout.Mend || fallback == null) return;
-                stored = fallback;
+                stored = new Dictionary<string, T>(fallback, fallback.Comparer);
             }
             var held = stored;
             // TryAdd leaves keys the live table already has untouched and only fills in the
