@@ -128,8 +128,8 @@ public abstract class Shelf
             {
                 // A missing section hangs no dials unless mending with a shipped section to adopt.
                 if (!mend || fallback == null) return;
-                // The live set now refers to the shipped section object itself.
-                held = fallback;
+                // The live set now holds its own copy of the shipped section.
+                held = JsonSerializer.Deserialize<TSection>(JsonSerializer.Serialize(fallback, TuningJson.Options), TuningJson.Options);
             }
             // The page is the title in upper case, so two drawers whose titles differ only in case
             // share a page.
