@@ -143,7 +143,7 @@ public sealed partial class ArenaRenderer
         var tip = rim2 + travel * (rim + 10 * z);
         // The wedge fades out with the effect.
         var wedge = Canvas.WithOpacity(FinisherTint(fid), 0.85f * (1f - u));
-        aiv.FillPolygon([
+        canvas.FillPolygon([
             tip, tip - travel * (7 * z) + across * (4.5f * z), tip - travel * (7 * z) - across * (4.5f * z)
         ], wedge);
     }
@@ -160,7 +160,7 @@ public sealed partial class ArenaRenderer
         // nothing to close there.
         var saved = drawTransform;
         drawTransform = transform;
-        aiv.Begin(transform, false);
+        canvas.Begin(transform, false);
         try
         {
             float z = (float)Zoom;
@@ -174,9 +174,9 @@ public sealed partial class ArenaRenderer
             if (sinceBreak < 0 || sinceBreak > life + FloatBreath)
             {
                 float back = sinceBreak < 0 ? 1 : (float)Math.Clamp((sinceBreak - life) / FloatBreath, 0, 1);
-                aiv.Circle(centre, r, Canvas.WithOpacity(WardColor,
+                canvas.Circle(centre, r, Canvas.WithOpacity(WardColor,
                     (0.45f + 0.1f * (float)Math.Sin(Time * 3)) * back), Math.Max(1, 1.5f * z));
-                aiv.Circle(centre, r * 0.82f, Canvas.WithOpacity(WardColor, 0.18f * back), Math.Max(1, 0.8f * z));
+                canvas.Circle(centre, r * 0.82f, Canvas.WithOpacity(WardColor, 0.18f * back), Math.Max(1, 0.8f * z));
                 return;
             }
             // Past life but within FloatBreath of it, neither branch draws anything.
@@ -185,7 +185,7 @@ public sealed partial class ArenaRenderer
         }
         finally
         {
-            aiv.End();
+            canvas.End();
             drawTransform = saved;
         }
     }
@@ -199,14 +199,14 @@ public sealed partial class ArenaRenderer
             // rr eases out as 1-(1-t)². At ring 0.5 it is already 0.75, so the crackle spreads
             // fast and then slows.
             float ring = u / 0.7f, rr = 1 - (1 - ring) * (1 - ring);
-            aiv.Circle(centre, r * (1 + 1.1f * rr), Canvas.WithOpacity(tint, 0.6f * (1 - ring)),
+            canvas.Circle(centre, r * (1 + 1.1f * rr), Canvas.WithOpacity(tint, 0.6f * (1 - ring)),
                 Math.Max(1, (3.5f - 2 * ring) * z));
-            aiv.Circle(centre, r * (1 + 0.8f * rr), Canvas.WithOpacity(Microsoft.Xna.Framework.Color.Lerp(tint,
+            canvas.Circle(centre, r * (1 + 0.8f * rr), Canvas.WithOpacity(Microsoft.Xna.Framework.Color.Lerp(tint,
                 Microsoft.Xna.Framework.Color.White, 0.5f), 0.3f * (1 - ring)), Math.Max(1, 1.2f * z));
         }
         // The flash lasts only the first 15%, growing from 0.9r to 1.7r while it fades.
         if (u < 0.15f)
-            Additive(() => aiv.Glow(centre, r * (0.9f + 0.8f * u / 0.15f),
+            Additive(() => canvas.Glow(centre, r * (0.9f + 0.8f * u / 0.15f),
                 Canvas.WithOpacity(Microsoft.Xna.Framework.Color.Lerp(tint, Microsoft.Xna.Framework.Color.White, 0.6f),
                     0.45f * (1 - u / 0.15f) * FlashCap)));
     }
@@ -228,11 +228,11 @@ public sealed partial class ArenaRenderer
                     var at = centre + bearing * (r + k * r * 1.3f) - new Microsoft.Xna.Framework.Vector2(0, arc);
                     // The shadow stays on the ground point while the ball is lifted by arc, which
                     // is what shows the height.
-                    aiv.SoftEllipse(centre + bearing * (r + k * r * 1.3f), 2.2f * z, 1 * z,
+                    canvas.SoftEllipse(centre + bearing * (r + k * r * 1.3f), 2.2f * z, 1 * z,
                         Canvas.WithOpacity(Microsoft.Xna.Framework.Color.Black, CrispSquashMost * (1 - k)));
-                    aiv.Ellipse(at, 2 * z, 2 * z,
+                    canvas.Ellipse(at, 2 * z, 2 * z,
                         Canvas.WithOpacity(new Microsoft.Xna.Framework.Color(36, 32, 36), 1 - k * 0.6f));
-                    aiv.Ellipse(at - new Microsoft.Xna.Framework.Vector2(0.6f * z, 0.6f * z), 0.6f * z, 0.6f * z,
+                    canvas.Ellipse(at - new Microsoft.Xna.Framework.Vector2(0.6f * z, 0.6f * z), 0.6f * z, 0.6f * z,
                         Canvas.WithOpacity(new Microsoft.Xna.Framework.Color(Motes, 140, 130), 1 - k));
                 }
                 // The cinders that settle after the falling band reaches the floor
@@ -262,14 +262,14 @@ public sealed partial class ArenaRenderer
                     var crystal = i % 2 == 0 ? new Microsoft.Xna.Framework.Color(90, 230, 200) : new Microsoft.Xna.Framework.Color(176, 124, 240);
                     // The left half is darkened and the right half drawn in full colour, sharing
                     // the apex, which gives a lit face.
-                    aiv.FillPolygon([at + new Microsoft.Xna.Framework.Vector2(-half, 0), at - new Microsoft.Xna.Framework.Vector2(0, tall),
+                    canvas.FillPolygon([at + new Microsoft.Xna.Framework.Vector2(-half, 0), at - new Microsoft.Xna.Framework.Vector2(0, tall),
                         at + new Microsoft.Xna.Framework.Vector2(half, 0)], Canvas.WithOpacity(
                             Microsoft.Xna.Framework.Color.Lerp(crystal, Microsoft.Xna.Framework.Color.Black, 0.35f), 1 - sink));
-                    aiv.FillPolygon([at, at - new Microsoft.Xna.Framework.Vector2(0, tall), at + new Microsoft.Xna.Framework.Vector2(half, 0)],
+                    canvas.FillPolygon([at, at - new Microsoft.Xna.Framework.Vector2(0, tall), at + new Microsoft.Xna.Framework.Vector2(half, 0)],
                         Canvas.WithOpacity(crystal, 1 - sink));
                     // The tip glow shows only once a spire is fully up and before it is half sunk.
                     if (k >= 1f && sink < 0.5f)
-                        Additive(() => aiv.Glow(at - new Microsoft.Xna.Framework.Vector2(0, tall), 3 * z,
+                        Additive(() => canvas.Glow(at - new Microsoft.Xna.Framework.Vector2(0, tall), 3 * z,
                             Canvas.WithOpacity(crystal, 0.6f * (1 - sink * 2) * FlashCap)));
                 }
                 break;
@@ -284,7 +284,7 @@ public sealed partial class ArenaRenderer
                             var bv = ScreenWay(Math.Tau * i / 12 + 0.13);
                             // Even rays are full length and odd rays reach 70%.
                             float far = r * (0.6f + 1.6f * a) * (i % 2 == 0 ? 1 : 0.7f);
-                            aiv.Line(centre + bv * r * 0.3f, centre + bv * far,
+                            canvas.Line(centre + bv * r * 0.3f, centre + bv * far,
                                 Canvas.WithOpacity(new Microsoft.Xna.Framework.Color(255, 220, 200), 0.7f * (1 - a) * FlashCap),
                                 Math.Max(1, 1.6f * z));
                         }
@@ -311,7 +311,7 @@ public sealed partial class ArenaRenderer
                         for (int i = 0; i < 10; i++)
                         {
                             var d = ScreenWay(Math.Tau * i / 10 - Math.PI / 2);
-                            aiv.FillPolygon([centre + d * r * 0.7f + new Microsoft.Xna.Framework.Vector2(-d.Y, d.X) * 2f * z,
+                            canvas.FillPolygon([centre + d * r * 0.7f + new Microsoft.Xna.Framework.Vector2(-d.Y, d.X) * 2f * z,
                                 centre + d * r * (1.1f + 0.9f * k),
                                 centre + d * r * 0.7f - new Microsoft.Xna.Framework.Vector2(-d.Y, d.X) * 2f * z],
                                 Canvas.WithOpacity(new Microsoft.Xna.Framework.Color(255, 220, 120), 0.35f * (1 - k)
@@ -346,7 +346,7 @@ public sealed partial class ArenaRenderer
                             + Math.Sin(drop * 10 + along * 4) * 0.5 * (1 - drop));
                         var next = anchor + ScreenWay(bend) * along * r * (0.6f + 0.8f * drop)
                             + new Microsoft.Xna.Framework.Vector2(0, along * along * drop * 20 * z);
-                        aiv.Line(last, next, Canvas.WithOpacity(new Microsoft.Xna.Framework.Color(200, 170, 120), 1 - drop),
+                        canvas.Line(last, next, Canvas.WithOpacity(new Microsoft.Xna.Framework.Color(200, 170, 120), 1 - drop),
                             Math.Max(1, 1.4f * z));
                         last = next;
                     }
@@ -364,13 +364,13 @@ public sealed partial class ArenaRenderer
                     var at = centre + ScreenWay(a) * r * (0.9f - 0.4f * k)
                         - new Microsoft.Xna.Framework.Vector2(0, k * r * 1.4f * Sway);
                     float life = (float)Math.Sin(k * Math.PI);
-                    Additive(() => aiv.Glow(at, 5 * z,
+                    Additive(() => canvas.Glow(at, 5 * z,
                         Canvas.WithOpacity(new Microsoft.Xna.Framework.Color(190, Motes, 255), 0.5f * life)));
-                    aiv.Ellipse(at, 2.2f * z, 2.8f * z,
+                    canvas.Ellipse(at, 2.2f * z, 2.8f * z,
                         Canvas.WithOpacity(new Microsoft.Xna.Framework.Color(226, 210, 255), 0.8f * life));
-                    aiv.Ellipse(at + new Microsoft.Xna.Framework.Vector2(-0.8f * z, -0.4f * z), 0.45f * z, 0.6f * z,
+                    canvas.Ellipse(at + new Microsoft.Xna.Framework.Vector2(-0.8f * z, -0.4f * z), 0.45f * z, 0.6f * z,
                         Canvas.WithOpacity(new Microsoft.Xna.Framework.Color(40, 20, 60), life));
-                    aiv.Ellipse(at + new Microsoft.Xna.Framework.Vector2(0.8f * z, -0.4f * z), 0.45f * z, 0.6f * z,
+                    canvas.Ellipse(at + new Microsoft.Xna.Framework.Vector2(0.8f * z, -0.4f * z), 0.45f * z, 0.6f * z,
                         Canvas.WithOpacity(new Microsoft.Xna.Framework.Color(40, 20, 60), life));
                 }
                 break;
@@ -384,7 +384,7 @@ public sealed partial class ArenaRenderer
                         for (int i = 0; i < LaneStart; i++)
                         {
                             double a = Math.Tau * i / 24;
-                            aiv.Arc(centre, r * (1 + 1.2f * b), a, a + Math.PI / 12,
+                            canvas.Arc(centre, r * (1 + 1.2f * b), a, a + Math.PI / 12,
                                 Canvas.WithOpacity(Hue(i / 24.0), 0.6f * (1 - b) * FlashCap),
                                 Math.Max(1, 1.6f * z));
                         }
@@ -414,7 +414,7 @@ public sealed partial class ArenaRenderer
                     // effect ends at u=1, so the last one stops at k=0.8.
                     float k = (u - 0.62f - rip * 0.07f) / 0.3f;
                     if (k is < 0 or > 1) continue;
-                    aiv.Circle(centre, r + r * 0.8f * k, Canvas.WithOpacity(ribbon, 0.7f * (1 - k)), thick);
+                    canvas.Circle(centre, r + r * 0.8f * k, Canvas.WithOpacity(ribbon, 0.7f * (1 - k)), thick);
                 }
                 break;
         }
@@ -457,11 +457,11 @@ public sealed partial class ArenaRenderer
             return;
         // Scale maps the texture's width onto FloorSize, then applies zoom. Example: FloorSize
         // 2000, width 1000, zoom 0.5 gives scale 1.
-        float scale = (float)(stage.FloorSize / aiv.Texture("floor/void2").Width * Zoom), z = (float)Zoom;
+        float scale = (float)(stage.FloorSize / canvas.Texture("floor/void2").Width * Zoom), z = (float)Zoom;
         // The sheen turns once every 300/AmbientScale seconds, against the clock, on top of the
         // arena rotation.
         float a = (float)(Rotation - Time * AmbientScale * Math.Tau / 300);
-        aiv.Image("floor/void2/sheen", World(default), scale, a);
+        canvas.Image("floor/void2/sheen", World(default), scale, a);
         double beat = Time * AmbientScale / FloatBreath;
         // The frame index is wrapped into Twinkles' range so it can never run off the array.
         int now = (int)Measures.Mod(Math.Floor(beat), Twinkles.Length);
@@ -469,15 +469,15 @@ public sealed partial class ArenaRenderer
         var tilt = (float)Rotation;
         if (!anim.On("starsea_soft_twinkle"))
         {
-            aiv.Image(Twinkles[now], center, scale, tilt);
+            canvas.Image(Twinkles[now], center, scale, tilt);
             return;
         }
         // Blend eases from 0 to 1 across each beat, and the two frames' opacities always sum to 1.
         float blend = (float)(0.5 - 0.5 * Math.Cos(Math.PI * Measures.Mod(beat, 1)));
-        aiv.Image(Twinkles[now], center, scale, tilt,
+        canvas.Image(Twinkles[now], center, scale, tilt,
             Canvas.WithOpacity(Microsoft.Xna.Framework.Color.White, 1 - blend));
         // The frame after the last wraps back to the first.
-        aiv.Image(Twinkles[(now + 1) % Twinkles.Length], center, scale, tilt,
+        canvas.Image(Twinkles[(now + 1) % Twinkles.Length], center, scale, tilt,
             Canvas.WithOpacity(Microsoft.Xna.Framework.Color.White, blend));
     }
 

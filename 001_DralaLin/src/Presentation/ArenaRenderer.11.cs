@@ -140,12 +140,12 @@ public sealed partial class ArenaRenderer
 			outline[11 - i] = arc + new Vector2(0, band * 0.5f - tall);
 		}
 		// Back plates fill at 70% of the tint's own alpha, so they read as behind the near ones.
-		if (lit > 0) aiv.FillPolygon(outline, behind ? Canvas.WithOpacity(ink, ink.A / 255f * 0.7f) : ink);
-		aiv.Polygon(outline, Color.Lerp(ink, Color.White, lit > 0 ? 0.35f : 0f));
+		if (lit > 0) canvas.FillPolygon(outline, behind ? Canvas.WithOpacity(ink, ink.A / 255f * 0.7f) : ink);
+		canvas.Polygon(outline, Color.Lerp(ink, Color.White, lit > 0 ? 0.35f : 0f));
 		if (lit > 0 && lit < 1) // crack tell: a dark seam down the middle of a partly lit plate
 		{
 			Vector2 seam = Around(centre, (from + to) / 2, radius, deep) + new Vector2(0, -tall);
-			aiv.Line(seam + new Vector2(-2, -band * 0.5f), seam + new Vector2(2, band * 0.5f), Canvas.WithOpacity(Canvas.Bg, 0.9f));
+			canvas.Line(seam + new Vector2(-2, -band * 0.5f), seam + new Vector2(2, band * 0.5f), Canvas.WithOpacity(Canvas.Bg, 0.9f));
 		}
 	}
 
@@ -163,12 +163,12 @@ public sealed partial class ArenaRenderer
 		// The pulse swings the wedges between 0.7 and 1.0 of their size. Without the pulse they
 		// stay at full size.
 		float beat = pulse ? 0.85f + 0.15f * (float)beats : 1f;
-		if (pulse) Additive(() => aiv.Glow(at, size * 2.6f * beat, Canvas.WithOpacity(tone, 0.35f)));
+		if (pulse) Additive(() => canvas.Glow(at, size * 2.6f * beat, Canvas.WithOpacity(tone, 0.35f)));
 		foreach (double turn in new[] { 0.0, Math.PI }) // two interlocked spinning wedges
 		{
 			Vector2[] wedge = Triangle(at, spin + turn, size * beat);
-			if (pulse) aiv.FillPolygon(wedge, Canvas.WithOpacity(tone, 0.55f));
-			aiv.Polygon(wedge, Canvas.WithOpacity(Color.Lerp(tone, Color.White, pulse ? 0.3f : 0f), pulse ? 1f : 0.35f));
+			if (pulse) canvas.FillPolygon(wedge, Canvas.WithOpacity(tone, 0.55f));
+			canvas.Polygon(wedge, Canvas.WithOpacity(Color.Lerp(tone, Color.White, pulse ? 0.3f : 0f), pulse ? 1f : 0.35f));
 		}
 		// the ward's charge as a ring; full while the shell holds
 		double span = Math.Max(1e-9, s.WardMax - s.ShellMax);
@@ -178,13 +178,13 @@ public sealed partial class ArenaRenderer
 		float sing = s.Hungering && pulse
 			? (float)(JonesSprays + FloatBreath * Math.Sin(Time * Math.Tau * HeldHigh)) : 1;
 		Color ring = sealing ? Rgb(look.MendColor) : Canvas.WithOpacity(tone, (pulse ? 0.9f : 0.3f) * sing);
-		aiv.Arc(at, size * 1.7f, -Math.PI / 2, -Math.PI / 2 + Math.Tau * charged, ring, (float)Math.Max(1.5, 2 * Zoom));
+		canvas.Arc(at, size * 1.7f, -Math.PI / 2, -Math.PI / 2 + Math.Tau * charged, ring, (float)Math.Max(1.5, 2 * Zoom));
 		// the crescendo — a brief gold flare as the ward flips open
 		double flip = Time - crescendoAt;
 		// The flare grows from three times the knot size and fades to nothing over FloatBreath
 		// seconds after the crescendo.
 		if (flip >= 0 && flip < FloatBreath)
-			Additive(() => aiv.Glow(at, size * (3f + (float)flip * 8), Canvas.WithOpacity(Rgb(look.CrescendoColor),
+			Additive(() => canvas.Glow(at, size * (3f + (float)flip * 8), Canvas.WithOpacity(Rgb(look.CrescendoColor),
 				(float)(JonesSprays * (1 - flip / FloatBreath)))));
 	}
 
@@ -212,8 +212,8 @@ public sealed partial class ArenaRenderer
 			float fade = (float)(Measures.Smoothstep(0, 0.1, along) * (1 - Measures.Smoothstep(WardenSinks, 1, along)));
 			Vector2 high = World(WardCentre(s)) + new Vector2(0,
 				(float)(-ShellRadius(s) * Zoom * 0.5 - 26 - 8 * along));     // rises off the shatter
-			aiv.Text("SHELL BROKEN", high + new Vector2(1, 2), ChevronsPerRing, Canvas.WithOpacity(Canvas.Bg, fade), center: true);
-			aiv.Text("SHELL BROKEN", high, ChevronsPerRing, Canvas.WithOpacity(ShellColor, fade), center: true);
+			canvas.Text("SHELL BROKEN", high + new Vector2(1, 2), ChevronsPerRing, Canvas.WithOpacity(Canvas.Bg, fade), center: true);
+			canvas.Text("SHELL BROKEN", high, ChevronsPerRing, Canvas.WithOpacity(ShellColor, fade), center: true);
 		}
 		double glanced = Time - glancedAt;
 		// The resonance count shows only while the ward is up and the shell is down.
@@ -221,7 +221,7 @@ public sealed partial class ArenaRenderer
 		{
 			float fade = (float)(1 - glanced / JonesSprays);
 			Vector2 low = World(WardCentre(s)) + new Vector2(0, Math.Max(7f, (float)(LayerLook.KnotSize * Zoom)) * 2.4f + 6);
-			aiv.Text($"RESONANCE {glanceNeeds}", low, 12, Canvas.WithOpacity(Rgb(look.GlanceColor), fade), center: true);
+			canvas.Text($"RESONANCE {glanceNeeds}", low, 12, Canvas.WithOpacity(Rgb(look.GlanceColor), fade), center: true);
 		}
 	}
 
@@ -243,7 +243,7 @@ public sealed partial class ArenaRenderer
 				// as it ages. Six dots cover both ends.
 				float lit = (float)((1 - streak / BeardDamping) * (BeardDamping + WardenSinks * along));
 				Vector2 spot = World(recallStreak.From.Lerp(recallStreak.To, along));
-				aiv.Rect(new Rectangle((int)spot.X - 1, (int)spot.Y - 1, 3, 3), Canvas.WithOpacity(Rgb(look.RecallColor), lit));
+				canvas.Rect(new Rectangle((int)spot.X - 1, (int)spot.Y - 1, 3, 3), Canvas.WithOpacity(Rgb(look.RecallColor), lit));
 			}
 		if (s.FeintTime > 0) DrawLikeness(s);
 	}
@@ -256,10 +256,10 @@ public sealed partial class ArenaRenderer
 		foreach (int i in Enumerable.Range(0, 12))
 		{
 			Vector2 mote = Around(mark, Time * 0.5 + i * Math.Tau / 12, 10 * scale, 4.5f * scale);
-			aiv.Rect(new Rectangle((int)mote.X, (int)mote.Y, 1, 1), Canvas.WithOpacity(tint, 0.8f));
+			canvas.Rect(new Rectangle((int)mote.X, (int)mote.Y, 1, 1), Canvas.WithOpacity(tint, 0.8f));
 		}
-		aiv.Ellipse(mark + new Vector2(-2.5f, -0.5f) * scale, 1.6f * scale, 2.6f * scale, Canvas.WithOpacity(tint, 0.7f));
-		aiv.Ellipse(mark + new Vector2(2.5f, 0.5f) * scale, 1.6f * scale, 2.6f * scale, Canvas.WithOpacity(tint, 0.7f));
+		canvas.Ellipse(mark + new Vector2(-2.5f, -0.5f) * scale, 1.6f * scale, 2.6f * scale, Canvas.WithOpacity(tint, 0.7f));
+		canvas.Ellipse(mark + new Vector2(2.5f, 0.5f) * scale, 1.6f * scale, 2.6f * scale, Canvas.WithOpacity(tint, 0.7f));
 	}
 
 	/// <summary>The Feint's likeness: an orbit of dashes and a tinted copy of the player's body
@@ -276,7 +276,7 @@ public sealed partial class ArenaRenderer
 		foreach (int i in Enumerable.Range(0, 8)) // an orbit of dashes
 		{
 			double step = Time * 1.5 + i * Math.Tau / 8;
-			aiv.Line(Around(at, step, reach, thin), Around(at, step + FloatBreath, reach, thin), Canvas.WithOpacity(tint, (float)(WardenSinks * lit)));
+			canvas.Line(Around(at, step, reach, thin), Around(at, step + FloatBreath, reach, thin), Canvas.WithOpacity(tint, (float)(WardenSinks * lit)));
 		}
 		string body = PlayerPrefix(false);
 		Sprite(body, 0, s.FeintAt, new Vec(0, 1), 3, look.LikenessOpacity * lit, null, tint);
@@ -285,7 +285,7 @@ public sealed partial class ArenaRenderer
 	private void DrawQuieted(Quieted q)
 	{
 		double along = (Time - q.At) / LayerLook.QuietSeconds;
-		aiv.Circle(World(q.Pos), (float)((q.Reach + 2 + 4 * along) * Zoom), Canvas.WithOpacity(q.Tint, (float)(HeldHigh * (1 - along))), 1);
+		canvas.Circle(World(q.Pos), (float)((q.Reach + 2 + 4 * along) * Zoom), Canvas.WithOpacity(q.Tint, (float)(HeldHigh * (1 - along))), 1);
 	}
 
 	/// <summary>Four lines flicking off a bounce and fading, outward.</summary>
@@ -297,7 +297,7 @@ public sealed partial class ArenaRenderer
 		foreach (double step in new[] { 0.0, Math.PI / 2, Math.PI, 3 * Math.PI / 2 })
 		{
 			Vector2 way = Toward(p.Turn + step);
-			aiv.Line(middle + way * reach * 0.4f, middle + way * reach, Canvas.WithOpacity(p.Tint, (float)(1 - along)));
+			canvas.Line(middle + way * reach * 0.4f, middle + way * reach, Canvas.WithOpacity(p.Tint, (float)(1 - along)));
 		}
 	}
 
@@ -322,9 +322,9 @@ public sealed partial class ArenaRenderer
 	{
 		string generic = hit ? "player/hit" : "player/walk";
 		if (look.Garb is "" or "garb_tiny") return generic;
-		string garb = aiv.Join(aiv.Join("garb", look.Garb), hit ? "hit" : "walk");
+		string garb = canvas.Join(canvas.Join("garb", look.Garb), hit ? "hit" : "walk");
 		// A garb with no frames of its own falls back to the generic body.
-		return aiv.FrameCount(garb) > 0 ? garb : generic;
+		return canvas.FrameCount(garb) > 0 ? garb : generic;
 	}
 
 	private string PlayerPrefix(bool hit) => BodyPrefix(Outfit, hit);
@@ -497,8 +497,8 @@ public sealed partial class ArenaRenderer
 		float alpha = 1f, double heat = -1)
 	{
 		if (crest == "") return;
-		string prefix = aiv.Join(aiv.Join("crest", crest), facing);
-		SpriteArt? headgear = aiv.Has(prefix) ? aiv.Texture(prefix) : null;
+		string prefix = canvas.Join(canvas.Join("crest", crest), facing);
+		SpriteArt? headgear = canvas.Has(prefix) ? canvas.Texture(prefix) : null;
 		if (headgear == null) return;
 		(float wide, float high) = CrestAnchor(crest, facing);
 		// anchored at the crest's own bottom middle so frames of any size sit on the head
@@ -518,15 +518,15 @@ public sealed partial class ArenaRenderer
 			top.Y -= (float)(Math.Sin(Time * GangwayPause) * 1.5 * zoom + (Time - lastDodgeAt < FloatBreath ? 3 * zoom : 0));
 			HaloRays(top - new Vector2(0, headgear.Height * zoom * stretch.X * 0.5f), zoom * stretch.X, alpha);
 		}
-		aiv.Image(prefix, top, zoom * stretch.X, 0, Canvas.WithOpacity(Color.White, alpha), foot);
+		canvas.Image(prefix, top, zoom * stretch.X, 0, Canvas.WithOpacity(Color.White, alpha), foot);
 		if (crest == "crest_circlet") // the circlet's rays follow the aura's heat
 			CircletRays(top - new Vector2(0, headgear.Height * zoom * stretch.X * 0.7f), zoom * stretch.X, (float)charge, alpha);
-		string glow = aiv.GlowKey(prefix);
-		if (!aiv.Has(glow)) return;
+		string glow = canvas.GlowKey(prefix);
+		if (!canvas.Has(glow)) return;
 		float bright = vigil
 			? (float)(0.35 + TentacleRise * Math.Clamp(1 - (Time - lastDodgeAt) / 0.5, 0, 1))
 			: CrestGlow(crest, charge);
-		Additive(() => aiv.Image(glow, top, zoom * stretch.X, 0,
+		Additive(() => canvas.Image(glow, top, zoom * stretch.X, 0,
 			Color.White * bright * alpha, foot));
 	}
 
@@ -548,7 +548,7 @@ public sealed partial class ArenaRenderer
 				Vector2 way = Around(Vector2.Zero, Math.Tau * ray / 12 + Time * 0.15, 1f, 0.42f);
 				float inner = (12f + 1.5f * breath) * zoom;
 				float outer = inner + (4f + 5f * breath + 6 * lift) * zoom;
-				aiv.Line(centre + way * inner, centre + way * outer, Canvas.WithOpacity(SaintRay, (0.1f + 0.16f * breath + CrispSquashMost * lift) * alpha), thin);
+				canvas.Line(centre + way * inner, centre + way * outer, Canvas.WithOpacity(SaintRay, (0.1f + 0.16f * breath + CrispSquashMost * lift) * alpha), thin);
 			}
 		});
 	}

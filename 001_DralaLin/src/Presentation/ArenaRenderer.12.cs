@@ -18,7 +18,7 @@ public sealed partial class ArenaRenderer
         // Frames are counted by probing keys 0, 1, 2… until the first missing one, so any frames
         // after a gap are never drawn.
         var frames = 0;
-        while (aiv.Has($"familiar/{id}/{frames}/right"))
+        while (canvas.Has($"familiar/{id}/{frames}/right"))
         {
             frames++;
         }
@@ -46,7 +46,7 @@ public sealed partial class ArenaRenderer
             : ExpansionFamiliars.Contains(id)
                 ? FamiliarFrame(id, Math.Min(frames, 3), flying / rate, rate, peak)
                 : (int)flying % frames;
-        var key = aiv.Join(aiv.Join(aiv.Join("familiar", id), frame.ToString()), right ? "right" : "left");
+        var key = canvas.Join(canvas.Join(canvas.Join("familiar", id), frame.ToString()), right ? "right" : "left");
         var hover = id == "fam_golem"
             ? (float)(Math.Abs(Math.Sin(flying * Math.PI)) * (3 + 4 * excited) * zoom)
             : (float)((OutfitLook.FamiliarHover + (3 + 3 * excited) * Math.Sin(bobs)) * zoom);
@@ -133,10 +133,10 @@ public sealed partial class ArenaRenderer
         var moving = pose is not null && id == "fam_bat" ? (float)Smooth(restPart) : 0f;
         // The shadow is drawn before the glow and the body so it stays under them. A full hop (arc
         // 1) narrows it to 0.6 of its size.
-        aiv.SoftEllipse(at, 8 * zoom * (1 - 0.4f * arc) * (1 - CrispSquashMost * moving),
+        canvas.SoftEllipse(at, 8 * zoom * (1 - 0.4f * arc) * (1 - CrispSquashMost * moving),
             3 * zoom * (1 - 0.4f * arc) * (1 - 0.2f * moving),
             Canvas.WithOpacity(Color.Black, CrispSquashMost + 0.2f * moving));
-        var art = aiv.Texture(key);
+        var art = canvas.Texture(key);
         var imageScale = zoom * 0.8f * squash;
         var middle = new Vector2(art.Width, art.Height) / 2;
         // at is the ground point: the sprite's centre is raised by half its scaled height plus the
@@ -157,7 +157,7 @@ public sealed partial class ArenaRenderer
         if (glowIn > 0 || arc > 0)
         {
             // A soft glow behind the body when excited or mid-hop.
-            Additive(() => aiv.Glow(centre, (10 + 8 * excited + 10 * arc) * zoom,
+            Additive(() => canvas.Glow(centre, (10 + 8 * excited + 10 * arc) * zoom,
                 Canvas.WithOpacity(glowInk, (0.12f * excited * glowIn + 0.3f * arc) * (id == "fam_wisp" ? 0.5f : 1f))));
         }
 
@@ -176,11 +176,11 @@ public sealed partial class ArenaRenderer
                 // before the body, which covers them.
                 var fade = 0.22f - 0.06f * k;
                 // Fading afterimages trail behind the wisp.
-                Additive(() => aiv.Image(key, trail, imageScale * (1 - 0.15f * k), spin, Color.White * fade, middle));
+                Additive(() => canvas.Image(key, trail, imageScale * (1 - 0.15f * k), spin, Color.White * fade, middle));
             }
         }
 
-        aiv.Image(key, centre, imageScale, spin, Color.White, middle, stretch);
+        canvas.Image(key, centre, imageScale, spin, Color.White, middle, stretch);
         if (id == "fam_gull" && familiarSet == "lantern")
         {
             // The lantern set's gull carries a lantern.
@@ -193,9 +193,9 @@ public sealed partial class ArenaRenderer
                 ? 0.4f + 0.6f * excited
                 : 0.8f + 0.2f * excited;
         // The glow texture is optional; a frame without one draws only its body.
-        if (aiv.Has(aiv.GlowKey(key)))
+        if (canvas.Has(canvas.GlowKey(key)))
         {
-            Additive(() => aiv.Image(aiv.GlowKey(key), centre, imageScale, spin, Color.White * glowBright, middle, stretch));
+            Additive(() => canvas.Image(canvas.GlowKey(key), centre, imageScale, spin, Color.White * glowBright, middle, stretch));
         }
 
         if (id == "fam_wisp" || arc > 0)
@@ -240,12 +240,12 @@ public sealed partial class ArenaRenderer
     {
         // Bodies stand on their feet, so they grow up and out of the ground they stand on
         // instead of sinking into it.
-        var feet = FeetOf(aiv.Texture(key));
-        aiv.Image(key, at, zoom, 0f, Color.White, feet, stretch);
-        var glow = aiv.GlowKey(key);
-        if (aiv.Has(glow))
+        var feet = FeetOf(canvas.Texture(key));
+        canvas.Image(key, at, zoom, 0f, Color.White, feet, stretch);
+        var glow = canvas.GlowKey(key);
+        if (canvas.Has(glow))
         {
-            Additive(() => aiv.Image(glow, at, zoom, 0f, Color.White * 0.7f, feet, stretch));
+            Additive(() => canvas.Image(glow, at, zoom, 0f, Color.White * 0.7f, feet, stretch));
         }
     }
 
@@ -320,7 +320,7 @@ public sealed partial class ArenaRenderer
             var lit = (float)Math.Sin(age / BeardDamping * Math.PI);
             var pixel = feet + new Vector2((k - 1) * 7 * zoom, -(10 + k * 5) * zoom);
             // Each star is at least one pixel square, even when zoom is under 1.
-            aiv.Rect(new Rectangle((int)pixel.X, (int)pixel.Y, (int)Math.Max(1, zoom), (int)Math.Max(1, zoom)),
+            canvas.Rect(new Rectangle((int)pixel.X, (int)pixel.Y, (int)Math.Max(1, zoom), (int)Math.Max(1, zoom)),
                 Canvas.WithOpacity(new Color(255, 246, 200), lit));
         }
     }
@@ -335,11 +335,11 @@ public sealed partial class ArenaRenderer
             switch (kind)
             {
                 case "crest":
-                    DrawIconSprite(aiv.Join(aiv.Join("crest", id), "down"), centre, 1, alpha);
+                    DrawIconSprite(canvas.Join(canvas.Join("crest", id), "down"), centre, 1, alpha);
                     break;
                 case "familiar":
                     // Familiars show their first frame facing right.
-                    DrawIconSprite(aiv.Join(aiv.Join(aiv.Join("familiar", id), "0"), "right"), centre, 0.9f, alpha);
+                    DrawIconSprite(canvas.Join(canvas.Join(canvas.Join("familiar", id), "0"), "right"), centre, 0.9f, alpha);
                     break;
                 case "garb":
                     DrawGarbIcon(id, centre, alpha);
@@ -359,9 +359,9 @@ public sealed partial class ArenaRenderer
 
     private void DrawIconSprite(string key, Vector2 centre, float scale, float alpha)
     {
-        if (aiv.Has(key))
+        if (canvas.Has(key))
         {
-            aiv.Image(key, centre, scale, 0f, Canvas.WithOpacity(Color.White, alpha));
+            canvas.Image(key, centre, scale, 0f, Canvas.WithOpacity(Color.White, alpha));
         }
     }
 
@@ -369,12 +369,12 @@ public sealed partial class ArenaRenderer
     private void DrawGarbIcon(string id, Vector2 centre, float alpha)
     {
         var look = Outfit.Empty.With("garb", id);
-        var key = aiv.FrameKey(BodyPrefix(look, false), 0, "down");
+        var key = canvas.FrameKey(BodyPrefix(look, false), 0, "down");
         var scale = BodyScale(look);
-        var art = aiv.Texture(key);
+        var art = canvas.Texture(key);
         // The body stands on its feet origin, so the point is moved down 0.4 of its scaled height
         // to keep the figure roughly centred.
-        aiv.Image(key, centre + new Vector2(0, art.Height * 0.4f * scale), scale * 0.8f, 0f,
+        canvas.Image(key, centre + new Vector2(0, art.Height * 0.4f * scale), scale * 0.8f, 0f,
             Canvas.WithOpacity(Color.White, alpha), FeetOf(art));
     }
 
@@ -396,10 +396,10 @@ public sealed partial class ArenaRenderer
 
     private void AtOpacity(float alpha, Action draw)
     {
-        var was = aiv.Opacity;
-        aiv.Opacity = alpha;
+        var was = canvas.Opacity;
+        canvas.Opacity = alpha;
         draw();
-        aiv.Opacity = was;
+        canvas.Opacity = was;
     }
 
     /// <summary>
@@ -414,7 +414,7 @@ public sealed partial class ArenaRenderer
         // parts say.
         cardOnly = parts;
         drawTransform = transform;
-        aiv.Begin(transform, false);
+        canvas.Begin(transform, false);
         // The card fills the whole view, one past each edge.
         SetFillBounds(-1, ViewHeight + 1, -1, ViewWidth + 1);
         try
@@ -469,8 +469,8 @@ public sealed partial class ArenaRenderer
 
         foreach (var face in Clockwise)
         {
-            var key = aiv.FrameKey(body, 0, BodyView(body, face));
-            if (!aiv.Has(key))
+            var key = canvas.FrameKey(body, 0, BodyView(body, face));
+            if (!canvas.Has(key))
             {
                 // A missing facing still writes a marker, so each entry keeps its place and a
                 // missing frame changes the fingerprint.
@@ -478,8 +478,8 @@ public sealed partial class ArenaRenderer
                 continue;
             }
 
-            var art = aiv.Texture(key);
-            var feet = aiv.Feet(key);
+            var art = canvas.Texture(key);
+            var feet = canvas.Feet(key);
             marks.Append($"|{face}:{art.Width}x{art.Height}@{feet.X},{feet.Y}");
         }
 
@@ -488,8 +488,8 @@ public sealed partial class ArenaRenderer
         {
             for (var frame = 0; frame < 2; frame++)
             {
-                var key = aiv.FrameKey(trail, frame, right);
-                marks.Append(aiv.Has(key) ? $"|grab{frame}{right}:{PoseHead(key)}" : $"|grab{frame}{right}:none");
+                var key = canvas.FrameKey(trail, frame, right);
+                marks.Append(canvas.Has(key) ? $"|grab{frame}{right}:{PoseHead(key)}" : $"|grab{frame}{right}:none");
             }
         }
 
@@ -564,7 +564,7 @@ public sealed partial class ArenaRenderer
         DrawShotLayers(split, readyShots.Count);
         // The per-shot passes set opacity shot by shot, so it is put back to 1 for whatever draws
         // next.
-        aiv.Opacity = 1;
+        canvas.Opacity = 1;
     }
 
     private void ReadyShots(Simulation s, bool mints)
@@ -598,7 +598,7 @@ public sealed partial class ArenaRenderer
             // opacity is captured as the shot's Seen.
             readyShots.Add(new ReadyShot(world, ahead, tail, radius, size, ShotTurn(shot, look.Form, ahead),
                 look.Form == ShotForm.Coin ? (int)(shot.Age * 10 + shot.Serial) % art.Frames : 0, art, look,
-                aiv.Opacity, shot.ReturnAfter is > 0 and var boomerang && !shot.Returned && boomerang - shot.Age < 0.35,
+                canvas.Opacity, shot.ReturnAfter is > 0 and var boomerang && !shot.Returned && boomerang - shot.Age < 0.35,
                 carved, shot.Serial, style));
         }
     }
@@ -606,7 +606,7 @@ public sealed partial class ArenaRenderer
     // The glow and streak under each shot; a carved shot draws its own underlay.
     private void DrawShotUnderlay(in ReadyShot shot)
     {
-        aiv.Opacity = shot.Seen;
+        canvas.Opacity = shot.Seen;
         var look = shot.Look;
         if (shot.Carved)
         {
@@ -616,12 +616,12 @@ public sealed partial class ArenaRenderer
 
         if (GlowOf(ShotGlow, look.Glow) is var (size, alpha))
         {
-            aiv.Glow(shot.At, shot.Radius * size, Canvas.WithOpacity(look.Color, alpha));
+            canvas.Glow(shot.At, shot.Radius * size, Canvas.WithOpacity(look.Color, alpha));
         }
 
         if (shot.Tail is { } from)
         {
-            aiv.Line(from, shot.At, Canvas.WithOpacity(look.Color, 0.4f), Math.Max(1f, shot.Radius));
+            canvas.Line(from, shot.At, Canvas.WithOpacity(look.Color, 0.4f), Math.Max(1f, shot.Radius));
         }
     }
 
@@ -658,8 +658,8 @@ public sealed partial class ArenaRenderer
     /// <summary>A dark rim under the shot's body, for strong shots.</summary>
     private void DrawShotRim(in ReadyShot shot)
     {
-        aiv.Opacity = shot.Seen;
-        aiv.Image(shot.Art.Keys[shot.Frame], shot.At, RimScale(shot.Scale, shot.Art.Radius), shot.Angle,
+        canvas.Opacity = shot.Seen;
+        canvas.Image(shot.Art.Keys[shot.Frame], shot.At, RimScale(shot.Scale, shot.Art.Radius), shot.Angle,
             RimInk);
     }
 
@@ -681,11 +681,11 @@ public sealed partial class ArenaRenderer
         var scale = radius / (float)art.Radius;
         if (strong)
         {
-            aiv.Image(art.Keys[0], at, RimScale(scale, art.Radius), angle, RimInk);
+            canvas.Image(art.Keys[0], at, RimScale(scale, art.Radius), angle, RimInk);
         }
 
-        aiv.Image(art.Keys[0], at, scale, angle, color);
-        aiv.Image(art.CoreKeys[0], at, scale, angle, Color.White);
+        canvas.Image(art.Keys[0], at, scale, angle, color);
+        canvas.Image(art.CoreKeys[0], at, scale, angle, Color.White);
     }
 
     /// <summary>A shot's under-layer for the editor's samples: the style's glow and one
@@ -695,15 +695,15 @@ public sealed partial class ArenaRenderer
     {
         if (GlowOf(strength, 0) is var (size, alpha))
         {
-            aiv.Glow(at, radius * size, Canvas.WithOpacity(color, alpha));
+            canvas.Glow(at, radius * size, Canvas.WithOpacity(color, alpha));
         }
 
-        aiv.Line(at - ahead * radius * 2, at, Canvas.WithOpacity(color, 0.4f), Math.Max(1f, radius));
+        canvas.Line(at - ahead * radius * 2, at, Canvas.WithOpacity(color, 0.4f), Math.Max(1f, radius));
     }
 
     private void DrawShotBody(in ReadyShot shot)
     {
-        aiv.Opacity = shot.Seen;
+        canvas.Opacity = shot.Seen;
         var skip = shot.Art.Keys[shot.Frame];
         // Copies run from the farthest back toward the shot, each 1.7 radii further along the
         // reverse heading. At t = 1 the copy has scale 0.9 and opacity 0.25; at t = 2 it has 0.8
@@ -712,23 +712,23 @@ public sealed partial class ArenaRenderer
         {
             var shrink = 1f - 0.1f * t;
             var alpha = 0.5f / (t + 1);
-            aiv.Image(skip, shot.At - shot.Ahead * shot.Radius * 1.7f * t, shot.Scale * shrink, shot.Angle,
+            canvas.Image(skip, shot.At - shot.Ahead * shot.Radius * 1.7f * t, shot.Scale * shrink, shot.Angle,
                 Canvas.WithOpacity(shot.Look.Color, alpha));
         }
 
-        aiv.Image(skip, shot.At, shot.Scale, shot.Angle, shot.Look.Color);
+        canvas.Image(skip, shot.At, shot.Scale, shot.Angle, shot.Look.Color);
     }
 
     private void DrawShotCore(in ReadyShot shot)
     {
-        aiv.Opacity = shot.Seen;
-        aiv.Image(shot.Art.CoreKeys[shot.Frame], shot.At, shot.Scale, shot.Angle, Color.White);
+        canvas.Opacity = shot.Seen;
+        canvas.Image(shot.Art.CoreKeys[shot.Frame], shot.At, shot.Scale, shot.Angle, Color.White);
 
         // A returning shot about to turn back gets a ring in its own colour.
         if (shot.Turning)
         {
             // The ring sits 2 units outside the shot's radius.
-            aiv.Circle(shot.At, shot.Radius + 2, shot.Look.Color, 1f);
+            canvas.Circle(shot.At, shot.Radius + 2, shot.Look.Color, 1f);
         }
     }
 }

@@ -14,7 +14,7 @@ public sealed partial class ArenaRenderer
     {
         // A teaching or cove session always uses the cove backdrop, whatever the arena.
         stage = Backdrop.For(Teaching || SceneryCove ? "cove" : s.PresentationKey);
-        aiv.Rect(WholeView, stage.Ground);
+        canvas.Rect(WholeView, stage.Ground);
         DrawLayers(above: false);
         // The arena draws its own sky only when the backdrop has none and is the arena's own. A
         // forced cove gets no arena sky.
@@ -27,12 +27,12 @@ public sealed partial class ArenaRenderer
             string floor = FloorShown(plate);
             // The floor's world size spread over its texture width, times Zoom. A 1024-unit floor
             // on a 512-pixel texture at Zoom 1.5 draws at scale 3.
-            float scale = (float)(stage.FloorSize / aiv.Texture(floor).Width * Zoom);
+            float scale = (float)(stage.FloorSize / canvas.Texture(floor).Width * Zoom);
             if (FloorInPixels(floor, scale))
                 InPixels(() =>
-                    aiv.Image(floor, World(default), scale, (float)Rotation, stage.FloorTint, null, null));
+                    canvas.Image(floor, World(default), scale, (float)Rotation, stage.FloorTint, null, null));
             else
-                aiv.Image(floor, World(default), scale, (float)Rotation, stage.FloorTint, null, null);
+                canvas.Image(floor, World(default), scale, (float)Rotation, stage.FloorTint, null, null);
             StarseaFloorLife();
         }
         DrawLayers(above: true);
@@ -58,7 +58,7 @@ public sealed partial class ArenaRenderer
         {
             if (layer.AboveFloor != above || VaultLayerHidden(layer)) continue;
             string sprite = VaultLayer(LayerFrame(layer));
-            float scale = (float)(layer.Size / aiv.Texture(sprite).Width * Zoom);
+            float scale = (float)(layer.Size / canvas.Texture(sprite).Width * Zoom);
             // Only layers drawn at scale 1 or larger go through InPixels.
             if (scale < 1)
                 DrawLayer(layer, sprite, scale);
@@ -83,7 +83,7 @@ public sealed partial class ArenaRenderer
         if (layer.Tile)
             DrawTiles(sprite, layer.Size, shift, layer.Tint);
         else
-            aiv.Image(sprite, World(layer.At + shift), scale, (float)Rotation, layer.Tint, null, null);
+            canvas.Image(sprite, World(layer.At + shift), scale, (float)Rotation, layer.Tint, null, null);
     }
 
     /// <summary>Fills the board with the layer's film tiled on its own grid.</summary>
@@ -91,7 +91,7 @@ public sealed partial class ArenaRenderer
     {
         // Each tile is drawn 0.4% larger than the grid step, so neighbours overlap slightly rather
         // than meeting edge to edge.
-        float scale = (float)(size / aiv.Texture(sprite).Width * Zoom) * 1.004f;
+        float scale = (float)(size / canvas.Texture(sprite).Width * Zoom) * 1.004f;
         (Vec topLeft, Vec bandHead) = VisibleWorld();
         // This is the centre of the grid tile holding the view's top-left corner, on a grid
         // anchored at shift. With size 64, shift.X 10 and topLeft.X 100: floor(90 / 64) = 1, so
@@ -105,7 +105,7 @@ public sealed partial class ArenaRenderer
         // A single index walks the grid row by row: i % columns gives the column and i / columns
         // gives the row.
         for (int i = 0; i < columns * rows; i++)
-            aiv.Image(sprite, World(new Vec(startX + (i % columns) * size, startY + (i / columns) * size)),
+            canvas.Image(sprite, World(new Vec(startX + (i % columns) * size, startY + (i / columns) * size)),
                 scale, (float)Rotation, tint, null, null);
     }
 
@@ -163,13 +163,13 @@ public sealed partial class ArenaRenderer
         // The fill opacity rises from 18/255 at the start to between about 41/255 and 60/255 at
         // the end, depending on the flicker.
         float fill = (float)((18 + 42 * progress * (0.55 + 0.45 * flicker)) / 255);
-        aiv.Circle(centre, radius, Canvas.WithOpacity(tint, fill));
-        aiv.Circle(centre, radius, tint, WarnStroke);
+        canvas.Circle(centre, radius, Canvas.WithOpacity(tint, fill));
+        canvas.Circle(centre, radius, tint, WarnStroke);
         // At progress 0 the sweep would have no radius, so it is skipped.
         if (progress > 0)
-            aiv.Circle(centre, radius * (float)progress, tint, Math.Max(1, WarnStroke / 2f)); // clock sweep
+            canvas.Circle(centre, radius * (float)progress, tint, Math.Max(1, WarnStroke / 2f)); // clock sweep
         if (hazard.Delay - hazard.Age < 0.35)
-            aiv.Circle(centre, radius - WarnStroke * 1.5f, Color.White, Math.Max(1, WarnStroke * 0.6f));
+            canvas.Circle(centre, radius - WarnStroke * 1.5f, Color.White, Math.Max(1, WarnStroke * 0.6f));
         // Centre cross; a burst hazard also gets direction ticks just outside the circle.
         CentreCross(centre);
         for (int k = 0; k < hazard.BurstCount; k++)
@@ -187,17 +187,17 @@ public sealed partial class ArenaRenderer
         // Fade runs from 1 at the strike to 0 after BeardDamping seconds. Meanwhile the glow grows
         // to 1.35 × the radius and the ring grows to 1.6 ×.
         float fade = 1 - (float)Math.Min(1, (hazard.Age - hazard.Delay) / BeardDamping);
-        aiv.Circle(centre, radius * (1.35f - 0.35f * fade), Canvas.WithOpacity(tint, 0.59f * fade));
-        aiv.Circle(centre, radius * (1.6f - 0.6f * fade), Canvas.WithOpacity(Color.White, 0.78f * fade), 2);
-        aiv.Circle(centre, radius, Color.White, WarnStroke);
+        canvas.Circle(centre, radius * (1.35f - 0.35f * fade), Canvas.WithOpacity(tint, 0.59f * fade));
+        canvas.Circle(centre, radius * (1.6f - 0.6f * fade), Canvas.WithOpacity(Color.White, 0.78f * fade), 2);
+        canvas.Circle(centre, radius, Color.White, WarnStroke);
         CentreCross(centre);
     }
 
     /// <summary>Small gold centre cross.</summary>
     void CentreCross(Vector2 centre)
     {
-        aiv.Line(centre - new Vector2(6, 0), centre + new Vector2(6, 0), Canvas.Gold, 2);
-        aiv.Line(centre - new Vector2(0, 6), centre + new Vector2(0, 6), Canvas.Gold, 2);
+        canvas.Line(centre - new Vector2(6, 0), centre + new Vector2(6, 0), Canvas.Gold, 2);
+        canvas.Line(centre - new Vector2(0, 6), centre + new Vector2(0, 6), Canvas.Gold, 2);
     }
 
     /// <summary>The fault's cracks: one slightly bent stroke per crack turn, from just off the middle out to the band's reach, leaving the middle open.</summary>
@@ -214,15 +214,15 @@ public sealed partial class ArenaRenderer
     /// <summary>A waiting hazard's keg, centred on its mark, flashing white in its last 0.35 s.</summary>
     void DrawKeg(Hazard hazard, string key)
     {
-        Vector2 size = aiv.Texture(key).Bounds.Size.ToVector2();
+        Vector2 size = canvas.Texture(key).Bounds.Size.ToVector2();
         // The keg is always 18 world units wide, whatever its texture size.
         float scale = (float)Zoom * 18f / size.X;
         Vector2 at = World(hazard.Pos);
-        aiv.Image(key, at, scale, 0, Color.White, size * 0.5f, null);
+        canvas.Image(key, at, scale, 0, Color.White, size * 0.5f, null);
         // sin(30 t) > 0 flashes the keg on for about 0.1 s out of every 0.21 s.
         bool warning = hazard.Delay - hazard.Age < 0.35 && Math.Sin(fxTime * 30) > 0;
         if (warning)
-            Additive(() => aiv.Image(key, at, scale, 0, Color.White * 0.8f, size * 0.5f, null));
+            Additive(() => canvas.Image(key, at, scale, 0, Color.White * 0.8f, size * 0.5f, null));
     }
 
     /// <summary>A tentacle rising out of its mark over the last <c>TentacleRise</c> seconds before the strike.</summary>
@@ -234,7 +234,7 @@ public sealed partial class ArenaRenderer
         // Six frames cycle at ten per second of hazard age.
         int frame = (int)(hazard.Age * 10) % 6;
         string key = $"jones/tentacle/{frame}";
-        aiv.Image(key, World(hazard.Pos), (float)Zoom, 0, null, aiv.Feet(key), new Vector2(1, (float)(0.25 + 0.75 * rise)));
+        canvas.Image(key, World(hazard.Pos), (float)Zoom, 0, null, canvas.Feet(key), new Vector2(1, (float)(0.25 + 0.75 * rise)));
     }
 
     /// <summary>A ring dashed in twelve arcs, starting at <c>turn</c>.</summary>
@@ -244,7 +244,7 @@ public sealed partial class ArenaRenderer
         // The tolerance keeps accumulated rounding from adding a thirteenth arc. Each arc covers
         // half of its 30° step.
         for (double at = turn; at < turn + Math.Tau - 1e-9; at += step)
-            aiv.Arc(centre, radius, at, at + step / 2, color, width);
+            canvas.Arc(centre, radius, at, at + step / 2, color, width);
     }
 
     /// <summary>Whether the custom twirls are on; off, every twirl draws its classic card.</summary>
@@ -283,7 +283,7 @@ public sealed partial class ArenaRenderer
         int cut = prefix.LastIndexOf('/');
         // The prefix must contain '/'. With none, cut is -1 and the range slice throws.
         string basePath = prefix[..cut], tail = prefix[(cut + 1)..];
-        return aiv.Join(basePath, tail == "hit" ? frame + "_hit" : frame);
+        return canvas.Join(basePath, tail == "hit" ? frame + "_hit" : frame);
     }
 
     /// <summary>Draws a body at its tile: a transformed twirl pose through its own sink, turn and mirror, anything else as a plain sprite. A transformed pose also sets <c>bodyMap</c> for the marks drawn over it.</summary>
@@ -293,23 +293,23 @@ public sealed partial class ArenaRenderer
         // An undrawn body still sets the marks transform for the frame.
         if (pose is {} p && p.Transformed)
         {
-            string key = aiv.FrameKey(prefix, frame, BodyView(prefix, facing));
-            string shine = aiv.GlowKey(key);
+            string key = canvas.FrameKey(prefix, frame, BodyView(prefix, facing));
+            string shine = canvas.GlowKey(key);
             Vector2 at = World(pos);
-            Vector2 feet = aiv.Feet(key);     // where this sprite's footprint meets its own ground row
+            Vector2 feet = canvas.Feet(key);     // where this sprite's footprint meets its own ground row
             at.Y += (float)(rise * Zoom);
             at += nudge;                                // the pose's literal motion, unscaled
-            SpriteArt art = aiv.Texture(key);
+            SpriteArt art = canvas.Texture(key);
             Color color = Canvas.WithOpacity(tint ?? Color.White, (float)alpha);
             float scale = (float)Zoom;
-            bool drawGlow = glow && Budget.Glows && aiv.Has(shine);
+            bool drawGlow = glow && Budget.Glows && canvas.Has(shine);
             float light = (float)(0.28 * Math.Sin(pos.X * 0.01 + Time * DuelFightRunsOn) + 0.72);
             Color stolenLight = Color.White * (float)(light * alpha);
             // The whole sprite, or the part of it given, turned about origin; its glow goes over it in light.
             void DrawWholeAt(Vector2 spot, float turn, Vector2 origin, Rectangle? source, SpriteEffects effects)
             {
-                aiv.ImagePart(key, spot, scale, turn, color, origin, stretch, source, effects);
-                if (drawGlow) Additive(() => aiv.ImagePart(shine, spot, scale, turn, stolenLight, origin, stretch, source, effects));
+                canvas.ImagePart(key, spot, scale, turn, color, origin, stretch, source, effects);
+                if (drawGlow) Additive(() => canvas.ImagePart(shine, spot, scale, turn, stolenLight, origin, stretch, source, effects));
             }
             // A sunk pose draws only its upper rows, cut short by three source rows per step and stood on the ground.
             if (p.Sunk > 0)
@@ -354,7 +354,7 @@ public sealed partial class ArenaRenderer
     {
         // A grab pose borrows its own frame's marks, without the _hit suffix. They are cleared
         // right after, so later sparkles do not inherit them.
-        if (prefix.Contains("/grab")) bodyMarks = bodyMarksSprite = aiv.FrameKey(prefix.Replace("_hit", ""), frame, facing);
+        if (prefix.Contains("/grab")) bodyMarks = bodyMarksSprite = canvas.FrameKey(prefix.Replace("_hit", ""), frame, facing);
         GarbSparkle(Outfit.Garb, feet, (float)Zoom * body, Time, stretch, facing, (float)Zoom);
         bodyMarks = bodyMarksSprite = "";
     }
@@ -362,13 +362,13 @@ public sealed partial class ArenaRenderer
     /// <summary>The head point of a pose sprite, in source pixels from its feet; a fixed point just above when the sprite has no head marks.</summary>
     private Vector2 PoseHead(string spriteKey)
     {
-        IReadOnlyList<int[]> marks = aiv.Marks(spriteKey + "#head");
+        IReadOnlyList<int[]> marks = canvas.Marks(spriteKey + "#head");
         // If there are fewer than two head marks, or no such sprite, the head falls back to a
         // fixed point.
-        if (marks.Count < 2 || !aiv.Has(spriteKey)) return new Vector2(0, -12);
+        if (marks.Count < 2 || !canvas.Has(spriteKey)) return new Vector2(0, -12);
         // Feet comes in units three times the mark units. Dividing puts both in source pixels, and
         // DrawCrestPosed multiplies back by 3.
-        Vector2 feet = aiv.Feet(spriteKey) / 3f;
+        Vector2 feet = canvas.Feet(spriteKey) / 3f;
         // Two head marks bound a run of pixels. Adding 1 finds the centre of the run (from a to b
         // + 1), not the centre between the marks' left edges.
         return new Vector2((marks[0][0] + marks[1][0] + 1) / 2f - feet.X, marks[0][1] - feet.Y);
@@ -379,8 +379,8 @@ public sealed partial class ArenaRenderer
                                   Vector2 head)
     {
         if (crest == "") return;
-        string path = aiv.Join(aiv.Join("crest", crest), facing);
-        SpriteArt art = aiv.Has(path) ? aiv.Texture(path) : null;
+        string path = canvas.Join(canvas.Join("crest", crest), facing);
+        SpriteArt art = canvas.Has(path) ? canvas.Texture(path) : null;
         if (art == null) return;
         (float pivotX, float pivotY) = CrestAnchor(crest, facing);
         Vector2 artFeet = FeetOf(art);
@@ -398,14 +398,14 @@ public sealed partial class ArenaRenderer
         if (halo)   // the halo floats, and lifts a little right after a dodge
             drawn += up * (float)(Math.Sin(Time * GangwayPause) * 1.5 * zoom + (Time - lastDodgeAt < FloatBreath ? 3 * zoom : 0));
         if (halo) HaloRays(drawn + up * (art.Height * size * 0.5f), size, 1);
-        aiv.ImagePart(path, drawn, size, turn, Color.White, artFeet, Vector2.One, null, effects);
+        canvas.ImagePart(path, drawn, size, turn, Color.White, artFeet, Vector2.One, null, effects);
         if (crest == "crest_circlet") CircletRays(drawn + up * (art.Height * size * 0.7f), size, (float)auraHeat, 1);
-        string glow = aiv.GlowKey(path);
-        if (!aiv.Has(glow)) return;
+        string glow = canvas.GlowKey(path);
+        if (!canvas.Has(glow)) return;
         float bright = halo
             ? (float)(0.35 + 0.45 * Math.Clamp(1 - (Time - lastDodgeAt) / 0.5, 0, 1))
             : CrestGlow(crest, auraHeat);
-        Additive(() => aiv.ImagePart(glow, drawn, size, turn, Color.White * bright, artFeet, Vector2.One, null, effects));
+        Additive(() => canvas.ImagePart(glow, drawn, size, turn, Color.White * bright, artFeet, Vector2.One, null, effects));
     }
 
     // ---------- the twirls' own beats ----------
@@ -527,6 +527,6 @@ public sealed partial class ArenaRenderer
         // The size is rounded to whole pixels with a minimum of 1. A size of 2.6 draws a 3-pixel
         // square centred on p.
         int w = Math.Max(1, (int)MathF.Round(size));
-        aiv.Rect(new Rectangle((int)MathF.Round(p.X - w / 2f), (int)MathF.Round(p.Y - w / 2f), w, w), ink);
+        canvas.Rect(new Rectangle((int)MathF.Round(p.X - w / 2f), (int)MathF.Round(p.Y - w / 2f), w, w), ink);
     }
 }

@@ -21,8 +21,8 @@ public sealed partial class ArenaRenderer
         {
             // The three stars sit a third of a turn apart.
             var a = Around(head, Time * 5 + Math.PI * 2 * i / 3, rx, ry);
-            aiv.Rect(new Rectangle((int)a.X - 3, (int)a.Y, 7, 1), hue);
-            aiv.Rect(new Rectangle((int)a.X, (int)a.Y - 3, 1, 7), hue);
+            canvas.Rect(new Rectangle((int)a.X - 3, (int)a.Y, 7, 1), hue);
+            canvas.Rect(new Rectangle((int)a.X, (int)a.Y - 3, 1, 7), hue);
         }
     }
 
@@ -46,8 +46,8 @@ public sealed partial class ArenaRenderer
 
         // The background-coloured copy, offset by (1, 2), goes first as a drop shadow under the
         // coloured text.
-        aiv.Text("WARD SHATTERED", at + new Vector2(1, 2), DashLength, Canvas.WithOpacity(Canvas.Bg, alpha));
-        aiv.Text("WARD SHATTERED", at, DashLength, Canvas.WithOpacity(Rgb(look.ShatterColor), alpha));
+        canvas.Text("WARD SHATTERED", at + new Vector2(1, 2), DashLength, Canvas.WithOpacity(Canvas.Bg, alpha));
+        canvas.Text("WARD SHATTERED", at, DashLength, Canvas.WithOpacity(Rgb(look.ShatterColor), alpha));
     }
 
     /// <summary>A point on the curve through a, the handle b and the point c.</summary>
@@ -67,14 +67,14 @@ public sealed partial class ArenaRenderer
 
         // Only lit front facets get the highlight line.
         if (!back && lit > 0)
-            aiv.Rect(new Rectangle((int)(at.X - half * .4f), (int)(at.Y - tall * .5f), 1, (int)Math.Max(1, tall * .5f)),
+            canvas.Rect(new Rectangle((int)(at.X - half * .4f), (int)(at.Y - tall * .5f), 1, (int)Math.Max(1, tall * .5f)),
                 Canvas.WithOpacity(Color.White, .8f));
     }
 
     /// <summary>A diamond reaching its half width and half height either side of the point.</summary>
     private void Diamond(Vector2 at, float halfWidth, float halfHeight, Color ink)
     {
-        aiv.FillPolygon([
+        canvas.FillPolygon([
             at + new Vector2(0, -halfHeight), at + new Vector2(halfWidth, 0),
             at + new Vector2(0, halfHeight), at + new Vector2(-halfWidth, 0),
         ], ink);
@@ -174,7 +174,7 @@ public sealed partial class ArenaRenderer
     {
         var look = pose.Look + "/" + pose.State;
         // At least one frame, so last is never negative.
-        var frames = Math.Max(1, aiv.FrameCount(look));
+        var frames = Math.Max(1, canvas.FrameCount(look));
         var since = fxTime - wardenSlamAt;
         var heave = WardenHeave(fight);
         var last = frames - 1;
@@ -210,7 +210,7 @@ public sealed partial class ArenaRenderer
     private void WardenShadow(Vec at, float alpha, float size)
     {
         // A flat, dark patch under the colossus, scaled by size.
-        aiv.Ellipse(World(at), (float)(66 * Zoom) * size, (float)(20 * Zoom) * size, Canvas.WithOpacity(new Color(6, 8, 10), .5f * alpha));
+        canvas.Ellipse(World(at), (float)(66 * Zoom) * size, (float)(20 * Zoom) * size, Canvas.WithOpacity(new Color(6, 8, 10), .5f * alpha));
     }
 
     /// <summary>The slam landing where it struck, clearing any hurt.</summary>
@@ -259,7 +259,7 @@ public sealed partial class ArenaRenderer
         var gone = sunk >= 1;
 
         if (death > WardenSinks)
-            aiv.Ellipse(World(at), (float)(44 * Zoom), (float)(13 * Zoom),
+            canvas.Ellipse(World(at), (float)(44 * Zoom), (float)(13 * Zoom),
                 Canvas.WithOpacity(new Color(20, 18, 16), .35f * (float)Math.Min(1, sunk * 2)));
 
         if (!gone)
@@ -282,24 +282,24 @@ public sealed partial class ArenaRenderer
         // It SHUDDERS for as long as it is going. A tremor, gone the moment it is gone; it is
         // nothing next to the shake of a strike, which is what lands the hit.
         var quake = death > WardenSinks ? 1.5 * ShakeScale * Math.Sin(fxTime * 70) : 0;
-        var look = aiv.FrameKey($"{pose.Look}/idle", 0, BodyView(pose.Look, bossDrawnFacing));
+        var look = canvas.FrameKey($"{pose.Look}/idle", 0, BodyView(pose.Look, bossDrawnFacing));
         var my = World(at + new Vec(quake, 0)) + new Vector2(0, (float)(8 * Zoom));
-        var feet = aiv.Feet(look);
+        var feet = canvas.Feet(look);
         // Rows below the cut are hidden and the rest is drawn lower by the same number of rows, so
         // the body drops while its bottom edge stays put. For example, with feet.Y 60 and sunk .5,
         // 30 rows go and the image moves down 30 * Zoom.
         var goneBytes = (int)Math.Round(sunk * feet.Y);   // the rows under the edge are the part sunk away
         // The darkening finishes .5s into the death, whether or not the sinking has begun.
         var colour = Color.Lerp(Color.White, WardenDark, (float)Math.Clamp(death / .5, 0, 1));
-        aiv.ImageRows(look, my + new Vector2(0, (float)(goneBytes * Zoom)), (float)Zoom, 0, (int)feet.Y - goneBytes, colour, feet);
+        canvas.ImageRows(look, my + new Vector2(0, (float)(goneBytes * Zoom)), (float)Zoom, 0, (int)feet.Y - goneBytes, colour, feet);
 
         // The glow flickers out early, so what is left of the colossus is the dark body.
-        var glow = aiv.GlowKey(look);
+        var glow = canvas.GlowKey(look);
         var flickers = Math.Sin(death * 46) > 0;
         // The glow only shows in the first half second, on about half the frames, and fades from
         // full to nothing over that time.
-        if (death < .5 & flickers && aiv.Has(glow))
-            Additive(() => aiv.ImageRows(glow, my, (float)Zoom, 0, (int)feet.Y,
+        if (death < .5 & flickers && canvas.Has(glow))
+            Additive(() => canvas.ImageRows(glow, my, (float)Zoom, 0, (int)feet.Y,
                 Color.White * (float)(1 - death / .5), feet));
 
         ColossusOrbit(fight, pose, front: true);
@@ -319,13 +319,13 @@ public sealed partial class ArenaRenderer
             {
                 // Example: at since 0 the pulse is .5, giving radius 47 * Zoom and opacity about
                 // .83. Without the glow budget, only the flare's first half second is drawn.
-                aiv.Glow(spot, (float)((14 + 6 * pulse + 30.0f * flare) * Zoom), Canvas.WithOpacity(ColossusCrystal, .35f + .15f * (float)pulse + .4f * flare));
+                canvas.Glow(spot, (float)((14 + 6 * pulse + 30.0f * flare) * Zoom), Canvas.WithOpacity(ColossusCrystal, .35f + .15f * (float)pulse + .4f * flare));
             });
 
         // The ember image swaps as the pulse crosses its midpoint.
         var ember = pulse > .5 ? "fx/ember/0" : "fx/ember/1";
-        if (aiv.Has(ember))
-            aiv.Image(ember, spot, (float)Zoom, 0, ColossusCrystal);
+        if (canvas.Has(ember))
+            canvas.Image(ember, spot, (float)Zoom, 0, ColossusCrystal);
     }
 
     /// <summary>The bursts, rings and dust thrown up while the colossus goes under.</summary>
@@ -384,7 +384,7 @@ public sealed partial class ArenaRenderer
             return;
 
         // Sized so the texture spans 3600 world units. A 1800-pixel texture draws at 2 * Zoom.
-        var scale = (float)(3600.0 / aiv.Texture("set/quarry/wake/0").Width * Zoom);
+        var scale = (float)(3600.0 / canvas.Texture("set/quarry/wake/0").Width * Zoom);
         var breath = Budget.MovingScenery ? (float)(.86 + .14 * Math.Sin(Time * 1.1 * AmbientScale)) : 1f;
 
         for (var i = 0; i < KindleIn.Length; i++)
@@ -407,9 +407,9 @@ public sealed partial class ArenaRenderer
 
             // Turned with the view, and pixel-snapped when drawn at full size or larger.
             if (scale >= 1)
-                InPixels(() => aiv.Image(rings, World(default(Vec)), scale, (float)Rotation, ink));
+                InPixels(() => canvas.Image(rings, World(default(Vec)), scale, (float)Rotation, ink));
             else
-                aiv.Image(rings, World(default(Vec)), scale, (float)Rotation, ink);
+                canvas.Image(rings, World(default(Vec)), scale, (float)Rotation, ink);
         }
     }
 
@@ -454,7 +454,7 @@ public sealed partial class ArenaRenderer
             if (o.Depth >= 0 != front)
                 continue;
 
-            if (!aiv.Has(o.Key))
+            if (!canvas.Has(o.Key))
                 continue;
 
             // The height falls off with gone squared, so the slabs drop toward the centre line
@@ -465,15 +465,15 @@ public sealed partial class ArenaRenderer
             // The slab is centred on the orbit point rather than bedded on it: it is flat,
             // and seen from above it would otherwise slide off the ring instead of sitting
             // flat on it.
-            var art = aiv.Texture(o.Key);
+            var art = canvas.Texture(o.Key);
             var pivot = new Vector2(art.Width / 2f, art.Height / 2f);
-            aiv.Image(o.Key, at, (float)(Zoom * o.Scale), 0, Canvas.WithOpacity(o.Shade, a), origin: pivot);
+            canvas.Image(o.Key, at, (float)(Zoom * o.Scale), 0, Canvas.WithOpacity(o.Shade, a), origin: pivot);
 
-            var glow = aiv.GlowKey(o.Key);
-            if (Budget.Glows && aiv.Has(glow))
+            var glow = canvas.GlowKey(o.Key);
+            if (Budget.Glows && canvas.Has(glow))
             {
                 var pulse = (float)(.6 + .4 * Math.Sin(Time * 2.2 + i * 1.3)) * (.55f + .45f * (o.Depth + 1) / 2);
-                Additive(() => aiv.Image(glow, at, (float)(Zoom * o.Scale), 0, Color.White * (a * pulse), origin: pivot));
+                Additive(() => canvas.Image(glow, at, (float)(Zoom * o.Scale), 0, Color.White * (a * pulse), origin: pivot));
             }
         }
     }
@@ -509,7 +509,7 @@ public sealed partial class ArenaRenderer
         var light = PillarLight(pillar, charge);
         var ink = PillarTuning ? Mineral(pillar) : CarvingLight;
         var (churchGlow, churchOpacity) = PillarTuning ? (44f, .075f) : (70f, .12f);
-        Additive(() => aiv.Glow(at, (float)(churchGlow * Zoom), Canvas.WithOpacity(ink, churchOpacity * light)));
+        Additive(() => canvas.Glow(at, (float)(churchGlow * Zoom), Canvas.WithOpacity(ink, churchOpacity * light)));
     }
 
     /// <summary>The carved lights OVER the figure, drawn ADDITIVE.</summary>
@@ -519,14 +519,14 @@ public sealed partial class ArenaRenderer
             return;
 
         var light = PillarCarvings[pillar] + (PillarTuning ? "/close" : "/light");
-        if (!aiv.Has(light))
+        if (!canvas.Has(light))
             return;
 
         var level = PillarLight(pillar, PillarCharge(s, pillar));
         var ink = PillarTuning ? Mineral(pillar) : CarvingLight;
         var strength = PillarTuning ? (.24f + .38f * level) : (.45f + .55f * level);
 
-        Additive(() => aiv.Image(light, at, PillarScale, 0, Canvas.WithOpacity(ink, strength), origin: foot));
+        Additive(() => canvas.Image(light, at, PillarScale, 0, Canvas.WithOpacity(ink, strength), origin: foot));
     }
 
     private float PillarLight(int pillar, float charge)
@@ -553,9 +553,9 @@ public sealed partial class ArenaRenderer
 
         var radius = shot.Radius * (PillarTuning ? 2.8f : 3.6f);
         if (ShotGlow == ShotGlowLook.Strong)
-            aiv.Glow(shot.At, radius * 1.3f, Canvas.WithOpacity(ink, .78f));
+            canvas.Glow(shot.At, radius * 1.3f, Canvas.WithOpacity(ink, .78f));
         else if (ShotGlow == ShotGlowLook.Normal)
-            aiv.Glow(shot.At, radius, Canvas.WithOpacity(ink, .6f));
+            canvas.Glow(shot.At, radius, Canvas.WithOpacity(ink, .6f));
 
         if (shot.Tail is { } tail)
         {
@@ -563,8 +563,8 @@ public sealed partial class ArenaRenderer
             // away from it.
             var mid = (tail + shot.At) / 2;
             var wide = Math.Max(1, shot.Radius * 1.1f);
-            aiv.Line(tail, mid, Canvas.WithOpacity(ink, .3f), wide);
-            aiv.Line(mid, shot.At, Canvas.WithOpacity(ink, .7f), wide);
+            canvas.Line(tail, mid, Canvas.WithOpacity(ink, .3f), wide);
+            canvas.Line(mid, shot.At, Canvas.WithOpacity(ink, .7f), wide);
         }
 
         if (!PillarTuning)
@@ -588,7 +588,7 @@ public sealed partial class ArenaRenderer
                          + new Vector2(0, ((i & 1) == 0 ? 1 : -1) * shot.Radius * .35f);
             // Each later spark is smaller, but never below one pixel.
             var size = Math.Max(1, shot.Radius * (.38f - .08f * i));
-            aiv.Rect(new((int)(behind.X - size / 2), (int)(behind.Y - size / 2),
+            canvas.Rect(new((int)(behind.X - size / 2), (int)(behind.Y - size / 2),
                 (int)Math.Ceiling(size), (int)Math.Ceiling(size)), Canvas.WithOpacity(CarvingLight, .75f - .18f * i));
         }
     }
@@ -638,15 +638,15 @@ public sealed partial class ArenaRenderer
     /// <summary>One block, and the light running through its joins.</summary>
     private void DrawPiece(string block, Vector2 at, float seen, float beat)
     {
-        var was = aiv.Opacity;
-        aiv.Opacity = seen;
-        aiv.Image(block, at, (float)Zoom, 0, null);
+        var was = canvas.Opacity;
+        canvas.Opacity = seen;
+        canvas.Image(block, at, (float)Zoom, 0, null);
 
         var seams = block + "#glow";
-        if (aiv.Has(seams))
-            Additive(() => aiv.Image(seams, at, (float)Zoom, 0, Canvas.WithOpacity(Color.White, beat)));
+        if (canvas.Has(seams))
+            Additive(() => canvas.Image(seams, at, (float)Zoom, 0, Canvas.WithOpacity(Color.White, beat)));
 
         // Opacity is put back so later draws are not faded.
-        aiv.Opacity = was;
+        canvas.Opacity = was;
     }
 }

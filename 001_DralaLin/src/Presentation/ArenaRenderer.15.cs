@@ -22,7 +22,7 @@ public sealed partial class ArenaRenderer {
             var spot = World(rock)
                      + new Vector2((float)((Scatter.Fraction(counter * 977 + cycle, 8803) - 0.5) * 26), (float)(10 + 5 * Scatter.Fraction(counter * 977 + cycle, 8804) + phase * phase * 18)) * (float)Zoom; // its own direction and height, sinking as it goes
             var size = (float)Math.Max(1, (1.5 + Scatter.Fraction(counter * 977 + cycle, 8805)) * Zoom);
-            this.aiv.Ellipse(spot, size, size, Canvas.WithOpacity(Grit, (float)(0.85 * (1 - phase))));
+            this.canvas.Ellipse(spot, size, size, Canvas.WithOpacity(Grit, (float)(0.85 * (1 - phase))));
         }
     }
 }

@@ -78,15 +78,15 @@ namespace DralaLin.Presentation
 			Vector2 at = World(spot);
 			float z = (float)Zoom * size;
 			GroundShadow(at, 9 * z, 4 * z, 0.3f);
-			aiv.Rect(Block(at, -5, -14, 10, 14, z), LampShade);
-			aiv.Rect(Block(at, -7, -18, 14, 5, z), LampStone);
+			canvas.Rect(Block(at, -5, -14, 10, 14, z), LampShade);
+			canvas.Rect(Block(at, -7, -18, 14, 5, z), LampStone);
 			if (!lit) return;
 			float flicker = 0.85f + 0.15f * Swing(13, spot.X);
 			Vector2 flame = at;
 			flame.Y -= 24 * z;
-			Additive(() => aiv.Glow(flame, 26 * z * flicker, Canvas.WithOpacity(LampFlame, 0.7f)));
+			Additive(() => canvas.Glow(flame, 26 * z * flicker, Canvas.WithOpacity(LampFlame, 0.7f)));
 			SmallFlame(flame, 9 * z * flicker, 5 * z, 2 * z, LampFlame);
-			aiv.Rect(new Rectangle((int)flame.X - 1, (int)(flame.Y - 2 * z), 2, (int)Math.Max(2, 3 * z)), Color.White);
+			canvas.Rect(new Rectangle((int)flame.X - 1, (int)(flame.Y - 2 * z), 2, (int)Math.Max(2, 3 * z)), Color.White);
 		}
 
 		/// <summary>The pistol's graze circle around the player, with four arrowheads on it, and a pulse
@@ -101,10 +101,10 @@ namespace DralaLin.Presentation
 			// quarter second in. A dodge time still in the future gives 0.
 			float after = held >= 0 && held < 0.5 ? (float)(1 - held / 0.5) : 0;
 			if (after > 0) { // the reward beat: a pulse that widens and fades
-				aiv.Circle(at, reach, Canvas.WithOpacity(Canvas.Gold, 0.3f * after), 0);
-				aiv.Circle(at, reach + 24 * px * (1f - after), Canvas.WithOpacity(Color.White, 0.8f * after), 2);
+				canvas.Circle(at, reach, Canvas.WithOpacity(Canvas.Gold, 0.3f * after), 0);
+				canvas.Circle(at, reach + 24 * px * (1f - after), Canvas.WithOpacity(Color.White, 0.8f * after), 2);
 			}
-			aiv.Circle(at, reach, Canvas.WithOpacity(Canvas.Gold, 0.75f), Math.Max(1.5f, 2 * px));
+			canvas.Circle(at, reach, Canvas.WithOpacity(Canvas.Gold, 0.75f), Math.Max(1.5f, 2 * px));
 			float arm = Math.Max(3, 4 * px);
 			Color thrust = Color.Lerp(Canvas.Gold, Color.White, after);
 			foreach (Vector2 edge in new[] { Vector2.UnitX, Vector2.UnitY, -Vector2.UnitX, -Vector2.UnitY })
@@ -122,8 +122,8 @@ namespace DralaLin.Presentation
 		{
 			Vector2 at = World(s.Player);
 			float r = 7 * (float)Zoom;
-			aiv.Circle(at, r, Canvas.WithOpacity(HitboxMint, 0.35f));
-			aiv.Circle(at, r, HitboxMint, 2);
+			canvas.Circle(at, r, Canvas.WithOpacity(HitboxMint, 0.35f));
+			canvas.Circle(at, r, HitboxMint, 2);
 			Ping(at, r, (float)(26 * Zoom), Time * 0.9, HitboxMint, 0.8f);
 		}
 
@@ -145,8 +145,8 @@ namespace DralaLin.Presentation
 				foreach (int sz in Sides)
 				{
 					Vector2 corner = at + new Vector2(sx * half, sz * wide);
-					aiv.Line(corner, corner - new Vector2(sx * reach, 0), tone, stroke);
-					aiv.Line(corner, corner - new Vector2(0, sz * reach * 0.7f), tone, stroke);
+					canvas.Line(corner, corner - new Vector2(sx * reach, 0), tone, stroke);
+					canvas.Line(corner, corner - new Vector2(0, sz * reach * 0.7f), tone, stroke);
 				}
 			DroppedText(gloss, at + new Vector2(0, 24 * z + 14), 12, Vector2.One, Canvas.WithOpacity(Canvas.Bg, 0.8f), tone);
 		}
@@ -174,21 +174,21 @@ namespace DralaLin.Presentation
 			// -1.25 it is 0.5.
 			float ready = (float)Math.Clamp(1 + since / 2.5, 0, 1); // cold at 0, across 2.5s
 			Vector2 muzzle = World(gun + new Vec(-16 * side, 0));
-			Additive(() => aiv.Glow(muzzle, (float)((8 + 16 * ready) * Zoom), Canvas.WithOpacity(LampFlame, 0.2f + 0.5f * ready)));
+			Additive(() => canvas.Glow(muzzle, (float)((8 + 16 * ready) * Zoom), Canvas.WithOpacity(LampFlame, 0.2f + 0.5f * ready)));
 		}
 
 		/// <summary>A key written in chalk on a small slate that rocks gently.</summary>
 		private void DrawChalkedKey(string action, Vector2 at)
 		{
 			string word = KeyName(action);
-			float wide = Math.Max(30, aiv.Measure(word, ChevronsPerRing, true).X + 16);
+			float wide = Math.Max(30, canvas.Measure(word, ChevronsPerRing, true).X + 16);
 			float rock = 3 * Math.Abs(Swing(3, 0)); // the board barely moves
 			Rectangle slate = new((int)(at.X - wide / 2), (int)(at.Y - 15 - rock), (int)wide, 30);
-			aiv.Rect(new Rectangle(slate.X + 2, slate.Y + 4, slate.Width, slate.Height), Canvas.WithOpacity(Color.Black, CrispSquashMost));
-			aiv.Rect(slate, Canvas.WithOpacity(new Color(40, 52, 60), 0.85f));
-			aiv.Border(slate, Chalk, 2);
-			aiv.Rect(new Rectangle(slate.X + 3, slate.Bottom - 6, slate.Width - 6, 3), Canvas.WithOpacity(Chalk, 0.3f)); // chalk dust under it
-			aiv.Text(word, new Vector2((float)slate.Center.X, slate.Center.Y - 1), 14, Chalk, true, true);
+			canvas.Rect(new Rectangle(slate.X + 2, slate.Y + 4, slate.Width, slate.Height), Canvas.WithOpacity(Color.Black, CrispSquashMost));
+			canvas.Rect(slate, Canvas.WithOpacity(new Color(40, 52, 60), 0.85f));
+			canvas.Border(slate, Chalk, 2);
+			canvas.Rect(new Rectangle(slate.X + 3, slate.Bottom - 6, slate.Width - 6, 3), Canvas.WithOpacity(Chalk, 0.3f)); // chalk dust under it
+			canvas.Text(word, new Vector2((float)slate.Center.X, slate.Center.Y - 1), 14, Chalk, true, true);
 		}
 
 		/// <summary>The lesson's overlay: the task slate and, while a line is being read, the speaker's card.
@@ -200,13 +200,13 @@ namespace DralaLin.Presentation
 			SpeechNext = SpeechTry = Rectangle.Empty;
 			TutorialCoach line = Lesson;
 			if (line == null) return;
-			aiv.Begin(transform);
+			canvas.Begin(transform);
 			Rectangle banner = DrawTaskSlate(line);
 			// Seconds left in the line's showing. The card's alpha is this value capped at 1, so
 			// the card fades over the last second and is not drawn once the time runs out.
 			double readFor = TutorialCoach.ReadingTime(line.Saying) + TutorialCoach.Linger - line.SaidFor;
 			if (line.Saying.Length > 0 && readFor > 0) DrawWrenCard(line, (float)Math.Min(1, readFor), banner);
-			aiv.End();
+			canvas.End();
 		}
 
 		/// <summary>The words for an action's key: the movement wording for "move", otherwise whatever the
@@ -243,9 +243,9 @@ namespace DralaLin.Presentation
 		private Rectangle DrawTaskSlate(TutorialCoach lesson)
 		{
 			string task = Spoken(lesson.Objective);
-			float tallest = aiv.Measure(task, ChevronsPerRing, true).Y;
+			float tallest = canvas.Measure(task, ChevronsPerRing, true).Y;
 			// The width is capped at 24 less than the view. Fit below trims text that runs longer.
-			int wide = (int)Math.Min(ViewWidth - 24, aiv.Measure(task, ChevronsPerRing, true).X + 40);
+			int wide = (int)Math.Min(ViewWidth - 24, canvas.Measure(task, ChevronsPerRing, true).X + 40);
 			int high = (int)tallest + ChevronsPerRing;
 			int left = (int)(ViewWidth / 2 - wide / 2);
 			Rectangle top = new(left, 10, wide, high);
@@ -254,12 +254,12 @@ namespace DralaLin.Presentation
 			// other counts more than once. On a tie the strict comparison keeps the slate at the
 			// top.
 			Rectangle slate = Hidden(shelf, HudFootprint) < Hidden(top, HudFootprint) ? shelf : top;
-			aiv.Rect(new Rectangle(slate.X + 2, slate.Y + 3, slate.Width, slate.Height), Canvas.WithOpacity(Color.Black, CrispSquashMost));
-			aiv.Rect(slate, Canvas.WithOpacity(SlatePaper, 0.88f));
-			aiv.Border(slate, Canvas.WithOpacity(WrenTeal, 0.9f), 2);
+			canvas.Rect(new Rectangle(slate.X + 2, slate.Y + 3, slate.Width, slate.Height), Canvas.WithOpacity(Color.Black, CrispSquashMost));
+			canvas.Rect(slate, Canvas.WithOpacity(SlatePaper, 0.88f));
+			canvas.Border(slate, Canvas.WithOpacity(WrenTeal, 0.9f), 2);
 			Vector2 point = new(slate.X + 10, slate.Center.Y);
 			Triangle(point - new Vector2(0, 5), point + new Vector2(8, 0), point + new Vector2(0, 5), ChalkGreen);
-			aiv.Text(aiv.Fit(task, slate.Width - 34, ChevronsPerRing), new Vector2(slate.X + LaneStart, slate.Center.Y - tallest / 2), 14, SlateInk, true, false);
+			canvas.Text(canvas.Fit(task, slate.Width - 34, ChevronsPerRing), new Vector2(slate.X + LaneStart, slate.Center.Y - tallest / 2), 14, SlateInk, true, false);
 			return slate;
 		}
 
@@ -271,7 +271,7 @@ namespace DralaLin.Presentation
 			List<string> rows = new(), words = new();
 			foreach (string word in text.Split(' '))
 			{
-				if (words.Count > 0 && aiv.Measure(string.Join(' ', words) + " " + word, size, false).X > limit)
+				if (words.Count > 0 && canvas.Measure(string.Join(' ', words) + " " + word, size, false).X > limit)
 				{
 					rows.Add(string.Join(' ', words));
 					words.Clear();
@@ -309,12 +309,12 @@ namespace DralaLin.Presentation
 			// The buttons appear only at full opacity, never while the card fades out.
 			bool withButtons = SpeechButtons && alpha >= 1f;
 			List<string> rows = BreakIntoRows(Spoken(lesson.Saying), 14, 260);
-			float rowGap = 2 + aiv.Measure("|", 14).Y;
+			float rowGap = 2 + canvas.Measure("|", 14).Y;
 			List<string> asides = Anim.On("tutorial_skip_line") && lesson.Step == "walk" && !lesson.Finished
 				? BreakIntoRows("Know the drill? Esc, then HOME, and your next run is the real fight.", 12, 260)
 				: new();
-			float sideGap = 2 + aiv.Measure("|", 12).Y;
-			float wide = 20 + rows.Select(row => aiv.Measure(row, 14).X).Concat(asides.Select(row => aiv.Measure(row, 12).X)).DefaultIfEmpty(0).Max();
+			float sideGap = 2 + canvas.Measure("|", 12).Y;
+			float wide = 20 + rows.Select(row => canvas.Measure(row, 14).X).Concat(asides.Select(row => canvas.Measure(row, 12).X)).DefaultIfEmpty(0).Max();
 			float high = 20 + rows.Count * rowGap + (asides.Count > 0 ? 6 + asides.Count * sideGap : 0);
 			if (withButtons) { wide = Math.Max(230, wide); high += 30; }
 			Vector2 head = World(lesson.Wren);
@@ -329,7 +329,7 @@ namespace DralaLin.Presentation
 			{
 				int shown = reveal - spent;
 				if (shown <= 0) break;
-				aiv.Text(shown >= row.Length ? row : row[..shown], new Vector2(spot.X + 10, rowAt), 14, ink);
+				canvas.Text(shown >= row.Length ? row : row[..shown], new Vector2(spot.X + 10, rowAt), 14, ink);
 				// The +1 stands for the space BreakIntoRows dropped between rows, so the typed
 				// count keeps matching the spoken text. With rows "Go to" and "the lamp", a reveal
 				// of 7 shows "Go to" and "t".
@@ -338,10 +338,10 @@ namespace DralaLin.Presentation
 			}
 			// The skip hint, fully typed, in teal under the line.
 			float asideAt = spot.Y + 10 + rows.Count * rowGap + 6;
-			foreach (string aside in asides) { aiv.Text(aside, new Vector2(spot.X + 10, asideAt), 12, Canvas.WithOpacity(WrenTeal, alpha)); asideAt += sideGap; }
+			foreach (string aside in asides) { canvas.Text(aside, new Vector2(spot.X + 10, asideAt), 12, Canvas.WithOpacity(WrenTeal, alpha)); asideAt += sideGap; }
 			string by = TutorialCoach.Name.ToUpperInvariant();
-			aiv.Text(by, new Vector2(spot.X + 8, spot.Y - 13), 12, Canvas.WithOpacity(Canvas.Bg, 0.85f * alpha), true);
-			aiv.Text(by, new Vector2(spot.X + 7, spot.Y - 14), 12, Canvas.WithOpacity(WrenTeal, alpha), true);
+			canvas.Text(by, new Vector2(spot.X + 8, spot.Y - 13), 12, Canvas.WithOpacity(Canvas.Bg, 0.85f * alpha), true);
+			canvas.Text(by, new Vector2(spot.X + 7, spot.Y - 14), 12, Canvas.WithOpacity(WrenTeal, alpha), true);
 			if (!withButtons) return;
 			// The footer sits in the 30 pixels added to the card's height for buttons, 4 pixels
 			// below the footer's top.
@@ -402,10 +402,10 @@ namespace DralaLin.Presentation
 			Rectangle shadow = card, face = card;
 			shadow.Offset(3, 4);
 			face.Inflate(2, 2);
-			aiv.Rect(shadow, Color.Black * (CrispSquashMost * alpha));
+			canvas.Rect(shadow, Color.Black * (CrispSquashMost * alpha));
 			if (squared) Triangle(nib, hinge + 9 * across, hinge - 9 * across, ochre);
-			aiv.Rect(face, ochre);
-			aiv.Rect(card, paper);
+			canvas.Rect(face, ochre);
+			canvas.Rect(card, paper);
 			// This paper triangle, drawn over the frame, hides the frame where the tail joins, so
 			// the tail opens into the card.
 			if (squared) Triangle(nib - 4 * toward, seat + 6 * across, seat - 6 * across, paper);

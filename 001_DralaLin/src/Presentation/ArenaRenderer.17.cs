@@ -83,7 +83,7 @@ public sealed partial class ArenaRenderer
 
         var tint = struck && StaggerBlink(bossHurt) ? 0.45f : 1f;
 
-        aiv.Ellipse(World(stands), (float)(26 * Zoom), (float)(9 * Zoom),
+        canvas.Ellipse(World(stands), (float)(26 * Zoom), (float)(9 * Zoom),
             Canvas.WithOpacity(new Color(20, 14, 30), 0.4f * tint));
 
         var motion = ending < 0
@@ -93,7 +93,7 @@ public sealed partial class ArenaRenderer
         shown += motion.Push;
         lift += motion.Lift;
 
-        var heldSheet = aiv.Join(look.Set, look.State);
+        var heldSheet = canvas.Join(look.Set, look.State);
 
         if (!jack)
         {
@@ -167,11 +167,11 @@ public sealed partial class ArenaRenderer
             ? FollowedBeard(fight, state, frame, view)
             : BeardSway(Time);
 
-        var swung = aiv.Join(set + ".beard" + swing + variant, state);
+        var swung = canvas.Join(set + ".beard" + swing + variant, state);
 
         // If the swung sheet has no frame at this index, the unswung sheet is drawn instead of a
         // missing frame.
-        return aiv.FrameCount(swung) > frame ? swung : sheet;
+        return canvas.FrameCount(swung) > frame ? swung : sheet;
     }
 
     internal static int BeardSway(double time)
@@ -223,8 +223,8 @@ public sealed partial class ArenaRenderer
     // swung beard rejoins the head both sides and under every strike pose.
     private double BeardRoot(string state, int frame, string view)
     {
-        var marks = aiv.Marks($"jones/{state}/{frame}/{view}#beard");
-        var rest = aiv.Marks($"jones/idle/0/{view}#beard");
+        var marks = canvas.Marks($"jones/{state}/{frame}/{view}#beard");
+        var rest = canvas.Marks($"jones/idle/0/{view}#beard");
 
         // This is half the horizontal shift of the first beard mark from idle frame 0. If either
         // figure has no mark, it counts as 0. Marks at x 20 against a rest at 14 give 3, and the
@@ -406,7 +406,7 @@ public sealed partial class ArenaRenderer
             {
                 var at = SnapToPixel(centre + way * (distance + step * cell));
 
-                aiv.Rect(
+                canvas.Rect(
                     new Rectangle((int)(at.X - cell / 2), (int)(at.Y - cell / 2), cells, cells),
                     colour);
             }
@@ -431,11 +431,11 @@ public sealed partial class ArenaRenderer
 
             // The larger sea block goes under and the smaller pale core over it, both from the
             // same corner.
-            aiv.Rect(
+            canvas.Rect(
                 new Rectangle((int)(drop.X - cell), (int)(drop.Y - cell), block, block),
                 Canvas.WithOpacity(JonesSea, opacity));
 
-            aiv.Rect(
+            canvas.Rect(
                 new Rectangle((int)(drop.X - cell), (int)(drop.Y - cell), cells, cells),
                 Canvas.WithOpacity(new Color(220, 255, 248), opacity));
         }
@@ -463,10 +463,10 @@ public sealed partial class ArenaRenderer
 
         var footprint = new Vector2(14, 5) * (float)Zoom;
 
-        aiv.Ellipse(World(boarder.Pos), footprint.X, footprint.Y, Color.Black * 0.3f);
+        canvas.Ellipse(World(boarder.Pos), footprint.X, footprint.Y, Color.Black * 0.3f);
 
         Sprite(
-            aiv.Join(boarder.Kind, "walk"),
+            canvas.Join(boarder.Kind, "walk"),
             (int)(boarder.Age * 6 + scatter * 4) % 4,
             boarder.Pos,
             boarder.Heading,
@@ -482,7 +482,7 @@ public sealed partial class ArenaRenderer
 
             double start = -Math.PI / 2;
 
-            aiv.Arc(World(boarder.Pos) - new Vector2(0, (float)(30 * Zoom)),
+            canvas.Arc(World(boarder.Pos) - new Vector2(0, (float)(30 * Zoom)),
                 (float)(9 * Zoom), start, start + 2 * Math.PI * (1 - filled), colour, 2);
         }
     }
@@ -569,18 +569,18 @@ public sealed partial class ArenaRenderer
         foreach (var brazier in VaultBraziersAt)
         {
             var sprite = BrazierFrame(brazier);
-            var art = aiv.Texture(sprite);
+            var art = canvas.Texture(sprite);
             // The origin is bottom centre, offset half a texel, so the brazier stands on its foot.
             var origin = new Vector2(art.Width / 2 + 0.5f, art.Height - 0.5f);
             var foot = World(brazier.Foot);
 
             if (scale >= 1f)
             {
-                InPixels(() => aiv.Image(sprite, foot, scale, (float)Rotation, null, origin, null));
+                InPixels(() => canvas.Image(sprite, foot, scale, (float)Rotation, null, origin, null));
             }
             else
             {
-                aiv.Image(sprite, foot, scale, (float)Rotation, null, origin, null);
+                canvas.Image(sprite, foot, scale, (float)Rotation, null, origin, null);
             }
         }
     }
@@ -646,7 +646,7 @@ public sealed partial class ArenaRenderer
             var light = Canvas.WithOpacity(Gilt, (0.35f + 0.3f * flare) * shown);
             var spread = (40 + 30 * flare) * zoom;
 
-            Additive(() => aiv.Glow(behindHead, spread, light));
+            Additive(() => canvas.Glow(behindHead, spread, light));
         }
 
         var tone = Color.Lerp(HaloAmber, HaloGold, flare);
@@ -678,7 +678,7 @@ public sealed partial class ArenaRenderer
             var at = from + way * step;
             var colour = Canvas.WithOpacity(tone, strength * (1 - (step - inner) / reach * 0.7f));
 
-            aiv.Rect(new Rectangle((int)(at.X - half), (int)(at.Y - half), cell, cell), colour);
+            canvas.Rect(new Rectangle((int)(at.X - half), (int)(at.Y - half), cell, cell), colour);
         }
     }
 
@@ -700,14 +700,14 @@ public sealed partial class ArenaRenderer
             var band = (float)(decree.HalfWidth * Zoom);
             var chevron = Math.Max(1, 2 * zoom);
 
-            aiv.Arc(centre, reach, left, right, WaveBand, 2 * (band + chevron));
-            aiv.Arc(centre, reach, left, right, Canvas.WithOpacity(Canvas.Gold, 0.45f), 2 * band);
-            aiv.Arc(centre, reach - band, left, right, Gilt, chevron);
-            aiv.Arc(centre, reach + band, left, right, Gilt, chevron);
+            canvas.Arc(centre, reach, left, right, WaveBand, 2 * (band + chevron));
+            canvas.Arc(centre, reach, left, right, Canvas.WithOpacity(Canvas.Gold, 0.45f), 2 * band);
+            canvas.Arc(centre, reach - band, left, right, Gilt, chevron);
+            canvas.Arc(centre, reach + band, left, right, Gilt, chevron);
         }
 
         // The warning stroke goes last so it always shows over the live band.
-        aiv.Arc(centre, reach, left, right, Canvas.Gold, WarnStroke);
+        canvas.Arc(centre, reach, left, right, Canvas.Gold, WarnStroke);
     }
 
     private static float ShadeGather(RoyalDecree decree)
@@ -851,7 +851,7 @@ public sealed partial class ArenaRenderer
 
         var key = GoldKeys[variant][frame];
 
-        aiv.Image(key, World(gilded.Pos), zoom, quarter);
+        canvas.Image(key, World(gilded.Pos), zoom, quarter);
     }
 
     private static int ShimmerFrame(double live, int variant)

@@ -76,7 +76,7 @@ public sealed partial class ArenaRenderer
             ? 8 + (int)((gilded.Age - gilded.Delay) * 8 + variety * 2) % 6
             : Math.Clamp((int)(8 * gilded.Age / gilded.Delay), 0, 7);
         string? screen = SquareTileKeys[variety][frame];
-        aiv.Image(screen, World(gilded.Pos), (float)Zoom, (float)Rotation);
+        canvas.Image(screen, World(gilded.Pos), (float)Zoom, (float)Rotation);
     }
 
     private bool UprightVault => anim.On("vault_upright");
@@ -121,7 +121,7 @@ public sealed partial class ArenaRenderer
         // Fires swap in their current frame before sizing, so the court test uses that frame's
         // size.
         if (thing.Fire) thing = thing with { Sprite = BrazierFrame(thing) };
-        SpriteArt art = aiv.Texture(thing.Sprite);
+        SpriteArt art = canvas.Texture(thing.Sprite);
         float scale = (float)(3 * Zoom);
         float width = art.Width * 3f, height = art.Height * 3f;
         // The extent is tripled to match the sprite drawn at three times its size.
@@ -140,14 +140,14 @@ public sealed partial class ArenaRenderer
     /// <summary>One of the vault's upright pieces drawn tall, its foot on the spot it stands on.</summary>
     private void StandUp(string sprite, Vector2 foot, float scale, Color ink)
     {
-        SpriteArt art = aiv.Texture(sprite);
+        SpriteArt art = canvas.Texture(sprite);
         // Anchors at the bottom centre, so the sprite stands on its foot point rather than being
         // centred on it.
         var anchor = new Vector2(art.Width / 2 + 0.5f, art.Height - 0.5f);
         if (scale >= 1)
-            InPixels(() => aiv.Image(sprite, foot, scale, 0f, ink, anchor));
+            InPixels(() => canvas.Image(sprite, foot, scale, 0f, ink, anchor));
         else
-            aiv.Image(sprite, foot, scale, 0f, ink, anchor);
+            canvas.Image(sprite, foot, scale, 0f, ink, anchor);
     }
 
     /// <summary>Whether a sprite of this size, with its foot at <paramref name="foot"/>, overlaps the
@@ -173,7 +173,7 @@ public sealed partial class ArenaRenderer
 
     private bool JackSweeps(Simulation fight, ActorPose pose)
     {
-        if (!anim.On("jack_sweep") || pose.Look != "pirate" || aiv.FrameCount("pirate/sweep") < 3)
+        if (!anim.On("jack_sweep") || pose.Look != "pirate" || canvas.FrameCount("pirate/sweep") < 3)
             return false;
         // Until bossFire reaches BeardDamping, the recorded fire kind decides. After that, the
         // warnings on the boss's body decide.
@@ -190,12 +190,12 @@ public sealed partial class ArenaRenderer
     }
     private bool JackCuts(ActorPose pose)
     {
-        return anim.On("jack_cut") && pose.Look == "pirate" && aiv.FrameCount("pirate/cut") >= 3;
+        return anim.On("jack_cut") && pose.Look == "pirate" && canvas.FrameCount("pirate/cut") >= 3;
     }
     private void PirateShadow(ActorPose pose)
     {
         Vector2 shade = new Vector2(40,13) * (float)Zoom;
-        aiv.Ellipse(World(pose.Pos), shade.X, shade.Y,
+        canvas.Ellipse(World(pose.Pos), shade.X, shade.Y,
                     new Color(20, 16, 40, (int)(255 * .42f * pose.Alpha)));
     }
     private bool SkyshipLife => anim.On("arena_life_skyship");
@@ -206,10 +206,10 @@ public sealed partial class ArenaRenderer
         for (int i = 0; i < Posts.Length; i++)
         {
             var (sheet, facing, pos, where, step) = Posts[i];
-            string key = aiv.Join(sheet, facing);
+            string key = canvas.Join(sheet, facing);
             // Still scenery or a one-frame sheet stays on frame 0; the i·1.7 offset desynchronises
             // walkers.
-            int passersFrames = aiv.FrameCount(key), frame = !moving || passersFrames <= 1 ? 0 :
+            int passersFrames = canvas.FrameCount(key), frame = !moving || passersFrames <= 1 ? 0 :
                 (int)Measures.Mod(Math.Floor(Time * step * AmbientScale + i * 1.7), passersFrames);
             DrawHand(key, frame, pos, where);
         }
@@ -223,7 +223,7 @@ public sealed partial class ArenaRenderer
         Vector2 shade = new Vector2(12, 4) * (float)Zoom * size;
         Vector2 at = World(feet);
         // At full opacity the shadow colour is used unscaled.
-        aiv.Ellipse(at, shade.X, shade.Y, opacity == 1 ? DeckShade : DeckShade * opacity);
+        canvas.Ellipse(at, shade.X, shade.Y, opacity == 1 ? DeckShade : DeckShade * opacity);
         Sprite(sheet, frame, feet, new Vec(0,1), 0, opacity,
                size == 1 ? null : new Vector2(size), tinted, facing);
     }
@@ -232,7 +232,7 @@ public sealed partial class ArenaRenderer
     {
         double length = Math.Abs(walk.To - walk.From);
         double loop = length / walk.Speed + GangwayPause;
-        if (!moving) { DrawHand(aiv.Join(walk.Who, "walk"), 0, new Vec(walk.X, walk.From), walk.X < 0 ? "right" : "left"); return; }
+        if (!moving) { DrawHand(canvas.Join(walk.Who, "walk"), 0, new Vec(walk.X, walk.From), walk.X < 0 ? "right" : "left"); return; }
         // One cycle is two legs of travel time plus a pause each. For example, length 100, speed
         // 50 and pause 1 give loop 3 and period 6. At 4 s in, he is returning, 1 s along, and 50
         // units back from To.
@@ -248,7 +248,7 @@ public sealed partial class ArenaRenderer
         string facing = paused ? (walk.X < 0 ? "right" : "left") : (returning == walk.To > walk.From ? "up" : "down");
         // The walk frame advances every 9 units covered, over 4 frames.
         int frame = paused ? 0 : (int)Measures.Mod(Math.Floor(walked / 9), 4);
-        DrawHand(aiv.Join(walk.Who, "walk"), frame, new Vec(walk.X, y), facing);
+        DrawHand(canvas.Join(walk.Who, "walk"), frame, new Vec(walk.X, y), facing);
     }
     private void DrawCloudShadows()
     {
@@ -262,7 +262,7 @@ public sealed partial class ArenaRenderer
             // within 3000 units on each axis and repeats every 6000.
             Vec at = Camera + new Vec(Measures.Mod(seed.X - Camera.X, 6000) - 3000,
                                       Measures.Mod(seed.Y - Camera.Y, 6000) - 3000);
-            aiv.Image("sky/cloudshade/" + (p % 3), World(at), size, (float)Rotation, ink);
+            canvas.Image("sky/cloudshade/" + (p % 3), World(at), size, (float)Rotation, ink);
         }
     }
     private static Color DeckBrass => new(85,77,58);
@@ -282,7 +282,7 @@ public sealed partial class ArenaRenderer
         Vec along = new(halfWidth, 0);
         // The fill is one line along the centre, as thick as the panel is tall.
         Line(centre - along, centre + along, fill, 2 * halfHeight * Zoom);
-        aiv.Polygon([Corner(-1, -1), Corner(1, -1), Corner(1, 1), Corner(-1, 1)], outline, (float)Math.Max(1, 2 * Zoom));
+        canvas.Polygon([Corner(-1, -1), Corner(1, -1), Corner(1, 1), Corner(-1, 1)], outline, (float)Math.Max(1, 2 * Zoom));
     }
 
     /// <summary>Points at a royal decree, pinned inside the screen when it lies off it.</summary>
@@ -298,7 +298,7 @@ public sealed partial class ArenaRenderer
         Vector2 out_p = spot - along * 8;                               // backward
         Vector2 side = new(-along.Y, along.X);                          // across
         // An arrowhead with its tip 6 ahead, barbs 8 back and 8 to each side, and a notch 4 back.
-        aiv.FillPolygon([tip, out_p + side * 8, spot - along * 4, out_p - side * 8],
+        canvas.FillPolygon([tip, out_p + side * 8, spot - along * 4, out_p - side * 8],
                         ShadeBlue);
         Callout("SHADE", spot + new Vector2(0, 22), 14, ShadeBlue, true, true);
     }
@@ -344,7 +344,7 @@ public sealed partial class ArenaRenderer
     private void MidasShadow(ActorPose pose)
     {
         Vector2 shade = new Vector2(54, 17) * (float)Zoom;
-        aiv.Ellipse(World(pose.Pos), shade.X, shade.Y,
+        canvas.Ellipse(World(pose.Pos), shade.X, shade.Y,
                     Canvas.WithOpacity(new Color(60, 40, 60), pose.Alpha * .4f));
     }
 
@@ -399,30 +399,30 @@ public sealed partial class ArenaRenderer
 
     private void MidasGold(ActorPose pose)
     {
-        string? statue = aiv.FrameKey("midas/statue", 0, BodyView("midas/statue", pose.Facing));
+        string? statue = canvas.FrameKey("midas/statue", 0, BodyView("midas/statue", pose.Facing));
         // Without boss_weapons_v2, the pre-weapon statue is used when that sprite exists.
         if (!anim.On("boss_weapons_v2"))
         {
-            string? before = aiv.FrameKey(WeaponHolds.Before("midas/statue"), 0, BodyView("midas/statue", pose.Facing));
-            if (aiv.Has(before)) statue = before;
+            string? before = canvas.FrameKey(WeaponHolds.Before("midas/statue"), 0, BodyView("midas/statue", pose.Facing));
+            if (canvas.Has(before)) statue = before;
         }
 
-        if (aiv.Has(statue)) DrawGoldRows(statue, pose);
+        if (canvas.Has(statue)) DrawGoldRows(statue, pose);
     }
     /// <summary>His body the way the player sees it: the statue laid along the rows it has crossed,
     /// from the bottom up, with a bright edge where the gold is still spreading.</summary>
     private void DrawGoldRows(string statue, ActorPose pose)
     {
-        Vector2 origin = aiv.Feet(statue);
+        Vector2 origin = canvas.Feet(statue);
         Vector2 feet = World(pose.Pos) + new Vector2(0, (float)(pose.Lift * Zoom));
         double gilded = Gilded(pose.Death);
         // Draws from row "from" down to the feet row. With origin.Y 100 and gilded 0.3, rows
         // 70–100 show.
         int from = (int)Math.Round(origin.Y * (1 - gilded));
-        aiv.ImageRows(statue, feet, (float)Zoom, from, (int)origin.Y + 1, Color.White, origin);
+        canvas.ImageRows(statue, feet, (float)Zoom, from, (int)origin.Y + 1, Color.White, origin);
         // The 2-row bright edge appears only while the turn is under way.
         if (gilded is > 0 and < 1)
-            Additive(() => aiv.ImageRows(statue, feet, (float)Zoom, from, from + 2,
+            Additive(() => canvas.ImageRows(statue, feet, (float)Zoom, from, from + 2,
                                          Color.White * .9f, origin));
     }
 
@@ -476,8 +476,8 @@ public sealed partial class ArenaRenderer
         string key;
         // Gold frames 1–4 follow the quarters of the change (into 0.3 gives ceil(1.2) = 2); still
         // scenery jumps straight to 4.
-        if (into > 0) key = aiv.Join("servant/" + set, gender + "gold" + (driftMotion ? Math.Clamp((int)Math.Ceiling(into * 4), 1, 4) : 4));
-        else { key = aiv.Join("servant/" + set, gender); int frames = aiv.FrameCount(key);
+        if (into > 0) key = canvas.Join("servant/" + set, gender + "gold" + (driftMotion ? Math.Clamp((int)Math.Ceiling(into * 4), 1, 4) : 4));
+        else { key = canvas.Join("servant/" + set, gender); int frames = canvas.FrameCount(key);
                // The k·1.7 offset keeps servants from stepping in unison.
                if (driftMotion && frames > 1) walk = (int)Measures.Mod(Math.Floor(Time * step * AmbientScale + k * 1.7), frames); }
         DrawHand(key, walk, pos, facing, tinted: VaultDim, size: 2, opacity: opacity);

@@ -39,7 +39,7 @@ public sealed partial class ArenaRenderer
         if (ReducedFlash || weight < 1f) return;
         var radius = (float)(11 * Zoom);
         var glow = Canvas.WithOpacity(StormBlue, fade * 0.3f);
-        aiv.Glow(World(at), radius, glow);
+        canvas.Glow(World(at), radius, glow);
     }
 
     private void BoltStroke(Vec from, Vec to, float fade, float strength)
@@ -74,7 +74,7 @@ public sealed partial class ArenaRenderer
             : "Shelter blocks lightning only. Keep dodging shots and powder.";
         EdgeCallout(hint, new Vector2(ViewCenter.X, 138), 12, Canvas.TextColor, false);
         PointToShelter(s, strike);
-        if (!danger) aiv.Circle(World(s.Player), 15, StormBlue, 2);
+        if (!danger) canvas.Circle(World(s.Player), 15, StormBlue, 2);
     }
 
     private string StormHeadline(ShelterLightning strike, string shelter) =>
@@ -113,8 +113,8 @@ public sealed partial class ArenaRenderer
         var side = new Vector2(-direction.Y, direction.X);
         var tip = anchor + direction * 5;
         var tail = anchor - direction * 13;
-        aiv.Line(tail - side * 9, tip, ShelterMint, 3);
-        aiv.Line(tip, tail + side * 9, ShelterMint, 3);
+        canvas.Line(tail - side * 9, tip, ShelterMint, 3);
+        canvas.Line(tip, tail + side * 9, ShelterMint, 3);
         ShelterName(anchor + new Vector2(0, 22));
     }
 
@@ -224,7 +224,7 @@ public sealed partial class ArenaRenderer
         {
             // The arc spans ±1 radian around the heading, turned by the view Rotation.
             var angle = Math.Atan2(heading.Y, heading.X) + Rotation;
-            aiv.Arc(World(at), (float)(50 * Zoom), angle - 1, angle + 1, CutlassAmber, (float)(2 * Zoom));
+            canvas.Arc(World(at), (float)(50 * Zoom), angle - 1, angle + 1, CutlassAmber, (float)(2 * Zoom));
         }
     }
 
@@ -243,7 +243,7 @@ public sealed partial class ArenaRenderer
         if (gunning is not null) return ("attack", 0, Vec.Direction(gunning.Angle));
         if (BossMoving) return ("walk", (int)BossWalkPhase % 6, BossHeading);
         // Float cycles 8 frames, so it needs at least 8 loaded.
-        if (anim.On("undead_float") && aiv.FrameCount("undead/float") >= 8)
+        if (anim.On("undead_float") && canvas.FrameCount("undead/float") >= 8)
             return ("float", (int)Math.Floor(Time / 0.15) % 8, BossHeading);
         int frame = anim.On("boss_idle_rhythm")
             ? AnimationMotion.IdleFrame(rhythm, Time, 4, 7)
@@ -335,8 +335,8 @@ public sealed partial class ArenaRenderer
             var y = Camera.Y + DralaLin.Core.Measures.Mod(gy * 3600 + flow - Camera.Y * 0.8, 3600.0) - 1800;
             var spot = new Vec(gx + Camera.X * 0.2, y);
             var name = "storm/rack/" + variant;
-            aiv.Image(name, World(spot), scale, (float)Rotation, Canvas.WithOpacity(Color.White, 0.88f));
-            if (lit > 0) Additive(() => aiv.Image(name + "/rim", World(spot), scale, (float)Rotation,
+            canvas.Image(name, World(spot), scale, (float)Rotation, Canvas.WithOpacity(Color.White, 0.88f));
+            if (lit > 0) Additive(() => canvas.Image(name + "/rim", World(spot), scale, (float)Rotation,
                 new Color(190, 180, 220) * (0.45f * lit)));
         }
     }
@@ -355,7 +355,7 @@ public sealed partial class ArenaRenderer
                 Math.Floor(Time * (6 + 5 * risen) * AmbientScale + i * 1.9), 4) : 0;
             // Flutter amplitude grows from 0.14 to 0.28 radians.
             var flutter = anima ? (0.14 + 0.14 * risen) * Math.Sin(Time * (2 + 1.5 * risen) * AmbientScale + i * 1.4) : 0;
-            aiv.Image("storm/rag/" + quarterman, World(RagPosts[i]),
+            canvas.Image("storm/rag/" + quarterman, World(RagPosts[i]),
                 scale, (float)(Rotation + flutter), default, new Vector2(8, 2));
         }
     }
@@ -452,6 +452,6 @@ public sealed partial class ArenaRenderer
         }
         // The head glow is drawn only while the head is inside the zone.
         if (head < zone.Left || head > zone.Right || !Budget.Glows) return;
-        Additive(() => aiv.Glow(World(new Vec(head, y)), (float)(9 * Zoom), Canvas.WithOpacity(StormBlue, 0.5f * bright)));
+        Additive(() => canvas.Glow(World(new Vec(head, y)), (float)(9 * Zoom), Canvas.WithOpacity(StormBlue, 0.5f * bright)));
     }
 }

@@ -29,7 +29,7 @@ public sealed partial class ArenaRenderer {
         => (float)Math.Clamp((0.5 - (s.Timers.TryGetValue(Simulation.PillarTimers[i], out var left) ? left : 1)) / 0.5, 0, 1);
 
     private Vector2 PillarFoot(int i) { // the plinth's own bottom edge, measured not guessed, so everything that belongs to the pillar stands where the art says its floor is (RM-77)
-        var art = this.aiv.Texture(PillarStones[i]);
+        var art = this.canvas.Texture(PillarStones[i]);
 
         // The origin is the horizontal centre, 6 pixels above the texture's bottom row.
         return new(art.Width / 2f, art.Height - 6);
@@ -40,8 +40,8 @@ public sealed partial class ArenaRenderer {
         var grow = PillarScale;
 
         // The shadow goes first so the stone drawn next covers its middle.
-        this.aiv.Ellipse(at, 30f * grow, 10f * grow, Canvas.WithOpacity(Black, 0.45f));
-        this.aiv.Image(PillarStones[i], at, grow, 0, null, foot);
-        this.aiv.Image(PillarCarvings[i], at, grow, 0, carving, foot);
+        this.canvas.Ellipse(at, 30f * grow, 10f * grow, Canvas.WithOpacity(Black, 0.45f));
+        this.canvas.Image(PillarStones[i], at, grow, 0, null, foot);
+        this.canvas.Image(PillarCarvings[i], at, grow, 0, carving, foot);
     }
 }

@@ -13,7 +13,7 @@ namespace DralaLin.Presentation;
 public sealed partial class ArenaRenderer
 {
     /// <summary>Builds an arena renderer.</summary>
-    public ArenaRenderer(Canvas c) { aiv = c; stepFx = new Random(11); }
+    public ArenaRenderer(Canvas c) { canvas = c; stepFx = new Random(11); }
 
     //Animation
     AnimationFeel anim = AnimationFeel.Current();
@@ -242,7 +242,7 @@ public sealed partial class ArenaRenderer
             double t  = Math.Clamp(elapsed / f.RippleSeconds, 0, 1);
             double fade = 1 - t;
             float radius = (float)(f.RippleRadius * Measures.Smoothstep(t) * Zoom);
-            aiv.Arc(spot, radius, 0, Math.PI * 2,
+            canvas.Arc(spot, radius, 0, Math.PI * 2,
                 Canvas.WithOpacity(RippleLilac, (float)(WardenSinks * fade)),
                 Math.Max(1f, 2 * (float)fade));
         }
@@ -250,11 +250,11 @@ public sealed partial class ArenaRenderer
 
     /// <summary>A circle in arena units.</summary>
     void Circle(Vec pos, double radius, Color color, double width = 0) =>
-        aiv.Circle(World(pos), (float)(radius * Zoom), color, (float)width);
+        canvas.Circle(World(pos), (float)(radius * Zoom), color, (float)width);
 
     /// <summary>A line between two arena points.</summary>
     void Line(Vec a, Vec b, Color color, double width = 1) =>
-        aiv.Line(World(a), World(b), color, (float)width);
+        canvas.Line(World(a), World(b), color, (float)width);
 
     /// <summary>A warning stroke width with a readable floor, scaled to the arena.</summary>
     float WarnStroke => (float)Math.Max(GangwayPause, 3 * Zoom);
@@ -321,8 +321,8 @@ public sealed partial class ArenaRenderer
     /// <summary>Ends the pass in hand and opens another at the sampling mode asked, keeping the draw transform.</summary>
     void SwitchSampling(bool pixelArt)
     {
-        aiv.End();
-        aiv.Begin(drawTransform, pixelArt);
+        canvas.End();
+        canvas.Begin(drawTransform, pixelArt);
     }
 
     /// <summary>Draws one extracted art frame with arena-appropriate scaling.</summary>
@@ -331,15 +331,15 @@ public sealed partial class ArenaRenderer
         double tilt = 0, bool glowAlways = false, bool glow = true,
         Func<float, float>? bend = null, bool boss = false, bool added = false)
     {
-        string key = aiv.FrameKey(sheet, frame, BodyView(sheet, view ?? Facing(way)));
+        string key = canvas.FrameKey(sheet, frame, BodyView(sheet, view ?? Facing(way)));
         string shown = BossLooks.Shown(sheet, anim.On); //An installed Boss look stands in for the named body, as the animation settings allow.
         if (shown != sheet)
         {
-            string edited = aiv.FrameKey(shown, frame, BodyView(sheet, view ?? Facing(way))); //A look's own sheet, the same facing and frame.
-            if (aiv.Has(edited)) key = edited; //Only once the look has the frame.
+            string edited = canvas.FrameKey(shown, frame, BodyView(sheet, view ?? Facing(way))); //A look's own sheet, the same facing and frame.
+            if (canvas.Has(edited)) key = edited; //Only once the look has the frame.
         }
         var at = World(spot);
-        var origin = aiv.Feet(key);
+        var origin = canvas.Feet(key);
         at.Y += (float)(drop * Zoom);
         at += nudge;
         var ink = Canvas.WithOpacity(tinted ?? Color.White, (float)opacity);
@@ -349,35 +349,35 @@ public sealed partial class ArenaRenderer
         if (boss && bend == null && CrispBosses && CrispSquash(squash))
         {
             CrispSprite(key, key, at, squash ?? Vector2.One, turn, ink, added);
-            if (glow && (glowAlways || Budget.Glows) && aiv.Has(aiv.GlowKey(key))) //The glow drawn the same crisp way, at the body's placement, squash and turn.
+            if (glow && (glowAlways || Budget.Glows) && canvas.Has(canvas.GlowKey(key))) //The glow drawn the same crisp way, at the body's placement, squash and turn.
             {
                 float intensity = glowAlways ? 1f : (float)(0.28 * Math.Sin(spot.X * 0.01 + Time * DuelFightRunsOn) + 0.72);
-                CrispSprite(aiv.GlowKey(key), key, at, squash ?? Vector2.One,
+                CrispSprite(canvas.GlowKey(key), key, at, squash ?? Vector2.One,
                     turn, Color.White * (float)(intensity * opacity), added: true);
             }
             return;
         }
         if (bend != null)
-            aiv.BentImage(key, at, bend, (squash ?? Vector2.One) * scale, ink);
+            canvas.BentImage(key, at, bend, (squash ?? Vector2.One) * scale, ink);
         else if (CrispActors)
         {
             //Bodies drawn through the pixel pass keep their sharp edges at any zoom.
-            InPixelArtMode(() => aiv.Image(key, at, scale, turn, ink, origin, squash));
+            InPixelArtMode(() => canvas.Image(key, at, scale, turn, ink, origin, squash));
         }
         else
-            aiv.Image(key, at, scale, turn, ink, origin, squash);
+            canvas.Image(key, at, scale, turn, ink, origin, squash);
         //The glow: a lit silhouette painted additively in the same place with
         //the same turn, pulsing unless told to stay lit.
         //Only where the sheet carries one; bent pictures never do.
         if (glow && bend == null)
         {
-            string lightKey = aiv.GlowKey(key);
-            if ((glowAlways || Budget.Glows) && aiv.Has(lightKey))
+            string lightKey = canvas.GlowKey(key);
+            if ((glowAlways || Budget.Glows) && canvas.Has(lightKey))
             {
                 float intensity = glowAlways ? 1f
                     : (float)(0.28 * Math.Sin(spot.X * 0.01 + Time * DuelFightRunsOn) + 0.72);
                 var light = Color.White * (float)(intensity * opacity);
-                Additive(() => aiv.Image(lightKey, at, scale, turn, light, origin, squash));
+                Additive(() => canvas.Image(lightKey, at, scale, turn, light, origin, squash));
             }
         }
     }
@@ -390,7 +390,7 @@ public sealed partial class ArenaRenderer
         SettleCrispFit();
         bool cleared = fight.Complete && cinema >= 0; //Once the closing scene runs, warnings and shots are gone.
         var arena = ShowOf<IArena>(fight);
-        aiv.Begin(transform, false);
+        canvas.Begin(transform, false);
         SetFillBounds(-1f, ViewHeight + 1f, -1f, ViewWidth + 1f);
         DrawArenaBackground(fight);
         arena.Scenery(this, fight);
@@ -431,14 +431,14 @@ public sealed partial class ArenaRenderer
     /// <summary>Runs a draw at the opacity given, then back to full.</summary>
     void WithOpacityOf(float opacity, Action draw)
     {
-        aiv.Opacity = opacity;
+        canvas.Opacity = opacity;
         draw();
-        aiv.Opacity = 1f;
+        canvas.Opacity = 1f;
     }
 
     /// <summary>Keeps fills inside the given screen edges.</summary>
     void SetFillBounds(float top, float bottom, float left, float right) =>
-        aiv.ClipFills(top, bottom, left, right);
+        canvas.ClipFills(top, bottom, left, right);
 
     /// <summary>Every volley's warning still counting down, the fading lines of those just fired, and the hazard marks.</summary>
     void DrawWarnings(Simulation s, bool cleared)
@@ -450,21 +450,21 @@ public sealed partial class ArenaRenderer
         foreach (var volley in s.Warnings) DrawVolleyWarning(s, volley);
         foreach (var (volley, reach, color, firedAt) in warningGhosts)
         {
-            aiv.Opacity = 1f;
+            canvas.Opacity = 1f;
             ShotWarningGone(volley.Origin, volley.Angle, volley.Count, volley.Spacing, reach, fxTime - firedAt, color);
         }
         foreach (var hazard in s.Hazards)
         {
-            aiv.Opacity = 1f;
+            canvas.Opacity = 1f;
             DrawHazardMark(s, hazard);
         }
-        aiv.Opacity = 1f;
+        canvas.Opacity = 1f;
     }
 
     /// <summary>One volley's dashes, lit further the closer it is to firing.</summary>
     void DrawVolleyWarning(Simulation s, WarningVolley volley)
     {
-        aiv.Opacity = 1f;
+        canvas.Opacity = 1f;
         double remaining = volley.Delay - volley.Age;
         double progress = 1 - Math.Max(0, remaining) / volley.Delay;
         ShotWarning(volley.Origin, volley.Angle, volley.Count, volley.Spacing, WarningReach(volley),

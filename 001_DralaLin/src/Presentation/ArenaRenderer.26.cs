@@ -19,7 +19,7 @@ public sealed partial class ArenaRenderer
 
         internal void Draw()
         {
-            aura.view.aiv.SoftEllipse(aura.feet, outer * 1.1f, outer * 0.46f, Canvas.WithOpacity(ice, 0.08f + 0.1f * aura.h + CrispSquashMost * snap * aura.view.FlashCap));
+            aura.view.canvas.SoftEllipse(aura.feet, outer * 1.1f, outer * 0.46f, Canvas.WithOpacity(ice, 0.08f + 0.1f * aura.h + CrispSquashMost * snap * aura.view.FlashCap));
             var outerRing = new Vector2[6];
             var innerRing = new Vector2[6];
             for (var i = 0; i < 6; i++)
@@ -33,16 +33,16 @@ public sealed partial class ArenaRenderer
             // Below that they sit on the inner ring.
             var grown = aura.h > 0.3f;
             var tips = grown ? outerRing : innerRing;
-            aura.view.aiv.Polygon(innerRing, Canvas.WithOpacity(edge, 0.5f + 0.3f * aura.h), Math.Max(1f, aura.z));
+            aura.view.canvas.Polygon(innerRing, Canvas.WithOpacity(edge, 0.5f + 0.3f * aura.h), Math.Max(1f, aura.z));
             if (grown)
             {
                 // Opacity ramps from 0 at h = 0.3 and reaches 1 near h = 1.13. For example, h =
                 // 0.8 gives 0.6.
-                aura.view.aiv.Polygon(outerRing, Canvas.WithOpacity(edge, Math.Min(1f, (aura.h - 0.3f) * 1.2f)), Math.Max(1f, 0.9f * aura.z));
+                aura.view.canvas.Polygon(outerRing, Canvas.WithOpacity(edge, Math.Min(1f, (aura.h - 0.3f) * 1.2f)), Math.Max(1f, 0.9f * aura.z));
             }
             foreach (var tip in tips)
             {
-                aura.view.aiv.Line(aura.feet, tip, spoke, Math.Max(1f, 0.6f * aura.z));
+                aura.view.canvas.Line(aura.feet, tip, spoke, Math.Max(1f, 0.6f * aura.z));
             }
             // Indexes tips 0 to 5, so both rings must hold six points.
             for (var i = 0; i < 6; i++)
@@ -66,7 +66,7 @@ public sealed partial class ArenaRenderer
                     // The y scale of 0.42 flattens the shard circle onto the ground plane.
                     var dir = new Vector2((float)Math.Cos(angle), (float)Math.Sin(angle) * 0.42f);
                     var at = aura.feet + dir * (outer + 14f * rise * aura.z) - new Vector2(0f, rise * 10f * aura.z);
-                    aura.view.aiv.Line(at, at + dir * 3f * aura.z, Canvas.WithOpacity(white, snap), Math.Max(1f, aura.z));
+                    aura.view.canvas.Line(at, at + dir * 3f * aura.z, Canvas.WithOpacity(white, snap), Math.Max(1f, aura.z));
                 }
             }
         }
@@ -97,11 +97,11 @@ public sealed partial class ArenaRenderer
                 var ray = Rotate(dir, (i - 2) * 0.32f);
                 // Rays start at 0.15*size and grow from 0.3 to full size over u 0 to 0.5, then
                 // hold. The chain*0.1 term shifts the hue on each chain step.
-                renderer.aiv.Line(p + ray * size * 0.15f, p + ray * size * (0.3f + 0.7f * (float)Measures.Smoothstep(0d, 0.5, u)), Canvas.WithOpacity(Hue(i / 5d + chain * 0.1), a * k), Math.Max(1f, 1.3f * z));
+                renderer.canvas.Line(p + ray * size * 0.15f, p + ray * size * (0.3f + 0.7f * (float)Measures.Smoothstep(0d, 0.5, u)), Canvas.WithOpacity(Hue(i / 5d + chain * 0.1), a * k), Math.Max(1f, 1.3f * z));
             }
             if (peak)
             {
-                renderer.aiv.Circle(p, size * 0.8f * u, Canvas.WithOpacity(Hue(u), a * k * renderer.FlashCap), Math.Max(1f, z));
+                renderer.canvas.Circle(p, size * 0.8f * u, Canvas.WithOpacity(Hue(u), a * k * renderer.FlashCap), Math.Max(1f, z));
             }
         }
     }
@@ -115,10 +115,10 @@ public sealed partial class ArenaRenderer
 
         internal void Draw()
         {
-            scope.renderer.aiv.Glow(scope.p, s * 1.2f, Canvas.WithOpacity(gold, 0.35f * scope.a * scope.k * scope.renderer.FlashCap));
+            scope.renderer.canvas.Glow(scope.p, s * 1.2f, Canvas.WithOpacity(gold, 0.35f * scope.a * scope.k * scope.renderer.FlashCap));
             var width = Math.Max(1f, 1.1f * scope.z);
-            scope.renderer.aiv.Line(scope.p - new Vector2(s, 0f), scope.p + new Vector2(s, 0f), Canvas.WithOpacity(pale, scope.a * scope.k), width);
-            scope.renderer.aiv.Line(scope.p - new Vector2(0f, s), scope.p + new Vector2(0f, s), Canvas.WithOpacity(pale, scope.a * scope.k), width);
+            scope.renderer.canvas.Line(scope.p - new Vector2(s, 0f), scope.p + new Vector2(s, 0f), Canvas.WithOpacity(pale, scope.a * scope.k), width);
+            scope.renderer.canvas.Line(scope.p - new Vector2(0f, s), scope.p + new Vector2(0f, s), Canvas.WithOpacity(pale, scope.a * scope.k), width);
             for (var i = 0; i < 3; i++)
             {
                 // Three sparks spread at -1.1, 0 and +1.1 rad around dir and move out to 0.9*size
@@ -127,7 +127,7 @@ public sealed partial class ArenaRenderer
             }
             if (scope.peak)
             {
-                scope.renderer.aiv.Circle(scope.p, scope.size * scope.u, Canvas.WithOpacity(gold, scope.a * scope.k * scope.renderer.FlashCap), Math.Max(1f, 1.2f * scope.z));
+                scope.renderer.canvas.Circle(scope.p, scope.size * scope.u, Canvas.WithOpacity(gold, scope.a * scope.k * scope.renderer.FlashCap), Math.Max(1f, 1.2f * scope.z));
             }
         }
     }
@@ -146,8 +146,8 @@ public sealed partial class ArenaRenderer
             // out to 0.7*size*burst and fade as 1 - burst. These opacities use a but not k.
             if (scope.u < 0.35f)
             {
-                scope.renderer.aiv.Glow(scope.p, scope.size * 0.5f * pinch, Canvas.WithOpacity(deep, 0.5f * scope.a));
-                scope.renderer.aiv.Ellipse(scope.p, scope.size * 0.12f * pinch, scope.size * 0.12f * pinch, Canvas.WithOpacity(new Color(20, 8, 40), scope.a));
+                scope.renderer.canvas.Glow(scope.p, scope.size * 0.5f * pinch, Canvas.WithOpacity(deep, 0.5f * scope.a));
+                scope.renderer.canvas.Ellipse(scope.p, scope.size * 0.12f * pinch, scope.size * 0.12f * pinch, Canvas.WithOpacity(new Color(20, 8, 40), scope.a));
             }
             for (var i = 0; i < 5; i++)
             {
@@ -166,7 +166,7 @@ public sealed partial class ArenaRenderer
         internal void Draw()
         {
             // Opacity falls linearly to zero at u = 0.3.
-            scope.renderer.aiv.Glow(scope.p, scope.size * 0.4f, Canvas.WithOpacity(teal, 0.4f * scope.a * (1f - scope.u / 0.3f) * scope.renderer.FlashCap));
+            scope.renderer.canvas.Glow(scope.p, scope.size * 0.4f, Canvas.WithOpacity(teal, 0.4f * scope.a * (1f - scope.u / 0.3f) * scope.renderer.FlashCap));
         }
     }
 
@@ -177,7 +177,7 @@ public sealed partial class ArenaRenderer
 
         internal void Draw()
         {
-            scope.renderer.aiv.Glow(scope.p, s * 1.5f, Canvas.WithOpacity(new Color(170, 215, 255), 0.3f * scope.a * scope.renderer.FlashCap));
+            scope.renderer.canvas.Glow(scope.p, s * 1.5f, Canvas.WithOpacity(new Color(170, 215, 255), 0.3f * scope.a * scope.renderer.FlashCap));
         }
     }
 
@@ -198,7 +198,7 @@ public sealed partial class ArenaRenderer
                 // first bar to magenta on the last.
                 var x = (i - 2) * 2.4f * scope.z;
                 var height = (float)(Math.Abs(Math.Sin(i * GoldWhole + scope.chain)) * WardenSinks + BeardDamping) * scope.k * scope.size * 0.6f;
-                scope.renderer.aiv.Line(scope.p + new Vector2(x, 2f * scope.z), scope.p + new Vector2(x, 2f * scope.z - height), Canvas.WithOpacity(Color.Lerp(cyan, magenta, i / 4f), scope.a * scope.k), Math.Max(1f, 1.6f * scope.z));
+                scope.renderer.canvas.Line(scope.p + new Vector2(x, 2f * scope.z), scope.p + new Vector2(x, 2f * scope.z - height), Canvas.WithOpacity(Color.Lerp(cyan, magenta, i / 4f), scope.a * scope.k), Math.Max(1f, 1.6f * scope.z));
             }
         }
     }
@@ -211,7 +211,7 @@ public sealed partial class ArenaRenderer
         internal void Draw()
         {
             // Opacity falls linearly to zero at u = 0.35.
-            scope.renderer.aiv.Glow(scope.p, scope.size * 0.45f, Canvas.WithOpacity(gold, 0.45f * scope.a * (1f - scope.u / 0.35f) * scope.renderer.FlashCap));
+            scope.renderer.canvas.Glow(scope.p, scope.size * 0.45f, Canvas.WithOpacity(gold, 0.45f * scope.a * (1f - scope.u / 0.35f) * scope.renderer.FlashCap));
         }
     }
 
@@ -228,10 +228,10 @@ public sealed partial class ArenaRenderer
             var reach = scope.size * 0.5f * (float)Math.Sin(Math.Min(1f, scope.u * 1.6f) * Math.PI);
             var width = Math.Max(1f, scope.z);
             // The horizontal arm is 1.6 times the vertical one.
-            scope.renderer.aiv.Line(scope.p - new Vector2(reach * 1.6f, 0f), scope.p + new Vector2(reach * 1.6f, 0f), Canvas.WithOpacity(white, scope.a * scope.k), width);
-            scope.renderer.aiv.Line(scope.p - new Vector2(0f, reach), scope.p + new Vector2(0f, reach), Canvas.WithOpacity(white, scope.a * scope.k), width);
-            scope.renderer.aiv.Glow(scope.p, reach * 1.4f, Canvas.WithOpacity(lamp, 0.45f * scope.a * scope.k * scope.renderer.FlashCap));
-            scope.renderer.aiv.FillPolygon([
+            scope.renderer.canvas.Line(scope.p - new Vector2(reach * 1.6f, 0f), scope.p + new Vector2(reach * 1.6f, 0f), Canvas.WithOpacity(white, scope.a * scope.k), width);
+            scope.renderer.canvas.Line(scope.p - new Vector2(0f, reach), scope.p + new Vector2(0f, reach), Canvas.WithOpacity(white, scope.a * scope.k), width);
+            scope.renderer.canvas.Glow(scope.p, reach * 1.4f, Canvas.WithOpacity(lamp, 0.45f * scope.a * scope.k * scope.renderer.FlashCap));
+            scope.renderer.canvas.FillPolygon([
                 scope.p,
                 scope.p + Rotate(scope.dir, 0.18f) * scope.size,
                 scope.p + Rotate(scope.dir, -0.18f) * scope.size
@@ -260,7 +260,7 @@ public sealed partial class ArenaRenderer
             // The hexagon sits at angle an, the middle of the arcs.
             var head = centre + new Vector2((float)Math.Cos(an) * rx, (float)Math.Sin(an) * ry);
             scope.renderer.Hexagon(head, (2f + 3f * scope.u) * scope.z, Canvas.WithOpacity(Color.White, scope.a * scope.k), Math.Max(1f, 0.8f * scope.z));
-            scope.renderer.aiv.Glow(head, 6f * scope.z, Canvas.WithOpacity(cyan, 0.4f * scope.a * scope.k * scope.renderer.FlashCap));
+            scope.renderer.canvas.Glow(head, 6f * scope.z, Canvas.WithOpacity(cyan, 0.4f * scope.a * scope.k * scope.renderer.FlashCap));
         }
     }
 

@@ -14,7 +14,7 @@ namespace DralaLin.Presentation
             {
                 // Opacity falls linearly from .18 to zero as u reaches CrispSquashMost; at half of
                 // it the glow sits at .09 times FlashCap.
-                aiv.Glow(centre, r * 1.1f, Canvas.WithOpacity(accent, .18f * (1 - u / CrispSquashMost) * FlashCap));
+                canvas.Glow(centre, r * 1.1f, Canvas.WithOpacity(accent, .18f * (1 - u / CrispSquashMost) * FlashCap));
             }
 
             /// <summary>Spin arrow glow at one station (fallback), fading as it settles.</summary>
@@ -22,20 +22,20 @@ namespace DralaLin.Presentation
             {
                 // Radius shrinks from 18 to 8 times z and opacity from .9 to zero as v goes from 0
                 // to 1, so the arrow is gone once settled.
-                aiv.Glow(at, (8 + 10 * (1 - v)) * z, Canvas.WithOpacity(new Col(255, 190, 90), .9f * (1 - v) * FlashCap));
+                canvas.Glow(at, (8 + 10 * (1 - v)) * z, Canvas.WithOpacity(new Col(255, 190, 90), .9f * (1 - v) * FlashCap));
             }
 
             /// <summary>Field curtain glow over the pad (fallback).</summary>
             void Curtain(Vec2 centre, float r, float glow)
             {
-                aiv.Glow(centre, r * 1.2f, Canvas.WithOpacity(new Col(63, 208, 192), .15f * glow * FlashCap));
+                canvas.Glow(centre, r * 1.2f, Canvas.WithOpacity(new Col(63, 208, 192), .15f * glow * FlashCap));
             }
 
             /// <summary>Violet harvest glow (fallback).</summary>
             void HarvestGlow(Vec2 centre, float r, float e, float k)
             {
                 // Radius spans half of r at e = 0 up to 1.9 r at e = 1.
-                aiv.Glow(centre, r * (.5f + 1.4f * e),
+                canvas.Glow(centre, r * (.5f + 1.4f * e),
                     Canvas.WithOpacity(new Col(180, 120, 255), .7f * k * FlashCap));
             }
 
@@ -53,7 +53,7 @@ namespace DralaLin.Presentation
                     float wd = 3.5f * z * k;
                     // A triangle based on the ring point with its apex above it, since screen Y
                     // grows downward.
-                    aiv.FillPolygon(new[] { new Vec2(at.X - wd, at.Y), new Vec2(at.X, at.Y - ht), new Vec2(at.X + wd, at.Y) },
+                    canvas.FillPolygon(new[] { new Vec2(at.X - wd, at.Y), new Vec2(at.X, at.Y - ht), new Vec2(at.X + wd, at.Y) },
                         Canvas.WithOpacity(new Col(170, 110, 255), .8f));
                 }
                 // The angle step stays an eighth of a turn however many sparks Pieces(8) yields.
@@ -88,9 +88,9 @@ namespace DralaLin.Presentation
                 }
                 Aurora(false);
                 if (shadow && parts.HasFlag(PortraitPart.Shadow))
-                    aiv.Ellipse(feet, 13 * zoom, 5 * zoom, PlayerShadow);
+                    canvas.Ellipse(feet, 13 * zoom, 5 * zoom, PlayerShadow);
                 if (parts.HasFlag(PortraitPart.Body))
-                    DrawStandingBody(aiv.FrameKey(BodyPrefix(look, false), 0, "down"), feet, zoom, mandaScale);
+                    DrawStandingBody(canvas.FrameKey(BodyPrefix(look, false), 0, "down"), feet, zoom, mandaScale);
                 if (parts.HasFlag(PortraitPart.Crest))
                     DrawCrestOn(feet, zoom, mandaScale, "down", look.Crest, 1f, -1);
                 Aurora(true);
@@ -127,8 +127,8 @@ namespace DralaLin.Presentation
                     // Motes on the front side draw larger, 2.5 against 1.4 before scaling, as a
                     // depth cue.
                     float size = (1.4f + 1.1f * (float)(0.5 + 0.5 * side)) * zoom * (0.8f + 0.4f * h);
-                    aiv.Glow(at, size * 3.2f, Canvas.WithOpacity(deep, (.2f * let * (.5f + .5f * h))));
-                    aiv.Ellipse(at, size * .6f, size * .6f, Canvas.WithOpacity(Col.Lerp(deep, lit, (float)(0.5 + 0.5 * side)), .5f * let * (.5f + .5f * h)));
+                    canvas.Glow(at, size * 3.2f, Canvas.WithOpacity(deep, (.2f * let * (.5f + .5f * h))));
+                    canvas.Ellipse(at, size * .6f, size * .6f, Canvas.WithOpacity(Col.Lerp(deep, lit, (float)(0.5 + 0.5 * side)), .5f * let * (.5f + .5f * h)));
                 }
             }
 
@@ -158,7 +158,7 @@ namespace DralaLin.Presentation
                     float lean = (float)Math.Sin(clock * 6 + i * 1.7) * 2.4f * zoom;
                     var tip_ = at + new Vec2(lean, -rise);
                     var mid = at + new Vec2(lean * .35f, -rise * .42f);
-                    var up = aiv;
+                    var up = canvas;
                     up.FillPolygon(new[]
                     {
                         at + new Vec2(-wd, 0), mid + new Vec2(-wd * 1.05f, 0), tip_,
@@ -166,7 +166,7 @@ namespace DralaLin.Presentation
                     }, Canvas.WithOpacity(Col.Lerp(root, tip, .35f), .5f));
                     // The tip half, one tint lighter and narrower, still skinning the same curve.
                     var core = at + new Vec2(lean * .6f, -rise * .62f);
-                    var tip_up = aiv;
+                    var tip_up = canvas;
                     // The inner leaf is half as wide and peaks at 62 percent of the rise, below
                     // the outer tip.
                     tip_up.FillPolygon(new[]
@@ -208,7 +208,7 @@ namespace DralaLin.Presentation
                     float fade = (float)Math.Pow(1 - beat * 0.5 % 1, 2);
                     float wave = (24 + 22 * (1 - fade)) * zoom;
                     EllipseRing(feet, wave, wave * .42f, Canvas.WithOpacity(magenta, .3f * fade), Math.Max(1, 2 * zoom));
-                    aiv.Glow(feet, (22 + 10 * kick) * zoom, Canvas.WithOpacity(Col.Lerp(cyan, magenta, wob), .12f + .12f * kick));
+                    canvas.Glow(feet, (22 + 10 * kick) * zoom, Canvas.WithOpacity(Col.Lerp(cyan, magenta, wob), .12f + .12f * kick));
                 }
             }
 
@@ -246,7 +246,7 @@ namespace DralaLin.Presentation
                         var bot = top - new Vec2(0, 1.7f * zoom);
                         // Each dash whitens by a tenth per step up; opacity runs .4 behind to .7
                         // in front.
-                        aiv.Line(top, bot, Canvas.WithOpacity(Col.Lerp(tint, Col.White, k / 10f),
+                        canvas.Line(top, bot, Canvas.WithOpacity(Col.Lerp(tint, Col.White, k / 10f),
                             0.55f + 0.3f * (float)side * 0.5f), Math.Max(1, 2.2f * zoom));
                     }
                 }
@@ -261,9 +261,9 @@ namespace DralaLin.Presentation
                     // Each segment spans 5 percent more than its slice so neighbouring arcs
                     // overlap and leave no gaps.
                     double a = clock * HeldHigh + 2 * Math.PI * i / segs, b = a + Math.PI * 2 / segs * 1.05;
-                    aiv.Arc(centre, r + 2 * zoom, a, b, Canvas.WithOpacity(Hue(i / (double)segs + clock * .1), .22f), Math.Max(1, 4 * zoom));
+                    canvas.Arc(centre, r + 2 * zoom, a, b, Canvas.WithOpacity(Hue(i / (double)segs + clock * .1), .22f), Math.Max(1, 4 * zoom));
                 }
-                aiv.Glow(centre, r * 1.2f, Canvas.WithOpacity(Hue(clock * .15), .1f));
+                canvas.Glow(centre, r * 1.2f, Canvas.WithOpacity(Hue(clock * .15), .1f));
             }
 
             void HaloGlints(Vec2 centre, float r, float zoom, double clock, float h, bool max)
@@ -292,24 +292,24 @@ namespace DralaLin.Presentation
 
             void SproutGlow(Vec2 at, float zoom, float h, Col teal, float glow)
             {
-                aiv.Glow(at, (3 + 2 * h) * zoom, Canvas.WithOpacity(teal, glow));
+                canvas.Glow(at, (3 + 2 * h) * zoom, Canvas.WithOpacity(teal, glow));
             }
 
             void FigureGlow(Vec2 centre, float zoom, float e, float arc, Col glowInk, float glowIn, string id)
             {
-                aiv.Glow(centre, (10 + 8 * e + 10 * arc) * zoom, Canvas.WithOpacity(glowInk, (.12f * e * glowIn + .3f * arc) * (id == "fam_wisp" ? .5f : 1f)));
+                canvas.Glow(centre, (10 + 8 * e + 10 * arc) * zoom, Canvas.WithOpacity(glowInk, (.12f * e * glowIn + .3f * arc) * (id == "fam_wisp" ? .5f : 1f)));
             }
 
             void FigureImage(Vec2 centre, string key, float sz, float spin, float glowBright, Vec2 mid, Vec2 st)
             {
                 // Color times a float scales alpha too, so glowBright fades as well as dims.
-                aiv.Image(aiv.GlowKey(key), centre, sz, spin, Color.White * glowBright, mid, st);
+                canvas.Image(canvas.GlowKey(key), centre, sz, spin, Color.White * glowBright, mid, st);
             }
 
             void FigureTrail(Vec2 trail, string key, float sz, int k, float spin, float fade, Vec2 mid)
             {
                 // Each trail copy shrinks 15 percent per step: k = 2 draws at 70 percent size.
-                aiv.Image(key, trail, sz * (1 - .15f * k), spin, Color.White * fade, mid, null);
+                canvas.Image(key, trail, sz * (1 - .15f * k), spin, Color.White * fade, mid, null);
             }
 
             void FigureSparks(Vec2 centre, float zoom, double clock, float e, float arc, Col glowInk, string id)
@@ -354,12 +354,12 @@ namespace DralaLin.Presentation
                 Auras(false);
                 // The shadow stays at the real feet, so it holds on the ground while the body
                 // bounces.
-                aiv.Ellipse(feet, 13 * zoom, 5 * zoom, PlayerShadow);
+                canvas.Ellipse(feet, 13 * zoom, 5 * zoom, PlayerShadow);
                 // Idle lift from the cycle's bounce, scaled with the body.
                 var baseLift = (float)(avatar.Bounce * 2.5 * zoom);
                 // Lift scales with the body: bounce 1, zoom 2 and shrink .8 raise it by 4 pixels.
                 var drawFeet = feet - new Vec2(0, baseLift * shrink);
-                DrawStandingBody(aiv.FrameKey(BodyPrefix(look, false), avatar.Frame, BodyView("garb/", avatar.Facing)),
+                DrawStandingBody(canvas.FrameKey(BodyPrefix(look, false), avatar.Frame, BodyView("garb/", avatar.Facing)),
                                  drawFeet, zoom, size);
                 GarbSparkle(look.Garb, drawFeet, zoom * shrink, clock, size, avatar.Facing, zoom);
                 DrawCrestOn(drawFeet, zoom, size, avatar.Facing, look.Crest, 1f, avatar.Heat);

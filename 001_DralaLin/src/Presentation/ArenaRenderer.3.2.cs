@@ -292,8 +292,8 @@ public sealed partial class ArenaRenderer {
                 var grown = (float)Math.Clamp(this.CueAge / FloatBreath, 0, 1) * fade;
                 var chest = feet - new Vector2(0, 24 * z);
 
-                this.Additive(() => this.aiv.Glow(chest, 26 * z, Canvas.WithOpacity(GildTone, 0.32f * grown)));
-                this.aiv.Ellipse(feet, 16 * z, 6 * z, Canvas.WithOpacity(GildTone, 0.28f * grown));
+                this.Additive(() => this.canvas.Glow(chest, 26 * z, Canvas.WithOpacity(GildTone, 0.32f * grown)));
+                this.canvas.Ellipse(feet, 16 * z, 6 * z, Canvas.WithOpacity(GildTone, 0.28f * grown));
 
                 break;
             case "cursed":
@@ -306,7 +306,7 @@ public sealed partial class ArenaRenderer {
                 var trace = Math.Clamp(1 - this.CueAge / Math.Max(0.5, this.CueLength), 0, 1); // holding its extent for the words that say it, and only then giving ground
                 const double direction = -Math.PI / 2; // starting from straight up
 
-                this.aiv.Arc(feet, 20 * z, direction, direction + Math.Tau * trace, Canvas.WithOpacity(CurseTone, 0.8f * fade), Math.Max(2, 2.5f * z));
+                this.canvas.Arc(feet, 20 * z, direction, direction + Math.Tau * trace, Canvas.WithOpacity(CurseTone, 0.8f * fade), Math.Max(2, 2.5f * z));
 
                 break;
         }
@@ -367,8 +367,8 @@ public sealed partial class ArenaRenderer {
             // The orbit is 20 wide and 8 deep, centred 22 above the feet, and each wisp bobs up to
             // 4 more on its own phase.
             var wisp = feet + new Vector2(20 * way.X, 8 * way.Y - 22 - 4 * this.Swing(3, i)) * z; // a little above the player, each bobbing on its own beat
-            this.Additive(() => this.aiv.Glow(wisp, 6 * z, Canvas.WithOpacity(CurseTone, 0.6f * grown)));
-            this.aiv.Rect(new((int)(wisp.X - 1.5f * z), (int)(wisp.Y - 1.5f * z), size, size), Canvas.WithOpacity(new(226, 200, 255), grown));
+            this.Additive(() => this.canvas.Glow(wisp, 6 * z, Canvas.WithOpacity(CurseTone, 0.6f * grown)));
+            this.canvas.Rect(new((int)(wisp.X - 1.5f * z), (int)(wisp.Y - 1.5f * z), size, size), Canvas.WithOpacity(new(226, 200, 255), grown));
         }
 
         if (this.CueAge < this.TypedAt("A cannonball")) return; // the cost numbers mean nothing until the voice has named what they are the cost of
@@ -378,8 +378,8 @@ public sealed partial class ArenaRenderer {
         var (fee, bounty) = lesson.CurseCost;
         var cost = fee.ToString();
         var refund = bounty.ToString();
-        var costSize = this.aiv.Measure(cost, ChevronsPerRing, true);
-        var refundSize = this.aiv.Measure(refund, DashLength, true);
+        var costSize = this.canvas.Measure(cost, ChevronsPerRing, true);
+        var refundSize = this.canvas.Measure(refund, DashLength, true);
         // This centres the cost, a 26-pixel gap and the refund as one row above the feet.
         var at = feet - new Vector2((costSize.X + 26 + refundSize.X) / 2, 70 * z + 8 * (1 - beyond));
 
@@ -388,8 +388,8 @@ public sealed partial class ArenaRenderer {
         var mark = at + new Vector2(costSize.X + 13, 0.55f * costSize.Y);
         var curve = Canvas.WithOpacity(CurseTone, beyond);
 
-        this.aiv.Line(mark - new Vector2(8, 0), mark + new Vector2(6, 0), curve, 2); // the arrow between the numbers, so what the orb cost is drawn the way it reads on screen
-        this.aiv.FillPolygon([mark + new Vector2(9, 0), mark + new Vector2(3, -4), mark + new Vector2(3, 4)], curve);
+        this.canvas.Line(mark - new Vector2(8, 0), mark + new Vector2(6, 0), curve, 2); // the arrow between the numbers, so what the orb cost is drawn the way it reads on screen
+        this.canvas.FillPolygon([mark + new Vector2(9, 0), mark + new Vector2(3, -4), mark + new Vector2(3, 4)], curve);
         // The refund is lifted by 0.6 of the height difference, so the two sizes sit on roughly
         // one line.
         this.NumberWithShadow(refund, at + new Vector2(costSize.X + 26, -0.6f * (refundSize.Y - costSize.Y)), DashLength, CurseTone, beyond);
@@ -408,7 +408,7 @@ public sealed partial class ArenaRenderer {
 
     private void NumberWithShadow(string words, Vector2 at, int size, Color ink, float shown) { // a number with a dark copy a touch below it, so it reads over anything
         // The shadow goes first, 1 right and 1.5 down, so the ink copy lands on top.
-        this.aiv.Text(words, at + new Vector2(1, 1.5f), size, Canvas.WithOpacity(Canvas.Bg, 0.85f * shown), true, false);
-        this.aiv.Text(words, at, size, Canvas.WithOpacity(ink, shown), true, false);
+        this.canvas.Text(words, at + new Vector2(1, 1.5f), size, Canvas.WithOpacity(Canvas.Bg, 0.85f * shown), true, false);
+        this.canvas.Text(words, at, size, Canvas.WithOpacity(ink, shown), true, false);
     }
 }

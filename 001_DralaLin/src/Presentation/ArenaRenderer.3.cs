@@ -17,18 +17,18 @@ public sealed partial class ArenaRenderer
         {
             var rock = s.Rocks[index];
             string block = $"rock/{(index == 2 ? "gold" : "stone")}/{lean}";
-            aiv.Opacity = s.RocksSolid ? 1 : 0.5f;
-            aiv.Image(block, World(rock), (float)Zoom);
-            if (aiv.Has(block + "#glow")) Additive(() =>
-                aiv.Image(block + "#glow", World(rock), (float)Zoom, tint: Color.White * 0.7f));
+            canvas.Opacity = s.RocksSolid ? 1 : 0.5f;
+            canvas.Image(block, World(rock), (float)Zoom);
+            if (canvas.Has(block + "#glow")) Additive(() =>
+                canvas.Image(block + "#glow", World(rock), (float)Zoom, tint: Color.White * 0.7f));
             // Opacity is restored so the ring and warning are drawn at full strength.
-            aiv.Opacity = 1;
+            canvas.Opacity = 1;
             if (!s.RocksSolid) Circle(rock, 43 - 20 * spin, Canvas.Gold);
             else if (s.Timers.TryGetValue(Simulation.RockTimers[index], out var left) && left < 0.5)
                 ShotWarning(rock, AngleOf((s.Player - rock).Normalized), 3, 0.2, 150,
                     1 - left / 0.5, LookOf(s, index == 2 ? "gold" : "marble").Color, left);
         }
-        aiv.Opacity = 1;
+        canvas.Opacity = 1;
     }
 
     bool AuraV2 => anim.On("aura_v2");
@@ -53,11 +53,11 @@ public sealed partial class ArenaRenderer
     void DrawBossLayer(Simulation fight, IBody body, bool menu, bool playing)
     {
         // Both resets keep opacity set by boss figures from leaking into later layers.
-        aiv.Opacity = 1;
+        canvas.Opacity = 1;
         if (Teaching) DrawLessonActors();
         else if (body.OwnFigures) body.Figures(this, fight, menu, playing);
         else DrawBoss(fight);
-        aiv.Opacity = 1;
+        canvas.Opacity = 1;
     }
     void DrawAurist(Simulation s, bool menu, bool playing)
     {
@@ -87,8 +87,8 @@ public sealed partial class ArenaRenderer
         var playerPoint = World(s.Player);
         if (Shows(ArenaRenderer.CardPart.Shadow))
         {
-            aiv.Ellipse(playerPoint, (float)(15 * Zoom), (float)(6.2 * Zoom), Canvas.WithOpacity(FootGlow, 0.16f));  // Close floor glow.
-            aiv.Ellipse(World(s.Player), (float)(13 * Zoom), (float)(5 * Zoom), PlayerShadow);
+            canvas.Ellipse(playerPoint, (float)(15 * Zoom), (float)(6.2 * Zoom), Canvas.WithOpacity(FootGlow, 0.16f));  // Close floor glow.
+            canvas.Ellipse(World(s.Player), (float)(13 * Zoom), (float)(5 * Zoom), PlayerShadow);
         }
         if (!RippleOnFloor && Shows(ArenaRenderer.CardPart.TwirlFloor)) DrawTwirlRipples(s);
         bool hit = ShowsHit(s); string prefix = PlayerPrefix(hit);
@@ -97,7 +97,7 @@ public sealed partial class ArenaRenderer
             string alt = PosePrefix(prefix, p.Frame); string view = p.Lean < 0 ? "left" : "right";
             // A pose frame is used only if art exists for it; otherwise the walk or idle prefix
             // stays.
-            if (aiv.Has(aiv.FrameKey(alt, p.FrameIndex, view))) { prefix = alt; frame = p.FrameIndex; facing = view; }
+            if (canvas.Has(canvas.FrameKey(alt, p.FrameIndex, view))) { prefix = alt; frame = p.FrameIndex; facing = view; }
         }
         var playerOnMap = playerPoint;
         playerOnMap.Y += (float)(rise * Zoom); // Simulation units to screen pixels.
@@ -138,7 +138,7 @@ public sealed partial class ArenaRenderer
             if (pose is { } tw2)
             {
                 string tool = tw2.Frame != "" && prefix.Contains("/grab")
-                    ? aiv.FrameKey(prefix.Replace("_hit", ""), frame, facing) : "";
+                    ? canvas.FrameKey(prefix.Replace("_hit", ""), frame, facing) : "";
                 DrawCrestPosed(playerOnMap, (float)Zoom, stretch, tw2.Frame != "" && tool != "" ? "down" : facing,
                     Outfit.Crest, tw2, tool != "" ? PoseHead(tool) : new(0, -12));
             }
@@ -217,8 +217,8 @@ public sealed partial class ArenaRenderer
         double eased = 1 - (1 - age) * (1 - age);
         var anchor = World(position) + new Vector2(20, (float)(-42 - 34 * eased));
         float ink = (float)(1 - age * age);
-        aiv.Text(text, anchor + new Vector2(1, 2), 24, Canvas.WithOpacity(Canvas.Bg, ink), center: true);
-        aiv.Text(text, anchor, 24, Canvas.WithOpacity(Canvas.Red, ink), center: true);
+        canvas.Text(text, anchor + new Vector2(1, 2), 24, Canvas.WithOpacity(Canvas.Bg, ink), center: true);
+        canvas.Text(text, anchor, 24, Canvas.WithOpacity(Canvas.Red, ink), center: true);
     }
     void DrawHitVignette(Simulation s, bool menu)
     {
@@ -231,7 +231,7 @@ public sealed partial class ArenaRenderer
         {
             var ring = new Rectangle(inset, inset, (int)ViewWidth - inset * 2, (int)ViewHeight - inset * 2);
             float alpha = (float)(0.42 * intensity * FlashScale * (1 - inset / 32.0));
-            aiv.Border(ring, Canvas.WithOpacity(Canvas.Red, alpha), 4);
+            canvas.Border(ring, Canvas.WithOpacity(Canvas.Red, alpha), 4);
         }
     }
     void DrawTideBanner(Simulation s)
@@ -268,7 +268,7 @@ public sealed partial class ArenaRenderer
     {
         SetFillBounds(float.NegativeInfinity, float.PositiveInfinity,
             float.NegativeInfinity, float.PositiveInfinity);
-        aiv.End();
+        canvas.End();
     }
 
     void DrawHealthUnderPlayer(Simulation run)
@@ -280,9 +280,9 @@ public sealed partial class ArenaRenderer
         double amount = Math.Clamp(run.Hp / run.MaxHp, 0, 1);
         var bar = new Rectangle((int)at.X - width / 2, (int)(at.Y + Zoom * 7 + 5), width, 5);
         var color = amount < 0.3 ? Canvas.Red : Canvas.Green;
-        aiv.Rect(new Rectangle(bar.X - 1, bar.Y - 1, width + 2, 7), Canvas.Bg);
-        aiv.Rect(bar, Canvas.LineColor);
-        aiv.Rect(bar with { Width = (int)(width * amount) }, color);
+        canvas.Rect(new Rectangle(bar.X - 1, bar.Y - 1, width + 2, 7), Canvas.Bg);
+        canvas.Rect(bar, Canvas.LineColor);
+        canvas.Rect(bar with { Width = (int)(width * amount) }, color);
     }
 
     void EdgeLabel(Vec p, string text, Color color)

@@ -26,13 +26,13 @@ public sealed partial class ArenaRenderer {
     private float Swing(double rate, double phase = 0) => (float)Math.Sin(this.Time * rate + phase);
 
     private void GroundShadow(Vector2 at, float wide, float deep, float strength)
-        => this.aiv.Ellipse(at, wide, deep, Black * strength);
+        => this.canvas.Ellipse(at, wide, deep, Black * strength);
 
     private void Triangle(Vector2 first, Vector2 second, Vector2 third, Color tone)
-        => this.aiv.FillPolygon([first, second, third], tone);
+        => this.canvas.FillPolygon([first, second, third], tone);
 
     private void Spot(Vector2 at, float radius, Color tone, float alpha)
-        => this.aiv.Circle(at, radius, Canvas.WithOpacity(tone, alpha), 0);
+        => this.canvas.Circle(at, radius, Canvas.WithOpacity(tone, alpha), 0);
 
     private void ResetLesson(Simulation s) { // starting the world over without starting the renderer, so the two journeys' drawing does not carry into the new one
         // Starting from the current graze count makes the next difference zero.

@@ -49,7 +49,7 @@ public sealed partial class ArenaRenderer
                 {
                     float f0 = (float)b / Bands, f1 = (float)(b + 1) / Bands;
                     Vector2 p0 = from + dir * length * f0, p1 = from + dir * length * f1;
-                    aiv.FillPolygon([p0 - side * f0, p0 + side * f0, p1 + side * f1, p1 - side * f1],
+                    canvas.FillPolygon([p0 - side * f0, p0 + side * f0, p1 + side * f1, p1 - side * f1],
                         Color.Lerp(near, far, (f0 + f1) / 2));
                 }
             }
@@ -74,20 +74,20 @@ public sealed partial class ArenaRenderer
                     var p0 = feet - new Vector2(0, 26f * z);
                     var p1 = feet - new Vector2(11f * z, 21f * z);
                     var p2 = feet - new Vector2(16f * z, 11f * z);
-                    aiv.Line(p0, p1, Canvas.WithOpacity(lamp, 0.22f * hot), Math.Max(1f, 2f * z));
-                    aiv.Line(p0, p2, Canvas.WithOpacity(lamp, 0.22f * hot), Math.Max(1f, 2f * z));
+                    canvas.Line(p0, p1, Canvas.WithOpacity(lamp, 0.22f * hot), Math.Max(1f, 2f * z));
+                    canvas.Line(p0, p2, Canvas.WithOpacity(lamp, 0.22f * hot), Math.Max(1f, 2f * z));
                     var wob = (float)(Math.Sin(clock * 2.4 * Sway) * 3.5);
                     var at = feet + new Vector2(wob * z, -21f * z);
-                    aiv.Image(Key("generic/fx_star", 0), at, (0.5f + 0.5f * hot) * z, 0,
+                    canvas.Image(Key("generic/fx_star", 0), at, (0.5f + 0.5f * hot) * z, 0,
                         Canvas.WithOpacity(white, 0.8f * hot), Origin01);
                     // The small star sits 55/45 of the way between the two crown arm ends.
                     var ap = p1 * 0.55f + p2 * 0.45f;
-                    aiv.Image(Key("generic/fx_star", 0), ap, (0.3f + 0.4f * hot) * z, 0,
+                    canvas.Image(Key("generic/fx_star", 0), ap, (0.3f + 0.4f * hot) * z, 0,
                         Canvas.WithOpacity(lamp, 0.5f * hot), Origin01);
                 }
                 if (blaze > 0f)
                 {
-                    aiv.SoftEllipse(feet, 11f * z, 4.2f * z, Canvas.WithOpacity(white, 0.55f * blaze));
+                    canvas.SoftEllipse(feet, 11f * z, 4.2f * z, Canvas.WithOpacity(white, 0.55f * blaze));
                 }
             });
         }
@@ -141,11 +141,11 @@ public sealed partial class ArenaRenderer
                     // the simulation shell has reach 1.0 and the alignment cylinder radius 0.4
                     // of an arena once; the ellipse centre reads at the body, so keep the floor
                     var tint = palette[DivFloor(i, per)];
-                    aiv.FillPolygon([at - tangent, at + outward, at + tangent], Canvas.WithOpacity(tint, opacity));
+                    canvas.FillPolygon([at - tangent, at + outward, at + tangent], Canvas.WithOpacity(tint, opacity));
                     if (reform < HeldHigh)
                     {
                         // a stress flash over recent hits fades before tightening reads as settled
-                        aiv.FillPolygon([at - tangent, at + outward, at + tangent],
+                        canvas.FillPolygon([at - tangent, at + outward, at + tangent],
                             Canvas.WithOpacity(Color.White, 0.3f * (float)(1 - reform)));
                     }
                 }
@@ -154,8 +154,8 @@ public sealed partial class ArenaRenderer
                 {
                     var front = Radial(ForwardSector);
                     var wall = centre + new Vector2(front.X * rx, front.Y * ry);
-                    aiv.Line(wall - front * (4f * z), wall + front * (12f * z), Canvas.WithOpacity(cyan, 0.8f * wave), Math.Max(1f, 1.4f * z));
-                    aiv.Line(wall - front * (4f * z), wall + front * (12f * z), Canvas.WithOpacity(white, 0.45f * wave), Math.Max(1f, 0.7f * z));
+                    canvas.Line(wall - front * (4f * z), wall + front * (12f * z), Canvas.WithOpacity(cyan, 0.8f * wave), Math.Max(1f, 1.4f * z));
+                    canvas.Line(wall - front * (4f * z), wall + front * (12f * z), Canvas.WithOpacity(white, 0.45f * wave), Math.Max(1f, 0.7f * z));
                 }
             });
         }
@@ -170,7 +170,7 @@ public sealed partial class ArenaRenderer
             var basalt = new Color(118, 110, 102);
             var granite = new Color(176, 168, 152);
             // The teal floor under the ring, brighter while the chime rings.
-            void GeodeGlow(float ring) => aiv.SoftEllipse(feet, (18f + 6f * h) * z, (7.5f + 2.5f * h) * z,
+            void GeodeGlow(float ring) => canvas.SoftEllipse(feet, (18f + 6f * h) * z, (7.5f + 2.5f * h) * z,
                 Canvas.WithOpacity(teal, 0.08f + 0.14f * h + CrispSquashMost * ring * FlashCap));
             // How far crystal i stands: one after another as h rises (at h 0.3 crystals 0 to 2 are
             // full, crystal 3 is at 0.6 and the rest are down); at full chain all of them.
@@ -189,7 +189,7 @@ public sealed partial class ArenaRenderer
                     var open = CrispRamp(i);
                     if (open <= 0f) continue;
                     var twinkle = 0.5f + 0.5f * (float)Math.Sin(clock * 3 + i * 1.7);
-                    aiv.Glow(K_SideTip(i, open), (2.5f + 2f * chime) * z,
+                    canvas.Glow(K_SideTip(i, open), (2.5f + 2f * chime) * z,
                         Canvas.WithOpacity(i % 2 == 0 ? teal : amethyst, (CrispSquashMost + 0.35f * twinkle * h + 0.6f * chime) * FlashCap));
                 }
                 // The radius is 17 at chime 1 and 31 at chime 0, so the ring widens as it fades.
@@ -222,16 +222,16 @@ public sealed partial class ArenaRenderer
                     var shade = Color.Lerp(crystal, Color.Black, 0.45f);
                     // a pointed tint stands in for the wide trace the renderer lacks
                     var tip = K_SideTip(i, breath);
-                    aiv.FillPolygon([at + new Vector2(-1.8f * z, 0), tip, at + new Vector2(0, 1 * z)], shade);
-                    aiv.FillPolygon([at + new Vector2(0, 1 * z), tip, at + new Vector2(1.8f * z, 0)], crystal);
-                    aiv.Line(at + new Vector2(0, 1 * z), tip, Canvas.WithOpacity(Color.White, 0.6f), Math.Max(1f, 0.6f * z));
+                    canvas.FillPolygon([at + new Vector2(-1.8f * z, 0), tip, at + new Vector2(0, 1 * z)], shade);
+                    canvas.FillPolygon([at + new Vector2(0, 1 * z), tip, at + new Vector2(1.8f * z, 0)], crystal);
+                    canvas.Line(at + new Vector2(0, 1 * z), tip, Canvas.WithOpacity(Color.White, 0.6f), Math.Max(1f, 0.6f * z));
                 }
                 // cut to a quad: the lance took one palette, so each crystal wears one hue
-                aiv.FillPolygon([at + half - along,
+                canvas.FillPolygon([at + half - along,
                               at + half - along * 0.4f - new Vector2(0, 1.6f * z),
                               at + half + along * 0.4f - new Vector2(0, 1.6f * z),
                               at + half + along], basalt);
-                aiv.Line(at + half - along * 0.4f - new Vector2(0, 1.6f * z),
+                canvas.Line(at + half - along * 0.4f - new Vector2(0, 1.6f * z),
                          at + half + along * 0.4f - new Vector2(0, 1.6f * z), granite, Math.Max(1f, 0.7f * z));
             }
             Additive(() => GeodeGleam());
@@ -294,7 +294,7 @@ public sealed partial class ArenaRenderer
                 // The flood term can push the sum past 1, hence the clamp when the colour is
                 // built.
                 var opacity = near * (0.6f + 0.35f * h) * walk + 0.3f * flood;
-                aiv.FillPolygon([at + new Vector2(0, -half), at + new Vector2(step * 0.9f, 0),
+                canvas.FillPolygon([at + new Vector2(0, -half), at + new Vector2(step * 0.9f, 0),
                               at + new Vector2(0, half), at + new Vector2(-step * 0.9f, 0)],
                     Canvas.WithOpacity(hot, Math.Min(1f, opacity)));
             }
@@ -335,8 +335,8 @@ public sealed partial class ArenaRenderer
                     var inner = feet + dir * (r - swell * 0.5f);
                     if (e > 0)
                     {
-                        aiv.FillPolygon([lastIn, lastOut, outer, inner], Canvas.WithOpacity(ink, 0.5f + 0.4f * h));
-                        aiv.Line(lastOut, outer, Canvas.WithOpacity(Color.Lerp(ink, foam, 0.6f), 0.5f + 0.4f * h), Math.Max(1f, 0.8f * z));
+                        canvas.FillPolygon([lastIn, lastOut, outer, inner], Canvas.WithOpacity(ink, 0.5f + 0.4f * h));
+                        canvas.Line(lastOut, outer, Canvas.WithOpacity(Color.Lerp(ink, foam, 0.6f), 0.5f + 0.4f * h), Math.Max(1f, 0.8f * z));
                     }
                     lastIn = inner;
                     lastOut = outer;
@@ -354,7 +354,7 @@ public sealed partial class ArenaRenderer
                 {
                     var O = foam;
                     var front = Radial(ForwardSector);
-                    aiv.Line(feet + front * (4f * z), feet + front * (14f * z), Canvas.WithOpacity(O, 0.8f * crash), Math.Max(1f, 1.2f * z));
+                    canvas.Line(feet + front * (4f * z), feet + front * (14f * z), Canvas.WithOpacity(O, 0.8f * crash), Math.Max(1f, 1.2f * z));
                 });
             }
         }
@@ -377,7 +377,7 @@ public sealed partial class ArenaRenderer
                 var to = (clock * 0.4 + k * 0.29) % 1;
                 var at = Around(feet, k * 2.1 + clock * 0.2, r, deep);
                 at.Y -= (float)to * 16f * z;
-                aiv.SoftEllipse(at, (2.5f + 4f * (float)to) * z, (2f + 3f * (float)to) * z,
+                canvas.SoftEllipse(at, (2.5f + 4f * (float)to) * z, (2f + 3f * (float)to) * z,
                     Canvas.WithOpacity(soot, (float)(0.2 * (1 - to)) * (0.5f + 0.5f * h)));
             }
             // Adding 0.99 makes max round 2h up instead of truncating it. At h 0.7 that is 2
@@ -393,7 +393,7 @@ public sealed partial class ArenaRenderer
                     var to = (clock * 2.3 + k * 0.47) % 1;
                     var at = Around(feet, k * 6.9 + clock * 1.7, r, deep);
                     at.Y -= (float)to * 11f * z;
-                    aiv.SoftEllipse(at, (3.6f + 2f * (float)to) * z, (2.8f + 1.6f * (float)to) * z,
+                    canvas.SoftEllipse(at, (3.6f + 2f * (float)to) * z, (2.8f + 1.6f * (float)to) * z,
                         Canvas.WithOpacity(body, (float)(0.8 * (1 - to)) * (0.55f + 0.45f * h)));
                 }
                 // The loadout's shock tails over the head the prime is owned by.
@@ -406,7 +406,7 @@ public sealed partial class ArenaRenderer
                         // Abs keeps each tail hanging below its tip whichever way the phase
                         // points.
                         var bot = top + new Vector2(u.X * 2f, (float)Math.Abs(u.Y)) * 6f * z;
-                        aiv.Line(bot, top, Canvas.WithOpacity(Color.White, 0.5f), Math.Max(1f, 0.7f * z));
+                        canvas.Line(bot, top, Canvas.WithOpacity(Color.White, 0.5f), Math.Max(1f, 0.7f * z));
                     }
                 }
             });
@@ -421,7 +421,7 @@ public sealed partial class ArenaRenderer
                     var grow = 1f + 0.4f * lift;
                     var at = Around(feet, a, r * grow, deep * grow);
                     at.Y -= lift * 8f * z;
-                    aiv.SoftEllipse(at, (4f + 5f * lift) * z, (3f + 3f * lift) * z,
+                    canvas.SoftEllipse(at, (4f + 5f * lift) * z, (3f + 3f * lift) * z,
                         Canvas.WithOpacity(soot, 0.45f * blast));
                 }
             }
@@ -444,7 +444,7 @@ public sealed partial class ArenaRenderer
                     // a giant flame over each of the stones in the chain
                     var body = t < lit ? 1f + 0.12f * h : 0.6f + 0.2f * h;
                     var at = feet + new Vector2(K_SideX(t) * 16f * z, K_SideY(t) * 1.8f * z);
-                    aiv.Image(Key("burst_chord", 0), at, body * z, 0,
+                    canvas.Image(Key("burst_chord", 0), at, body * z, 0,
                         Canvas.WithOpacity(Color.Lerp(gold, Color.White, t < lit ? 0.3f : 0f), t < lit ? 1f : 0.5f), Origin01);
                 }
             });
@@ -456,7 +456,7 @@ public sealed partial class ArenaRenderer
                 var arc = feet - new Vector2(0, (46f + 6f * (1 - crown)) * z);
                 var arm = z * (1 + 0.2f * (1 - crown));
                 var stroke = Canvas.WithOpacity(gold, crown);
-                aiv.Polygon(new[] { arc + new Vector2(-4f, 2f) * arm, arc + new Vector2(-4f, -2f) * arm,
+                canvas.Polygon(new[] { arc + new Vector2(-4f, 2f) * arm, arc + new Vector2(-4f, -2f) * arm,
                                  arc + new Vector2(-2, 0) * arm, arc + new Vector2(0, -3.5f) * arm,
                                  arc + new Vector2(2, 0) * arm, arc + new Vector2(4f, -2f) * arm,
                                  arc + new Vector2(4f, 2f) * arm }, stroke, Math.Max(1f, 1.2f * z));
@@ -473,8 +473,8 @@ public sealed partial class ArenaRenderer
             // The green floor and the body's glow, the floor brightening with the bloom.
             void MendGlow(Color ink, float open)
             {
-                aiv.SoftEllipse(feet, (16f + 6f * h) * z, (6.5f + 2.5f * h) * z, Canvas.WithOpacity(ink, 0.1f + 0.12f * h + CrispSquashMost * open * FlashCap));
-                aiv.Glow(body, (14f + 6f * h) * z, Canvas.WithOpacity(ink, 0.06f + 0.08f * h));
+                canvas.SoftEllipse(feet, (16f + 6f * h) * z, (6.5f + 2.5f * h) * z, Canvas.WithOpacity(ink, 0.1f + 0.12f * h + CrispSquashMost * open * FlashCap));
+                canvas.Glow(body, (14f + 6f * h) * z, Canvas.WithOpacity(ink, 0.06f + 0.08f * h));
             }
             Additive(() => MendGlow(green, bloom));
             var stroke = Math.Max(1f, 0.9f * z);
@@ -517,10 +517,10 @@ public sealed partial class ArenaRenderer
         else if (id == "burst_blink")
         {
             // The loadout's hooded figure: one of the player's own frames, leaning with the dash.
-            var key = aiv.FrameKey(PlayerPrefix(true), 0, BodyView("player/", playerDrawnFacing));
-            if (aiv.Has(key))
+            var key = canvas.FrameKey(PlayerPrefix(true), 0, BodyView("player/", playerDrawnFacing));
+            if (canvas.Has(key))
             {
-                var art = aiv.Texture(key);
+                var art = canvas.Texture(key);
                 // The origin is the bottom centre of the frame in pixels, so every copy stands on
                 // its anchor point.
                 var figure = new Vector2(art.Width / 2f, art.Height);
@@ -539,17 +539,17 @@ public sealed partial class ArenaRenderer
                         // folds a negative offset back into range. Stepping by back * 2 reads
                         // every other stored entry.
                         var sample = echoes[(((echoAt - 1 - back * 2) % echoes.Length) + echoes.Length) % echoes.Length];
-                        var standing = aiv.FrameKey(PlayerPrefix(true), 0, BodyView("player/", sample.Item2));
+                        var standing = canvas.FrameKey(PlayerPrefix(true), 0, BodyView("player/", sample.Item2));
                         var stepped = sample.Item1 - tracked.Player;
                         // Skips an entry whose frame is missing or that lies within 4 units of the
                         // player (squared length 16), where the copy would sit on the body.
-                        if (!aiv.Has(standing) || stepped.LengthSquared <= 16)
+                        if (!canvas.Has(standing) || stepped.LengthSquared <= 16)
                         {
                             continue;
                         }
                         // Older copies fade. With echoed 3, back 1 keeps 0.75 of the opacity and
                         // back 3 keeps 0.25.
-                        aiv.Image(standing, World(sample.Item1), z, 0,
+                        canvas.Image(standing, World(sample.Item1), z, 0,
                             Canvas.WithOpacity(violet, 0.34f * (1 - (float)back / (echoed + 1)) * (0.5f + 0.5f * h)), figure);
                     }
                 }
@@ -557,7 +557,7 @@ public sealed partial class ArenaRenderer
                 {
                     // the loadout's double blink out and back while charged
                     var shimmer = (float)Math.Sin(clock * 2.4 * Sway) * 5 * z;
-                    aiv.Image(key, feet + new Vector2(shimmer, 0), z, 0, Canvas.WithOpacity(violet, 0.16f), figure);
+                    canvas.Image(key, feet + new Vector2(shimmer, 0), z, 0, Canvas.WithOpacity(violet, 0.16f), figure);
                 }
                 if (bite > 0f)
                 {
@@ -567,7 +567,7 @@ public sealed partial class ArenaRenderer
                         var a = MathF.PI * 2 * k / 4 + MathF.PI / 4;
                         var at = Around(Vector2.Zero, a, 1f, 0.6f);
                         // The copies spread from 4z to 20z out from the feet as bite fades.
-                        aiv.Image(key, feet + at * (4f + 16f * (1f - bite)) * z, z, 0,
+                        canvas.Image(key, feet + at * (4f + 16f * (1f - bite)) * z, z, 0,
                             Canvas.WithOpacity(violet, 0.4f * bite * FlashCap), figure);
                     }
                 }
@@ -591,7 +591,7 @@ public sealed partial class ArenaRenderer
                 {
                     var a = MathF.PI * 2 * k / 3;
                     var at = feet + new Vector2((float)Math.Cos(a), (float)Math.Sin(a) * 0.45f) * r1;
-                    aiv.Image(Key("burst_pull", 0), at, 1, a, Canvas.WithOpacity(crystal, 0.55f + 0.3f * h), new Vector2(0.5f, 0.18f));
+                    canvas.Image(Key("burst_pull", 0), at, 1, a, Canvas.WithOpacity(crystal, 0.55f + 0.3f * h), new Vector2(0.5f, 0.18f));
                 }
                 if (wake > 0f)
                 {
@@ -601,7 +601,7 @@ public sealed partial class ArenaRenderer
                         // Six corners at 60 degree steps. Each line reaches 45% of the way to the
                         // centre at full wake.
                         var from = Around(feet, k * MathF.PI / 3, r2, r2 * 0.42f);
-                        aiv.Line(from, from + (feet - from) * (0.45f * wake), Canvas.WithOpacity(white, 0.8f * wake), Math.Max(1f, 1.8f * z));
+                        canvas.Line(from, from + (feet - from) * (0.45f * wake), Canvas.WithOpacity(white, 0.8f * wake), Math.Max(1f, 1.8f * z));
                     }
                 }
             });
@@ -618,7 +618,7 @@ public sealed partial class ArenaRenderer
                 {
                     // The cry's ripple at the echo's one radius: one tone, tempo and reach coloured.
                     var phase = (beat + k * 0.5) % 1;
-                    aiv.SoftEllipse(feet, (10f + 16f * (float)phase + 8f * boom) * z, (4.2f + 6.7f * (float)phase + 3.4f * boom) * z,
+                    canvas.SoftEllipse(feet, (10f + 16f * (float)phase + 8f * boom) * z, (4.2f + 6.7f * (float)phase + 3.4f * boom) * z,
                         Canvas.WithOpacity(wave, (float)(0.6 * (1 - phase) * (0.5f + 0.5f * h))));
                 }
             });
@@ -643,10 +643,10 @@ public sealed partial class ArenaRenderer
                 var lift = at - new Vector2(0, (3f + 1.5f * (float)Math.Sin(clock * 2 + k)) * z);
                 var tangent = Around(Vector2.Zero, clock * 2 + k, 1f, 1f) * 2.2f * z;
                 PoolShadow(at, 2f * z, 0.8f * z, 0.2f);
-                aiv.FillPolygon([lift - tangent, lift - new Vector2(-tangent.Y, tangent.X) * 0.7f,
+                canvas.FillPolygon([lift - tangent, lift - new Vector2(-tangent.Y, tangent.X) * 0.7f,
                               lift + tangent, lift + new Vector2(-tangent.Y, tangent.X) * 0.7f],
                     k % 2 == 0 ? smoke : granite);
-                aiv.Line(lift - tangent, lift - new Vector2(-tangent.Y, tangent.X) * 0.7f,
+                canvas.Line(lift - tangent, lift - new Vector2(-tangent.Y, tangent.X) * 0.7f,
                     new Color(196, 186, 170), Math.Max(1f, 0.6f * z));
             }
             // wall smoke: a knock builds the barrier thicker and fouler, and a fling boils it out
@@ -659,7 +659,7 @@ public sealed partial class ArenaRenderer
                         var to = (clock * 1.4 - k * 0.3) % 1;
                         var at = Around(feet, carried + k * MathF.PI * 2 / pieces, rr, rr * 0.42f)
                             - new Vector2(0, (float)to * 14f * z);
-                        aiv.SoftEllipse(at, (3f + 3f * (float)to) * z, (2.2f + 2.6f * (float)to) * z,
+                        canvas.SoftEllipse(at, (3f + 3f * (float)to) * z, (2.2f + 2.6f * (float)to) * z,
                             Canvas.WithOpacity(amber, (float)((max ? 0.4 : 0.25) * (1 - to)) + 0.3f * fling));
                     }
                 });
@@ -694,5 +694,5 @@ public sealed partial class ArenaRenderer
     static float K_SideY(int t) => 1f - K_SideX(t) * K_SideX(t);
 
     /// <summary>The key of frame i of an fx sheet, in its down view.</summary>
-    string Key(string stem, int i) => aiv.FrameKey(stem, i, "down");
+    string Key(string stem, int i) => canvas.FrameKey(stem, i, "down");
 }

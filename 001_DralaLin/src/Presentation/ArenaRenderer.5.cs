@@ -10,7 +10,7 @@ public sealed partial class ArenaRenderer
     private void RoundShadow(Vec at, float alpha, float size)
     {
         var d = new Vector2(46, 16) * (float)Zoom * size;
-        aiv.Ellipse(World(at), d.X, d.Y, new Color(8, 10, 12, (int)(140.25f * alpha)));
+        canvas.Ellipse(World(at), d.X, d.Y, new Color(8, 10, 12, (int)(140.25f * alpha)));
     }
 
     /// Whiten a figure: a crisp boss is recoloured through its own sprite, anything else is drawn
@@ -309,9 +309,9 @@ public sealed partial class ArenaRenderer
         float step = size >= 20 ? 2 : 1;
         foreach (var offset in OutlineSteps)
         {
-            aiv.Text(words, at + offset * step, size, shade, bold, center);
+            canvas.Text(words, at + offset * step, size, shade, bold, center);
         }
-        aiv.Text(words, at, size, bright, bold, center);
+        canvas.Text(words, at, size, bright, bold, center);
     }
 
     private void ForgetRingGaps()
@@ -424,8 +424,8 @@ public sealed partial class ArenaRenderer
         var side = new Vector2(-ahead.Y, ahead.X) * 10f;
         var point = tip + ahead * 3f;
         var back = tip - ahead * 12f;
-        aiv.Line(back - side, point, green, 3f);
-        aiv.Line(point, back + side, green, 3f);
+        canvas.Line(back - side, point, green, 3f);
+        canvas.Line(point, back + side, green, 3f);
         Callout("GAP", tip + Vector2.UnitY * 23f, ChevronsPerRing, green, true);
     }
 }

@@ -17,9 +17,9 @@ public sealed partial class ArenaRenderer {
         if (dim <= 0) {
             return;
         }
-        float prev = this.aiv.Opacity;
+        float prev = this.canvas.Opacity;
         // Multiplying by the existing opacity makes an outer fade and the dimmer compound.
-        this.aiv.Opacity = prev * dim;
+        this.canvas.Opacity = prev * dim;
         try {
             Vector2 feet = this.World(s.Player);
             float zoom = (float)this.Zoom;
@@ -71,7 +71,7 @@ public sealed partial class ArenaRenderer {
             // Restoring in finally puts the outer opacity back on every exit, including the early
             // returns for a card preview and for FinisherV2; otherwise the dimmer would compound
             // into the next frame.
-            this.aiv.Opacity = prev;
+            this.canvas.Opacity = prev;
         }
     }
 
@@ -84,8 +84,8 @@ public sealed partial class ArenaRenderer {
         if (dim <= 0) {
             return;
         }
-        float prev = this.aiv.Opacity;
-        this.aiv.Opacity = prev * dim;
+        float prev = this.canvas.Opacity;
+        this.canvas.Opacity = prev * dim;
         try {
         float zoom = (float)this.Zoom;
         string full = this.FullSet;
@@ -98,7 +98,7 @@ public sealed partial class ArenaRenderer {
         head.Y -= 48 * zoom;
 
         if (full == "soulfire") {
-            this.Additive(() => this.aiv.Glow(head + new Vector2(0, 10 * zoom), 5 * zoom,
+            this.Additive(() => this.canvas.Glow(head + new Vector2(0, 10 * zoom), 5 * zoom,
                 Canvas.WithOpacity(new Color(200, 150, 255), 0.22f)));
         }
 
@@ -109,7 +109,7 @@ public sealed partial class ArenaRenderer {
             Emblem(full, head, zoom, (float)(since / CosmeticLook.FlourishSeconds));
         }
         } finally {
-            this.aiv.Opacity = prev;
+            this.canvas.Opacity = prev;
         }
     }
 
@@ -163,42 +163,42 @@ public sealed partial class ArenaRenderer {
                         break;
                     case "trail_soulfire":
                     case "trail_embers":
-                        this.aiv.Glow(at + new Vector2(0, 2 * z), 2.2f * z, Canvas.WithOpacity(SetAccent("ashwood"), 0.5f * u * alpha * FlashCap));
+                        this.canvas.Glow(at + new Vector2(0, 2 * z), 2.2f * z, Canvas.WithOpacity(SetAccent("ashwood"), 0.5f * u * alpha * FlashCap));
                         Spark(at + new Vector2(0, Sway * z), 1.2f * z, Canvas.WithOpacity(new Color(255, 196, 92), 0.9f * u * alpha));
                         Spark(at + new Vector2(0, -2 * z - Sway * z), 1f * z, Canvas.WithOpacity(new Color(255, 240, 200), 0.8f * u * alpha));
                         break;
                     case "trail_verdant":
                     case "trail_ivy":
                         // a wet print: heavier in the middle, a drip just off it
-                        this.aiv.Circle(at, 1.4f * z, Canvas.WithOpacity(new Color(120, 224, 142), 0.55f * u * alpha));
-                        this.aiv.Circle(at + new Vector2(1, 1) * z, 0.8f * z, Canvas.WithOpacity(new Color(120, 224, 142), 0.4f * u * alpha));
+                        this.canvas.Circle(at, 1.4f * z, Canvas.WithOpacity(new Color(120, 224, 142), 0.55f * u * alpha));
+                        this.canvas.Circle(at + new Vector2(1, 1) * z, 0.8f * z, Canvas.WithOpacity(new Color(120, 224, 142), 0.4f * u * alpha));
                         break;
                     case "trail_blackice":
                     case "trail_gloam":
                         // the last fifth of a mark's life, the world notices
                         if (u < 0.2) {
-                            this.aiv.Glow(at, 2f * z, Canvas.WithOpacity(new Color(180, 120, 255), 0.7f * u * alpha));
+                            this.canvas.Glow(at, 2f * z, Canvas.WithOpacity(new Color(180, 120, 255), 0.7f * u * alpha));
                         }
                         break;
                     case "trail_chalk":
                         // a path someone has been over: each walk rewrites it brighter
-                        this.aiv.Glow(at, (1 + heat) * z, Canvas.WithOpacity(SetAccent("marbleteam"), 0.5f * u));
+                        this.canvas.Glow(at, (1 + heat) * z, Canvas.WithOpacity(SetAccent("marbleteam"), 0.5f * u));
                         Spark(at, 1.2f * z, Canvas.WithOpacity(Color.White, 0.9f * u));
                         break;
                     case "trail_storm":
                         // `*` and `%` bind left to right, so this is (3·seed) % 7. A negative seed
                         // gives a negative remainder, so the offset spans 11..23 times z.
-                        this.aiv.Glow(at + new Vector2((17 + 3 * seed % 7) * z, 0), (1.5f + heat) * z,
+                        this.canvas.Glow(at + new Vector2((17 + 3 * seed % 7) * z, 0), (1.5f + heat) * z,
                             Canvas.WithOpacity(SetAccent("the stormshot"), 0.55f * u));
                         Spark(at, 1.1f * z, Canvas.WithOpacity(new Color(170, 214, 255), 0.9f * u));
                         break;
                     default: {
                             // the default, and `look_constellation` / `look_embers`: still marks with a glow
                             if (id is "look_constellation" or "look_embers") {
-                                this.aiv.Glow(at, (1.4f + heat) * z, Canvas.WithOpacity(accent, 0.45f * u));
+                                this.canvas.Glow(at, (1.4f + heat) * z, Canvas.WithOpacity(accent, 0.45f * u));
                             }
                             float w = 2.2f * z;
-                            this.aiv.Rect(new Rectangle((int)(at.X - w / 2), (int)(at.Y - w / 2), (int)w, (int)w),
+                            this.canvas.Rect(new Rectangle((int)(at.X - w / 2), (int)(at.Y - w / 2), (int)w, (int)w),
                                 Canvas.WithOpacity(flourish ? accent : Color.White, 0.55f * u * alpha * (0.5f + heat * 0.5f)));
                             break;
                         }
@@ -262,7 +262,7 @@ public sealed partial class ArenaRenderer {
         switch (id) {
             case "burst_powder": {
                     if (u <= 1f) {
-                        this.aiv.SoftEllipse(p, r * 0.35f * (0.5f + u), r * 0.28f * (0.5f + u),
+                        this.canvas.SoftEllipse(p, r * 0.35f * (0.5f + u), r * 0.28f * (0.5f + u),
                             Canvas.WithOpacity(new Color(120, 116, 112), bright * 0.7f * fade));
                     }
                     for (int i = 0; i < 3; i++) {
@@ -272,7 +272,7 @@ public sealed partial class ArenaRenderer {
                             Canvas.WithOpacity(i == 1 ? new Color(255, 214, 90) : new Color(255, 140, 50), bright * fade * this.FlashCap));
                     }
                     if (peak) {
-                        this.aiv.Circle(p, r * u, Canvas.WithOpacity(new Color(220, 200, 170), bright * fade), Math.Max(1, 1.2f * z));
+                        this.canvas.Circle(p, r * u, Canvas.WithOpacity(new Color(220, 200, 170), bright * fade), Math.Max(1, 1.2f * z));
                     }
                     break;
                 }
@@ -284,7 +284,7 @@ public sealed partial class ArenaRenderer {
                     foreach ((int s, Color col) in new[] { (1, new Color(160, 190, 230)), (-1, new Color(240, 110, 90)) }) {
                         Vector2 n = Rotate(side, s * 0.65f);
                         Vector2 from = p - n * len * 0.5f + n * len * (1 - o) * -0.3f;
-                        this.aiv.Line(from, from + n * len, Canvas.WithOpacity(col, bright * fade), Math.Max(1, 1.4f * z));
+                        this.canvas.Line(from, from + n * len, Canvas.WithOpacity(col, bright * fade), Math.Max(1, 1.4f * z));
                     }
                     if (u is > 0.3f and < 0.55f) {
                         Spark(p, Math.Max(1, 1.6f * z), Canvas.WithOpacity(new Color(230, 236, 250), bright * this.FlashCap));
@@ -306,13 +306,13 @@ public sealed partial class ArenaRenderer {
                 if ((int)(u * 8) % 2 == 1 || u > 1) {
                     break;
                 }
-                string key = this.aiv.FrameKey(this.PlayerPrefix(false), 0, BodyView("player/", this.playerDrawnFacing));
-                SpriteArt? bt = this.aiv.Has(key) ? this.aiv.Texture(key) : null;
+                string key = this.canvas.FrameKey(this.PlayerPrefix(false), 0, BodyView("player/", this.playerDrawnFacing));
+                SpriteArt? bt = this.canvas.Has(key) ? this.canvas.Texture(key) : null;
                 // With no body frame for the current facing, there is no silhouette to draw.
                 if (bt == null) {
                     break;
                 }
-                this.aiv.Image(key, player - dir * 4 * z, z, 0, Canvas.WithOpacity(new Color(200, 170, 255), 0.4f * bright * fade), FeetOf(bt));
+                this.canvas.Image(key, player - dir * 4 * z, z, 0, Canvas.WithOpacity(new Color(200, 170, 255), 0.4f * bright * fade), FeetOf(bt));
                 break;
 
             case "burst_stasis":
@@ -325,20 +325,20 @@ public sealed partial class ArenaRenderer {
                     // The added angle is π/6, which turns the hexagon by 30°.
                     q[i] = p + Around(Vector2.Zero, Math.PI * 2 * i / 6 + 0.5235987755982988, 1, 1) * cr;
                 }
-                this.aiv.Polygon(q, Canvas.WithOpacity(new Color(190, 232, 255), bright * fade), Math.Max(1, 1.2f * z));
+                this.canvas.Polygon(q, Canvas.WithOpacity(new Color(190, 232, 255), bright * fade), Math.Max(1, 1.2f * z));
                 if (u < CrispSquashMost) {
-                    this.aiv.Glow(p, cr, Canvas.WithOpacity(new Color(190, 232, 255), CrispSquashMost * bright * this.FlashCap));
+                    this.canvas.Glow(p, cr, Canvas.WithOpacity(new Color(190, 232, 255), CrispSquashMost * bright * this.FlashCap));
                 }
                 break;
 
             case "burst_echo":
                 Color sky = new(110, 224, 255);
                 if (u <= 1f) {
-                    this.aiv.Circle(p, r * 0.6f * u, Canvas.WithOpacity(sky, bright * fade), Math.Max(1, 1.2f * z));
+                    this.canvas.Circle(p, r * 0.6f * u, Canvas.WithOpacity(sky, bright * fade), Math.Max(1, 1.2f * z));
                 }
                 float v = u - 0.35f;
                 if (v is > 0 and <= 1) {
-                    this.aiv.Circle(p, r * 0.6f * v, Canvas.WithOpacity(sky, bright * 0.7f * (1 - v)), Math.Max(1, 1f * z));
+                    this.canvas.Circle(p, r * 0.6f * v, Canvas.WithOpacity(sky, bright * 0.7f * (1 - v)), Math.Max(1, 1f * z));
                 }
                 break;
             case "burst_bulwark":
@@ -353,7 +353,7 @@ public sealed partial class ArenaRenderer {
                     double spin = u * 6 * (i == 0 ? 1 : -1);
                     Vector2 h = Rotate(new Vector2(size, 0), (float)spin);
                     Vector2 w = new Vector2(-h.Y, h.X) * 0.7f;
-                    this.aiv.FillPolygon([m - h, m - w, m + h, m + w], Canvas.WithOpacity(c, bright * fade * 1.3f));
+                    this.canvas.FillPolygon([m - h, m - w, m + h, m + w], Canvas.WithOpacity(c, bright * fade * 1.3f));
                 }
                 break;
             case "burst_chord": {
@@ -361,11 +361,11 @@ public sealed partial class ArenaRenderer {
                         break;
                     }
                     Color col = Hue(chain / 7.0);
-                    this.aiv.Circle(p - new Vector2(0, u * 6 * z * Sway), r * (0.3f + 0.5f * u), Canvas.WithOpacity(col, bright * fade), Math.Max(1, 1.2f * z));
+                    this.canvas.Circle(p - new Vector2(0, u * 6 * z * Sway), r * (0.3f + 0.5f * u), Canvas.WithOpacity(col, bright * fade), Math.Max(1, 1.2f * z));
                     if (peak) {
                         Vector2 s = p - new Vector2(0, 10 * z + u * 6 * z);
                         Color lit = Canvas.WithOpacity(new Color(255, 214, 90), bright * fade);
-                        this.aiv.Polygon([s + new Vector2(-3f * z, 1.5f * z),
+                        this.canvas.Polygon([s + new Vector2(-3f * z, 1.5f * z),
                             s + new Vector2(-3 * z, -1.5f * z),
                             s + new Vector2(-1.5f * z, 0f),
                             s + new Vector2(0, -2.5f * z),

@@ -19,8 +19,8 @@ public sealed partial class ArenaRenderer
         if (u < CrispSquashMost)
         {
             // The shared ring grows by 40% and fades out by u = CrispSquashMost.
-            aiv.Circle(centre, r * (1f + 0.4f * u), Canvas.WithOpacity(accent, 0.8f * (1f - u / CrispSquashMost)), Math.Max(1f, 3f * z));
-            Additive(() => aiv.Glow(centre, r * (1f + 0.4f * u), Canvas.WithOpacity(accent, 0.3f * (1f - u / CrispSquashMost))));
+            canvas.Circle(centre, r * (1f + 0.4f * u), Canvas.WithOpacity(accent, 0.8f * (1f - u / CrispSquashMost)), Math.Max(1f, 3f * z));
+            Additive(() => canvas.Glow(centre, r * (1f + 0.4f * u), Canvas.WithOpacity(accent, 0.3f * (1f - u / CrispSquashMost))));
         }
         // An unknown id draws only the shared ring and the V2 layers.
         switch (id)
@@ -36,10 +36,10 @@ public sealed partial class ArenaRenderer
                     Vector2 at = centre + to * r;
                     Additive(() =>
                     {
-                        aiv.Ellipse(at, (2.5f + 2f * (1f - a)) * z, (2.5f + 2f * (1f - a)) * z, Canvas.WithOpacity(new Color(255, 226, 150), (1f - a) * FlashCap));
+                        canvas.Ellipse(at, (2.5f + 2f * (1f - a)) * z, (2.5f + 2f * (1f - a)) * z, Canvas.WithOpacity(new Color(255, 226, 150), (1f - a) * FlashCap));
                     });
-                    aiv.Ellipse(at, (2.5f + 2f * (1f - a)) * z, (2.5f + 2f * (1f - a)) * z, Canvas.WithOpacity(new Color(255, 226, 150), (1f - a) * FlashCap));
-                    aiv.Line(at, centre + to * (r + 16f * z * (1f - a)), Canvas.WithOpacity(new Color(255, 230, 160), (1f - a) * FlashCap), Math.Max(1f, 2.2f * z));
+                    canvas.Ellipse(at, (2.5f + 2f * (1f - a)) * z, (2.5f + 2f * (1f - a)) * z, Canvas.WithOpacity(new Color(255, 226, 150), (1f - a) * FlashCap));
+                    canvas.Line(at, centre + to * (r + 16f * z * (1f - a)), Canvas.WithOpacity(new Color(255, 230, 160), (1f - a) * FlashCap), Math.Max(1f, 2.2f * z));
                 }
                 if (u > 0.35f) // the volley burst
                 {
@@ -49,7 +49,7 @@ public sealed partial class ArenaRenderer
                     for (int i = 0; i < count; i++)
                     {
                         Vector2 to = ScreenWay(2 * Math.PI * i / count - Math.PI / 2 + 0.2);
-                        aiv.SoftEllipse(centre + to * r * (1f + 0.3f * bu), (9f + 10f * bu) * z, (6f + 6f * bu) * z, Canvas.WithOpacity(new Color(165, 165, 170), 0.7f * (1f - bu)));
+                        canvas.SoftEllipse(centre + to * r * (1f + 0.3f * bu), (9f + 10f * bu) * z, (6f + 6f * bu) * z, Canvas.WithOpacity(new Color(165, 165, 170), 0.7f * (1f - bu)));
                         Spark(centre + to * (r + bu * 14f * z), Math.Max(1f, 1.1f * z), Canvas.WithOpacity(new Color(220, 60, 50), 1f - bu));
                     }
                 }
@@ -75,22 +75,22 @@ public sealed partial class ArenaRenderer
                             Vector2 next = centre + ScreenWay(ang + wob) * (r * 0.6f + r * s / 4f);
                             // The wide dark line goes first so the thin bright one reads as its
                             // core.
-                            aiv.Line(prev, next, Canvas.WithOpacity(new Color(40, 36, 40), glow), Math.Max(1f, 3.5f * z));
-                            aiv.Line(prev, next, Canvas.WithOpacity(new Color(90, 240, 215), glow), Math.Max(1f, 1.6f * z));
+                            canvas.Line(prev, next, Canvas.WithOpacity(new Color(40, 36, 40), glow), Math.Max(1f, 3.5f * z));
+                            canvas.Line(prev, next, Canvas.WithOpacity(new Color(90, 240, 215), glow), Math.Max(1f, 1.6f * z));
                             prev = next;
                         }
                     }
-                    if (u < 0.6f) Additive(() => aiv.Ellipse(centre, r * 0.8f, r * 0.8f, Canvas.WithOpacity(new Color(120, 230, 210), 0.25f * glow)));
+                    if (u < 0.6f) Additive(() => canvas.Ellipse(centre, r * 0.8f, r * 0.8f, Canvas.WithOpacity(new Color(120, 230, 210), 0.25f * glow)));
                     break;
                 }
             case "finisher_supernova": // ramp, white flash, red and gold rings
                 {
                     // Ease-out: e(0.5) = 0.75 and e(1) = 1, so the rings expand fast, then slow.
                     float e = u * (2f - u);
-                    Additive(() => { aiv.Ellipse(centre, (1f + 2.5f * Math.Min(1f, u / 0.15f)) * z, (1f + 2.5f * Math.Min(1f, u / 0.15f)) * z, Canvas.WithOpacity(new Color(255, 248, 236), k)); aiv.Circle(centre, r * (0.5f + 1.3f * e), Canvas.WithOpacity(new Color(255, 90, 80), k), Math.Max(1f, 3.5f * z)); aiv.Circle(centre, r * (0.45f + 1.1f * e), Canvas.WithOpacity(new Color(255, 170, 120), 0.6f * k), Math.Max(1f, 1.5f * z)); });
-                    aiv.Ellipse(centre, (1f + 2.5f * Math.Min(1f, u / 0.15f)) * z, (1f + 2.5f * Math.Min(1f, u / 0.15f)) * z, Canvas.WithOpacity(new Color(255, 248, 236), k));
-                    aiv.Circle(centre, r * (0.5f + 1.3f * e), Canvas.WithOpacity(new Color(255, 90, 80), k), Math.Max(1f, 3.5f * z));
-                    aiv.Circle(centre, r * (0.45f + 1.1f * e), Canvas.WithOpacity(new Color(255, 170, 120), 0.6f * k), Math.Max(1f, 1.5f * z));
+                    Additive(() => { canvas.Ellipse(centre, (1f + 2.5f * Math.Min(1f, u / 0.15f)) * z, (1f + 2.5f * Math.Min(1f, u / 0.15f)) * z, Canvas.WithOpacity(new Color(255, 248, 236), k)); canvas.Circle(centre, r * (0.5f + 1.3f * e), Canvas.WithOpacity(new Color(255, 90, 80), k), Math.Max(1f, 3.5f * z)); canvas.Circle(centre, r * (0.45f + 1.1f * e), Canvas.WithOpacity(new Color(255, 170, 120), 0.6f * k), Math.Max(1f, 1.5f * z)); });
+                    canvas.Ellipse(centre, (1f + 2.5f * Math.Min(1f, u / 0.15f)) * z, (1f + 2.5f * Math.Min(1f, u / 0.15f)) * z, Canvas.WithOpacity(new Color(255, 248, 236), k));
+                    canvas.Circle(centre, r * (0.5f + 1.3f * e), Canvas.WithOpacity(new Color(255, 90, 80), k), Math.Max(1f, 3.5f * z));
+                    canvas.Circle(centre, r * (0.45f + 1.1f * e), Canvas.WithOpacity(new Color(255, 170, 120), 0.6f * k), Math.Max(1f, 1.5f * z));
                     break;
                 }
             case "finisher_decree": // the curse-mark gavel from the heavens
@@ -99,9 +99,9 @@ public sealed partial class ArenaRenderer
                     // larger.
                     float drop = 1.8f - 0.8f * (float)Measures.Smoothstep(0d, 0.15, u);
                     float a = u < 0.5f ? 1f : (1f - u) / 0.5f;
-                    aiv.Ellipse(centre, r * 0.6f * drop, r * 0.6f * drop, Canvas.WithOpacity(new Color(120, 60, 110), 0.3f * a));
-                    aiv.Circle(centre, r * 0.7f * drop, Canvas.WithOpacity(new Color(240, 200, 90), a), Math.Max(1f, 3f * z));
-                    aiv.Ellipse(centre, 3f * z, 3f * z, Canvas.WithOpacity(new Color(190, 40, 50), a));
+                    canvas.Ellipse(centre, r * 0.6f * drop, r * 0.6f * drop, Canvas.WithOpacity(new Color(120, 60, 110), 0.3f * a));
+                    canvas.Circle(centre, r * 0.7f * drop, Canvas.WithOpacity(new Color(240, 200, 90), a), Math.Max(1f, 3f * z));
+                    canvas.Ellipse(centre, 3f * z, 3f * z, Canvas.WithOpacity(new Color(190, 40, 50), a));
                     if (u > 0.12f)
                     {
                         float b = (u - 0.12f) / 0.88f;
@@ -115,8 +115,8 @@ public sealed partial class ArenaRenderer
                             // Width swings between 0.4z and 2.4z so each coin seems to spin. The
                             // 0.4z floor keeps it from vanishing edge-on.
                             float shrink = Math.Abs((float)Math.Cos(b * 12f + i)) * 2f * z + 0.4f * z;
-                            aiv.Ellipse(at, shrink * 1.4f, 2.8f * z, Canvas.WithOpacity(new Color(180, 130, 40), 1f - b));
-                            aiv.Ellipse(at, shrink * 1.2f, 2.4f * z, Canvas.WithOpacity(new Color(240, 200, 90), 1f - b));
+                            canvas.Ellipse(at, shrink * 1.4f, 2.8f * z, Canvas.WithOpacity(new Color(180, 130, 40), 1f - b));
+                            canvas.Ellipse(at, shrink * 1.2f, 2.4f * z, Canvas.WithOpacity(new Color(240, 200, 90), 1f - b));
                         }
                     }
                     break;
@@ -133,11 +133,11 @@ public sealed partial class ArenaRenderer
                         // whole animation.
                         Vector2 axis = Rotate(dir, u * 8f * (i % 2 == 0 ? 1 : -1));
                         Vector2 half = axis * 7f * z;
-                        aiv.Line(p - half * 0.5f, p + half * 0.5f, Canvas.WithOpacity(i % 3 == 0 ? new Color(190, 140, 90) : new Color(150, 100, 60), k), Math.Max(1f, 2.5f * z));
+                        canvas.Line(p - half * 0.5f, p + half * 0.5f, Canvas.WithOpacity(i % 3 == 0 ? new Color(190, 140, 90) : new Color(150, 100, 60), k), Math.Max(1f, 2.5f * z));
                     }
                     Vector2 f2 = centre + new Vector2(r * 0.3f + u * 14f * z, -r * 0.4f - u * 20f * z + (float)Math.Sin(u * 12f) * 3f * z);
                     float tilt = (float)Math.Sin(u * 16f) * 2f * z;
-                    aiv.FillPolygon(new[] { f2, f2 + new Vector2(10f * z, tilt), f2 + new Vector2(8f * z, 8f * z + tilt), f2 + new Vector2(-2f * z, 6f * z) }, Canvas.WithOpacity(new Color(230, 220, 196), 0.9f * k));
+                    canvas.FillPolygon(new[] { f2, f2 + new Vector2(10f * z, tilt), f2 + new Vector2(8f * z, 8f * z + tilt), f2 + new Vector2(-2f * z, 6f * z) }, Canvas.WithOpacity(new Color(230, 220, 196), 0.9f * k));
                     break;
                 }
             case "finisher_soulfire": // spirits rise from the holds
@@ -154,7 +154,7 @@ public sealed partial class ArenaRenderer
                             Vector2 p = centre + dir * (r * 0.8f + u * r * 1.8f * rr);
                             Vector2 axis = Rotate(dir, u * 10f * rr) * 3.4f * z;
                             Vector2 side = new Vector2(-axis.Y, axis.X) * 0.5f;
-                            aiv.FillPolygon(new[] { p + axis, p + side, p - axis * 0.6f }, Canvas.WithOpacity(Hue(i / (double)flames), k));
+                            canvas.FillPolygon(new[] { p + axis, p + side, p - axis * 0.6f }, Canvas.WithOpacity(Hue(i / (double)flames), k));
                         }
                     });
                     break;
@@ -169,7 +169,7 @@ public sealed partial class ArenaRenderer
                         Vector2 p = centre + dir * (r * 0.8f + u * r * 1.8f * rr);
                         Vector2 axis = Rotate(dir, u * 10f * rr) * 3.4f * z;
                         Vector2 side = new Vector2(-axis.Y, axis.X) * 0.5f;
-                        aiv.FillPolygon(new[] { p + axis, p + side, p - axis * 0.6f }, Canvas.WithOpacity(Hue(i / (double)n), k));
+                        canvas.FillPolygon(new[] { p + axis, p + side, p - axis * 0.6f }, Canvas.WithOpacity(Hue(i / (double)n), k));
                     }
                     break;
                 }
@@ -180,14 +180,14 @@ public sealed partial class ArenaRenderer
                     if (u < 0.62f)
                     {
                         Color knot = Canvas.WithOpacity(gold, 0.85f), halo = Canvas.WithOpacity(gold, 0.8f);
-                        aiv.Circle(centre, r, knot, Math.Max(1f, 2.5f * z));
+                        canvas.Circle(centre, r, knot, Math.Max(1f, 2.5f * z));
                         for (int i = 0; i < 12; i++)
-                        { Vector2 dir = ScreenWay(2 * Math.PI * i / 12); aiv.Line(centre + dir * r * 0.86f, centre + dir * r, halo, Math.Max(1f, 1f * z)); }
+                        { Vector2 dir = ScreenWay(2 * Math.PI * i / 12); canvas.Line(centre + dir * r * 0.86f, centre + dir * r, halo, Math.Max(1f, 1f * z)); }
                         // The needle sweeps 0.985 of a turn from angle −π/2, stopping just short
                         // of a full turn. s reaches 1 at u = 0.6, so the needle rests there until
                         // the ring breaks at 0.62.
                         Vector2 head = ScreenWay(-Math.PI / 2 + 2 * Math.PI * 0.985 * s);
-                        aiv.Line(centre, centre + head * r * 0.85f, Canvas.WithOpacity(new Color(255, 214, 120), 1f), Math.Max(1f, 2.6f * z));
+                        canvas.Line(centre, centre + head * r * 0.85f, Canvas.WithOpacity(new Color(255, 214, 120), 1f), Math.Max(1f, 2.6f * z));
                     }
                     else
                     {
@@ -198,7 +198,7 @@ public sealed partial class ArenaRenderer
                             Vector2 dir = ScreenWay(mid);
                             // Each arc spans 2π/15 (24°) of its 30° slot, which leaves 6° gaps. It
                             // drifts out to 0.6r along the slot's middle as it fades.
-                            aiv.Arc(centre + dir * age * r * 0.6f, r, th, th + 2 * Math.PI / 15, Canvas.WithOpacity(gold, 0.8f * (1f - age)), Math.Max(1f, 1.5f * z));
+                            canvas.Arc(centre + dir * age * r * 0.6f, r, th, th + 2 * Math.PI / 15, Canvas.WithOpacity(gold, 0.8f * (1f - age)), Math.Max(1f, 1.5f * z));
                         }
                     }
                     break;
@@ -219,44 +219,44 @@ public sealed partial class ArenaRenderer
         switch (set)
         {
             case "corsair":
-                aiv.Line(at + new Vector2(-3 * z, 4 * z), at + new Vector2(-3 * z, -4 * z), Canvas.WithOpacity(new Color(200, 170, 120), a), th);
-                aiv.Rect(new Rectangle((int)(at.X - 2 * z), (int)(at.Y - 4 * z), (int)(6 * z), (int)(4 * z)), Canvas.WithOpacity(new Color(20, 16, 24), a));
-                aiv.Ellipse(at + new Vector2(1 * z, -2 * z), 0.9f * z, 0.9f * z, Canvas.WithOpacity(new Color(236, 230, 214), a));
+                canvas.Line(at + new Vector2(-3 * z, 4 * z), at + new Vector2(-3 * z, -4 * z), Canvas.WithOpacity(new Color(200, 170, 120), a), th);
+                canvas.Rect(new Rectangle((int)(at.X - 2 * z), (int)(at.Y - 4 * z), (int)(6 * z), (int)(4 * z)), Canvas.WithOpacity(new Color(20, 16, 24), a));
+                canvas.Ellipse(at + new Vector2(1 * z, -2 * z), 0.9f * z, 0.9f * z, Canvas.WithOpacity(new Color(236, 230, 214), a));
                 break;
             case "stoneheart":
-                aiv.FillPolygon(new[] { at + new Vector2(0, -4 * z), at + new Vector2(2 * z, 0), at + new Vector2(0, 3 * z), at + new Vector2(-2 * z, 0) }, ink);
+                canvas.FillPolygon(new[] { at + new Vector2(0, -4 * z), at + new Vector2(2 * z, 0), at + new Vector2(0, 3 * z), at + new Vector2(-2 * z, 0) }, ink);
                 break;
             case "starsea":
                 Star(at, 4 * z, ink);
                 break;
             case "tides":
-                aiv.Line(at + new Vector2(-3 * z, -3 * z), at + new Vector2(3 * z, 3 * z), Canvas.WithOpacity(new Color(160, 190, 230), a), th);
-                aiv.Line(at + new Vector2(3 * z, -3 * z), at + new Vector2(-3 * z, 3 * z), Canvas.WithOpacity(new Color(240, 110, 90), a), th);
+                canvas.Line(at + new Vector2(-3 * z, -3 * z), at + new Vector2(3 * z, 3 * z), Canvas.WithOpacity(new Color(160, 190, 230), a), th);
+                canvas.Line(at + new Vector2(3 * z, -3 * z), at + new Vector2(-3 * z, 3 * z), Canvas.WithOpacity(new Color(240, 110, 90), a), th);
                 break;
             case "soulfire":
-                aiv.FillPolygon(new[] { at + new Vector2(-2 * z, 2 * z), at + new Vector2(0, -4 * z), at + new Vector2(2 * z, 2 * z) }, ink);
+                canvas.FillPolygon(new[] { at + new Vector2(-2 * z, 2 * z), at + new Vector2(0, -4 * z), at + new Vector2(2 * z, 2 * z) }, ink);
                 break;
             case "lantern":
                 float half = 1.5f * z;
-                aiv.Rect(new Rectangle((int)(at.X - half), (int)(at.Y - 2 * z), (int)(2 * half), (int)(4 * z)), ink);
-                aiv.Glow(at, 4 * z, Canvas.WithOpacity(new Color(255, 214, 120), 0.4f * a));
+                canvas.Rect(new Rectangle((int)(at.X - half), (int)(at.Y - 2 * z), (int)(2 * half), (int)(4 * z)), ink);
+                canvas.Glow(at, 4 * z, Canvas.WithOpacity(new Color(255, 214, 120), 0.4f * a));
                 break;
             case "omens":
                 for (int i = 0; i < 7; i++)
                 {
                     double t = 2 * Math.PI * i / 7;
-                    aiv.Ellipse(at + new Vector2((float)Math.Cos(t), (float)Math.Sin(t) * 0.6f) * 4f * z, 0.8f * z, 0.8f * z, ink);
+                    canvas.Ellipse(at + new Vector2((float)Math.Cos(t), (float)Math.Sin(t) * 0.6f) * 4f * z, 0.8f * z, 0.8f * z, ink);
                 }
                 break;
             case "hallowed":
-                aiv.Ellipse(at, 3 * z, 2.4f * z, Canvas.WithOpacity(new Color(232, 122, 42), a));
-                aiv.Line(at - new Vector2(0, 2.4f * z), at - new Vector2(0, 3.6f * z), Canvas.WithOpacity(new Color(74, 122, 42), a), th);
+                canvas.Ellipse(at, 3 * z, 2.4f * z, Canvas.WithOpacity(new Color(232, 122, 42), a));
+                canvas.Line(at - new Vector2(0, 2.4f * z), at - new Vector2(0, 3.6f * z), Canvas.WithOpacity(new Color(74, 122, 42), a), th);
                 break;
             default:
                 // Any set without its own case draws this crown outline. Only "crown" gets gold;
                 // the others use their accent.
                 Color c = set == "crown" ? Canvas.WithOpacity(new Color(255, 214, 90), a) : ink;
-                aiv.Polygon(new[] { at + new Vector2(-3 * z, 2 * z), at + new Vector2(-3 * z, -2 * z), at + new Vector2(-1.5f * z, 0), at + new Vector2(0, -3 * z), at + new Vector2(1.5f * z, 0), at + new Vector2(3 * z, -2 * z), at + new Vector2(3 * z, 2 * z) }, c, th);
+                canvas.Polygon(new[] { at + new Vector2(-3 * z, 2 * z), at + new Vector2(-3 * z, -2 * z), at + new Vector2(-1.5f * z, 0), at + new Vector2(0, -3 * z), at + new Vector2(1.5f * z, 0), at + new Vector2(3 * z, -2 * z), at + new Vector2(3 * z, 2 * z) }, c, th);
                 break;
         }
     }
@@ -272,7 +272,7 @@ public sealed partial class ArenaRenderer
             double u = ((clock * 0.15) + i * 0.33) % 1.0;
             // Rises from +1z to −2z over each cycle.
             Vector2 at = feet + new Vector2((float)(Math.Sin(clock * 0.4 + i * 2.1) * 10 * z) * Sway, (float)(1 - u * 3) * z);
-            aiv.SoftEllipse(at, (11 + 4 * heat) * z, (3.5f + 1.5f * heat) * z, Canvas.WithOpacity(new Color(168, 176, 188), (0.1f + 0.06f * heat) * (float)Math.Sin(u * Math.PI)));
+            canvas.SoftEllipse(at, (11 + 4 * heat) * z, (3.5f + 1.5f * heat) * z, Canvas.WithOpacity(new Color(168, 176, 188), (0.1f + 0.06f * heat) * (float)Math.Sin(u * Math.PI)));
         }
     }
 
@@ -288,7 +288,7 @@ public sealed partial class ArenaRenderer
             if (u > 0.5) continue;
             float fall = (float)(u / 0.5);
             Vector2 at = feet + new Vector2((d == 0 ? -6 : 5) * z, (-5 + fall * 5) * z);
-            aiv.Ellipse(at, 0.6f * z, 0.8f * z, Canvas.WithOpacity(new Color(127, 200, 176), 0.6f * (1f - fall)));
+            canvas.Ellipse(at, 0.6f * z, 0.8f * z, Canvas.WithOpacity(new Color(127, 200, 176), 0.6f * (1f - fall)));
         }
     }
 
@@ -314,8 +314,8 @@ public sealed partial class ArenaRenderer
         float a = (float)Math.Sin(u * Math.PI);
         Additive(() =>
         {
-            aiv.Glow(at, 2.5f * zoom, Canvas.WithOpacity(new Color(255, 242, 200), 0.35f * a));
-            aiv.Rect(new Rectangle((int)at.X, (int)at.Y, (int)Math.Max(1, zoom), (int)Math.Max(1, zoom)), Canvas.WithOpacity(new Color(255, 242, 200), a));
+            canvas.Glow(at, 2.5f * zoom, Canvas.WithOpacity(new Color(255, 242, 200), 0.35f * a));
+            canvas.Rect(new Rectangle((int)at.X, (int)at.Y, (int)Math.Max(1, zoom), (int)Math.Max(1, zoom)), Canvas.WithOpacity(new Color(255, 242, 200), a));
         });
     }
 
@@ -324,15 +324,15 @@ public sealed partial class ArenaRenderer
     void PinnedSparkle(string garb, Vector2 feet, float zoom, Vector2 stretch, string facing, double clock)
     {
         if (garb != "garb_star" && garb != "garb_nebula") return;
-        string set = aiv.Join(aiv.Join("garb", garb), facing);
+        string set = canvas.Join(canvas.Join("garb", garb), facing);
         // The facing is remapped before any key is built from it, so set and origin use the
         // remapped view.
         facing = BodyView("garb/", facing);
-        set = aiv.Join(aiv.Join("garb", garb), facing);
-        Vector2 origin = aiv.Feet(aiv.FrameKey(aiv.Join(aiv.Join("garb", garb), "walk"), 0, facing));
+        set = canvas.Join(canvas.Join("garb", garb), facing);
+        Vector2 origin = canvas.Feet(canvas.FrameKey(canvas.Join(canvas.Join("garb", garb), "walk"), 0, facing));
         // Non-empty bodyMarks replace both the mark set and the origin, so the two always come
         // from the same sprite.
-        if (bodyMarks != "") { set = bodyMarks; origin = aiv.Feet(bodyMarksSprite); }
+        if (bodyMarks != "") { set = bodyMarks; origin = canvas.Feet(bodyMarksSprite); }
         Func<Vector2, Vector2> map = bodyMap;
         Vector2 P(int[] p)
         {
@@ -343,7 +343,7 @@ public sealed partial class ArenaRenderer
         float px = 3f * zoom * Math.Min(stretch.X, stretch.Y);
         if (garb == "garb_star")
         {
-            IReadOnlyList<int[]> marks = aiv.Marks(set + "#stars");
+            IReadOnlyList<int[]> marks = canvas.Marks(set + "#stars");
             Color ink = new Color(255, 246, 200);
             for (int i = 0; i < marks.Count; i++)
             {
@@ -358,8 +358,8 @@ public sealed partial class ArenaRenderer
                 if (float.IsNaN(pt.X)) continue;
                 Additive(() =>
                 {
-                    aiv.Glow(pt, 2.5f * zoom, Canvas.WithOpacity(ink, 0.35f * a));
-                    aiv.Rect(new Rectangle((int)pt.X, (int)pt.Y, (int)Math.Max(1, px), (int)Math.Max(1, px)), Canvas.WithOpacity(ink, a));
+                    canvas.Glow(pt, 2.5f * zoom, Canvas.WithOpacity(ink, 0.35f * a));
+                    canvas.Rect(new Rectangle((int)pt.X, (int)pt.Y, (int)Math.Max(1, px), (int)Math.Max(1, px)), Canvas.WithOpacity(ink, a));
                 });
             }
             return;
@@ -369,7 +369,7 @@ public sealed partial class ArenaRenderer
             // Marks are sorted by row, then left to right on even rows and right to left on odd
             // rows, so the mote snakes across the cloak without jumping back to a row start. The
             // order is cached per set key, so marks are read once per key.
-            path = aiv.Marks(set + "#cloak").OrderBy(m => m[1]).ThenBy(m => m[1] % 2 == 0 ? m[0] : -m[0]).ToList();
+            path = canvas.Marks(set + "#cloak").OrderBy(m => m[1]).ThenBy(m => m[1] % 2 == 0 ? m[0] : -m[0]).ToList();
             sparklePaths[set] = path;
         }
         if (path.Count == 0) return;
@@ -386,8 +386,8 @@ public sealed partial class ArenaRenderer
         if (float.IsNaN(q.X)) return;
         Additive(() =>
         {
-            aiv.Glow(q, 2.5f * zoom * fade, Canvas.WithOpacity(star, 0.4f * fade));
-            aiv.Rect(new Rectangle((int)q.X, (int)q.Y, (int)Math.Max(1, px), (int)Math.Max(1, px)), Canvas.WithOpacity(star, fade));
+            canvas.Glow(q, 2.5f * zoom * fade, Canvas.WithOpacity(star, 0.4f * fade));
+            canvas.Rect(new Rectangle((int)q.X, (int)q.Y, (int)Math.Max(1, px), (int)Math.Max(1, px)), Canvas.WithOpacity(star, fade));
         });
     }
     // --- Familiars -------------------------------------------------

@@ -103,17 +103,17 @@ public sealed partial class ArenaRenderer
     {
         // The lantern hangs 5*zoom below centre and bobs by one zoom.
         Vector2 lamp = centre + new Vector2(0, 5 * zoom + (float)Math.Sin(clock * 3d) * zoom);
-        aiv.Line(centre + new Vector2(0, 2 * zoom), lamp, Canvas.WithOpacity(new MGColor(60, 50, 40), 0.9f),
+        canvas.Line(centre + new Vector2(0, 2 * zoom), lamp, Canvas.WithOpacity(new MGColor(60, 50, 40), 0.9f),
             Math.Max(1f, 0.6f * zoom));
         float w = 1.2f * zoom;
         // The minimum of one pixel keeps the lantern visible at small zoom. The body is centred on
         // the string.
-        aiv.Rect(new MGRectangle((int)(lamp.X - w), (int)lamp.Y, (int)Math.Max(1f, 2 * w),
+        canvas.Rect(new MGRectangle((int)(lamp.X - w), (int)lamp.Y, (int)Math.Max(1f, 2 * w),
             (int)Math.Max(1f, 3 * zoom)), new MGColor(255, 214, 120));
         Vector2 lit = new(lamp.X, lamp.Y + 1.5f * zoom);
         MGColor warm = Canvas.WithOpacity(new MGColor(255, 200, 110), 0.35f);
         float reach = 4f * zoom;
-        Additive(() => aiv.Glow(lit, reach, warm));
+        Additive(() => canvas.Glow(lit, reach, warm));
     }
 
     private void DrawCosmeticPreview(Vector2 feet, float zoom, Outfit look, double clock,
@@ -184,7 +184,7 @@ public sealed partial class ArenaRenderer
                 double restStart = (1 - cycle) * cycleSeconds;
                 double flourish = Math.Min(cycleSeconds * 0.45, FinisherLife);
                 if (restStart > flourish)
-                    Additive(() => aiv.Circle(body, r, Canvas.WithOpacity(WardColor, 0.35f + 0.1f * (float)Math.Sin(clock * 3)),
+                    Additive(() => canvas.Circle(body, r, Canvas.WithOpacity(WardColor, 0.35f + 0.1f * (float)Math.Sin(clock * 3)),
                         Math.Max(1f, 1.5f * zoom)));
                 else
                     DrawFinisher(look.Finisher, body, r, zoom * 0.8f, (float)(1 - restStart / flourish), WardColor);
@@ -267,7 +267,7 @@ public sealed partial class ArenaRenderer
                             float span = (1.5f + 1.5f * rising) * z;
                             MGColor glass = i % 2 == 0
                                 ? new MGColor(90, 230, 200) : new MGColor(170, 120, 230);
-                            aiv.FillPolygon(new[] // glassy polygon: top, right, lower, left
+                            canvas.FillPolygon(new[] // glassy polygon: top, right, lower, left
                             {
                                 at + new Vector2(0, -span * 1.4f),
                                 at + new Vector2(span * 0.6f, 0),
@@ -277,14 +277,14 @@ public sealed partial class ArenaRenderer
                         }
 
                         // dark upper facet
-                        aiv.FillPolygon(new[]
+                        canvas.FillPolygon(new[]
                         {
                             at + up - along,
                             at + up - along * 0.4f - new Vector2(0, 1.5f * z),
                             at + up + along * 0.4f - new Vector2(0, 1.5f * z),
                             at + up + along
                         }, new MGColor(128, 120, 110));
-                        aiv.Line(at + up - along * 0.4f - new Vector2(0, 1.5f * z),
+                        canvas.Line(at + up - along * 0.4f - new Vector2(0, 1.5f * z),
                             at + up + along * 0.4f - new Vector2(0, 1.5f * z),
                             new MGColor(196, 188, 172), Math.Max(1f, 0.7f * z));
                     }
@@ -293,7 +293,7 @@ public sealed partial class ArenaRenderer
                     if (chime > 0)
                         Additive(() =>
                         {
-                            aiv.Glow(feet, 24f * z, Canvas.WithOpacity(new MGColor(90, 230, 200),
+                            canvas.Glow(feet, 24f * z, Canvas.WithOpacity(new MGColor(90, 230, 200),
                                 0.4f * chime * FlashCap));
                             // The ring is 17z wide at full chime and spreads to 27z as chime falls
                             // toward 0.
@@ -309,7 +309,7 @@ public sealed partial class ArenaRenderer
                     // view.
                     float glow = (0.45f + 0.45f * h) * (live && Moving ? 0.5f : 1f);
                     int step = Pieces(6 + (int)(10 * h));
-                    Additive(() => aiv.Glow(feet, r * 1.2f, Canvas.WithOpacity(new MGColor(240, 190, 80), (0.1f + 0.12f * h) * (live && Moving ? 0.5f : 1f))));
+                    Additive(() => canvas.Glow(feet, r * 1.2f, Canvas.WithOpacity(new MGColor(240, 190, 80), (0.1f + 0.12f * h) * (live && Moving ? 0.5f : 1f))));
                     int W = (int)Math.Max(1f, 2 * z), L = (int)Math.Max(1f, 1.3f * z);
                     for (int i = 0; i < step; i++)
                     {
@@ -320,7 +320,7 @@ public sealed partial class ArenaRenderer
                         float twinkle = 0.6f + 0.4f * (float)Math.Sin(clock * 3 + i);
                         // Every fifth mote is a darker fleck.
                         MGColor dust = i % 5 == 0 ? new MGColor(150, 90, 130) : new MGColor(255, 214, 100);
-                        aiv.Rect(new MGRectangle((int)p.X, (int)p.Y, W, L), Canvas.WithOpacity(dust, glow * twinkle));
+                        canvas.Rect(new MGRectangle((int)p.X, (int)p.Y, W, L), Canvas.WithOpacity(dust, glow * twinkle));
                     }
 
                     if (pop > 0)
@@ -348,8 +348,8 @@ public sealed partial class ArenaRenderer
                     EllipseArc(feet, er, en, take, taken, Canvas.WithOpacity(new MGColor(240, 110, 90), fill), width);
                     MGColor crestInk = Canvas.WithOpacity(new MGColor(230, 245, 250), 0.5f * h);
                     // The dots mark the far end of each arc.
-                    aiv.Ellipse(Around(feet, give, er, en), z, z, crestInk);
-                    aiv.Ellipse(Around(feet, taken, er, en), z, z, crestInk);
+                    canvas.Ellipse(Around(feet, give, er, en), z, z, crestInk);
+                    canvas.Ellipse(Around(feet, taken, er, en), z, z, crestInk);
                     if (hot > 0)
                         for (int i = 0; i < Pieces(12); i++)
                         {
@@ -384,9 +384,9 @@ public sealed partial class ArenaRenderer
                     MGColor flare = Canvas.WithOpacity(new MGColor(255, 230, 150), 0.4f * pop * FlashCap);
                     Additive(() =>
                     {
-                        aiv.FillPolygon(new[] { lens, end + perp * half, end - perp * half }, beam);
-                        aiv.Glow(lens, 4f * z, lamp);
-                        if (pop > 0) aiv.Glow(body, 22f * z, flare);
+                        canvas.FillPolygon(new[] { lens, end + perp * half, end - perp * half }, beam);
+                        canvas.Glow(lens, 4f * z, lamp);
+                        if (pop > 0) canvas.Glow(body, 22f * z, flare);
                     });
                     break;
                 }
@@ -427,7 +427,7 @@ public sealed partial class ArenaRenderer
         for (int i = 1; i <= parts; i++)
         {
             var next = EllipsePoint(centre, rx, ry, from + (to - from) * i / parts);
-            aiv.Line(prev, next, ink, width);
+            canvas.Line(prev, next, ink, width);
             prev = next;
         }
     }
@@ -485,7 +485,7 @@ public sealed partial class ArenaRenderer
                 // Five rays 0.45 rad apart, centred on straight up in screen space, where y grows
                 // downward.
                 Vector2 dir = Around(Vector2.Zero, -Math.PI / 2 + i * 0.45, 1, 1);
-                aiv.Line(at + dir * from, at + dir * (from + len), ink, thin);
+                canvas.Line(at + dir * from, at + dir * (from + len), ink, thin);
             }
         });
     }

@@ -36,7 +36,7 @@ namespace DralaLin.Presentation
                         var p = RingSlices[a];
                         var q = RingSlices[a + 1];
                         // far enough out to cover the screen, however wide the camera is showing
-                        aiv.FillPolygon(new[]
+                        canvas.FillPolygon(new[]
                         {
                             World(d.Center + p * d.Radius), World(d.Center + q * d.Radius),
                             World(d.Center + q * 1600), World(d.Center + p * 1600),
@@ -50,7 +50,7 @@ namespace DralaLin.Presentation
                     {
                         var p = RingSlices[a];
                         var q = RingSlices[a + 1];
-                        aiv.FillPolygon(new[]
+                        canvas.FillPolygon(new[]
                         {
                             World(d.Center + p * d.Inner), World(d.Center + p * d.Radius),
                             World(d.Center + q * d.Radius), World(d.Center + q * d.Inner),
@@ -80,7 +80,7 @@ namespace DralaLin.Presentation
             var far = d.Center + Vec.Direction(d.Angle) * d.Length;
             // Half the width, across the beam. The edge at the centre end is left open.
             var side = Vec.Direction(d.Angle + Math.PI / 2) * d.Width / 2;
-            aiv.FillPolygon(new[] { World(d.Center + side), World(far + side), World(far - side), World(d.Center - side) }, fill);
+            canvas.FillPolygon(new[] { World(d.Center + side), World(far + side), World(far - side), World(d.Center - side) }, fill);
             Line(d.Center + side, far + side, edge, width);
             Line(d.Center - side, far - side, edge, width);
             Line(far - side, far + side, edge, width);
@@ -95,9 +95,9 @@ namespace DralaLin.Presentation
                 World(d.Center + new Vec(-half, -half)), World(d.Center + new Vec(half, -half)),
                 World(d.Center + new Vec(half, half)), World(d.Center + new Vec(-half, half)),
             };
-            aiv.FillPolygon(corners, fill);
+            canvas.FillPolygon(corners, fill);
             // The edge width is in world units, so it is scaled to screen pixels.
-            aiv.Polygon(corners, edge, (float)(width * Zoom));
+            canvas.Polygon(corners, edge, (float)(width * Zoom));
         }
 
         void DrawDangerCone(CreationDanger d, Color edge, Color fill, double width)
@@ -108,8 +108,8 @@ namespace DralaLin.Presentation
             points[0] = World(d.Center);
             for (int i = 0; i <= Steps; i++)
                 points[i + 1] = World(d.Center + Vec.Direction(d.Angle - d.Spread / 2 + d.Spread * i / Steps) * d.Radius);
-            aiv.FillPolygon(points, fill);
-            aiv.Polygon(points, edge, (float)(width * Zoom));
+            canvas.FillPolygon(points, fill);
+            canvas.Polygon(points, edge, (float)(width * Zoom));
         }
 
         /// <summary>
@@ -188,16 +188,16 @@ namespace DralaLin.Presentation
 
         void CrispSprite(string key, string shape, Vector2 at, Vector2 squash, float turn, Color ink, bool added)
         {
-            var opaque = aiv.Opaque(shape);
+            var opaque = canvas.Opaque(shape);
             if (opaque.IsEmpty) return;
-            var whole = aiv.Texture(key).Bounds;
+            var whole = canvas.Texture(key).Bounds;
             int columnCount = Bands(crispColumns, whole.Width, opaque.Left, opaque.Width, squash.X, ColumnLines, false);
             int rowCount = Bands(crispRows, whole.Height, opaque.Top, opaque.Height, squash.Y, RowLines, true);
             // crispColumns and crispRows are reused on every call, so these views hold only until
             // the next crisp sprite.
             var columns = new ArraySegment<Band>(crispColumns, 0, columnCount);
             var rows = new ArraySegment<Band>(crispRows, 0, rowCount);
-            var feet = aiv.Feet(shape);
+            var feet = canvas.Feet(shape);
             // The feet are placed through the same bands, so the sprite stands on the same spot
             // whatever lines were added or dropped.
             var pivot = new Vector2(Placed(columns, feet.X), Placed(rows, feet.Y));
@@ -206,7 +206,7 @@ namespace DralaLin.Presentation
             // Snaps the sprite's corner rather than the feet, so every band starts on a whole
             // screen pixel.
             at = OnWholePixels(at, pivot * stretch);
-            aiv.Within(drawTransform, added, true, () =>
+            canvas.Within(drawTransform, added, true, () =>
             {
                 foreach (var row in rows)
                     foreach (var column in columns)
@@ -215,7 +215,7 @@ namespace DralaLin.Presentation
                         // Each band gets its own origin, which puts it where the layout places it
                         // relative to the pivot.
                         var origin = pivot - new Vector2(column.To, row.To);
-                        aiv.ImagePart(key, at, scale, turn, ink, origin, crispFit, source, SpriteEffects.None);
+                        canvas.ImagePart(key, at, scale, turn, ink, origin, crispFit, source, SpriteEffects.None);
                     }
             });
         }
@@ -412,7 +412,7 @@ namespace DralaLin.Presentation
                     if (column == lastColumn && row == lastRow) continue;
                     lastColumn = column;
                     lastRow = row;
-                    aiv.Rect(new Rectangle(
+                    canvas.Rect(new Rectangle(
                         (int)(at.X + column * pixel - pixel / 2),
                         (int)(at.Y + row * pixel - pixel / 2), tile, tile), tint);
                 }
@@ -422,7 +422,7 @@ namespace DralaLin.Presentation
         void SoftLight(Vector2 at, double reach, Color light)
         {
             float across = (float)(reach * Zoom);
-            if (Budget.Glows) Additive(() => aiv.Glow(at, across, light));
+            if (Budget.Glows) Additive(() => canvas.Glow(at, across, light));
         }
 
         /// <summary>A direction picked at random, for scattering things about - a burst's bits and bubbles.</summary>
@@ -461,7 +461,7 @@ namespace DralaLin.Presentation
             // The shadow narrows from two art pixels to one above a height of 40.
             int wide = bit.Height > 40 ? 1 : 2;
             var at = SnapToPixel(World(bit.Ground));
-            aiv.Rect(new Rectangle((int)(at.X - wide * pixel / 2), (int)at.Y, (int)Math.Ceiling(wide * pixel), (int)Math.Ceiling(pixel)),
+            canvas.Rect(new Rectangle((int)(at.X - wide * pixel / 2), (int)at.Y, (int)Math.Ceiling(wide * pixel), (int)Math.Ceiling(pixel)),
                 Canvas.WithOpacity(BitShade, 0.35f));
         }
 
@@ -476,7 +476,7 @@ namespace DralaLin.Presentation
                 float pixel = ArtPixel;
                 int tile = (int)Math.Ceiling(pixel);
                 // a single art pixel
-                aiv.Rect(new Rectangle((int)(at.X - pixel / 2), (int)(at.Y - pixel / 2),
+                canvas.Rect(new Rectangle((int)(at.X - pixel / 2), (int)(at.Y - pixel / 2),
                     tile, tile), bit.Tint);
                 return;
             }
@@ -486,9 +486,9 @@ namespace DralaLin.Presentation
             var tint = Canvas.WithOpacity(look == Bit.Coin ? Color.White : bit.Tint,
                 bit.Tint.A / 255f * falling);
             string id = BitFrames[(int)look][step];
-            if (aiv.Has(id)) aiv.Image(id, at, (float)Zoom, 0, tint);
-            if (look == Bit.Skull && aiv.Has("fx/skull/eyes"))
-                aiv.Image("fx/skull/eyes", at, (float)Zoom, 0, Canvas.WithOpacity(bit.Eyes, tint.A / 255f));
+            if (canvas.Has(id)) canvas.Image(id, at, (float)Zoom, 0, tint);
+            if (look == Bit.Skull && canvas.Has("fx/skull/eyes"))
+                canvas.Image("fx/skull/eyes", at, (float)Zoom, 0, Canvas.WithOpacity(bit.Eyes, tint.A / 255f));
         }
 
         /// <summary>What a piece is showing: its look and the step of its shape, as a share of its life.</summary>

@@ -14,11 +14,11 @@ public sealed partial class ArenaRenderer
         // C# remainder keeps the sign of the dividend, so the second modulo wraps negative frames
         // too: with 4 frames, -1 becomes 3.
         frame = ((frame % entry.Frames) + entry.Frames) % entry.Frames;
-        aiv.Image(entry.Keys[frame], at, scale, angle, color);
+        canvas.Image(entry.Keys[frame], at, scale, angle, color);
         if (core)
         {
             // The core is white, scaled by the shot's alpha so it fades with the shot.
-            aiv.Image(entry.CoreKeys[frame], at, scale, angle,
+            canvas.Image(entry.CoreKeys[frame], at, scale, angle,
                 Color.White * (color.A / 255f));
         }
     }
@@ -124,7 +124,7 @@ public sealed partial class ArenaRenderer
     private void DrawShipBody(Simulation s, SkyKind sky, Vec below)
     {
         var key = ShipPainting(sky);
-        var scale = (float)(ShipWidth / aiv.Texture(key).Width * Zoom);
+        var scale = (float)(ShipWidth / canvas.Texture(key).Width * Zoom);
         // The ship casts a shadow: wings and hull drawn first, offset and darkened, the
         // offset moving with the sky beneath; then the lit wings and hull over it.
         var castShift = new Vec(90, 140) + (below * 0.15);
@@ -132,17 +132,17 @@ public sealed partial class ArenaRenderer
             sky == SkyKind.Day ? 0.28f : 0.4f);
         // The shadow must be drawn first so the lit wings and hull cover it.
         DrawWings(sky, castShift, castOn, asShadow: true);
-        aiv.Image(key, World(ShipCentre + castShift), scale, (float)Rotation, castOn);
+        canvas.Image(key, World(ShipCentre + castShift), scale, (float)Rotation, castOn);
 
         DrawWings(sky, default(Vec), Nightfall(s, Color.White, 0.56f), asShadow: false);
-        aiv.Image(key, World(ShipCentre), scale, (float)Rotation, Nightfall(s, Color.White, 0.56f));
+        canvas.Image(key, World(ShipCentre), scale, (float)Rotation, Nightfall(s, Color.White, 0.56f));
     }
 
     private void DrawPropellers(Simulation s, SkyKind sky)
     {
         var storm = sky == SkyKind.Storm;
         var key = storm ? "prop/1" : "prop/0";
-        var scale = (float)(150.0 / aiv.Texture(key).Width * Zoom);
+        var scale = (float)(150.0 / canvas.Texture(key).Width * Zoom);
         var tint = Nightfall(s, Color.White, 0.56f);
         foreach (var hub in PropellerHubs)
         {
@@ -152,12 +152,12 @@ public sealed partial class ArenaRenderer
             var angle = storm
                 ? Time * 3 + (Math.Sin(Time * 1.7 + hub.X) * 1.4)
                 : Time * 19 * Math.Sign(hub.X);
-            aiv.Image(key, World(hub), scale, (float)(angle + Rotation),
+            canvas.Image(key, World(hub), scale, (float)(angle + Rotation),
                 storm ? Color.White : tint * 0.75f);
             if (!storm)
             {
                 // A fainter copy half a radian further round gives the blades a blurred look.
-                aiv.Image(key, World(hub), scale,
+                canvas.Image(key, World(hub), scale,
                     (float)(angle + 0.5 + Rotation), tint * 0.35f);
             }
         }
@@ -172,7 +172,7 @@ public sealed partial class ArenaRenderer
             var starboard = side >= 0 ? 1 : 0;
             var wingKey = "wing/" + set + (side < 0 ? "/port" : "/starboard");
             // A wing set without a texture for this side is skipped.
-            if (!aiv.Has(wingKey))
+            if (!canvas.Has(wingKey))
             {
                 continue;
             }
@@ -197,7 +197,7 @@ public sealed partial class ArenaRenderer
             // wave -1.
             var tile = asShadow ? tint : Multiply(
                 Color.Lerp(new Color(200, 196, 210), Color.White, (float)((0.5 - (0.5 * wave)))), tint);
-            aiv.Image(wingKey,
+            canvas.Image(wingKey,
                 World(new Vec(side * 600, -40) + shift),
                 (float)(2 * Zoom), (float)(Rotation + bank),
                 tile, new Vector2(side < 0 ? 300 : 20, 255), new Vector2((float)span, 1));
@@ -228,7 +228,7 @@ public sealed partial class ArenaRenderer
             spot += below * 0.5; // half the sea's rate, so the cloud layer parallaxes
             // The scale runs from 2.7 to 6 times the zoom.
             var scale = (float)((0.9 + (grow * 1.1)) * 3 * Zoom);
-            aiv.Image("cloud/" + (i % 3), World(spot), scale, (float)Rotation,
+            canvas.Image("cloud/" + (i % 3), World(spot), scale, (float)Rotation,
                 Canvas.WithOpacity(tint, (float)(opacity + (0.25 * Scatter.Fraction(i, 304)))));
         }
     }
@@ -246,7 +246,7 @@ public sealed partial class ArenaRenderer
                 var y = -200 + (band * 520) + (Math.Sin((x * 0.002) + (Time * 0.4) + band) * 160);
                 // Opacity runs from 0.04 to 0.16, times bright.
                 var a = (float)((0.1 + (0.06 * Math.Sin((x * 0.01) + (Time * 1.3) + (band * 2)))) * bright);
-                aiv.Glow(World(new Vec(x, y)), (float)(120 * Zoom), Canvas.WithOpacity(colour, a));
+                canvas.Glow(World(new Vec(x, y)), (float)(120 * Zoom), Canvas.WithOpacity(colour, a));
             }
         }
     }
@@ -257,12 +257,12 @@ public sealed partial class ArenaRenderer
     /// </summary>
     private void DrawRivalShip(Simulation s)
     {
-        var galleon = aiv.Texture("sky/galleon");
+        var galleon = canvas.Texture("sky/galleon");
         // The galleon crosses from -2100 to 2100 every 300 seconds, so its X runs from 240 to
         // 2760.
         var crossing = Measures.Mod(Time * 14, 4200) - 2100;
         var spot = new Vec(crossing * 0.6 + 1500, -900 + Math.Sin(Time * 0.3) * 20);
-        aiv.Image("sky/galleon", World(spot), (float)(3.2 * Zoom),
+        canvas.Image("sky/galleon", World(spot), (float)(3.2 * Zoom),
             (float)Rotation, Color.White * 0.8f);
 
         if (s.Encounter.Key != "duel" || !Budget.MovingScenery)
@@ -297,9 +297,9 @@ public sealed partial class ArenaRenderer
             var gun = World(hull + new Vec(cannon * width * 0.512, height * 0.384));
             var smoke = gun;
             smoke.Y += (float)(30 * Zoom);
-            aiv.Glow(gun, (float)(26 * Zoom) * (1 + fade),
+            canvas.Glow(gun, (float)(26 * Zoom) * (1 + fade),
                 Canvas.WithOpacity(RivalFlash, 0.8f * fade));
-            aiv.Glow(smoke, (float)(90 * Zoom), Canvas.WithOpacity(RivalWash, 0.18f * fade));
+            canvas.Glow(smoke, (float)(90 * Zoom), Canvas.WithOpacity(RivalWash, 0.18f * fade));
         }
     }
 
@@ -334,13 +334,13 @@ public sealed partial class ArenaRenderer
             var p = World(spot);
             var tip = World(spot + new Vec(70, 90));
             var shadow = Canvas.WithOpacity(new Color(20, 30, 60), 0.25f);
-            aiv.Line(tip - (sideways * wing) - (along * 4), tip, shadow, 2);
-            aiv.Line(tip, tip + (sideways * wing) - (along * 4), shadow, 2);
+            canvas.Line(tip - (sideways * wing) - (along * 4), tip, shadow, 2);
+            canvas.Line(tip, tip + (sideways * wing) - (along * 4), shadow, 2);
             // The stroke is never thinner than 1 pixel.
             var thick = (float)Math.Max(1, 2 * Zoom);
-            aiv.Line(p - (sideways * wing) - (along * (4 + flap)), p, new Color(250, 250, 246), thick);
-            aiv.Line(p, p + (sideways * wing) - (along * (4 + flap)), new Color(250, 250, 246), thick);
-            aiv.Rect(new Rectangle((int)p.X - 1, (int)p.Y - 1, 2, 2), new Color(60, 60, 70));
+            canvas.Line(p - (sideways * wing) - (along * (4 + flap)), p, new Color(250, 250, 246), thick);
+            canvas.Line(p, p + (sideways * wing) - (along * (4 + flap)), new Color(250, 250, 246), thick);
+            canvas.Rect(new Rectangle((int)p.X - 1, (int)p.Y - 1, 2, 2), new Color(60, 60, 70));
         }
     }
 
@@ -391,12 +391,12 @@ public sealed partial class ArenaRenderer
 
         // Opacity swings between 0.1 and 0.15.
         var ember = 0.125f + (0.025f * (float)Math.Sin(Time * 1.6));
-        Additive(() => aiv.Rect(WholeView, Canvas.WithOpacity(new Color(120, 30, 20), ember)));
+        Additive(() => canvas.Rect(WholeView, Canvas.WithOpacity(new Color(120, 30, 20), ember)));
     }
 
     private void DrawFarBolt(Vec where, int flash, float bright)
     {
-        aiv.Glow(World(where), (float)(700 * Zoom), Canvas.WithOpacity(new Color(190, 160, 255), 0.22f * bright));
+        canvas.Glow(World(where), (float)(700 * Zoom), Canvas.WithOpacity(new Color(190, 160, 255), 0.22f * bright));
         var top = World(where);
         for (var n = 6; n > 0; n--)
         {
@@ -406,7 +406,7 @@ public sealed partial class ArenaRenderer
             var bottom = top + new Vector2(
                 (float)((Scatter.Fraction((flash * 7) + 6 - n, 94) - 0.5) * 60 * Zoom),
                 (float)(70 * Zoom));
-            aiv.Line(top, bottom, Canvas.WithOpacity(new Color(235, 225, 255), 0.7f * bright),
+            canvas.Line(top, bottom, Canvas.WithOpacity(new Color(235, 225, 255), 0.7f * bright),
                 (float)Math.Max(1, 2 * Zoom));
             top = bottom;
         }
@@ -427,11 +427,11 @@ public sealed partial class ArenaRenderer
             var ahead = new Vec(-Math.Sin(angle) * radiusX, Math.Cos(angle) * radiusY) * (double)Math.Sign(speed);
             var turn = (float)(Math.Atan2(ahead.Y, ahead.X) + Rotation);
             var key = "wraith/" + ((int)((Time * 3) + (offset * 2)) % 4);
-            aiv.Image(key, World(spot), (float)(2.6 * Zoom), turn,
+            canvas.Image(key, World(spot), (float)(2.6 * Zoom), turn,
                 Canvas.WithOpacity(Color.White, 0.75f));
-            if (aiv.Has(key + "#glow"))
+            if (canvas.Has(key + "#glow"))
             {
-                Additive(() => aiv.Image(key + "#glow", World(spot), (float)(2.6 * Zoom), turn,
+                Additive(() => canvas.Image(key + "#glow", World(spot), (float)(2.6 * Zoom), turn,
                     Color.White * 0.7f));
             }
         }
@@ -450,7 +450,7 @@ public sealed partial class ArenaRenderer
         var live = StrikeLight(s);
         if (live > 0)
         {
-            aiv.Rect(WholeView,
+            canvas.Rect(WholeView,
                 Canvas.WithOpacity(new Color(170, 130, 255), 0.18f * live));
         }
     }
@@ -522,7 +522,7 @@ public sealed partial class ArenaRenderer
             for (var i = 0; i < LiftCrystals.Length; i++)
             {
                 var swell = Math.Sin((Time * 2.2) + LiftCrystals[i].Y);
-                aiv.Glow(World(LiftCrystals[i]), (float)((67.5 + (22.5 * swell)) * Zoom), light);
+                canvas.Glow(World(LiftCrystals[i]), (float)((67.5 + (22.5 * swell)) * Zoom), light);
             }
         });
     }
@@ -542,17 +542,17 @@ public sealed partial class ArenaRenderer
             : 0d;
 
         // Shadow first, then carriage and barrel; the flash right after firing, then smoke.
-        aiv.Ellipse(World(Along(-22) + new Vec(2, 4)),
+        canvas.Ellipse(World(Along(-22) + new Vec(2, 4)),
             25 * scale, 21 * scale, Canvas.WithOpacity(Color.Black, 0.3f));
-        aiv.Image(look + "/carriage", World(Along(-21)), scale, angle);
-        aiv.Image(look + "/barrel", World(Along(-19 - recoil)), scale, angle);
+        canvas.Image(look + "/carriage", World(Along(-21)), scale, angle);
+        canvas.Image(look + "/barrel", World(Along(-19 - recoil)), scale, angle);
         if (sinceFired is >= 0 and < 0.07)
         {
-            aiv.Image(look + "/flash", World(Along(9)), scale, angle);
+            canvas.Image(look + "/flash", World(Along(9)), scale, angle);
         }
         else if (sinceFired is >= 0.07 and < 0.28)
         {
-            aiv.Circle(World(Along(10 + (sinceFired * 22))),
+            canvas.Circle(World(Along(10 + (sinceFired * 22))),
                 (float)((4 + (sinceFired * 10)) * Zoom),
                 Canvas.Muted * (float)(0.2 * (1 - (sinceFired / 0.28))), 0);
         }
@@ -620,7 +620,7 @@ public sealed partial class ArenaRenderer
             points[n++] = World(corner);
         }
 
-        aiv.FillPolygon(points, color);
+        canvas.FillPolygon(points, color);
     }
 
     private static Vec[] CirclePoints(Vec centre, double radius, int count = 48)
@@ -639,7 +639,7 @@ public sealed partial class ArenaRenderer
         }
     }
 
-    private void Additive(Action draw) => aiv.Within(drawTransform, true, false, draw);
+    private void Additive(Action draw) => canvas.Within(drawTransform, true, false, draw);
 
-    private void InPixels(Action draw) => aiv.Within(drawTransform, false, true, draw);
+    private void InPixels(Action draw) => canvas.Within(drawTransform, false, true, draw);
 }

@@ -57,8 +57,8 @@ public sealed partial class ArenaRenderer
                 }
                 else
                 {
-                    aiv.Glow(feet, (26 + 18 * h + 14 * pop) * z, Canvas.WithOpacity(ink, 0.35f * h + 0.2f * pop));
-                    aiv.Glow(body, (16 + 12 * h) * z, Canvas.WithOpacity(new Color(255, 236, 150), CrispSquashMost * h + (max ? 0.08f : 0)));
+                    canvas.Glow(feet, (26 + 18 * h + 14 * pop) * z, Canvas.WithOpacity(ink, 0.35f * h + 0.2f * pop));
+                    canvas.Glow(body, (16 + 12 * h) * z, Canvas.WithOpacity(new Color(255, 236, 150), CrispSquashMost * h + (max ? 0.08f : 0)));
                 }
                 break;
             }
@@ -84,7 +84,7 @@ public sealed partial class ArenaRenderer
                     // Each fragment fills 72% of its slot, leaving gaps: with 4 pieces a 90° slot
                     // holds a 64.8° arc.
                     var b = a + Math.PI * 2 / pieces * 0.72;
-                    aiv.Arc(centre, r, a, b, Canvas.WithOpacity(Hue(i / 7.0), 0.35f + 0.5f * h), Math.Max(1f, 2 * z));
+                    canvas.Arc(centre, r, a, b, Canvas.WithOpacity(Hue(i / 7.0), 0.35f + 0.5f * h), Math.Max(1f, 2 * z));
                 }
                 // Full spectrum: second set of fragments chasing the other way.
                 if (h > TentacleRise)
@@ -94,7 +94,7 @@ public sealed partial class ArenaRenderer
                         var b = a + Math.PI * 2 / pieces * 0.5;
                         // Opacity climbs with heat above 0.45; at h 1 it is (1 - 0.45) * 1.1,
                         // about 0.6.
-                        aiv.Arc(centre, r * 0.72f, a, b, Canvas.WithOpacity(Hue(i / 7.0 + 0.5), (h - 0.45f) * 1.1f), Math.Max(1f, 1.2f * z));
+                        canvas.Arc(centre, r * 0.72f, a, b, Canvas.WithOpacity(Hue(i / 7.0 + 0.5), (h - 0.45f) * 1.1f), Math.Max(1f, 1.2f * z));
                     }
                 if (!max) break;
                 Additive(() => PrismGlints(centre, r, z, clock, h, max));
@@ -106,13 +106,13 @@ public sealed partial class ArenaRenderer
                 var mist = new Color(170, 215, 255);
                 if (!front)
                 {
-                    aiv.Glow(feet, (22 + 10 * pop) * z * h, Canvas.WithOpacity(mist, 0.22f * h));
+                    canvas.Glow(feet, (22 + 10 * pop) * z * h, Canvas.WithOpacity(mist, 0.22f * h));
                     for (var i = 0; i < 4; i++)
                     {
                         var cycle = (clock * FitEase + i * 0.25) % 1.0;
                         var p = feet + new Vector2((float)Math.Sin(clock * 0.5 + i * 1.7) * 16 * z,
                             (float)(2 - cycle * 6.0) * z);
-                        aiv.SoftEllipse(p, (13 + 7 * h) * z, (4.5f + 2.5f * h) * z,
+                        canvas.SoftEllipse(p, (13 + 7 * h) * z, (4.5f + 2.5f * h) * z,
                             Canvas.WithOpacity(mist, (0.1f + 0.12f * h + (max ? 0.08f : 0)) * (float)Math.Sin(cycle * Math.PI)));
                     }
                     var sparks = 5 + (int)(6 * h);
@@ -158,7 +158,7 @@ public sealed partial class ArenaRenderer
                 var pulse = max ? (float)(0.5 + 0.5 * Math.Sin(clock * 4)) : 0;
                 if (!front)
                 {
-                    aiv.Glow(feet, (20 + 10 * h + 14 * pop) * z, Canvas.WithOpacity(teal, 0.12f * h + 0.1f * pulse));
+                    canvas.Glow(feet, (20 + 10 * h + 14 * pop) * z, Canvas.WithOpacity(teal, 0.12f * h + 0.1f * pulse));
                     Additive(() =>
                     {
                         for (var i = 0; i < 10; i++)
@@ -169,15 +169,15 @@ public sealed partial class ArenaRenderer
                             if (Math.Sin(a) >= 0) continue;
                             var at = feet + new Vector2((float)Math.Cos(a) * 17 * z, (float)Math.Sin(a) * 7 * z);
                             var glow = Color.Lerp(teal, tip, (float)(i % 2));
-                            aiv.Ellipse(at, 1.1f * z, 1.1f * z, glow);
-                            aiv.Glow(at, 3.4f * z, Canvas.WithOpacity(glow, 0.25f + 0.3f * h + 0.3f * pulse));
+                            canvas.Ellipse(at, 1.1f * z, 1.1f * z, glow);
+                            canvas.Glow(at, 3.4f * z, Canvas.WithOpacity(glow, 0.25f + 0.3f * h + 0.3f * pulse));
                         }
                     });
                 }
                 // Where the leaf's light sits and how bright it is, for the thorn being drawn.
                 Vector2 LeafAt = default;
                 float LeafGlow = 0;
-                void DrawLeafGlow() => aiv.Glow(LeafAt, 3.4f * z, Canvas.WithOpacity(teal, LeafGlow));
+                void DrawLeafGlow() => canvas.Glow(LeafAt, 3.4f * z, Canvas.WithOpacity(teal, LeafGlow));
                 for (var i = 0; i < 8; i++)
                 {
                     var a = Math.PI * 2 * i / 8 + 0.35;
@@ -191,18 +191,18 @@ public sealed partial class ArenaRenderer
                     var at = feet + new Vector2((float)Math.Cos(a) * 17 * z, (float)Math.Sin(a) * 7 * z);
                     // A thorn: narrow spine, spreading barbs, a core of light.
                     var lean = (float)Math.Cos(a) * 0.35f;
-                    aiv.FillPolygon([at + new Vector2(-3 * z, 1 * z), at + new Vector2(-2 * z, -1.5f * z),
+                    canvas.FillPolygon([at + new Vector2(-3 * z, 1 * z), at + new Vector2(-2 * z, -1.5f * z),
                             at + new Vector2(2.5f * z, -1 * z), at + new Vector2(3 * z, 1.2f * z)],
                         spine);
-                    aiv.Line(at + new Vector2(-2 * z, -1.5f * z), at + new Vector2(2.5f * z, -1 * z), tip, Math.Max(1f, 0.8f * z));
+                    canvas.Line(at + new Vector2(-2 * z, -1.5f * z), at + new Vector2(2.5f * z, -1 * z), tip, Math.Max(1f, 0.8f * z));
                     var up = (4 + 5 * h + i % 3 * 1.5f) * grow * z * (1 + 0.35f * pop);
                     var wide = 1.6f * z;
                     var tipUp = at + new Vector2(lean * up, -up);
                     // The vine shape is filled whole, then its right half is painted teal over it,
                     // giving a two-tone leaf; keep this order.
-                    aiv.FillPolygon([at + new Vector2(-wide, 0), at + new Vector2(-wide + lean * up * 0.7f, -up * 0.7f),
+                    canvas.FillPolygon([at + new Vector2(-wide, 0), at + new Vector2(-wide + lean * up * 0.7f, -up * 0.7f),
                         tipUp, at + new Vector2(wide + lean * up * 0.7f, -up * 0.7f), at + new Vector2(wide, 0)], vine);
-                    aiv.FillPolygon([at, at + new Vector2(lean * up * 0.7f, -up * 0.7f),
+                    canvas.FillPolygon([at, at + new Vector2(lean * up * 0.7f, -up * 0.7f),
                         tipUp, at + new Vector2(wide + lean * up * 0.7f, -up * 0.7f), at + new Vector2(wide, 0)], teal);
                     // Assigned per thorn just before Additive(DrawLeafGlow), which takes no
                     // arguments; keep the assignments ahead of that call.
@@ -221,8 +221,8 @@ public sealed partial class ArenaRenderer
                             if (Math.Sin(a) < 0) continue;
                             var at = feet + new Vector2((float)Math.Cos(a) * 17 * z, (float)Math.Sin(a) * 7 * z);
                             var glow = Color.Lerp(teal, tip, (float)(i % 2));
-                            aiv.Ellipse(at, 1.1f * z, 1.1f * z, glow);
-                            aiv.Glow(at, 3.4f * z, Canvas.WithOpacity(glow, 0.25f + 0.3f * h + 0.3f * pulse));
+                            canvas.Ellipse(at, 1.1f * z, 1.1f * z, glow);
+                            canvas.Glow(at, 3.4f * z, Canvas.WithOpacity(glow, 0.25f + 0.3f * h + 0.3f * pulse));
                         }
                     });
                     AuraPeak(feet, body, z, peak, teal, new Color(200, 255, 240));
@@ -234,7 +234,7 @@ public sealed partial class ArenaRenderer
                             // upward while dimming.
                             var age = 1f - pop;
                             var p = feet + new Vector2((float)Math.Cos(aim) * (14 + 10 * age) * z, -(float)(age * 40 * z * (JonesSprays + FloatBreath * (i % 3) / 2)));
-                            aiv.FillPolygon([p + new Vector2(0, -2 * z), p + new Vector2(1.2f * z, 0), p + new Vector2(0, 2 * z), p + new Vector2(-1.2f * z, 0)],
+                            canvas.FillPolygon([p + new Vector2(0, -2 * z), p + new Vector2(1.2f * z, 0), p + new Vector2(0, 2 * z), p + new Vector2(-1.2f * z, 0)],
                                 Canvas.WithOpacity(Color.Lerp(teal, tip, i % 2), pop));
                         }
                 }
@@ -247,8 +247,8 @@ public sealed partial class ArenaRenderer
                 // Back half: a dark body of light behind the fighter.
                 if (!front)
                 {
-                    aiv.Glow(body, (22 + 12 * h + 16 * pop) * z, Canvas.WithOpacity(new Color(150, 90, 240), 0.18f + 0.18f * h));
-                    aiv.Glow(feet, (16 + 10 * h) * z, Canvas.WithOpacity(deep, 0.12f * h));
+                    canvas.Glow(body, (22 + 12 * h + 16 * pop) * z, Canvas.WithOpacity(new Color(150, 90, 240), 0.18f + 0.18f * h));
+                    canvas.Glow(feet, (16 + 10 * h) * z, Canvas.WithOpacity(deep, 0.12f * h));
                 }
                 // Capped at the length of voidBorn so voidBorn[m] stays in range whatever
                 // VoidMotes returns.
@@ -278,12 +278,12 @@ public sealed partial class ArenaRenderer
                             if (front)
                             {
                                 // Light in front: the accretion disc trailing into the body.
-                                aiv.Line(p, p + new Vector2((float)Math.Cos(a + UnravelGone) * 5 * z, (float)Math.Sin(a * 0.8 + UnravelGone) * 5 * z * 0.55f),
+                                canvas.Line(p, p + new Vector2((float)Math.Cos(a + UnravelGone) * 5 * z, (float)Math.Sin(a * 0.8 + UnravelGone) * 5 * z * 0.55f),
                                     Canvas.WithOpacity(core, 0.4f + 0.5f * h), Math.Max(1f, 1.4f * z));
                             }
-                            else aiv.Glow(p, s * 2, Canvas.WithOpacity(core, 0.5f * h));
-                            aiv.Ellipse(p, s, s, core);
-                            aiv.Glow(p, s * 3.5f, Canvas.WithOpacity(core, (0.2f + 0.4f * h) * swell));
+                            else canvas.Glow(p, s * 2, Canvas.WithOpacity(core, 0.5f * h));
+                            canvas.Ellipse(p, s, s, core);
+                            canvas.Glow(p, s * 3.5f, Canvas.WithOpacity(core, (0.2f + 0.4f * h) * swell));
                         });
                     }
                 });
@@ -297,7 +297,7 @@ public sealed partial class ArenaRenderer
                 var tip = Color.Lerp(new Color(255, 170, 60), new Color(255, 232, 120), h);
                 if (!front)
                 {
-                    aiv.Glow(feet - new Vector2(0, 6 * z), (20 + 12 * h + 12 * pop) * z,
+                    canvas.Glow(feet - new Vector2(0, 6 * z), (20 + 12 * h + 12 * pop) * z,
                         Canvas.WithOpacity(new Color(255, 140, 50), 0.22f * h));
                 }
                 var tongues = 6 + (int)(5 * h);
@@ -317,8 +317,8 @@ public sealed partial class ArenaRenderer
                         // Zero at the start and the end of each rise, so tongues appear and vanish
                         // softly.
                         var fade = (float)(Math.Sin(rise * Math.PI) * h);
-                        aiv.Glow(p, (6 - 3 * (float)rise) * z, Canvas.WithOpacity(tip, 0.45f * fade));
-                        aiv.Ellipse(p, (1.4f - 0.8f * (float)rise) * z, (1.8f - 1.1f * (float)rise) * z, Canvas.WithOpacity(tip, fade));
+                        canvas.Glow(p, (6 - 3 * (float)rise) * z, Canvas.WithOpacity(tip, 0.45f * fade));
+                        canvas.Ellipse(p, (1.4f - 0.8f * (float)rise) * z, (1.8f - 1.1f * (float)rise) * z, Canvas.WithOpacity(tip, fade));
                     }
                 });
                 if (!front) break;
@@ -337,12 +337,12 @@ public sealed partial class ArenaRenderer
                 // Bass is sound, so it's felt on both sides: magenta radiates forward, cyan hugs.
                 if (!front)
                 {
-                    aiv.Ellipse(feet, 22 * z, 9 * z, Canvas.WithOpacity(new Color(20, 10, 40), 0.3f * h));
-                    Additive(() => aiv.Glow(feet, (14 + 14 * kick) * z, Canvas.WithOpacity(cyan, (0.25f + 0.4f * kick) * h)));
+                    canvas.Ellipse(feet, 22 * z, 9 * z, Canvas.WithOpacity(new Color(20, 10, 40), 0.3f * h));
+                    Additive(() => canvas.Glow(feet, (14 + 14 * kick) * z, Canvas.WithOpacity(cyan, (0.25f + 0.4f * kick) * h)));
                 }
                 // The magenta glow is drawn in both passes, so it lands on both sides of the
                 // fighter.
-                Additive(() => aiv.Glow(body, (26 + 24 * kick + 14 * pop) * z, Canvas.WithOpacity(magenta, (0.3f + 0.35f * kick) * h)));
+                Additive(() => canvas.Glow(body, (26 + 24 * kick + 14 * pop) * z, Canvas.WithOpacity(magenta, (0.3f + 0.35f * kick) * h)));
                 if (!front) break;
                 AuraPeak(feet, body, z, peak, magenta, cyan);
                 break;
@@ -381,7 +381,7 @@ public sealed partial class ArenaRenderer
         for (var i = 0; i < ChevronsPerRing; i++)
         {
             var d = Around(Vector2.Zero, Math.PI * 2 * i / 14, 1, 1);
-            aiv.Line(centre + d * reach, centre + d * (reach + 6 * z), Canvas.WithOpacity(Hue(i / 14.0), pop), width);
+            canvas.Line(centre + d * reach, centre + d * (reach + 6 * z), Canvas.WithOpacity(Hue(i / 14.0), pop), width);
         }
     }
 
@@ -413,7 +413,7 @@ public sealed partial class ArenaRenderer
         var rays = Canvas.WithOpacity(hot, 0.7f * left);
         Additive(() =>
         {
-            aiv.Glow(body, (26 + 40 * eased) * z, flash);
+            canvas.Glow(body, (26 + 40 * eased) * z, flash);
             EllipseRing(feet, (12 + 52 * eased) * z, (5 + 21 * eased) * z, rim, Math.Max(1f, 3 * z * left));
             var inner = (10 + 30 * eased) * z;
             var outer = (16 + 46 * eased) * z;
@@ -422,7 +422,7 @@ public sealed partial class ArenaRenderer
             {
                 // Twelve rays squashed to 0.55 vertically to match the flattened ground ring.
                 var d = Around(Vector2.Zero, Math.PI * 2 * i / 12 + 0.26, 1, 0.55f);
-                aiv.Line(body + d * inner, body + d * outer, rays, width);
+                canvas.Line(body + d * inner, body + d * outer, rays, width);
             }
         });
     }
@@ -435,22 +435,22 @@ public sealed partial class ArenaRenderer
         Span<Vector2> points = stackalloc Vector2[Steps + 1];
         points[0] = new Vector2(centre.X + rx, centre.Y);
         for (var i = 1; i <= Steps; i++) points[i] = EllipsePoint(centre, rx, ry, Math.PI * 2 * i / Steps);
-        for (var i = 0; i < Steps; i++) aiv.Line(points[i], points[i + 1], ink, width);
+        for (var i = 0; i < Steps; i++) canvas.Line(points[i], points[i + 1], ink, width);
     }
 
     private static Vector2 EllipsePoint(Vector2 centre, float rx, float ry, double angle) => Around(centre, angle, rx, ry);
 
     private void Spark(Vector2 p, float size, Color ink)
     {
-        aiv.Ellipse(p, size * 0.7f, size * 0.7f, ink);
+        canvas.Ellipse(p, size * 0.7f, size * 0.7f, ink);
         // Multiplying a Color scales alpha as well as RGB, so the glow is also more transparent.
-        aiv.Glow(p, size * 2.2f, ink * 0.35f);
+        canvas.Glow(p, size * 2.2f, ink * 0.35f);
     }
 
     private void PlusMark(Vector2 p, float arm, Color ink, float width)
     {
-        aiv.Line(new Vector2(p.X - arm, p.Y), new Vector2(p.X + arm, p.Y), ink, width);
-        aiv.Line(new Vector2(p.X, p.Y - arm), new Vector2(p.X, p.Y + arm), ink, width);
+        canvas.Line(new Vector2(p.X - arm, p.Y), new Vector2(p.X + arm, p.Y), ink, width);
+        canvas.Line(new Vector2(p.X, p.Y - arm), new Vector2(p.X, p.Y + arm), ink, width);
     }
 
     private void Star(Vector2 p, float size, Color ink) => PlusMark(p, size, ink, Math.Max(1f, size * CrispSquashMost));
@@ -470,8 +470,8 @@ public sealed partial class ArenaRenderer
         if (kind == 1)
         {
             var diag = new Vector2(size * 0.7f, size * 0.7f);
-            aiv.Line(p - diag, p + diag, ink, width);
-            aiv.Line(p + new Vector2(-diag.X, diag.Y), p + new Vector2(diag.X, -diag.Y), ink, width);
+            canvas.Line(p - diag, p + diag, ink, width);
+            canvas.Line(p + new Vector2(-diag.X, diag.Y), p + new Vector2(diag.X, -diag.Y), ink, width);
             return;
         }
         if (kind == 2)
@@ -479,8 +479,8 @@ public sealed partial class ArenaRenderer
             BarbedFlake(p, size, spin, ink, width);
             return;
         }
-        aiv.Ellipse(p, size * 0.6f, size * 0.6f, ink);
-        aiv.Glow(p, size * 2, ink * 0.4f);
+        canvas.Ellipse(p, size * 0.6f, size * 0.6f, ink);
+        canvas.Glow(p, size * 2, ink * 0.4f);
     }
 
     private void BarbedFlake(Vector2 p, float size, double spin, Color ink, float width)
@@ -490,13 +490,13 @@ public sealed partial class ArenaRenderer
         for (var arm = 0; arm < 3; arm++)
         {
             var a = Around(Vector2.Zero, spin + arm * Math.PI / 3, 1, 1) * size * 1.3f;
-            aiv.Line(p + a, p - a, ink, barb);
+            canvas.Line(p + a, p - a, ink, barb);
             foreach (var side in Sides)
             {
                 var from = p + a * 0.6f * side;
                 var across = new Vector2(-a.Y, a.X) * CrispSquashMost;
-                aiv.Line(from, from + across + a * 0.15f * side, ink, thin);
-                aiv.Line(from, from - across + a * 0.15f * side, ink, thin);
+                canvas.Line(from, from + across + a * 0.15f * side, ink, thin);
+                canvas.Line(from, from - across + a * 0.15f * side, ink, thin);
             }
         }
     }

@@ -22,7 +22,7 @@ public sealed partial class ArenaRenderer
             corners[index] = Around(p, Math.PI * 2 * index / 6, r, r);
         }
 
-        aiv.Polygon(corners, ink, width);
+        canvas.Polygon(corners, ink, width);
     }
 
     /// <summary>
@@ -56,8 +56,8 @@ public sealed partial class ArenaRenderer
                 // from about u 0.77, held there.
                 Additive(() =>
                 {
-                    aiv.Line(p, p - new Vector2(0, s), Canvas.WithOpacity(gold, a * k), Math.Max(1, 1.5f * z));
-                    aiv.Ellipse(p - new Vector2(0, s), .6f * z, 1.5f * z, Canvas.WithOpacity(pale, a * k));
+                    canvas.Line(p, p - new Vector2(0, s), Canvas.WithOpacity(gold, a * k), Math.Max(1, 1.5f * z));
+                    canvas.Ellipse(p - new Vector2(0, s), .6f * z, 1.5f * z, Canvas.WithOpacity(pale, a * k));
                 });
                 return true;
             }
@@ -78,7 +78,7 @@ public sealed partial class ArenaRenderer
 
                     // The hole's height is 0.55 of its width, and it shrinks to 0.4 of its size as
                     // the pinch closes.
-                    aiv.Ellipse(seat, size * .28f * (.4f + (.6f * pinch)), size * .28f * (.4f + (.6f * pinch)) * .55f,
+                    canvas.Ellipse(seat, size * .28f * (.4f + (.6f * pinch)), size * .28f * (.4f + (.6f * pinch)) * .55f,
                         Canvas.WithOpacity(new Color(30, 18, 60), a * .95f * pinch));
                     EllipseRing(seat, size * .28f * (.4f + (.6f * pinch)), size * .28f * (.4f + (.6f * pinch)) * .55f,
                         Canvas.WithOpacity(deep, a), Math.Max(1, 1.3f * z));
@@ -88,7 +88,7 @@ public sealed partial class ArenaRenderer
                         // the centre's opacity.
                         float along = (streak - 2f) * .6f;
                         Vector2 from = seat + Rotate(dir, along), to = seat + (dir * size * .55f * burst) + Rotate(dir, along * .5f);
-                        aiv.Line(from, to, Canvas.WithOpacity(lit, a * burst * (1 - .5f * Math.Abs(along))),
+                        canvas.Line(from, to, Canvas.WithOpacity(lit, a * burst * (1 - .5f * Math.Abs(along))),
                             Math.Max(1, .9f * z));
                     }
                 });
@@ -119,18 +119,18 @@ public sealed partial class ArenaRenderer
                     var around = Rotate(dir, (thorn - 1) * .8f);
                     Vector2 tip = p + (around * size * .85f * u), down = around * 2.6f * z;
                     var width = new Vector2(-around.Y, around.X) * 1.1f * z;
-                    aiv.FillPolygon([tip + down, tip + width, tip - (down * .6f), tip - width],
+                    canvas.FillPolygon([tip + down, tip + width, tip - (down * .6f), tip - width],
                         Canvas.WithOpacity(thorn == 1 ? teal : ink, Math.Min(1f, a * k * 1.2f)));
                 }
 
                 // A small stone at the centre the thorns spring from, lit for the first moments.
-                Canvas art = aiv; art.FillPolygon([p + new Vector2(-1.5f * z, 0), p + new Vector2(0, -1.2f * z), p + new Vector2(1.5f * z, 0), p + new Vector2(0, 1f * z)], Canvas.WithOpacity(new Color(120, 112, 104), a * k));
+                Canvas art = canvas; art.FillPolygon([p + new Vector2(-1.5f * z, 0), p + new Vector2(0, -1.2f * z), p + new Vector2(1.5f * z, 0), p + new Vector2(0, 1f * z)], Canvas.WithOpacity(new Color(120, 112, 104), a * k));
                 if (u < .3f)
                 {
                     Additive(() =>
                     {
-                        aiv.Line(p + new Vector2(-1.5f * z, 0), p + new Vector2(.5f * z, -1.2f * z), Canvas.WithOpacity(teal, a), Math.Max(1, 1.2f * z));
-                        aiv.Line(p + new Vector2(1.5f * z, 0), p + new Vector2(-.5f * z, -.4f * z), Canvas.WithOpacity(teal, a), Math.Max(1, 1.2f * z));
+                        canvas.Line(p + new Vector2(-1.5f * z, 0), p + new Vector2(.5f * z, -1.2f * z), Canvas.WithOpacity(teal, a), Math.Max(1, 1.2f * z));
+                        canvas.Line(p + new Vector2(1.5f * z, 0), p + new Vector2(-.5f * z, -.4f * z), Canvas.WithOpacity(teal, a), Math.Max(1, 1.2f * z));
                     });
                 }
 
@@ -164,8 +164,8 @@ public sealed partial class ArenaRenderer
                     {
                         for (int arc = 0; arc < 3; arc++)
                         {
-                            aiv.Line(p - new Vector2(0, s * 1.35f), p - new Vector2(s * .8f, 0), Canvas.WithOpacity(ice, .55f * a), Math.Max(1, .7f * z));
-                            aiv.Line(p - new Vector2(0, s * 1.35f), p + new Vector2(s * .8f, 0), Canvas.WithOpacity(ice, .55f * a), Math.Max(1, .7f * z));
+                            canvas.Line(p - new Vector2(0, s * 1.35f), p - new Vector2(s * .8f, 0), Canvas.WithOpacity(ice, .55f * a), Math.Max(1, .7f * z));
+                            canvas.Line(p - new Vector2(0, s * 1.35f), p + new Vector2(s * .8f, 0), Canvas.WithOpacity(ice, .55f * a), Math.Max(1, .7f * z));
                         }
                     });
                 }
@@ -202,7 +202,7 @@ public sealed partial class ArenaRenderer
                 var mint = new Color(90, 230, 200);
                 var amethyst = new Color(176, 124, 240);
                 // The crack opens across the facing over the first 0.3.
-                aiv.Line(p - (aside * size * .3f), p + (aside * size * .3f * (float)Measures.Smoothstep(0, .3, u)), Canvas.WithOpacity(new Color(40, 36, 40), a * k), Math.Max(1, 1.4f * z));
+                canvas.Line(p - (aside * size * .3f), p + (aside * size * .3f * (float)Measures.Smoothstep(0, .3, u)), Canvas.WithOpacity(new Color(40, 36, 40), a * k), Math.Max(1, 1.4f * z));
                 for (int shard = 0; shard < 4; shard++)
                 {
                     // Four shards spread ±0.9 radians; the u² drop makes them fall faster as the
@@ -212,7 +212,7 @@ public sealed partial class ArenaRenderer
 
                     // A chunk with FLAT crystal faces, like hand-made pixel art,
                     // rather than one big fill bleeding no matter how solid.
-                    aiv.FillPolygon([
+                    canvas.FillPolygon([
                         tip + new Vector2(0, -fall * 1.3f), tip + new Vector2(fall * .7f, 0),
                         tip + new Vector2(0, fall * .5f), tip + new Vector2(-fall * .7f, 0)],
                         Canvas.WithOpacity(shard % 2 == 0 ? mint : amethyst, Math.Min(1f, a * k * 1.2f)));
@@ -229,13 +229,13 @@ public sealed partial class ArenaRenderer
                     // Six coins spread ±1.125 radians and drop with u²; coins 0 and 3 take the
                     // darker gold.
                     Vector2 out_ = Rotate(dir, (coin - 2.5f) * .45f), at = p + (out_ * size * .8f * u) + new Vector2(0, u * u * 8f * z);
-                    aiv.Rect(new Rectangle((int)at.X, (int)at.Y, (int)Math.Max(1, 1.8f * z), (int)Math.Max(1, 1.2f * z)),
+                    canvas.Rect(new Rectangle((int)at.X, (int)at.Y, (int)Math.Max(1, 1.8f * z), (int)Math.Max(1, 1.2f * z)),
                         Canvas.WithOpacity(coin % 3 == 0 ? new Color(184, 136, 40) : gold, Math.Min(1f, a * k * 1.2f)));
                 }
 
                 if (u < .35f)
                 {
-                    Additive(() => aiv.Ellipse(p, size * .45f * u, size * .45f * .5f * u, Canvas.WithOpacity(gold, a * .4f)));
+                    Additive(() => canvas.Ellipse(p, size * .45f * u, size * .45f * .5f * u, Canvas.WithOpacity(gold, a * .4f)));
                 }
 
                 return true;
@@ -253,8 +253,8 @@ public sealed partial class ArenaRenderer
                     // len is zero at both ends of the burst and longest at u 0.5.
                     float len = size * 1.1f * (float)Math.Sin(u * Math.PI);
                     Spark(s, Math.Max(1, 1.3f * z), Canvas.WithOpacity(lamp, a));
-                    aiv.SoftEllipse(s, len, 1.2f * z, Canvas.WithOpacity(white, a * .5f));
-                    aiv.SoftEllipse(s, len, 1.2f * z, Canvas.WithOpacity(lamp, a * 1.500f));
+                    canvas.SoftEllipse(s, len, 1.2f * z, Canvas.WithOpacity(white, a * .5f));
+                    canvas.SoftEllipse(s, len, 1.2f * z, Canvas.WithOpacity(lamp, a * 1.500f));
                     Spark(s, len * .55f, Canvas.WithOpacity(white, a * .6f));
                 });
                 return true;
@@ -277,7 +277,7 @@ public sealed partial class ArenaRenderer
                     // the figure is the failure rather than a near miss.
                     bool across = angle is > -Math.PI && angle <= -Math.PI / 2;
                     // At angle 0 the sign is 0 and the thorn runs straight back along dir.
-                    aiv.Line(p, p - (Rotate(dir, Math.Sign(angle)) * size * .4f), Canvas.WithOpacity(across ? Color.Red : new Color(90, 200, 255), a), Math.Max(1, 1.5f * z));
+                    canvas.Line(p, p - (Rotate(dir, Math.Sign(angle)) * size * .4f), Canvas.WithOpacity(across ? Color.Red : new Color(90, 200, 255), a), Math.Max(1, 1.5f * z));
                 });
                 return true;
             }
@@ -292,8 +292,8 @@ public sealed partial class ArenaRenderer
                     return false;
                 }
 
-                string look = PlayerPrefix(true), walk = aiv.FrameKey(look, 0, BodyView("player/", playerDrawnFacing));
-                SpriteArt body = aiv.Has(walk) ? aiv.Texture(walk) : null;
+                string look = PlayerPrefix(true), walk = canvas.FrameKey(look, 0, BodyView("player/", playerDrawnFacing));
+                SpriteArt body = canvas.Has(walk) ? canvas.Texture(walk) : null;
                 if (body == null)
                 {
                     // Without a walk texture nothing draws, yet the burst counts as handled.
@@ -309,7 +309,7 @@ public sealed partial class ArenaRenderer
                 if (u < .75f)
                 {
                     // The ghost fades out over the first three quarters.
-                    aiv.Image(walk, from, z, 0, Canvas.WithOpacity(ghost, .5f * a * (1 - (u / .75f))), FeetOf(body), null);
+                    canvas.Image(walk, from, z, 0, Canvas.WithOpacity(ghost, .5f * a * (1 - (u / .75f))), FeetOf(body), null);
                 }
 
                 if (u > .5f)
@@ -336,14 +336,14 @@ public sealed partial class ArenaRenderer
     /// </summary>
     private void FireBody(Vector2 p, float size, float u, float tall, float half, Vector2 lean, Color root, Color tip, float opacity, float z)
     {
-        aiv.FillPolygon([
+        canvas.FillPolygon([
             p + new Vector2(-half, 0f),
             p + new Vector2(-half * 0.6f, -tall * 0.5f) + lean * 0.5f,
             p - new Vector2(0f, tall) + lean,
             p + new Vector2(half * 0.6f, -tall * 0.5f) + lean * 0.5f,
             p + new Vector2(half, 0f)
         ], Canvas.WithOpacity(root, 0.6f * opacity));
-        aiv.FillPolygon([
+        canvas.FillPolygon([
             p + new Vector2(-half * 0.5f, 0f),
             p - new Vector2(0f, tall * 0.6f) + lean * 0.7f,
             p + new Vector2(half * 0.5f, 0f)

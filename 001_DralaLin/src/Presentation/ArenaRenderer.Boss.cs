@@ -13,7 +13,7 @@ namespace DralaLin.Presentation;
 public sealed partial class ArenaRenderer
 {
     private void PoolShadow(Vector2 under, float across, float deep, float dark) =>
-        aiv.SoftEllipse(under, across, deep, Canvas.WithOpacity(Color.Black, dark));
+        canvas.SoftEllipse(under, across, deep, Canvas.WithOpacity(Color.Black, dark));
 
     /// <summary>Puts the boss back to facing straight down, with no turn, reaction or
     /// idle action pending.</summary>
@@ -286,7 +286,7 @@ public sealed partial class ArenaRenderer
         look.Stance(this, fight, pose);
 
         // The count is at least 1, so FrameOf's modulo never divides by zero.
-        pose.Frame = FrameOf(pose.State, Math.Max(1, aiv.FrameCount(pose.Look + "/" + pose.State)), bossHurt, windup, bossFire, pace);
+        pose.Frame = FrameOf(pose.State, Math.Max(1, canvas.FrameCount(pose.Look + "/" + pose.State)), bossHurt, windup, bossFire, pace);
 
         // The body hovers, bobbing on its own rhythm and sinking as it winds up.
         double bob = anim.On("boss_hover")
@@ -337,7 +337,7 @@ public sealed partial class ArenaRenderer
     private void DrawBody(ActorPose pose)
     {
         string id = pose.Look + "/" + pose.State;
-        int frames = Math.Max(1, aiv.FrameCount(id));
+        int frames = Math.Max(1, canvas.FrameCount(id));
         var on = new Vector2((float)pose.Sx, (float)pose.Sy);
 
         // Onion skin over the BOSS action: the previous and next frame of this very
@@ -427,7 +427,7 @@ public sealed partial class ArenaRenderer
     /// </summary>
     private void PoseReadout(ActorPose pose, double windup, double fire, double hurt, double breath)
     {
-        int frames = Math.Max(1, aiv.FrameCount(pose.Look + "/" + pose.State));
+        int frames = Math.Max(1, canvas.FrameCount(pose.Look + "/" + pose.State));
         var text = new System.Text.StringBuilder();
         // The frame is shown counting from 1.
         text.Append($"{pose.Look}/{pose.State} {pose.Frame + 1}/{frames}  sx {pose.Sx:0.000} sy {pose.Sy:0.000} lift {pose.Lift:0.0}");

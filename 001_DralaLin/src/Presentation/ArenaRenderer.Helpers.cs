@@ -26,30 +26,30 @@ namespace DralaLin.Presentation
             /// <summary>One star: a soft glow under a crisp square pixel.</summary>
             void DrawStar(Vec2 q, float px, Col star, float fade)
             {
-                aiv.Glow(q, px * 1.8f, Canvas.WithOpacity(star, .4f * fade));
+                canvas.Glow(q, px * 1.8f, Canvas.WithOpacity(star, .4f * fade));
                 // Snapped to whole pixels and at least 1 wide, so a star at px = 0.4 still shows
                 // as one pixel.
-                aiv.Rect(new Rectangle((int)MathF.Round(q.X - px * .5f), (int)MathF.Round(q.Y - px * .5f),
+                canvas.Rect(new Rectangle((int)MathF.Round(q.X - px * .5f), (int)MathF.Round(q.Y - px * .5f),
                     (int)Math.Max(1f, MathF.Round(px)), (int)Math.Max(1f, MathF.Round(px))), Canvas.WithOpacity(star, fade));
             }
 
             /// <summary>A twinkle: a glow crossed by two short lines.</summary>
             void Twinkle(Vec2 p, float px, Col ink, float a)
             {
-                aiv.Glow(p, px * 1.6f, Canvas.WithOpacity(ink, .45f * a));
+                canvas.Glow(p, px * 1.6f, Canvas.WithOpacity(ink, .45f * a));
                 // Arms shrink with a, so a fading twinkle also contracts; line width stays at one
                 // pixel or more.
                 float arm = px * .9f * a;
                 float width = Math.Max(1f, px * .3f);
-                aiv.Line(p - new Vec2(arm, 0), p + new Vec2(arm, 0), Canvas.WithOpacity(ink, a), width);
-                aiv.Line(p - new Vec2(0, arm), p + new Vec2(0, arm), Canvas.WithOpacity(ink, a), width);
+                canvas.Line(p - new Vec2(arm, 0), p + new Vec2(arm, 0), Canvas.WithOpacity(ink, a), width);
+                canvas.Line(p - new Vec2(0, arm), p + new Vec2(0, arm), Canvas.WithOpacity(ink, a), width);
             }
 
             /// <summary>The pulsing ward circle around a body.</summary>
             void WardRing(Vec2 body, float r, double clock, float zoom)
             {
                 // Opacity pulses between .25 and .45.
-                aiv.Circle(body, r, Canvas.WithOpacity(WardColor, .35f + .1f * (float)Math.Sin(clock * 3)), Math.Max(1f, 1.5f * zoom));
+                canvas.Circle(body, r, Canvas.WithOpacity(WardColor, .35f + .1f * (float)Math.Sin(clock * 3)), Math.Max(1f, 1.5f * zoom));
             }
 
             /// <summary>Maps a sprite-part point around its middle, mirrored if asked, then turned onto the centre.</summary>
@@ -70,11 +70,11 @@ namespace DralaLin.Presentation
                 // Only the base image goes through pixel-art mode; the shine reuses the same
                 // geometry so it lies exactly over it.
                 if (CrispActors)
-                    InPixelArtMode(() => aiv.ImagePart(key, point, scale, rotation, color, anchor, stretch, source, effects));
+                    InPixelArtMode(() => canvas.ImagePart(key, point, scale, rotation, color, anchor, stretch, source, effects));
                 else
-                    aiv.ImagePart(key, point, scale, rotation, color, anchor, stretch, source, effects);
+                    canvas.ImagePart(key, point, scale, rotation, color, anchor, stretch, source, effects);
                 if (lit)
-                    Additive(() => aiv.ImagePart(shine, point, scale, rotation, light, anchor, stretch, source, effects));
+                    Additive(() => canvas.ImagePart(shine, point, scale, rotation, light, anchor, stretch, source, effects));
             }
 
         #endregion

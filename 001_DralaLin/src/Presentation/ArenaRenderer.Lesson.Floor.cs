@@ -114,7 +114,7 @@ public sealed partial class ArenaRenderer
             double rise = Measures.Mod(Time * 20 + i * 13, ShotsReach);
             var spot = World(centre + Vec.Direction(System.Math.PI * 2 * i / 10 + Time * JonesSprays) * (reach * dropped));
             spot.Y -= (float)(rise * Zoom);
-            aiv.Rect(new Rectangle((int)spot.X, (int)spot.Y, speck, speck),
+            canvas.Rect(new Rectangle((int)spot.X, (int)spot.Y, speck, speck),
                      Canvas.WithOpacity(chalk, (float)(1 - rise / ShotsReach)));
         }
     }
@@ -128,9 +128,9 @@ public sealed partial class ArenaRenderer
         float ring = 14 * z;
         if (lit)
         {
-            Additive(() => aiv.Glow(at, 2.4f * ring, Canvas.WithOpacity(LampFlame, 0.55f)));
-            aiv.Circle(at, 0.8f * ring, Canvas.Gold);
-            aiv.Circle(at, 0.4f * ring, Color.White);
+            Additive(() => canvas.Glow(at, 2.4f * ring, Canvas.WithOpacity(LampFlame, 0.55f)));
+            canvas.Circle(at, 0.8f * ring, Canvas.Gold);
+            canvas.Circle(at, 0.4f * ring, Color.White);
             return;
         }
         // Each later lamp breathes a little out of step with the one before;
@@ -138,9 +138,9 @@ public sealed partial class ArenaRenderer
         float breath = 0.5f + 0.5f * Swing(4, -0.6 * index);
         // breath runs from 0 to 1, so the fill's opacity runs from 0.15 to 0.3.
         Spot(at, ring, Chalk, 0.15f * (1 + breath));
-        aiv.Circle(at, ring, Canvas.WithOpacity(Chalk, 0.85f), System.Math.Max(1.5f, 2 * z));
+        canvas.Circle(at, ring, Canvas.WithOpacity(Chalk, 0.85f), System.Math.Max(1.5f, 2 * z));
         SmallFlame(at, 6 * z, 3.5f * z, 2 * z, Canvas.WithOpacity(LampShade, 0.9f));
-        aiv.Circle(at, 2, Chalk);
+        canvas.Circle(at, 2, Chalk);
         if (upNext) DrawNextLightCall(at, ring, z);
     }
 
@@ -155,24 +155,24 @@ public sealed partial class ArenaRenderer
     private void DrawNextLightCall(Vector2 at, float ring, float z)
     {
         float blink = 0.5f + 0.5f * Swing(8, 0);
-        aiv.Circle(at, ring + 2 * z, Canvas.WithOpacity(ChalkGreen, 0.55f + 0.45f * blink), System.Math.Max(2, 3 * z));
+        canvas.Circle(at, ring + 2 * z, Canvas.WithOpacity(ChalkGreen, 0.55f + 0.45f * blink), System.Math.Max(2, 3 * z));
         Ping(at, ring, 30 * z, Time * BackingOff, ChalkGreen, 0.85f);
         // A soft glow pulses with the blink.
-        Additive(() => aiv.Glow(at, 2.2f * ring, Canvas.WithOpacity(ChalkGreen, CrispSquashMost + 0.2f * blink)));
+        Additive(() => canvas.Glow(at, 2.2f * ring, Canvas.WithOpacity(ChalkGreen, CrispSquashMost + 0.2f * blink)));
         // The absolute swing makes the arrow bounce upward off the ring rather than dipping into
         // it.
         var tip = at - new Vector2(0, ring + 8 * z * (1 + System.Math.Abs(Swing(EyeWinks, 0))));
         Triangle(tip, tip + new Vector2(-9, -11) * z, tip + new Vector2(9, -11) * z, ChalkGreen);
         // The shaft sits above the head, so the arrow points down at the lamp.
         var shaft = new Rectangle((int)(tip.X - 3 * z), (int)(tip.Y - 22 * z), System.Math.Max(2, (int)(6 * z)), (int)(12 * z));
-        aiv.Rect(shaft, ChalkGreen);
+        canvas.Rect(shaft, ChalkGreen);
     }
 
     private void Ping(Vector2 at, float from, float travel, double clock, Color tone, float strength)
     {
         // One ping per unit of clock: the ring grows outward and fades to nothing, then restarts.
         float u = (float)Measures.Mod(clock, 1);
-        aiv.Circle(at, from + travel * u, Canvas.WithOpacity(tone, strength * (1 - u)), 2);
+        canvas.Circle(at, from + travel * u, Canvas.WithOpacity(tone, strength * (1 - u)), 2);
     }
 
     /// <summary>A dotted chalk trail from one point toward another, stopping short
@@ -193,8 +193,8 @@ public sealed partial class ArenaRenderer
             // strength.
             float shown = (float)System.Math.Clamp(System.Math.Min(at, length - at) / ShotsReach, 0, 1);
             var spot = World(from + way * at);
-            Additive(() => aiv.Glow(spot, (float)(8 * Zoom), Canvas.WithOpacity(ChalkGreen, 0.5f * shown)));
-            aiv.Rect(new Rectangle((int)spot.X - speck / 2, (int)spot.Y - speck / 2, speck, speck), Canvas.WithOpacity(Chalk, shown));
+            Additive(() => canvas.Glow(spot, (float)(8 * Zoom), Canvas.WithOpacity(ChalkGreen, 0.5f * shown)));
+            canvas.Rect(new Rectangle((int)spot.X - speck / 2, (int)spot.Y - speck / 2, speck, speck), Canvas.WithOpacity(Chalk, shown));
         }
     }
 
@@ -206,7 +206,7 @@ public sealed partial class ArenaRenderer
         float ring = (float)reach * ZoomF;
         float breath = 0.5f + 0.5f * Swing(4, 0);
         Spot(at, ring, ChalkGreen, 0.12f + 0.1f * breath);
-        aiv.Circle(at, ring, ChalkGreen, System.Math.Max(2, 3 * ZoomF));
+        canvas.Circle(at, ring, ChalkGreen, System.Math.Max(2, 3 * ZoomF));
         // Four arrowheads a quarter turn apart orbit at 0.5 radians a second; the tip is nearest
         // the ring and the tail is outward, so they point in.
         foreach (var turn in new[] { 0.0, 0.25, 0.5, 0.75 })

@@ -39,8 +39,8 @@ public sealed partial class ArenaRenderer
             var bowed = (fromScreen + aim) / 2 - new Vector2(0, 120);
             // A quadratic Bezier: v = 0 gives the start and v = 1 lands exactly on the lantern.
             var at = w * w * fromScreen + 2 * w * v * bowed + v * v * aim;
-            Additive(() => aiv.Glow(at, size * 5, Canvas.WithOpacity(LampFlame, 0.7f)));
-            aiv.Rect(new Rectangle((int)(at.X - size / 2), (int)(at.Y - size / 2), (int)size, (int)size), Color.White);
+            Additive(() => canvas.Glow(at, size * 5, Canvas.WithOpacity(LampFlame, 0.7f)));
+            canvas.Rect(new Rectangle((int)(at.X - size / 2), (int)(at.Y - size / 2), (int)size, (int)size), Color.White);
         }
     }
 
@@ -48,8 +48,8 @@ public sealed partial class ArenaRenderer
     /// ink on top.</summary>
     private void DroppedText(string words, Vector2 at, int size, Vector2 drop, Color under, Color ink)
     {
-        aiv.Text(words, at + drop, size, under, true, true);
-        aiv.Text(words, at, size, ink, true, true);
+        canvas.Text(words, at + drop, size, under, true, true);
+        canvas.Text(words, at, size, ink, true, true);
     }
 
     /// <summary>The practice gun and Wren, with the farther one drawn first.</summary>
@@ -66,7 +66,7 @@ public sealed partial class ArenaRenderer
 
     /// <summary>How many frames a state has, straight from the atlas - the renderer
     /// never hard-codes a frame count it did not get from the art.</summary>
-    private int FramesOf(string state) => Math.Max(1, aiv.FrameCount(aiv.Join("wren", state)));
+    private int FramesOf(string state) => Math.Max(1, canvas.FrameCount(canvas.Join("wren", state)));
 
     /// <summary>Which pose Wren shows now, and the frame of it.</summary>
     private (string Pose, int Cel) WrenPoseNow(TutorialCoach lesson)
@@ -115,8 +115,8 @@ public sealed partial class ArenaRenderer
         if (pose == "idle" && drawPose == "point" && toward.LengthSquared > 1) faces = toward.Normalized;
 
         // The shadow goes down first so the sprite covers it.
-        aiv.Ellipse(World(lesson.Wren), 17 * ZoomF, 6 * ZoomF, Canvas.WithOpacity(new(20, 40, 50), 0.32f));
-        Sprite(aiv.Join("wren", drawPose), drawCel, lesson.Wren, faces, 2);
+        canvas.Ellipse(World(lesson.Wren), 17 * ZoomF, 6 * ZoomF, Canvas.WithOpacity(new(20, 40, 50), 0.32f));
+        Sprite(canvas.Join("wren", drawPose), drawCel, lesson.Wren, faces, 2);
     }
 
     /// <summary>The practice gun: a pixel-art basket on the sand, the cannon over
@@ -131,10 +131,10 @@ public sealed partial class ArenaRenderer
 
         // The basket is drawn straight, never rotated.
         var basketAt = World(gun + new Vec(60, 16));
-        var basket = aiv.Texture("gun/basket");
+        var basket = canvas.Texture("gun/basket");
         GroundShadow(basketAt, 16 * z, 5 * z, CrispSquashMost);
         // Anchored at the bottom centre, four pixels up, so the basket stands on its spot.
-        aiv.Image("gun/basket", basketAt, z, 0f, origin: new Vector2(basket.Width / 2f, basket.Height - 4));
+        canvas.Image("gun/basket", basketAt, z, 0f, origin: new Vector2(basket.Width / 2f, basket.Height - 4));
 
         DrawCannon(gun + at * 22, at, lesson.CannonFired, "gun");
 
@@ -142,7 +142,7 @@ public sealed partial class ArenaRenderer
         if (lesson.CannonCharge < 0) return;
         float build = (float)lesson.CannonCharge;
         var fuse = World(gun - at * 18) - new Vector2(0, 4 * z);
-        Additive(() => aiv.Glow(fuse, (6 + 10 * build) * z, Canvas.WithOpacity(LampFlame, 0.3f + 0.5f * build)));
+        Additive(() => canvas.Glow(fuse, (6 + 10 * build) * z, Canvas.WithOpacity(LampFlame, 0.3f + 0.5f * build)));
         // For example, a half charge gives 4 sparks and a glow radius of 11 times the zoom.
         int sparks = 2 + (int)(4 * build);
         int spec = Fleck(2);
@@ -151,7 +151,7 @@ public sealed partial class ArenaRenderer
             // Sparks are 2.4 radians apart and the whole spray turns 9 radians a second.
             var dir = ScreenWay(Time * 9 + i * 2.4);
             var spark = fuse + dir * ((3 + 5 * build + 2 * Swing(23, i)) * z);
-            aiv.Rect(new Rectangle((int)spark.X, (int)spark.Y, spec, spec),
+            canvas.Rect(new Rectangle((int)spark.X, (int)spark.Y, spec, spec),
                      i % 2 == 0 ? Color.White : LampFlame);
         }
     }
@@ -180,17 +180,17 @@ public sealed partial class ArenaRenderer
             // The extra pixel of height covers gaps left where the band edges round down to whole
             // pixels.
             var tier = new Rectangle((int)(at.X - wide * z / 2), (int)(at.Y - (t + 1) * bandH), (int)(wide * z), (int)bandH + 1);
-            aiv.Rect(tier, t % 2 == 0 ? TowerWhite : TowerRed);
+            canvas.Rect(tier, t % 2 == 0 ? TowerWhite : TowerRed);
             // Only the width changes, so the shadow strip hugs the left edge; it is never narrower
             // than two pixels.
             tier.Width = (int)Math.Max(2, wide * z * 0.22f);
-            aiv.Rect(tier, Color.Black * 0.12f); // the round shadow side
+            canvas.Rect(tier, Color.Black * 0.12f); // the round shadow side
         }
         // The same 170-unit lift as LanternTop; the two must match or the motes miss the lamp
         // drawn here.
         var lamp = at - new Vector2(0, 170 * z);
-        aiv.Rect(Block(lamp, -14, -14, 28, 20, z), new Color(60, 64, 70));
-        aiv.Rect(Block(lamp, -9, -10, 18, 12, z), Color.Lerp(new Color(70, 76, 84), LampLit, CrispSquashMost + 0.75f * glow)); // the glass, lit from within
+        canvas.Rect(Block(lamp, -14, -14, 28, 20, z), new Color(60, 64, 70));
+        canvas.Rect(Block(lamp, -9, -10, 18, 12, z), Color.Lerp(new Color(70, 76, 84), LampLit, CrispSquashMost + 0.75f * glow)); // the glass, lit from within
         if (!Budget.Glows || glow <= 0.01f) return; // the switched-off lamp has nothing to shine yet
         var angle = Time * WardenSinks;
         // The vertical part is squashed to 0.45, so the sweep traces a flattened ellipse.
@@ -200,7 +200,7 @@ public sealed partial class ArenaRenderer
 
     private void ShineBeam(Vector2 lamp, Vector2 beam, float glow, float z)
     {
-        aiv.Glow(lamp, (16 + 24 * glow) * z, Canvas.WithOpacity(LampLit, 0.6f * glow));
+        canvas.Glow(lamp, (16 + 24 * glow) * z, Canvas.WithOpacity(LampLit, 0.6f * glow));
         // Perpendicular to the beam; it sets the beam's half-width at the tip to 120 units.
         var along = new Vector2(-beam.Y, beam.X) * 120 * z;
         var tip = lamp + beam * 700 * z;
@@ -254,8 +254,8 @@ public sealed partial class ArenaRenderer
         var face = (float)(Math.Atan2(heading.Y, heading.X) + Rotation);
         float gz = (float)Zoom;
         // The shadow is drawn first, offset down and to the side, so the gull reads as airborne.
-        aiv.Image(pose, World(at + new Vec(55, 75)), gz, face, Canvas.WithOpacity(new Color(8, 40, 52), 0.22f));
-        aiv.Image(pose, World(at), gz, face);
+        canvas.Image(pose, World(at + new Vec(55, 75)), gz, face, Canvas.WithOpacity(new Color(8, 40, 52), 0.22f));
+        canvas.Image(pose, World(at), gz, face);
     }
 
     private void DrawSwimmingGull(int i)
@@ -267,9 +267,9 @@ public sealed partial class ArenaRenderer
         double bob = Math.Sin(Time * BackingOff + i * 2.3) * 1.5;
         var at = World(SwimmingGulls[i] + new Vec(drift, 0));
         float z = (float)Zoom;
-        aiv.Ellipse(at + new Vector2(0, 2) * z, 11 * z, 3 * z, Canvas.WithOpacity(Color.White, 0.28f));
-        var gull = aiv.Texture("gull/swim");
+        canvas.Ellipse(at + new Vector2(0, 2) * z, 11 * z, 3 * z, Canvas.WithOpacity(Color.White, 0.28f));
+        var gull = canvas.Texture("gull/swim");
         // Anchored at the bottom, four pixels up, so the gull sits on its pale ring.
-        aiv.Image("gull/swim", at + new Vector2(0, (float)bob) * z, z, 0f, origin: new Vector2(gull.Width * 0.5f, gull.Height - 4));
+        canvas.Image("gull/swim", at + new Vector2(0, (float)bob) * z, z, 0f, origin: new Vector2(gull.Width * 0.5f, gull.Height - 4));
     }
 }

@@ -66,8 +66,8 @@ public sealed partial class ArenaRenderer
         for (double x = strike.SafeLeft + 45; x < strike.SafeRight - 25; x += step)
         {
             Vector2 at = World(new Vec(x, strike.SafeY));
-            if (scale >= 1f) { InPixels(() => aiv.Image(ward, at, scale, (float)Rotation)); }
-            else { aiv.Image(ward, at, scale, (float)Rotation); }
+            if (scale >= 1f) { InPixels(() => canvas.Image(ward, at, scale, (float)Rotation)); }
+            else { canvas.Image(ward, at, scale, (float)Rotation); }
         }
     }
 
@@ -109,7 +109,7 @@ public sealed partial class ArenaRenderer
         string blink = pose.State == "walk" ? "walkblink" : "blink";
         int lid = EyeLid(Time);
         // Blink strips need eight frames: 0–3 half-shut, 4–7 shut.
-        if (lid == 0 || aiv.FrameCount(pose.Look + "/" + blink) < 8) { return; }
+        if (lid == 0 || canvas.FrameCount(pose.Look + "/" + blink) < 8) { return; }
 
         pose.State = blink;
         // This keeps the walk phase and picks the half. Frame 9 half-shut gives 1, and frame 6
@@ -175,7 +175,7 @@ public sealed partial class ArenaRenderer
         int frame = death > 3.65 ? 0 : death > EyeWinks ? 1 : 1 + (int)(since * 8) % 2;
         float glow = death > EyeWinks ? 0.2f : 0.35f;
         SoftLight(spot, 16, Canvas.WithOpacity(EyeViolet, glow));
-        aiv.Image(BitFrames[6][frame], spot, (float)Zoom, 0f, EyePale);
+        canvas.Image(BitFrames[6][frame], spot, (float)Zoom, 0f, EyePale);
     }
 
     private void EyeLeaves(Simulation fight, DeathClock clock)
@@ -230,10 +230,10 @@ public sealed partial class ArenaRenderer
             // Offsetting by index keeps the kin from animating in step.
             int frame = moving ? (int)Measures.Mod(Math.Floor(Time * 3 * AmbientScale + n * BurstEnds), 4) : 0;
 
-            aiv.Image("starsea/kin/halo", World(spot + new Vec(0, -13.5)), scale, (float)Rotation);
+            canvas.Image("starsea/kin/halo", World(spot + new Vec(0, -13.5)), scale, (float)Rotation);
             string sprite = "starsea/kin/" + n % 2 + "/" + frame;
-            if (scale >= 1f) { InPixels(() => aiv.Image(sprite, World(spot), scale, (float)Rotation)); }
-            else { aiv.Image(sprite, World(spot), scale, (float)Rotation); }
+            if (scale >= 1f) { InPixels(() => canvas.Image(sprite, World(spot), scale, (float)Rotation)); }
+            else { canvas.Image(sprite, World(spot), scale, (float)Rotation); }
         }
     }
 
@@ -247,8 +247,8 @@ public sealed partial class ArenaRenderer
         Vector2 centre = World(default(Vec));
         float zoom = (float)Zoom;
         // The rims turn opposite ways at their own rates.
-        aiv.Image("set/starsea/rim/outer", centre, zoom, (float)(Rotation - turn * Math.Tau / RimOuterTurn));
-        aiv.Image("set/starsea/rim/inner", centre, zoom, (float)(Rotation + turn * Math.Tau / RimTurn));
+        canvas.Image("set/starsea/rim/outer", centre, zoom, (float)(Rotation - turn * Math.Tau / RimOuterTurn));
+        canvas.Image("set/starsea/rim/inner", centre, zoom, (float)(Rotation + turn * Math.Tau / RimTurn));
     }
 
     // The tide's travel, restarted for every new fight.
@@ -308,8 +308,8 @@ public sealed partial class ArenaRenderer
         // angles near the centre.
         double spread = 17 / Math.Max(radius, ShotsReach);
         Vector2 point = World(centre + Vec.Direction(angle) * tip);
-        aiv.Line(World(centre + Vec.Direction(angle - spread) * tail), point, ink, width);
-        aiv.Line(World(centre + Vec.Direction(angle + spread) * tail), point, ink, width);
+        canvas.Line(World(centre + Vec.Direction(angle - spread) * tail), point, ink, width);
+        canvas.Line(World(centre + Vec.Direction(angle + spread) * tail), point, ink, width);
     }
 
     private bool TideMotes { get { return anim.On("tide_motes"); } }

@@ -64,7 +64,7 @@ public sealed partial class ArenaRenderer
                     double angle = Math.PI * (i + 0.5) / bursts;
                     var offset = new Vector2((float)(-Math.Cos(angle) * (3 + 9 * p)) * z, (float)(-Math.Sin(angle) * 3 * p - 2 * p) * z);
                     float rad = (float)(2.5 + 3 * p) * z;
-                    aiv.SoftEllipse(at + offset, rad, rad * 0.7f, Canvas.WithOpacity(TwirlDust, (float)(FloatBreath * (1 - p)) * dim));
+                    canvas.SoftEllipse(at + offset, rad, rad * 0.7f, Canvas.WithOpacity(TwirlDust, (float)(FloatBreath * (1 - p)) * dim));
                 }
                 continue;
             }
@@ -192,7 +192,7 @@ public sealed partial class ArenaRenderer
                 double end01 = (step + 1) / (double)Steps;
                 double from = start - side * (reach - start01 * tailFrom);
                 double to = start - side * (reach - end01 * tailFrom);
-                aiv.Line(Around(feet, from, across, deep), Around(feet, to, across, deep), Canvas.WithOpacity(ink, (float)(0.9 * end01 * fade) * cap), width);
+                canvas.Line(Around(feet, from, across, deep), Around(feet, to, across, deep), Canvas.WithOpacity(ink, (float)(0.9 * end01 * fade) * cap), width);
             }
             for (int k = 0; k < flecks; k++)
             {
@@ -217,7 +217,7 @@ public sealed partial class ArenaRenderer
         double from = Math.Clamp(u < BeardDamping ? u / BeardDamping : u < 0.62 ? 1 : (1 - u) / 0.38, 0, 1);
         float width = (float)(12 + 4 * from) * z;
         float height = (float)(4.5 + 1.5 * from) * z;
-        aiv.Ellipse(feet, width, height, Canvas.WithOpacity(InkPool, (float)(JonesSprays * from) * dim));
+        canvas.Ellipse(feet, width, height, Canvas.WithOpacity(InkPool, (float)(JonesSprays * from) * dim));
         // The rim ripples only in the first half, with its own p going 0 to 1.
         if (u < 0.5)
         {
@@ -238,7 +238,7 @@ public sealed partial class ArenaRenderer
         // No garb and garb_tiny use the player's own scarf. Two colour entries of three channels
         // are needed, or the fixed pair is used.
         string mark = Outfit.Garb is "" or "garb_tiny" ? "player#scarf" : "garb/" + Outfit.Garb + "#scarf";
-        var pair = aiv.Marks(mark);
+        var pair = canvas.Marks(mark);
         return pair.Count >= 2
             ? (new Color(pair[0][0], pair[0][1], pair[0][2]), new Color(pair[1][0], pair[1][1], pair[1][2]))
             : (new Color(232, 166, 78), new Color(168, 112, 42));
@@ -285,7 +285,7 @@ public sealed partial class ArenaRenderer
             // Segments with sin > 0 are the lower, nearer half and belong to the front pass. Every
             // fourth step takes the outer colour, and steps thin and fade toward the tail.
             if (Math.Sin((from + to) / 2) > 0 == front)
-                aiv.Line(At(from), At(to), Canvas.WithOpacity(step % 4 == 3 ? outer : inner, fade * (1f - 0.5f * step / Whole)), width * (1f - 0.45f * step / Whole));
+                canvas.Line(At(from), At(to), Canvas.WithOpacity(step % 4 == 3 ? outer : inner, fade * (1f - 0.5f * step / Whole)), width * (1f - 0.45f * step / Whole));
         }
     }
 
@@ -312,15 +312,15 @@ public sealed partial class ArenaRenderer
         var stretch = new Vector2((float)(clocked.Width * pose.Width), (float)pose.Height);
         if (pose.Facing != "")
             view = pose.Facing;
-        string art = aiv.FrameKey("player/walk", 0, view);
+        string art = canvas.FrameKey("player/walk", 0, view);
         if (pose.Frame != "")
         {
             // If the art lacks the posed frame, the walk frame stays.
-            string framed = aiv.FrameKey("player/" + pose.Frame, pose.FrameIndex, pose.Lean < 0 ? "left" : "right");
-            if (aiv.Has(framed))
+            string framed = canvas.FrameKey("player/" + pose.Frame, pose.FrameIndex, pose.Lean < 0 ? "left" : "right");
+            if (canvas.Has(framed))
                 art = framed;
         }
-        var pic = aiv.Has(art) ? aiv.Texture(art) : null;
+        var pic = canvas.Has(art) ? canvas.Texture(art) : null;
         // With no texture nothing is drawn, not even the trace or the shadow.
         if (pic == null)
             return;
@@ -333,20 +333,20 @@ public sealed partial class ArenaRenderer
         if (since >= 0 && clocked.Move == "twirl_sink")
             DrawInkPool(feet, u, z, px, 1f, 1f);
         if (shadow)
-            aiv.Ellipse(feet, 13f * z, 5f * z, PlayerShadow);
+            canvas.Ellipse(feet, 13f * z, 5f * z, PlayerShadow);
         var at = feet + new Vector2((float)pose.Slide * z, -(float)clocked.Lift * z);
         bool behind = clocked.Active && clocked.Move == "twirl_scarf";
         // Previews use the default scarf whatever the outfit.
         var scarfInk = PlainScarf();
         if (behind)
             ScarfRibbon(at, stretch, false, clocked.Progress, clocked.Side, z, scarfInk);
-        var anchor = aiv.Feet(art);
+        var anchor = canvas.Feet(art);
         if (pose.Sunk > 0)
         {
             // Crops 3 rows per Sunk level off the bottom, keeping at least 3 rows above the
             // anchor. The raised origin keeps the cut edge on the floor, so the body looks sunk.
             int cut = Math.Min((int)anchor.Y - 3, pose.Sunk * 3);
-            aiv.ImagePart(art, at, z, 0f, Color.White, new Vector2(anchor.X, anchor.Y - cut), stretch, new Rectangle(0, 0, pic.Width, (int)anchor.Y - cut), SpriteEffects.None);
+            canvas.ImagePart(art, at, z, 0f, Color.White, new Vector2(anchor.X, anchor.Y - cut), stretch, new Rectangle(0, 0, pic.Width, (int)anchor.Y - cut), SpriteEffects.None);
         }
         else if (pose.Transformed)
         {
@@ -357,11 +357,11 @@ public sealed partial class ArenaRenderer
             var spin = (half - anchor) * z * stretch;
             bool swapped = pose.Quarter % 2 == 1;
             var z2 = swapped ? at + new Vector2(spin.X, -pic.Width * z * stretch.X / 2f) : at + spin;
-            aiv.ImagePart(art, z2, z, pose.Quarter * (float)(System.Math.PI / 2), Color.White, half, stretch, null, pose.Mirror ? SpriteEffects.FlipVertically : SpriteEffects.None);
+            canvas.ImagePart(art, z2, z, pose.Quarter * (float)(System.Math.PI / 2), Color.White, half, stretch, null, pose.Mirror ? SpriteEffects.FlipVertically : SpriteEffects.None);
         }
         else
         {
-            aiv.ImagePart(art, at, z, 0f, Color.White, anchor, stretch, null, SpriteEffects.None);
+            canvas.ImagePart(art, at, z, 0f, Color.White, anchor, stretch, null, SpriteEffects.None);
         }
 
         // The scarf's front half goes over the body.
@@ -371,7 +371,7 @@ public sealed partial class ArenaRenderer
 
     private (Color, Color) PlainScarf()
     {
-        var pair = aiv.Marks("player#scarf");
+        var pair = canvas.Marks("player#scarf");
         return pair.Count >= 2
             ? (new Color(pair[0][0], pair[0][1], pair[0][2]), new Color(pair[1][0], pair[1][1], pair[1][2]))
             : (new Color(232, 166, 78), new Color(168, 112, 42));

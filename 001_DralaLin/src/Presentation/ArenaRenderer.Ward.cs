@@ -167,7 +167,7 @@ public sealed partial class ArenaRenderer
         double flare = WardFlash;
         // The faint band behind the body, then the facets on this side.
         if (!front)
-            aiv.Circle(centre, radius, Canvas.WithOpacity(ring, (float)(look.RingAlpha * 0.35)), 1f);
+            canvas.Circle(centre, radius, Canvas.WithOpacity(ring, (float)(look.RingAlpha * 0.35)), 1f);
         for (int i = 0; i < facets; i++)
         {
             double angle = spin + System.Math.Tau * i / facets;
@@ -209,11 +209,11 @@ public sealed partial class ArenaRenderer
         var ink = Color.Lerp(WardColor, Color.White, (float)System.Math.Min(1.0, mote.Chain / 10.0));
         Additive(() =>
         {
-            aiv.Glow(at, px * 4, Canvas.WithOpacity(ink, 0.5f));
+            canvas.Glow(at, px * 4, Canvas.WithOpacity(ink, 0.5f));
         });
         // A cross of one-pixel lines, 2·px + 1 long, round a 3×3 white core.
-        aiv.Rect(new Rectangle((int)(at.X - px), (int)at.Y, (int)(px * 2) + 1, 1), ink);
-        aiv.Rect(new Rectangle((int)at.X, (int)(at.Y - px), 1, (int)(px * 2) + 1), ink);
-        aiv.Rect(new Rectangle((int)at.X - 1, (int)at.Y - 1, 3, 3), Color.White);
+        canvas.Rect(new Rectangle((int)(at.X - px), (int)at.Y, (int)(px * 2) + 1, 1), ink);
+        canvas.Rect(new Rectangle((int)at.X, (int)(at.Y - px), 1, (int)(px * 2) + 1), ink);
+        canvas.Rect(new Rectangle((int)at.X - 1, (int)at.Y - 1, 3, 3), Color.White);
     }
 }

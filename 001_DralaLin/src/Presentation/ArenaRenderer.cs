@@ -36,7 +36,7 @@ namespace DralaLin.Presentation
         double poundAt = -10;
         double wrenCheerAt = -10, wrenPointAt = -10;
         Vec wrenPointTo;
-        Canvas aiv;
+        Canvas canvas;
         public Vec Camera, PlayerHeading, BossHeading;
         public double Rotation, Zoom = 1, Time;
         public double WalkPhase;
@@ -552,7 +552,7 @@ namespace DralaLin.Presentation
             string blink = prefix.Substring(0, prefix.Length - "/walk".Length) + "/blink";
             // Falls back to the walk clip unless frame 0 of the blink exists for this facing, so
             // missing art never blanks the figure.
-            return aiv.Has(aiv.Join(aiv.Join(blink, "0"), facing)) ? blink : prefix;
+            return canvas.Has(canvas.Join(canvas.Join(blink, "0"), facing)) ? blink : prefix;
         }
 
         double PeakHop()
@@ -620,7 +620,7 @@ namespace DralaLin.Presentation
             double cheer = Time - wrenCheerAt, point = Time - wrenPointAt;
             // Cheer beats point when both are live. It runs at five frames a second, wrapped over
             // the clip's frames, and the Max keeps a clip with no frames from dividing by zero.
-            if (cheer >= 0 && cheer < 1) return ("cheer", (int)(cheer * 5) % Math.Max(1, aiv.FrameCount(aiv.Join("wren", "cheer"))));
+            if (cheer >= 0 && cheer < 1) return ("cheer", (int)(cheer * 5) % Math.Max(1, canvas.FrameCount(canvas.Join("wren", "cheer"))));
             // Shows frame 0 for 0.15 seconds, then holds frame 1 until 1.6.
             if (point >= 0 && point < 1.6) return ("point", point < 0.15 ? 0 : 1);
             return scripted;

@@ -80,7 +80,7 @@ public sealed partial class ArenaRenderer
         if (rush.Delay > rush.Age)
         {
             double start = -Math.PI / 2;
-            aiv.Arc(World(rush.From), (float)(43 * Zoom), start, start + 2 * Math.PI * rush.Age / rush.Delay, CutlassAmber, 3);
+            canvas.Arc(World(rush.From), (float)(43 * Zoom), start, start + 2 * Math.PI * rush.Age / rush.Delay, CutlassAmber, 3);
         }
     }
 
@@ -222,7 +222,7 @@ public sealed partial class ArenaRenderer
 
     void ShelterShield(Vec at)
     {
-        var aura = aiv;
+        var aura = canvas;
 
         // a heater shield for the safe ground, with a check mark inside it
         aura.Polygon([World(at + new Vec(-12, -12)), World(at + new Vec(12, -12)), World(at + new Vec(10, 6)), World(at + new Vec(0, 15)), World(at + new Vec(-10, 6))], Canvas.WithOpacity(ShelterMint, .65f), 2);

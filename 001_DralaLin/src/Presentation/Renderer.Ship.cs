@@ -222,7 +222,7 @@ public sealed partial class ArenaRenderer
             // ReducedFlash halves the glow's opacity.
             float reach = ReducedFlash ? .5f : 1;
             // The glow radius grows from 20 to 42 as charge goes from 0 to 1.
-            aiv.Glow(World(window), (float)((20 + charge * 22) * Zoom),
+            canvas.Glow(World(window), (float)((20 + charge * 22) * Zoom),
                      Canvas.WithOpacity(StormBlue, (float)(.05 + BurstFrom * charge) * reach));
             // Sparks appear only during the windup, before the strike fires.
             if (!strike.Fired) DrawWindowSparks(window, charge);
