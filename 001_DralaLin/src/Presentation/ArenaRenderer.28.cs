@@ -158,18 +158,16 @@ namespace DralaLin.Presentation
                     float lean = (float)Math.Sin(clock * 6 + i * 1.7) * 2.4f * zoom;
                     var tip_ = at + new Vec2(lean, -rise);
                     var mid = at + new Vec2(lean * .35f, -rise * .42f);
-                    var up = canvas;
-                    up.FillPolygon(new[]
+                    canvas.FillPolygon(new[]
                     {
                         at + new Vec2(-wd, 0), mid + new Vec2(-wd * 1.05f, 0), tip_,
                         mid + new Vec2(wd * 1.05f, 0), at + new Vec2(wd, 0),
                     }, Canvas.WithOpacity(Col.Lerp(root, tip, .35f), .5f));
                     // The tip half, one tint lighter and narrower, still skinning the same curve.
                     var core = at + new Vec2(lean * .6f, -rise * .62f);
-                    var tip_up = canvas;
                     // The inner leaf is half as wide and peaks at 62 percent of the rise, below
                     // the outer tip.
-                    tip_up.FillPolygon(new[]
+                    canvas.FillPolygon(new[]
                     {
                         at + new Vec2(-wd * .5f, 0), mid + new Vec2(-wd * .45f, 0), core,
                         mid + new Vec2(wd * .45f, 0), at + new Vec2(wd * .5f, 0),

@@ -124,7 +124,7 @@ public sealed partial class ArenaRenderer
                 }
 
                 // A small stone at the centre the thorns spring from, lit for the first moments.
-                Canvas art = canvas; art.FillPolygon([p + new Vector2(-1.5f * z, 0), p + new Vector2(0, -1.2f * z), p + new Vector2(1.5f * z, 0), p + new Vector2(0, 1f * z)], Canvas.WithOpacity(new Color(120, 112, 104), a * k));
+                canvas.FillPolygon([p + new Vector2(-1.5f * z, 0), p + new Vector2(0, -1.2f * z), p + new Vector2(1.5f * z, 0), p + new Vector2(0, 1f * z)], Canvas.WithOpacity(new Color(120, 112, 104), a * k));
                 if (u < .3f)
                 {
                     Additive(() =>

@@ -222,10 +222,8 @@ public sealed partial class ArenaRenderer
 
     void ShelterShield(Vec at)
     {
-        var aura = canvas;
-
         // a heater shield for the safe ground, with a check mark inside it
-        aura.Polygon([World(at + new Vec(-12, -12)), World(at + new Vec(12, -12)), World(at + new Vec(10, 6)), World(at + new Vec(0, 15)), World(at + new Vec(-10, 6))], Canvas.WithOpacity(ShelterMint, .65f), 2);
+        canvas.Polygon([World(at + new Vec(-12, -12)), World(at + new Vec(12, -12)), World(at + new Vec(10, 6)), World(at + new Vec(0, 15)), World(at + new Vec(-10, 6))], Canvas.WithOpacity(ShelterMint, .65f), 2);
 
         // kinked, not straight: the corner is what separates a tick from a bare line on the floor
         var mark = at + new Vec(-1, 5);
