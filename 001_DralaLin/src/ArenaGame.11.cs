@@ -3,7 +3,6 @@ using System.Linq;
 using DralaLin.Core;
 using DralaLin.Presentation;
 using DralaLin.Services;
-using MKey = Microsoft.Xna.Framework.Input.Keys;
 using DralaLin.Services.Online;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;

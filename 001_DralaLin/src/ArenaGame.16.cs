@@ -4,7 +4,6 @@ using System.Text.Json.Nodes;
 using DralaLin.Core;
 using DralaLin.Services;
 using DralaLin.Presentation;
-using ArenaPalette = DralaLin.Presentation.Canvas;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Audio;
 using Microsoft.Xna.Framework.Graphics;
@@ -37,17 +36,17 @@ public sealed partial class ArenaGame : Game
             : runTutorial
                 ? "Keeper Wren's lantern walk: she talks, you do. Nothing here is ranked."
                 : sim.Phase.Description;
-        Text(note, 41, 728, CapSize, TryingOn ? PreviewInk : ArenaPalette.Muted);
+        Text(note, 41, 728, CapSize, TryingOn ? PreviewInk : Canvas.Muted);
     }
     private static Color LostHealth => new(176, 128, 92);
     private static Color CriticalPink => new(255, 176, 178);
     private void DrawVitals()
     {
-        Text("VITALS", 966, 132, 14, ArenaPalette.Gold, true, false);
+        Text("VITALS", 966, 132, 14, Canvas.Gold, true, false);
         // Rounding up means a player still alive at 0.3 HP reads 1, not 0.
         var hp = Math.Ceiling(sim.Hp);
         var critical = HealthLow(sim);
-        Text($"{hp:0} / {sim.MaxHp:0} HP", 966, 164, 24, critical ? ArenaPalette.Red : ArenaPalette.TextColor);
+        Text($"{hp:0} / {sim.MaxHp:0} HP", 966, 164, 24, critical ? Canvas.Red : Canvas.TextColor);
         var share = sim.Hp / sim.MaxHp;
         // The trailing bar uses the larger of real HP and the renderer's displayed HP, so health
         // just lost shows as a fading strip.
@@ -56,28 +55,28 @@ public sealed partial class ArenaGame : Game
             canvas.Rect(new Rectangle(966, 208, (int)(268 * s), CapSize), ink);
         // Bars draw back to front: track, trailing loss, then current health. A share of 0.5 is
         // 134 of the 268 px.
-        BarTo(1d, ArenaPalette.Bg);
+        BarTo(1d, Canvas.Bg);
         BarTo(reduced, LostHealth);
         BarTo(share, critical
-            ? Color.Lerp(ArenaPalette.Red, CriticalPink, (float)(0.5 + 0.5 * Math.Sin(uiTime * 8)))
-            : ArenaPalette.Green);
+            ? Color.Lerp(Canvas.Red, CriticalPink, (float)(0.5 + 0.5 * Math.Sin(uiTime * 8)))
+            : Canvas.Green);
         var s2 = sim.Stats;
-        Text($"DEF {s2.Defense}   SPD {s2.Speed}   VIT {s2.Vitality}", 966, 230, 14, ArenaPalette.Muted);
-        if (sim.Status.Count > 0) Text(StatusText("  "), 966, 259, CapSize, ArenaPalette.Red);
+        Text($"DEF {s2.Defense}   SPD {s2.Speed}   VIT {s2.Vitality}", 966, 230, 14, Canvas.Muted);
+        if (sim.Status.Count > 0) Text(StatusText("  "), 966, 259, CapSize, Canvas.Red);
     }
     private void PanelCard(string count, string name, string hint, string status, Color statusInk)
     {
-        Text(count, 966, 295, CapSize, ArenaPalette.Gold);
-        Text(name, 966, 318, TileSize, ArenaPalette.TextColor);
-        canvas.Wrap(hint, new Vector2(966, 355), 267f, 14, ArenaPalette.Muted, false, 3f);
+        Text(count, 966, 295, CapSize, Canvas.Gold);
+        Text(name, 966, 318, TileSize, Canvas.TextColor);
+        canvas.Wrap(hint, new Vector2(966, 355), 267f, 14, Canvas.Muted, false, 3f);
         Text(status, 966, 421, 14, statusInk);
     }
     private void DrawChapterPanel() =>
         PanelCard($"CHAPTER {coach.Number} / {coach.Titles.Count}", coach.Title, renderer.Spoken(coach.Hint),
-            $"LIGHTHOUSE LAMP {coach.Lamp * 100:0}%", ArenaPalette.Green);
+            $"LIGHTHOUSE LAMP {coach.Lamp * 100:0}%", Canvas.Green);
     private void DrawPhasePanel() =>
         PanelCard($"PHASE {sim.PhaseIndex + 1} / {sim.Encounter.Phases.Length}", sim.Phase.Name, sim.Phase.Hint,
-            $"{Math.Max(0, sim.PhaseRemaining):0.0}s remaining{WardNote}", ArenaPalette.Green);
+            $"{Math.Max(0, sim.PhaseRemaining):0.0}s remaining{WardNote}", Canvas.Green);
     /// <summary>
     /// A shattered ward replaces the percentage; with no ward the status line ends at the seconds.
     /// </summary>
@@ -144,8 +143,8 @@ public sealed partial class ArenaGame : Game
         // supplied look only restyles the border and chooses those two layers, while hazards,
         // people and the player always draw.
         var stylable = look is null; // the player's own markers always draw
-        if (stylable) canvas.Rect(box, ArenaPalette.Bg);
-        canvas.Border(box, stylable ? ArenaPalette.LineColor : HudColor(look!.Color), 1);
+        if (stylable) canvas.Rect(box, Canvas.Bg);
+        canvas.Border(box, stylable ? Canvas.LineColor : HudColor(look!.Color), 1);
         // The whole arena plus a 60-unit margin fits the box width. Example: the fallback radius
         // 522 spans 1104 units, so a 162 px box gives a scale of about 0.147.
         var scale = box.Width / (float)((sim.ArenaRadius ?? 522) * 2 + 60);
@@ -161,7 +160,7 @@ public sealed partial class ArenaGame : Game
         MapHazards(box, map);
         MapPeople(map);
         MapPlayer(map);
-        Text("N", box.Center.X, box.Y + 9, CapSize, ArenaPalette.Muted, center: true);
+        Text("N", box.Center.X, box.Y + 9, CapSize, Canvas.Muted, center: true);
     }
 
     private void MapStorm(MinimapProjection map, ShelterLightning storm)
@@ -214,11 +213,11 @@ public sealed partial class ArenaGame : Game
         if (sim.Encounter.Key == "pirate")
             foreach (var sign in new[] { -1, 1 })
                 for (var row = 0; row < 7; row++)
-                    canvas.Circle(map[DeckGuns.Position(sign, row)], 2f, ArenaPalette.Gold * 0.6f, 0f);
+                    canvas.Circle(map[DeckGuns.Position(sign, row)], 2f, Canvas.Gold * 0.6f, 0f);
         foreach (var tile in sim.GoldTiles)
-            canvas.Circle(map[tile.Pos], 3f, tile.Active ? ArenaPalette.Gold : ArenaPalette.Muted, 0f);
+            canvas.Circle(map[tile.Pos], 3f, tile.Active ? Canvas.Gold : Canvas.Muted, 0f);
         foreach (var h in sim.Hazards)
-            canvas.Circle(map[h.Pos], (float)(h.Radius * map.Scale), ArenaPalette.Red);
+            canvas.Circle(map[h.Pos], (float)(h.Radius * map.Scale), Canvas.Red);
         foreach (var fire in sim.BurningDeck)
         {
             // Each fire draws twice at the same radius: a dark body, then a bright rim over it.
@@ -226,9 +225,9 @@ public sealed partial class ArenaGame : Game
             canvas.Circle(map[fire.Pos], mr, new Color(89, 46, 103), width: 0);
             canvas.Circle(map[fire.Pos], mr, new Color(221, 171, 255));
         }
-        foreach (var p in sim.Rocks) canvas.Circle(map[p], 3f, ArenaPalette.Gold, 0f);
+        foreach (var p in sim.Rocks) canvas.Circle(map[p], 3f, Canvas.Gold, 0f);
         foreach (var d in sim.RoyalDecrees)
-            canvas.Line(map[d.Pos], map[d.Pos + Vec.Direction(d.Angle) * 350], ArenaPalette.Green);
+            canvas.Line(map[d.Pos], map[d.Pos + Vec.Direction(d.Angle) * 350], Canvas.Green);
         foreach (var tide in sim.DuelTides)
             MapTide(map, tide);
         foreach (var c in sim.Cutlass)
@@ -244,37 +243,37 @@ public sealed partial class ArenaGame : Game
         // A tide wall spans -520..520 along one axis with an opening of half-width HalfGap at Gap.
         // Example: Gap 100 and HalfGap 60 leave segments -520..40 and 160..520.
         Vec Along(double v) => tide.Axis == 0 ? new Vec(tide.Position, v) : new Vec(v, tide.Position);
-        canvas.Line(map[Along(-520)], map[Along(tide.Gap - tide.HalfGap)], ArenaPalette.Sea, 2f);
-        canvas.Line(map[Along(tide.Gap + tide.HalfGap)], map[Along(520)], ArenaPalette.Sea, 2f);
+        canvas.Line(map[Along(-520)], map[Along(tide.Gap - tide.HalfGap)], Canvas.Sea, 2f);
+        canvas.Line(map[Along(tide.Gap + tide.HalfGap)], map[Along(520)], Canvas.Sea, 2f);
     }
     private void MapPeople(MinimapProjection map)
     {
         // The menu always shows the boss, even when the tutorial flag is set.
         if (state == "menu" || !runTutorial)
         {
-            canvas.Circle(map[sim.BossPresentationPosition], 4f, ArenaPalette.Gold, 0f);
+            canvas.Circle(map[sim.BossPresentationPosition], 4f, Canvas.Gold, 0f);
         }
         else
         {
-            canvas.Circle(map[TutorialCoach.GunAt], 3f, ArenaPalette.Gold * 0.8f, 0f);
-            canvas.Circle(map[coach.Wren], 4f, ArenaPalette.Sea, 0f);
-            if (coach.Goal is { } g) canvas.Circle(map[g], 3f, ArenaPalette.Green, width: 1f);
+            canvas.Circle(map[TutorialCoach.GunAt], 3f, Canvas.Gold * 0.8f, 0f);
+            canvas.Circle(map[coach.Wren], 4f, Canvas.Sea, 0f);
+            if (coach.Goal is { } g) canvas.Circle(map[g], 3f, Canvas.Green, width: 1f);
         }
         if (sim.Encounter.Key == "duel" && !sim.DuelResolved)
-            canvas.Circle(map[sim.DuelJones], 4f, ArenaPalette.Sea, 0f);
+            canvas.Circle(map[sim.DuelJones], 4f, Canvas.Sea, 0f);
         foreach (var boarder in sim.DuelBoarders)
-            canvas.Circle(map[boarder.Pos], 2f, ArenaPalette.Sea, 0f);
+            canvas.Circle(map[boarder.Pos], 2f, Canvas.Sea, 0f);
     }
     private void MapPlayer(MinimapProjection map)
     {
         var pp = map[sim.Player];
         // A dark 5 px disc under the 3 px dot keeps the player readable over any hazard colour.
-        canvas.Circle(pp, 5f, ArenaPalette.Bg, 0f);
-        canvas.Circle(pp, 3f, sim.Encounter.Key == "undead" ? Color.White : ArenaPalette.Green, 0f);
+        canvas.Circle(pp, 5f, Canvas.Bg, 0f);
+        canvas.Circle(pp, 3f, sim.Encounter.Key == "undead" ? Color.White : Canvas.Green, 0f);
         // The ping repeats about every 1.11 s, growing from radius 4 to 12 while its opacity falls
         // from 1 to 0.
         var pinging = (uiTime * 0.9) % 1;
-        canvas.Circle(pp, (float)(4 + 8 * pinging), ArenaPalette.Green * (float)(1 - pinging), 1f);
+        canvas.Circle(pp, (float)(4 + 8 * pinging), Canvas.Green * (float)(1 - pinging), 1f);
     }
     private void DialogCard(Rectangle card)
     {
@@ -282,8 +281,8 @@ public sealed partial class ArenaGame : Game
         // must call this before adding its own buttons.
         buttonsInteractive = true;
         buttons.Clear();
-        canvas.Rect(card, Canvas.WithOpacity(ArenaPalette.Bg, 0.82f));
-        canvas.Border(card, ArenaPalette.LineColor, 1);
+        canvas.Rect(card, Canvas.WithOpacity(Canvas.Bg, 0.82f));
+        canvas.Border(card, Canvas.LineColor, 1);
     }
     private void DrawPaused() => Eased("paused", null, DrawPausePanel);
 
@@ -292,7 +291,7 @@ public sealed partial class ArenaGame : Game
         // Extra height when tuning is offered; the hint row moves down by the same 50 px.
         var compact = OffersTuning ? 50 : 0;
         DialogCard(new Rectangle(295, 260, 690, 272 + compact));
-        Text("PAUSED", 640, 304, 32, ArenaPalette.TextColor, center: true);
+        Text("PAUSED", 640, 304, 32, Canvas.TextColor, center: true);
         var note = TryingOn ? "Trying on a look. Nothing from this fight is saved."
             : runChallenge ? (FewerWords ? "This attempt is unranked." : "This attempt is unranked. Resume to keep practicing.")
             : FewerWords ? "" : "Take your time. The arena is paused.";
@@ -319,7 +318,7 @@ public sealed partial class ArenaGame : Game
     {
         var quitting = page == "quit";
         DialogCard(new Rectangle(315, 275, 650, 235));
-        Text(quitting ? "Quit DralaLin?" : "Restart this run?", 640, 314, 24, ArenaPalette.Gold, center: true);
+        Text(quitting ? "Quit DralaLin?" : "Restart this run?", 640, 314, 24, Canvas.Gold, center: true);
         Text(quitting
             ? "Your settings and finished runs are saved."
             : "The current attempt will end. Your saved scores stay safe.",
@@ -354,14 +353,14 @@ public sealed partial class ArenaGame : Game
     {
         canvas.Rect(new Rectangle(40, 166, 866, 544), new Color(18, 26, 31));
         buttonsInteractive = true;
-        Text("PAST RUNS", 65, 185, 24, ArenaPalette.Gold, true, false);
+        Text("PAST RUNS", 65, 185, 24, Canvas.Gold, true, false);
         Text("Every attempt saved on this computer, newest first. Ranked places are on the Leaderboard.",
             65, 226, 14, NoteInk);
         Button("BACK", new Rectangle(787, 184, 94, 35), BackPage, size: CapSize);
         foreach (var (text, x) in ArchiveHeads) Text(text, x, 258, CapSize, NoteInk, true, false);
         if (archiveRows.Count == 0)
         {
-            Text("NO RUNS SAVED YET", 473, 380, TileSize, ArenaPalette.Gold, center: true);
+            Text("NO RUNS SAVED YET", 473, 380, TileSize, Canvas.Gold, center: true);
             Text("Play any run and its report appears here.", 473, 414, 16, NoteInk, center: true);
         }
         var row = 0;
@@ -387,27 +386,27 @@ public sealed partial class ArenaGame : Game
             canvas.Rect(new Rectangle(55, y - 6, 836, 76), Canvas.WithOpacity(Color.White, 0.025f));
         // An encounter missing from the catalog shows its raw key.
         Text(canvas.Fit(catalog.Encounters.GetValueOrDefault(encounter)?.Name ?? encounter, 255f, 16),
-            65, y, 16, ArenaPalette.TextColor);
+            65, y, 16, Canvas.TextColor);
         Text(canvas.Fit(ReportText(report, "player", "") + "  /  " + LocalDate(ReportText(report, "recorded_at", "")), 255f, CapSize),
             65, y + CapHeight, CapSize, NoteInk);
-        Text($"{ReportNumber(report["score"], "total") ?? 0:N0}", 335, y, 16, ArenaPalette.TextColor);
+        Text($"{ReportNumber(report["score"], "total") ?? 0:N0}", 335, y, 16, Canvas.TextColor);
         Text(RunPresentation.Number(report, "points_awarded") is { } aura ? $"+{aura:N0} Aura" : "Award not recorded",
-            335, y + CapHeight, CapSize, ArenaPalette.Sea);
+            335, y + CapHeight, CapSize, Canvas.Sea);
         // Any outcome other than complete or defeated shows as ENDED.
         var (outcomeName, outcomeInk) = ReportText(report, "outcome", "unknown") switch
         {
-            "complete" => ("CLEAR", ArenaPalette.Green), "defeated" => ("DEFEATED", ArenaPalette.Red), _ => ("ENDED", ArenaPalette.TextColor),
+            "complete" => ("CLEAR", Canvas.Green), "defeated" => ("DEFEATED", Canvas.Red), _ => ("ENDED", Canvas.TextColor),
         };
         Text(outcomeName, 565, y, 16, outcomeInk);
         var mode = ReportText(report, "mode", "unknown").ToUpperInvariant();
         Text(canvas.Fit(mode + "  /  " + (ranked ? "LEADERBOARD" : "UNRANKED"), 170f, CapSize), 565, y + CapHeight, CapSize,
-            ranked ? ArenaPalette.Green : NoteInk);
+            ranked ? Canvas.Green : NoteInk);
         var combo = ReportText(report, "combo", "");
         var briefLine = RoadBrief(combo);
         Text(canvas.Fit(briefLine + "   /   " + ArchivePayout(report), 740f, CapSize), 65, y + 44, CapSize,
-            ArenaPalette.Muted);
+            Canvas.Muted);
         // Export is enabled only for reports whose run id is 32 characters long.
         Button("JSON", new Rectangle(803, y, 78, 28), () => Export(id), size: CapSize, active: id.Length == 32);
-        canvas.Line(new Vector2(65, y + 66), new Vector2(881, y + 66), ArenaPalette.LineColor, 1f);
+        canvas.Line(new Vector2(65, y + 66), new Vector2(881, y + 66), Canvas.LineColor, 1f);
     }
 }

@@ -2,8 +2,6 @@ using System;
 using DralaLin.Core;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Vec2 = Microsoft.Xna.Framework.Vector2;
-using Col = Microsoft.Xna.Framework.Color;
 
 namespace DralaLin.Presentation
 {
@@ -12,11 +10,11 @@ namespace DralaLin.Presentation
         #region Shared helpers
 
             /// <summary>Screen point of a star cell on the 3-pixel grid, through the map when one is given.</summary>
-            static Vec2 StarPoint(int[] m, Vec2 origin, float zoom, Vec2 stretch, Func<Vec2, Vec2> map, Vec2 feet)
+            static Vector2 StarPoint(int[] m, Vector2 origin, float zoom, Vector2 stretch, Func<Vector2, Vector2> map, Vector2 feet)
             {
                 // Cell centre is m times 3 plus 1.5; m = (2, 1) with a zero origin gives (7.5,
                 // 4.5) before zoom and stretch. m needs two entries.
-                var at = new Vec2((m[0] * 3 + 1.5f - origin.X) * zoom * stretch.X, (m[1] * 3 + 1.5f - origin.Y) * zoom * stretch.Y);
+                var at = new Vector2((m[0] * 3 + 1.5f - origin.X) * zoom * stretch.X, (m[1] * 3 + 1.5f - origin.Y) * zoom * stretch.Y);
                 // With a map, it receives only the offset and feet is not added.
                 if (map == null)
                     return feet + at;
@@ -24,7 +22,7 @@ namespace DralaLin.Presentation
             }
 
             /// <summary>One star: a soft glow under a crisp square pixel.</summary>
-            void DrawStar(Vec2 q, float px, Col star, float fade)
+            void DrawStar(Vector2 q, float px, Color star, float fade)
             {
                 canvas.Glow(q, px * 1.8f, Canvas.WithOpacity(star, .4f * fade));
                 // Snapped to whole pixels and at least 1 wide, so a star at px = 0.4 still shows
@@ -34,26 +32,26 @@ namespace DralaLin.Presentation
             }
 
             /// <summary>A twinkle: a glow crossed by two short lines.</summary>
-            void Twinkle(Vec2 p, float px, Col ink, float a)
+            void Twinkle(Vector2 p, float px, Color ink, float a)
             {
                 canvas.Glow(p, px * 1.6f, Canvas.WithOpacity(ink, .45f * a));
                 // Arms shrink with a, so a fading twinkle also contracts; line width stays at one
                 // pixel or more.
                 float arm = px * .9f * a;
                 float width = Math.Max(1f, px * .3f);
-                canvas.Line(p - new Vec2(arm, 0), p + new Vec2(arm, 0), Canvas.WithOpacity(ink, a), width);
-                canvas.Line(p - new Vec2(0, arm), p + new Vec2(0, arm), Canvas.WithOpacity(ink, a), width);
+                canvas.Line(p - new Vector2(arm, 0), p + new Vector2(arm, 0), Canvas.WithOpacity(ink, a), width);
+                canvas.Line(p - new Vector2(0, arm), p + new Vector2(0, arm), Canvas.WithOpacity(ink, a), width);
             }
 
             /// <summary>The pulsing ward circle around a body.</summary>
-            void WardRing(Vec2 body, float r, double clock, float zoom)
+            void WardRing(Vector2 body, float r, double clock, float zoom)
             {
                 // Opacity pulses between .25 and .45.
                 canvas.Circle(body, r, Canvas.WithOpacity(WardColor, .35f + .1f * (float)Math.Sin(clock * 3)), Math.Max(1f, 1.5f * zoom));
             }
 
             /// <summary>Maps a sprite-part point around its middle, mirrored if asked, then turned onto the centre.</summary>
-            static Vec2 PartPoint(Vec2 d, Vec2 toMiddle, bool mirror, Vec2 centre, float turn)
+            static Vector2 PartPoint(Vector2 d, Vector2 toMiddle, bool mirror, Vector2 centre, float turn)
             {
                 var at = d - toMiddle;
                 // Mirroring flips Y before the turn, so mirrored parts rotate the same way as
@@ -64,8 +62,8 @@ namespace DralaLin.Presentation
             }
 
             /// <summary>Draws one sprite part, crisp when actors are, with its additive shine when lit.</summary>
-            void DrawPart(string key, Vec2 point, float scale, float rotation, Col color, Vec2 anchor, Vec2 stretch,
-                Rectangle? source, SpriteEffects effects, bool lit, string shine, Col light)
+            void DrawPart(string key, Vector2 point, float scale, float rotation, Color color, Vector2 anchor, Vector2 stretch,
+                Rectangle? source, SpriteEffects effects, bool lit, string shine, Color light)
             {
                 // Only the base image goes through pixel-art mode; the shine reuses the same
                 // geometry so it lies exactly over it.

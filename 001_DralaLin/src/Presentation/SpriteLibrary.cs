@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Dawn = Microsoft.Xna.Framework.Color;
 
 namespace DralaLin.Presentation;
 
@@ -56,7 +55,7 @@ internal sealed class SpriteLibrary : IDisposable
 
     static readonly JsonSerializerOptions PageJson = new() { PropertyNameCaseInsensitive = true };
 
-    static readonly Color Clear = Dawn.Transparent;
+    static readonly Color Clear = Color.Transparent;
 
     /// <summary>The folder's pictures, held in `Held`'s form, with `footLift` telling each group
     /// how high its feet sit. Sheets whose pictures `later` accepts are read when first asked for.</summary>
