@@ -264,7 +264,7 @@ public sealed partial class ArenaRenderer
         }
     }
 
-    private sealed partial class mr
+    private sealed partial class SignatureMarks
     {
         public string Set;
         public Color Accent;

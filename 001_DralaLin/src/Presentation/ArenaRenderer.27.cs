@@ -11,7 +11,7 @@ namespace DralaLin.Presentation;
 
 public sealed partial class ArenaRenderer
 {
-    private sealed partial class mr
+    private sealed partial class SignatureMarks
     {
         /// <summary>Draws the combatant's signature trail marks.</summary>
         internal void DrawSignature()
