@@ -1,5 +1,5 @@
 // A stand-in for DralaLin's account and leaderboard server, not the real thing: the routes the
-// game's own client calls (001_DralaLin/src/Services/Online/AccountClient.cs), with the field
+// game's own client calls (DralaLin/src/Services/Online/AccountClient.cs), with the field
 // names and status codes it reads. It takes no payment and adds no Glimmer; it mails nothing and
 // prints each code to its console instead.
 using System.Globalization;

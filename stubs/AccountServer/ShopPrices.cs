@@ -1,5 +1,5 @@
 // A stand-in for DralaLin's account and leaderboard server, not the real thing: the shop prices
-// it charges, copied by hand from the game's shipped tuning (002_DralaLinCore/src/TuningSheets.cs,
+// it charges, copied by hand from the game's shipped tuning (DralaLin.Core/src/TuningSheets.cs,
 // ShopTuning, at CostScale 1) and its bundles (ShopCatalog.Bundles). A tunables.json that changes
 // prices in the game does not change them here.
 namespace DralaLin.AccountServer;
