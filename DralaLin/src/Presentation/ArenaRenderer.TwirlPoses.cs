@@ -339,7 +339,7 @@ public sealed partial class ArenaRenderer
             float turn = p.Quarter * MathF.PI / 2;
             if (drawn) DrawWholeAt(centre, turn, half, null, p.Mirror ? SpriteEffects.FlipVertically : SpriteEffects.None);
             bool mirror = p.Mirror;
-            bodyMap = v => (mirror ? Vector2.Transform(new Vector2(-v.X, v.Y), Matrix.CreateScale(-1, 1, 1)) : v) + new Vector2(-centre.X, -centre.Y)
+            bodyMap = v => (mirror ? new Vector2(-v.X, v.Y) : v) + new Vector2(-centre.X, -centre.Y)
                 is var m ? turn == 0 ? Vector2.Transform(m, Matrix.CreateScale(1 / scale, 1 / scale, 1)) : Vector2.Transform(new Vector2(-m.Y, m.X), Matrix.CreateScale(1 / scale / stretch.X, 1 / scale / stretch.Y, 1))
                 : default;
         }
